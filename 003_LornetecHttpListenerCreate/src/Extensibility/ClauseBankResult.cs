@@ -1,0 +1,1 @@
+namespace Lornetec.HttpListener.Create.Extensibility;
