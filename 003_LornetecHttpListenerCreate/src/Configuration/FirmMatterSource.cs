@@ -6,7 +6,7 @@ namespace Lornetec.HttpListener.Create.Configuration;
 /// <summary>
 /// One firm-run matter system: the live system of record behind a list or workspaces.
 /// </summary>
-[SettingsSection("firm-settings", nameof(Settings.FirmMatterSources), List = true, Presentation = SettingsPresentation.Nested)]
+[SettingsSection("firm-settings", nameof(FirmSettingsDocument.MatterSources), List = true, Presentation = SettingsPresentation.Nested)]
 public sealed record FirmMatterSource
 {
     /// <summary>
