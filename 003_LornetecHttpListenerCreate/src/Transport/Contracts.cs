@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Lornetec.HttpListener.Create.Communication;
 using Lornetec.HttpListener.Create.Configuration;
 using Lornetec.HttpListener.Create.Extensibility;
 using Lornetec.HttpListener.Create.Services;

@@ -1,13 +1,33 @@
 using System.Text.Json;
 using Lornetec.HttpListener.Create.Configuration;
+using Lornetec.HttpListener.Create.Controllers;
 using Lornetec.HttpListener.Create.Models;
+using Lornetec.HttpListener.Create.Services;
 
 namespace Lornetec.HttpListener.Create.Transport;
 
 /// <summary>Create library bindings.</summary>
 public sealed partial class CreateLibraryBindings : IDisposable
 {
-    private sealed partial record FirmPublishRequest;
+    private sealed record MakeQuestionRequest(string Id, string Wording, string Label);
+
+    private sealed record ClauseWordingChange(string Id, ClauseWording Wording);
+
+    private sealed record FieldRef(string Id, string Field);
+
+    private sealed record TestRequest(string Id, IReadOnlyList<AnswerDto> Answers);
+
+    private sealed record MatterAnswersRequest(string Id, string MatterId);
+
+    private sealed record MatterSearchRequest(string? Query);
+
+    private sealed record MatterRememberRequest(string Id);
+
+    private sealed record MatterSourceSearch(FirmMatterSource Source, string? Term);
+
+    private sealed record IdentityRequest(string Name);
+
+    private sealed record FirmPublishRequest(FirmSettingsDocument Settings, bool Confirmed);
 
     private sealed record FirmRollBackRequest(int Version, bool Confirmed);
 
@@ -64,9 +84,4 @@ public sealed partial class CreateLibraryBindings : IDisposable
         {
         }
     }
-
-    private sealed partial record FixtureChange(
-            string Id,
-            TemplateGateFixture Fixture
-        );
 }

@@ -43,4 +43,21 @@ public sealed partial class CreateLibraryBindings : IDisposable
         string? Document = null,
         string? AnswerFile = null,
         string? AnswerFileName = null);
+
+    private sealed record MigrationCompareRequest(string DocumentPath, string MadePath);
+
+    /// <summary>
+    /// Report defaults to null, so a request may carry only its sources.
+    /// </summary>
+    private sealed record MigrationEmailRequest(IReadOnlyList<string> Sources, string? Report = null);
+
+    private sealed record ProposalRequest(string Id);
+
+    /// <summary>
+    /// The version is a plain int, so a missing version in the request binds as zero rather than
+    /// failing.
+    /// </summary>
+    private sealed record ProposalVersionRequest(string Id, int Version);
+
+    private sealed record SeedsRequest(IReadOnlyList<string> Ids);
 }

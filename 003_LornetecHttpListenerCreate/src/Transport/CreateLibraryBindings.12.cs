@@ -8,23 +8,6 @@ public sealed partial class CreateLibraryBindings : IDisposable
 {
 	private sealed partial record MigrationProofRequest;
 
-	private sealed record MigrationCompareRequest(string DocumentPath, string MadePath);
-
-	/// <summary>
-	/// Report defaults to null, so a request may carry only its sources.
-	/// </summary>
-	private sealed record MigrationEmailRequest(IReadOnlyList<string> Sources, string? Report = null);
-
-	private sealed record ProposalRequest(string Id);
-
-	/// <summary>
-	/// The version is a plain int, so a missing version in the request binds as zero rather than
-	/// failing.
-	/// </summary>
-	private sealed record ProposalVersionRequest(string Id, int Version);
-
-	private sealed record SeedsRequest(IReadOnlyList<string> Ids);
-
 	/// <summary>
 	/// This static handler asks the draft layout service directly rather than the instance tools,
 	/// so it needs no per-instance state.

@@ -289,4 +289,33 @@ public sealed partial class CreateLibraryBindings : IDisposable
         await _tools!.KeepMigrationListAsync(_migration, cancellationToken).ConfigureAwait(false);
         return assessed;
     }
+
+    public async Task<LibraryListing> ReadAsync(
+        CancellationToken cancellationToken
+    )
+    {
+        // A key missing from the catalogue falls back to the primary entry.
+        Work(_catalogue.ByKey(_library.Key) ?? _catalogue.Primary);
+
+        // The message is null when authoring is not refused.
+        var listing = await _tools
+            .LibraryAsync(
+                cancellationToken,
+                CreateAccess.AuthoringRefusal(_libraryHost)?.Message
+            )
+            .ConfigureAwait(false);
+
+        int? sourceTemplates = _library.Entry.Location.SourceTemplates();
+
+        // Libraries is null unless the catalogue holds several, and SourceFolder is null whenever
+        // SourceTemplates is.
+        return listing with
+        {
+            Selected = _library.Key,
+            Libraries = _catalogue.Several ? await ChoicesAsync(cancellationToken).ConfigureAwait(false)
+                  : null,
+            SourceTemplates = sourceTemplates,
+            SourceFolder = sourceTemplates is null ? null : _library.Entry.Location.FolderOf(),
+        };
+    }
 }

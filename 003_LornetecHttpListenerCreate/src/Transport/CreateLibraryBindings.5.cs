@@ -427,12 +427,4 @@ public sealed partial class CreateLibraryBindings : IDisposable
         Answer<TemplateRef>("library.seedChanges",
             (request, _) => Task.FromResult<object?>(_tools.SeedChanges(request.Id)));
     }
-
-    /// <summary>
-    /// The clause bank's reading request. The Word file rides in as base 64.
-    /// </summary>
-    private sealed partial record ClauseBankReadRequest(
-        string WordFileBase64,
-        string FileName,
-        ClauseBankSplit Split);
 }

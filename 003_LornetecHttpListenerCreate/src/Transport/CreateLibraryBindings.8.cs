@@ -4,18 +4,6 @@ namespace Lornetec.HttpListener.Create.Transport;
 
 public sealed partial class CreateLibraryBindings : IDisposable
 {
-    private sealed partial record MarkPlaceRequest
-    {
-        /// <summary>
-        /// Init-only, so Force cannot change after the request is built.
-        /// </summary>
-        public bool Force
-        {
-            get => force;
-            init => force = value;
-        }
-    }
-
     /// <summary>
     /// Force is false unless the caller sets it; the part requests share this default.
     /// </summary>

@@ -325,26 +325,4 @@ public sealed partial class CreateLibraryBindings : IDisposable
                     $@"attachment; filename=""{WebFrameStore.live.File(".diagnostics")}"""));
         });
     }
-
-    private sealed record DraftChange(string Id, Template Form);
-
-    private sealed record MakeQuestionRequest(string Id, string Wording, string Label);
-
-    private sealed record ClauseWordingChange(string Id, ClauseWording Wording);
-
-    private sealed record FieldRef(string Id, string Field);
-
-    private sealed record TestRequest(string Id, IReadOnlyList<AnswerDto> Answers);
-
-    private sealed record MatterAnswersRequest(string Id, string MatterId);
-
-    private sealed record MatterSearchRequest(string? Query);
-
-    private sealed record MatterRememberRequest(string Id);
-
-    private sealed record MatterSourceSearch(FirmMatterSource Source, string? Term);
-
-    private sealed record IdentityRequest(string Name);
-
-    private sealed record FirmPublishRequest(FirmSettingsDocument Settings, bool Confirmed);
 }

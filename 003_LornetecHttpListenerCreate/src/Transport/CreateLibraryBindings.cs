@@ -35,19 +35,7 @@ namespace Lornetec.HttpListener.Create.Transport
     {
         private static readonly ILog Log = Logging.For<CreateLibraryBindings>();
 
-        private readonly TransportHost _transport;
-
-        private readonly CreateHostContext _host;
-
-        private readonly CreateSystems _systems;
-
-        private readonly CreateExtensions _extensions;
-
         private readonly TemplateCatalogue _catalogue;
-
-        private readonly CancellationTokenSource _closing;
-
-        private readonly LibraryDraftUploads _draftUploads;
 
         private TemplateCatalogue.Member? _library;
 
@@ -71,8 +59,6 @@ namespace Lornetec.HttpListener.Create.Transport
 
         private const int MattersListed = 50;
 
-        private readonly MigrationWorkspace _migration;
-
         private const string EmailSubject = "Templates for Lornetec to migrate";
 
         private static readonly string[] OwnImporters =
@@ -81,8 +67,6 @@ namespace Lornetec.HttpListener.Create.Transport
                 .Where(info => info.KnowsOwnExport)
                 .SelectMany(info => info.OwnExportFileNames)
                 .ToArray();
-
-        private readonly SeedPack seedPack;
 
         /// <summary>
         /// Answers the questions that read a clause bank from an uploaded Word file and import

@@ -286,7 +286,7 @@ namespace Lornetec.HttpListener.Create.Transport
         /// settings pin it — except the filing method, where the firm settings leave the choice to
         /// the lawyers (<see cref="CreateSettingKeys.LawyersChooseFiling"/>).</summary>
         private bool Editable(string name) =>
-            _host.Settings.SourceOf(name) is not (SettingSource.LocalAdmin or SettingSource.Firm)
+            _host.Settings.SourceOf(name) is not (SettingSource.Policy or SettingSource.Firm)
             || (name == "filing" && _host.Settings.SourceOf(name) == SettingSource.Firm
                 && CreateSettingKeys.LawyersChooseFiling(_host.Settings.Firm));
 
@@ -687,7 +687,7 @@ namespace Lornetec.HttpListener.Create.Transport
 
         /// <summary>Whether the administrator or the firm settings place the library.</summary>
         private bool LibraryPinned() =>
-            _host.Settings.SourceOf("templateLibrary") is SettingSource.LocalAdmin or SettingSource.Firm;
+            _host.Settings.SourceOf("templateLibrary") is SettingSource.Policy or SettingSource.Firm;
 
         /// <summary>How a library is told apart from another: unescaped, without trailing slashes,
         /// and regardless of case.</summary>
