@@ -5,7 +5,6 @@ using System.Text.Json;
 using System.Xml;
 using System.Xml.Linq;
 using Lornetec.HttpListener.Create.Models;
-using Lornetec.HttpListener.Models;
 
 namespace Lornetec.HttpListener.Create.Services;
 

@@ -1,6 +1,5 @@
 using System.Text.Json.Serialization;
 using Lornetec.HttpListener.Create.Models;
-using Lornetec.HttpListener.Models;
 
 namespace Lornetec.HttpListener.Create.Services;
 

@@ -1,0 +1,7 @@
+namespace Lornetec.Licensing.Store;
+
+/// <summary>Where the licence file is kept.</summary>
+public interface IPersistentLicensePathProvider
+{
+    string GetPath();
+}
