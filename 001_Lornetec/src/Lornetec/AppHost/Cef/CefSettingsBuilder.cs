@@ -4,6 +4,7 @@ using CefSharp.WinForms;
 using log4net;
 
 namespace Lornetec.AppHost.Cef;
+using Cef = CefSharp.Cef;
 
 public sealed class CefSettingsBuilder(string productName)
 {

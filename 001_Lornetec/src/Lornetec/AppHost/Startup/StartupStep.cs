@@ -13,7 +13,8 @@ namespace Lornetec.AppHost.Startup
         public static void Run(
             string name,
             Action action,
-            bool fatal = true)
+            bool fatal = true,
+            bool metric = true)
         {
             Stopwatch sw = Stopwatch.StartNew();
 
@@ -29,7 +30,7 @@ namespace Lornetec.AppHost.Startup
                 Log.Info(
                     $"[Startup] OK {name} in {duration:F0} ms");
 
-                StartupTelemetry.Add(
+                if (metric) StartupTelemetry.Add(
                     name,
                     duration,
                     success: true);
@@ -44,7 +45,7 @@ namespace Lornetec.AppHost.Startup
 
                 // Recorded before the rethrow, so a fatal step still shows up in startup
                 // telemetry.
-                StartupTelemetry.Add(
+                if (metric) StartupTelemetry.Add(
                     name,
                     duration,
                     success: false,
