@@ -35,7 +35,7 @@ public interface ITemplateLibraryBackend
     /// <summary>
     /// Opens a session. Dispose it when the call is finished.
     /// </summary>
-    Task<ITemplateLibrarySession> OpenAsync(bool forWrite, CancellationToken cancellationToken);
+    Task<ITemplateLibrarySession> OpenAsync(bool forWriting, CancellationToken cancellationToken);
 
     /// <summary>
     /// Whether this backend needs an admin to sign in to Microsoft 365 before anything under it opens.

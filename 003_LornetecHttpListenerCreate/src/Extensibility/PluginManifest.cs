@@ -114,3 +114,17 @@ public static class IntegrationCatalogue
         return index >= 0 ? index : int.MaxValue;
     }
 }
+
+/// <summary>What a plugin is and which extension points it adds to; it may register under those points only.</summary>
+public sealed record PluginManifest
+{
+    public required string Id { get; init; }
+
+    public required string Name { get; init; }
+
+    /// <summary>The <see cref="ExtensionPoints">extension points</see> the plugin registers under, compared ordinally.</summary>
+    public IReadOnlySet<string> Provides { get; init; } = new HashSet<string>(StringComparer.Ordinal);
+
+    /// <summary>The integrations it offers in Settings.</summary>
+    public IReadOnlyList<PluginIntegration>? Integrations { get; set; }
+}

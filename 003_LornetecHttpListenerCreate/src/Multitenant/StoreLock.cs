@@ -1,7 +1,7 @@
 using System.Diagnostics;
 using log4net;
 
-namespace Lornetec.HttpListener.Create.Multitenant;
+namespace Lornetec.HttpListener.Create.Services;
 
 /// <summary>
 /// A process's turn at a data store's folder, held through a lock file beside it that is deleted when closed.
