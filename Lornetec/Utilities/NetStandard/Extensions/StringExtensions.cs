@@ -1,9 +1,11 @@
 namespace Lornetec.Utilities.NetStandard.Extensions;
 
-/// <summary>String helpers.</summary>
 public static class StringExtensions
 {
-    /// <summary>Whether <paramref name="text"/> starts with <paramref name="prefix"/>, letter case included (ordinal).</summary>
-    public static bool StartsWithMatchingCase(this string? text, string prefix) =>
-        text is not null && text.StartsWith(prefix, StringComparison.Ordinal);
+    /// <summary>
+    /// Whether <paramref name="text"/> starts with <paramref name="value"/>, with case
+    /// mattering (ordinal comparison).
+    /// </summary>
+    public static bool StartsWithMatchingCase(this string text, string value) =>
+        text.StartsWith(value, StringComparison.Ordinal);
 }
