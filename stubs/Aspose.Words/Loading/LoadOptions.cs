@@ -1,0 +1,23 @@
+// Stand-in for Aspose.Words (a paid library no registry serves here), for LegacyWordFiles: how a document loads.
+namespace Aspose.Words.Loading;
+
+public sealed class LoadOptions
+{
+    public IResourceLoadingCallback? ResourceLoadingCallback { get; set; }
+}
+
+/// <summary>Asked about each external resource a document links while it loads.</summary>
+public interface IResourceLoadingCallback
+{
+    ResourceLoadingAction ResourceLoading(ResourceLoadingArgs args);
+}
+
+public enum ResourceLoadingAction
+{
+    Default,
+    Skip,
+}
+
+public sealed class ResourceLoadingArgs
+{
+}
