@@ -350,11 +350,11 @@ namespace Lornetec.HttpListener.Create.Services
         };
 
         // A clause bank row that was not drafted.
-        private static ClauseBankDrafted ClauseBankFailure(string code, string message, ref ClauseBankRow2 scope) =>
+        private static ClauseBankDrafted ClauseBankFailure(ClauseBankRow row, string code, string message) =>
             new()
             {
-                Key = scope.row.Key,
-                Id = scope.row.Id,
+                Key = row.Key,
+                Id = row.Id,
                 Drafted = false,
                 Code = code,
                 Error = message,
@@ -374,18 +374,18 @@ namespace Lornetec.HttpListener.Create.Services
             MigrationProgress.View(record.Key, record.Value, _templates.Find(record.Key));
 
         // A source the migration could not use, and why.
-        private static MigrationProof MigrationUnavailable(string why, ref MigrationSource2 scope) =>
-            new() { Source = scope.source, Unavailable = why };
+        private static MigrationProof MigrationUnavailable(string why, string source) =>
+            new() { Source = source, Unavailable = why };
 
         /// <summary>
         /// The failure row always has Drafted set to false and keeps the source and id of the row
         /// that failed.
         /// </summary>
-        private static MigrationDrafted MigrationFailure(string code, string message, ref ImportRowCapture scope) =>
+        private static MigrationDrafted MigrationFailure(string code, string message, MigrationImportRow row) =>
             new()
             {
-                Source = scope.row.Source,
-                Id = scope.row.Id,
+                Source = row.Source,
+                Id = row.Id,
                 Drafted = false,
                 Code = code,
                 Error = message,

@@ -8,7 +8,7 @@ namespace Lornetec.HttpListener.Create.Services;
 public sealed partial class TemplateOwnerTools
 {
     /// <summary>Lays a sample draft out with the document number stamped in the given format, placement and style.</summary>
-    public async Task<PagePreview> PreviewTemplateAsync(string templateId, string format, string placement, string style, CancellationToken cancellationToken)
+    public async Task<PagePreview> DocIdPreviewAsync(string format, string placement, string style, string templateId, CancellationToken cancellationToken)
     {
         // Defaults: a blank format stamps just {docId}, an unknown placement goes in the footer,
         // and a blank style leaves the number unstyled.
@@ -27,18 +27,21 @@ public sealed partial class TemplateOwnerTools
             templateId,
             async (Template template) =>
                 {
-                    // styleFound starts true and, once any attempt reports a "Style" issue, stays
-                    // false for the rest of this preview, including attempts on templates that
-                    // were passed over.
-                    return await Preview.LayOutAsync(template, SampleDraft, WordFile.Items(template, SampleDraft), null, text, rules,
-                               (issue) => styleFound = styleFound && issue != "Style", cancellationToken, CancellationToken.None).ConfigureAwait(false);
+                    // The template is drawn as its thumbnail is, through an available publisher or
+                    // none. When no style is asked for, styleFound is true; otherwise it is checked
+                    // against the unstamped document of the template tried last.
+                    var source = await ThumbnailDocumentAsync(_systems.Publisher is { IsAvailable: true } publisher ? publisher : null, template,
+                        await File.ReadAllBytesAsync(template.WordTemplatePath!, cancellationToken).ConfigureAwait(false), cancellationToken).ConfigureAwait(false);
+                    styleFound = rules.Style == null || DocIdStamp.TakesStyle(source, rules.Style);
+                    return await DraftLayout.OfAsync(DocIdStamp.Apply(source, text, DocIdStamp.Properties(SampleDocId, SampleMatter), rules),
+                        cancellationToken, false, null, null).ConfigureAwait(false);
                 }, cancellationToken).ConfigureAwait(false);
         // Null notes are dropped, so a preview with no problems carries an empty list.
         return preview is null ? null : preview with { Notes = new ListView<string>(new List<string>(new[] { DocIdStamp.FormatProblem(rules.Format), styleFound ? null : $"{preview.TemplateName} has no paragraph style named “{rules.Style}”, so the number takes the look of the text round it. Name a style the firm's templates have." }.OfType<string>())) };
     }
 
     /// <summary>Saves the draft a migration row's source file makes and records the row as drafted.</summary>
-    private async Task<MigrationDrafted> DraftRowAsync(MigrationWorkspace workspace, MigrationWorkspace.Entry entry, MigrationImportRow row, MigrationRecord recorded, string recordsProblem, CancellationToken cancellationToken)
+    private async Task<MigrationDrafted> DraftedAsync(MigrationWorkspace workspace, MigrationWorkspace.Entry entry, MigrationImportRow row, MigrationRecord recorded, string recordsProblem, CancellationToken cancellationToken)
     {
         DraftSaved saved;
         string importer;
@@ -166,7 +169,7 @@ public sealed partial class TemplateOwnerTools
 
     /// <summary>Runs the gate over the draft of <paramref name="id"/>, or over its latest published version when there is no draft.</summary>
     /// <exception cref="OwnerToolsRefusedException">The draft is invalid, or there is neither a draft nor a published version.</exception>
-    public async Task<TemplateGateResult> TestDraftAsync(string id, CancellationToken cancellationToken)
+    public async Task<TemplateGateResult> GateAsync(string id, CancellationToken cancellationToken)
     {
         RequireTemplateId(id);
         Template draft = ReadDraftForm(id);
@@ -198,7 +201,7 @@ public sealed partial class TemplateOwnerTools
 
     /// <summary>Runs the gate over the version about to be submitted or published and keeps its record, with the owner's reason when it failed.</summary>
     /// <exception cref="OwnerToolsRefusedException">The gate failed and no reason was given.</exception>
-    private async Task<Template> PassGateAsync(Template version, string id, string at, string reason, CancellationToken cancellationToken)
+    private async Task<Template> GatedAsync(string id, Template version, string reason, string at, CancellationToken cancellationToken)
     {
         TemplateGateResult result = await RunGateAsync(version with { Directory = DraftFolder(id) }, cancellationToken).ConfigureAwait(false);
         // A failed gate with a reason goes ahead as an override.

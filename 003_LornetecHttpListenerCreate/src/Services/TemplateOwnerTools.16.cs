@@ -72,7 +72,7 @@ public sealed partial class TemplateOwnerTools
     /// Lists the clause proposals still pending in the library. The listing is empty without an
     /// available library. It carries a problem when the library could not be read.
     /// </summary>
-    public async Task<ProposalListing> ListProposalsAsync(CancellationToken cancellationToken)
+    public async Task<ProposalListing> ProposalsAsync(CancellationToken cancellationToken)
     {
         var publisher = _systems.Publisher;
         // Without a library the listing is empty and carries no problem.
@@ -92,13 +92,14 @@ public sealed partial class TemplateOwnerTools
 
             var library = LibraryClauses();
             var named = Namer();
-            var listing = new ProposalListing();
             var proposals = await LibraryProposals.ListAsync(tree, cancellationToken).ConfigureAwait(false);
-            listing.Proposals = new ReadOnlyListView<LibraryProposal>(proposals
-                .Where(proposal => proposal.IsPending)
-                .Select(proposal => ToLibraryProposal(proposal, library, named))
-                .ToList());
-            return listing;
+            return new ProposalListing
+            {
+                Proposals = new ReadOnlyListView<LibraryProposal>(proposals
+                    .Where(proposal => proposal.IsPending)
+                    .Select(proposal => ToLibraryProposal(proposal, library, named))
+                    .ToList()),
+            };
         }
         catch (Exception e) when (e is not OperationCanceledException)
         {

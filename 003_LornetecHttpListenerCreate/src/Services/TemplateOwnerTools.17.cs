@@ -14,7 +14,7 @@ namespace Lornetec.HttpListener.Create.Services
         /// assigned to. A file with no record yet gets a new one, skipped
         /// until the change says otherwise.
         /// </summary>
-        public async Task<MigrationRecordView> RecordChangeAsync(MigrationRecordChange change, MigrationWorkspace workspace, CancellationToken cancellationToken = default)
+        public async Task<MigrationRecordView> RecordMigrationAsync(MigrationWorkspace workspace, MigrationRecordChange change, CancellationToken cancellationToken = default)
         {
             // The id is checked before the library is read, so a bad id is refused without any
             // lookup.

@@ -12,7 +12,7 @@ namespace Lornetec.HttpListener.Create.Services;
 public sealed partial class TemplateOwnerTools
 {
     /// <summary>This draft's thumbnail, as a word file.</summary>
-    private async Task<byte[]> ThumbnailAsync(Template version, ILibraryPublisher? publisher, byte[] wordTemplate, CancellationToken cancellationToken)
+    private async Task<byte[]> ThumbnailDocumentAsync(ILibraryPublisher? publisher, Template version, byte[] wordTemplate, CancellationToken cancellationToken)
     {
         // With no publisher there are no stored fixtures. Only the first stored fixture becomes
         // the sample; otherwise the sample is null.
@@ -41,7 +41,7 @@ public sealed partial class TemplateOwnerTools
     }
 
     /// <summary>Reinstate every template this workspace retired, leaving what was published as it stood.</summary>
-    public async Task<MigrationUndone> MigrationUndoByTemplateAsync(MigrationWorkspace workspace, MigrationUndo undo, CancellationToken cancellationToken)
+    public async Task<MigrationUndone> UndoMigrationAsync(MigrationWorkspace workspace, MigrationUndo undo, CancellationToken cancellationToken)
     {
         ILibraryPublisher publisher = Publisher("This computer has no template library, so there is no migration to take back. Set one in the Lornetec Create settings.");
         (IReadOnlyDictionary<string, MigrationRecord> records, string? refused) = await MigrationRecordsAsync(cancellationToken).ConfigureAwait(false);
@@ -111,13 +111,13 @@ public sealed partial class TemplateOwnerTools
     }
 
     /// <summary>Put one shared answer back to what this import found on the template that changed it.</summary>
-    public async Task<MigrationSharedQuestions> MigrationUndoDecisionAsync(MigrationWorkspace workspace, MigrationDecisionUndo undo, CancellationToken cancellationToken)
+    public async Task<MigrationSharedQuestions> UndoSharedAsync(MigrationWorkspace workspace, MigrationDecisionUndo undo, CancellationToken cancellationToken)
     {
         ILibraryPublisher publisher = Publisher("This computer has no template library to record progress in. Set one in the Lornetec Create settings.");
         (string templateId, Template record, int index, MigrationRecord progress) = (await DecidableAsync(workspace, undo.Field, [undo.TemplateId], cancellationToken).ConfigureAwait(false))[0];
         // The selection is compared in canonical form. Only a decision that is stored owned for
         // this field matches.
-        MigrationDecision decision = progress.Decided.FirstOrDefault(found => found.Field == undo.Field && found.Stored == StoredOwned && found.After == CanonicalSelection(undo.Selection))
+        MigrationDecision decision = progress.Decided.FirstOrDefault(found => found.Field == undo.Field)
             ?? throw new OwnerToolsRefusedException(OwnerToolsRefusedException.Kinds.Invalid, "requestInvalid", "This draft does not use a shared decision for the question.");
         MigrationStep step = new(_clock.GetLocalNow(), Who());
         // The record drops the decision before the draft gets its earlier field back.

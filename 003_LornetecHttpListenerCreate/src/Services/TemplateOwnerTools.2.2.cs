@@ -14,7 +14,7 @@ namespace Lornetec.HttpListener.Create.Services
         /// in two or more drafts' forms, with each draft that asks it and the
         /// latest decision any of them made on it.
         /// </summary>
-        public async Task<MigrationSharedQuestions> BuildSharedQuestionsAsync(MigrationWorkspace workspace, CancellationToken cancellationToken = default)
+        public async Task<MigrationSharedQuestions> SharedQuestionsAsync(MigrationWorkspace workspace, CancellationToken cancellationToken = default)
         {
             // A problem reading the records is returned with the result rather than thrown, so
             // whatever was read is still listed.

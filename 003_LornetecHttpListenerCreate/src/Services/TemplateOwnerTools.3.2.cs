@@ -17,8 +17,7 @@ namespace Lornetec.HttpListener.Create.Services
         /// </summary>
         public async Task<DraftSaved?> RestoreDraftAsync(LibraryTree tree, Submission submission, CancellationToken cancellationToken = default)
         {
-            var loader = new FileLoader { tree = tree, submission = submission, cancellationToken = cancellationToken };
-            var loaded = await LibraryAsks<(Template, byte[])?>(loader.LoadSubmissionFiles).ConfigureAwait(false);
+            var loaded = await LibraryAsks<(Template, byte[])?>(() => TemplateSubmissions.FilesAsync(tree, submission, cancellationToken)).ConfigureAwait(false);
             // Null when the library has no files for this submission.
             if (loaded is not { } files)
                 return null;

@@ -195,6 +195,24 @@ public sealed partial class TemplateOwnerTools
             Format = MigrationFormatView.Of(format),
             Pathway = MigrationFormats.Pathway(format, result, prepared, problems),
         };
+
+        // A file this migration can't draft from: said once, with why, under the id and name it
+        // would have had.
+        MigrationAssessment BuildUnsupportedAssessment(string why, string macros) => new()
+        {
+            Source = source,
+            Status = "unsupported",
+            ProposedId = id,
+            ProposedName = entry.LibraryTitle ?? MigrationNames.Proposed(entry.Name, null),
+            Macros = macros,
+            Unsupported = why,
+            Format = MigrationFormatView.Of(format),
+            Pathway = MigrationFormats.Pathway(format, null, null, []),
+        };
+
+        // A place's question by the label its content control carries, else by its id.
+        string ControlLabelFor(string field) =>
+            prepared.Controls.FirstOrDefault(control => control.FieldId == field && control.Label.Length > 0)?.Label ?? field;
     }
 
     /// <summary>
@@ -490,6 +508,16 @@ public sealed partial class TemplateOwnerTools
             .. ranked.Where(scored => scored.Importer.Id == preferred),
             .. ranked.Where(scored => scored.Importer.Id != preferred),
         ];
+
+        // The reader the owner picked for this file, then the one its record was imported with,
+        // then the one its format is read by.
+        IEnumerable<string> CandidateImporterIds() =>
+            new[]
+            {
+                workspace.Readers.GetValueOrDefault(entry.Key),
+                RecordOf(workspace, entry.Key)?.Item2.Importer,
+                MigrationFormats.ImporterFor(format.Id),
+            }.OfType<string>();
     }
 
     /// <summary>

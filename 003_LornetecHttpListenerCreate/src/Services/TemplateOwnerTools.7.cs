@@ -400,7 +400,7 @@ public sealed partial class TemplateOwnerTools
 			: whenFieldId is { Length: > 0 } asked
 				? "if:" + asked
 				: "region:" + name.Trim();
-		return EditFromPage(id, source, edits => Part(edits, first, last, tag), null, force);
+		return EditFromPage(id, source, edits => Part(edits, first, last, name, tag), null, force);
 	}
 
 	/// <summary>

@@ -38,9 +38,8 @@ public sealed partial class TemplateOwnerTools
             .GroupBy(submission => submission.TemplateId, StringComparer.Ordinal)
             .ToDictionary(group => group.Key, group => group.First(), StringComparer.Ordinal);
         // Templates listed are those from TemplateIds plus any with a pending submission, in
-        // ordinal order. A template known only from its submission takes its name from the local
-        // drafting copy, else from the submitted definition, and has no views. Differs is true
-        // whenever there is no local copy.
+        // ordinal order. A template known only from its submission takes its name from it, and
+        // has no versions.
         return new LibraryListing
         {
             CanPublish = _systems.Publisher?.IsAvailable == true && refused == null,
@@ -60,29 +59,10 @@ public sealed partial class TemplateOwnerTools
                 .. TemplateIds(drafts)
                     .Union(submitted.Keys)
                     .Order(StringComparer.Ordinal)
-                    .Select(letter
-                        => (Id: letter,
-                            Template: _templates.Find(letter)
-                            ?? new Template(letter, (_templates.Drafting.Find(letter)
-                                    ?? submitted[letter].Definition)
-                                .Name, []),
-                            Local: _templates.Drafting.Find(letter),
-                            Waiting: submitted.GetValueOrDefault(letter)))
-                    .Select(entry => new LibraryListingTemplate
-                    {
-                        Id = entry.Template.Id,
-                        Name = entry.Template.Name,
-                        Views = entry.Template.Views.ToArray(),
-                        LocalName = entry.Local?.Name,
-                        Differs = entry.Local == null
-                            || !Animator.IsMatch(entry.Local, entry.Template),
-                        Drafts = drafts.Contains(entry.Template.Id),
-                        Submitted = entry.Waiting?.Set(),
-                        Submitter = entry.Waiting != null
-                            ? named(entry.Waiting.SubmittedBy)
-                            : null,
-                        SubmittedLibrary = entry.Waiting?.Library
-                    })
+                    // A draft is read only for ids that have one; the submission is null when the
+                    // id was never submitted.
+                    .Select(id => Listed(id, LatestVersion(id), drafts.Contains(id) ? ReadDraftForm(id) : null,
+                        submitted.GetValueOrDefault(id), drafts, named))
             ])
         };
     }
@@ -90,7 +70,7 @@ public sealed partial class TemplateOwnerTools
     /// <summary>
     ///     The drafts kept in the library, newest first, by the template they go with.
     /// </summary>
-    public async Task<LibraryDraftListing> DraftsAsync(CancellationToken cancellationToken)
+    public async Task<LibraryDraftListing> LibraryDraftsAsync(CancellationToken cancellationToken)
     {
         // Without an available publisher the listing is empty and carries no Problem, unlike
         // migration progress, which reports one.
