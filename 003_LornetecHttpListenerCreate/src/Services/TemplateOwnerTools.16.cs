@@ -111,7 +111,7 @@ public sealed partial class TemplateOwnerTools
     /// <summary>
     /// Publishes the template's draft to the library as its next version, then removes the draft.
     /// </summary>
-    public async Task<PublishResult> PublishAsync(string id, string mustUpdate, string notes, string by, string gateReason, CancellationToken cancellationToken)
+    public async Task<PublishResult> PublishAsync(string id, CancellationToken cancellationToken, string mustUpdate = null, string notes = null, string by = null, string gateReason = null)
     {
         RefuseUnderFourEyes();
         var publisher = Publisher("This computer has no template library to publish to. Set one in the Lornetec Create settings.");

@@ -77,15 +77,15 @@ public sealed partial class TemplateOwnerTools
         Directory.CreateDirectory(DraftFolder(id));
         // The form is written before DraftChanged and ShareDraft run, so both see the saved draft.
         AtomicFile.WriteAllText(DraftPath(id, DraftForm), JsonSerializer.Serialize(draft, Form));
-        DraftChanged(id, repaint: false);
+        DraftChanged(id, now: false);
         ShareDraft(id);
         var saved = new DraftSaved
         {
             Form = draft,
             Problem = Check(id, draft),
+            Companions = new ListView<CompanionCheck>(draft.Companions.Select(declared => Companions.Check(_templates, draft, declared)).ToList()),
+            BindingProblems = Bindings.NewProblems(draft, LatestVersion(id)),
         };
-        saved.Companions = new ListView<CompanionCheck>(draft.Companions.Select(declared => Companions.Check(_templates, draft, declared)).ToList());
-        saved.BindingProblems = Bindings.NewProblems(draft, LatestVersion(id));
         return saved;
     }
 
@@ -218,7 +218,7 @@ public sealed partial class TemplateOwnerTools
             return hit.Item2;
         }
         var result = await DraftLayout.OfAsync(
-            await File.ReadAllBytesAsync(path, cancellationToken).ConfigureAwait(false), cancellationToken, raw: false).ConfigureAwait(false);
+            await File.ReadAllBytesAsync(path, cancellationToken).ConfigureAwait(false), cancellationToken, words: false).ConfigureAwait(false);
         Keep(LaidOutCache, key, result);
         return result;
     }
@@ -343,7 +343,7 @@ public sealed partial class TemplateOwnerTools
             template = form with { Directory = DraftFolder(id), Version = (LatestVersion(id)?.Version ?? 0) + 1 };
             if (drawPageOne)
             {
-                DraftChanged(id, repaint: true);
+                DraftChanged(id, now: true);
             }
         }
         else if (LatestVersion(id) is { } latest)

@@ -123,7 +123,7 @@ public sealed partial class TemplateOwnerTools
     public string? LibraryName
     {
         get;
-        init;
+        set;
     }
 
     /// <summary>One record about the part of the library behind this tool.</summary>
@@ -439,5 +439,5 @@ public sealed partial class TemplateOwnerTools
 
     /// <summary>Where drafts are uploaded to the library, when there is one.</summary>
     public LibraryDraftUploads? DraftUploads { get;
-        init; }
+        set; }
 }

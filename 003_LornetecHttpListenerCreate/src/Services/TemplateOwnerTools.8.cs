@@ -86,7 +86,7 @@ public sealed partial class TemplateOwnerTools
 
         // The draft changes only once the edited file opens and saves: an edit that won't go
         // back into the file leaves the draft as it was, the words and the file agreeing.
-        var result = Prepare(id, buffer.ToArray(), FileNameOf(before), newQuestions: newQuestions);
+        var result = Prepare(id, buffer.ToArray(), FileNameOf(before), null, null, null, newQuestions: newQuestions);
         // Only the latest page edit per draft is kept. After is the source as Prepare left the
         // file on disk, which is what UndoPageEdit compares against.
         LastPageEdit[DraftPath(id, DraftWordTemplate)] = new(
@@ -114,7 +114,7 @@ public sealed partial class TemplateOwnerTools
 
         // The record is removed before restoring, so a second undo of the same edit is refused.
         LastPageEdit.TryRemove(path, out _);
-        var result = Prepare(id, edit.Before, FileNameOf(edit.Before), markPosted: false);
+        var result = Prepare(id, edit.Before, FileNameOf(edit.Before), null, null, null);
         // Questions the undone edit added are dropped only where no slot still places them. A
         // question the restored file still uses stays.
         var placed = result.Form.Slots.Values
@@ -273,7 +273,7 @@ public sealed partial class TemplateOwnerTools
     /// </summary>
     List<Template> PreviewTemplates() =>
         _templates.Ids
-            .Select(_templates.Find)
+            .Select(id => _templates.Find(id))
             .OfType<Template>()
             .Where(static template => !template.IsClause && template.WordTemplatePath is not null)
             .Where(static template => File.Exists(template.WordTemplatePath))

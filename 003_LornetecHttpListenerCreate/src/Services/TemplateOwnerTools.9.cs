@@ -730,8 +730,8 @@ namespace Lornetec.HttpListener.Create.Services
             // The tree is disposed before this call, so the submission goes through the publisher
             // alone.
             return await LibraryAsks(() => TemplateSubmissions.SubmitAsync(
-                    publisher, record(current), version, wordTemplate, thumbnail,
-                    cancellationToken))
+                    publisher, id, record(current), version, wordTemplate,
+                    cancellationToken, thumbnail))
                 .ConfigureAwait(false);
         }
 

@@ -4,6 +4,7 @@ using System.Text.Json;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Wordprocessing;
 using Lornetec.HttpListener.Create.Configuration;
+using Lornetec.HttpListener.Create.Models;
 
 namespace Lornetec.HttpListener.Create.Services;
 
@@ -14,9 +15,6 @@ namespace Lornetec.HttpListener.Create.Services;
 /// </summary>
 public sealed partial class TemplateOwnerTools
 {
-    // How much of a proposed clause's text its listing shows.
-    private const int PreviewLength = 600;
-
     /// <summary>
     /// Approves a waiting submission: its version goes into the library, or the current one is
     /// retired, and the approval is recorded with the approver's name.

@@ -4,7 +4,7 @@ using Lornetec.HttpListener.Common.Xml;
 using Lornetec.HttpListener.Common.Xml.Comparison;
 using Lornetec.HttpListener.Create.Configuration;
 using Lornetec.HttpListener.Create.Licensing;
-using Lornetec.HttpListener.Create.Persistence;
+using Lornetec.HttpListener.Create.Models;
 using Lornetec.WebFrame.Rendering;
 
 namespace Lornetec.HttpListener.Create.Services;
@@ -19,7 +19,7 @@ public sealed partial class TemplateOwnerTools
     /// <summary>
     ///     The firm's library as the console lists it: which templates are in it, which ones here are not, who asks.
     /// </summary>
-    public async Task<LibraryListing> LibraryAsync(CancellationToken cancellationToken, string? authoringRefused)
+    public async Task<LibraryListing> LibraryAsync(CancellationToken cancellationToken, string? authoringRefused = null)
     {
         // Refusal is asked of the publisher only when one is available. Otherwise it stays null
         // and the caller's authoring refusal is used instead.
@@ -88,20 +88,21 @@ public sealed partial class TemplateOwnerTools
                 return new LibraryDraftListing();
             }
 
-            var here = DraftIds();
             // A null listing counts as no folders. Only folders whose names pass
-            // TemplateIds.IsValid are read, and they are read concurrently.
-            var folders = await tree.ListAsync("_drafts", cancellationToken).ConfigureAwait(false);
+            // TemplateId.IsValid are read, and they are read concurrently.
+            var folders = await tree.ListAsync(LibraryDrafts.Folder, cancellationToken).ConfigureAwait(false);
             var drafts = await Task.WhenAll((folders ?? [])
-                .Where(folder => folder.Folder && TemplateIds.IsValid(folder.Name))
+                .Where(folder => folder.IsFolder && TemplateId.IsValid(folder.Name))
                 .Select(folder => folder.Name)
                 .Select(async letter =>
                 {
-                    // A folder with no readable draft is left out rather than failing the listing.
-                    var draft = await tree.ReadDraftAsync(letter, cancellationToken).ConfigureAwait(false);
-                    return draft is null
+                    // A folder with no readable record or form is left out rather than failing
+                    // the listing.
+                    var saved = LibraryDrafts.ParseSaved(await tree.ReadAsync(LibraryDrafts.PathOf(letter, LibraryDrafts.SavedFile), cancellationToken).ConfigureAwait(false));
+                    var form = saved is null ? null : FormOf(await tree.ReadAsync(LibraryDrafts.PathOf(letter, DraftForm), cancellationToken).ConfigureAwait(false));
+                    return form is null
                         ? null
-                        : Draft(letter, draft, here.Contains(letter));
+                        : new LibraryDraft { Id = letter, Name = form.Name, Kind = form.Kind, By = saved!.By, At = saved.At };
                 })).ConfigureAwait(false);
             var listing = new LibraryDraftListing
             {
