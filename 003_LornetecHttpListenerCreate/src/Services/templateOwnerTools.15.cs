@@ -1,11 +1,7 @@
 using System.Text.Json;
-using Lornetec.HttpListener.Common.ConfigSelection;
-using Lornetec.HttpListener.Common.Xml;
-using Lornetec.HttpListener.Common.Xml.Comparison;
 using Lornetec.HttpListener.Create.Configuration;
 using Lornetec.HttpListener.Create.Licensing;
 using Lornetec.HttpListener.Create.Models;
-using Lornetec.WebFrame.Rendering;
 
 namespace Lornetec.HttpListener.Create.Services;
 
