@@ -1,11 +1,7 @@
 using System.Text.Json;
-using Lornetec.HttpListener.Common.ConfigSelection;
-using Lornetec.HttpListener.Common.Xml;
-using Lornetec.HttpListener.Common.Xml.Comparison;
 using Lornetec.HttpListener.Create.Configuration;
 using Lornetec.HttpListener.Create.Licensing;
-using Lornetec.HttpListener.Create.Persistence;
-using Lornetec.WebFrame.Rendering;
+using Lornetec.HttpListener.Create.Models;
 
 namespace Lornetec.HttpListener.Create.Services;
 
@@ -19,7 +15,7 @@ public sealed partial class TemplateOwnerTools
     /// <summary>
     ///     The firm's library as the console lists it: which templates are in it, which ones here are not, who asks.
     /// </summary>
-    public async Task<LibraryListing> LibraryAsync(CancellationToken cancellationToken, string? authoringRefused)
+    public async Task<LibraryListing> LibraryAsync(CancellationToken cancellationToken, string? authoringRefused = null)
     {
         // Refusal is asked of the publisher only when one is available. Otherwise it stays null
         // and the caller's authoring refusal is used instead.
@@ -38,9 +34,8 @@ public sealed partial class TemplateOwnerTools
             .GroupBy(submission => submission.TemplateId, StringComparer.Ordinal)
             .ToDictionary(group => group.Key, group => group.First(), StringComparer.Ordinal);
         // Templates listed are those from TemplateIds plus any with a pending submission, in
-        // ordinal order. A template known only from its submission takes its name from the local
-        // drafting copy, else from the submitted definition, and has no views. Differs is true
-        // whenever there is no local copy.
+        // ordinal order. A template known only from its submission takes its name from it, and
+        // has no versions.
         return new LibraryListing
         {
             CanPublish = _systems.Publisher?.IsAvailable == true && refused == null,
@@ -60,29 +55,10 @@ public sealed partial class TemplateOwnerTools
                 .. TemplateIds(drafts)
                     .Union(submitted.Keys)
                     .Order(StringComparer.Ordinal)
-                    .Select(letter
-                        => (Id: letter,
-                            Template: _templates.Find(letter)
-                            ?? new Template(letter, (_templates.Drafting.Find(letter)
-                                    ?? submitted[letter].Definition)
-                                .Name, []),
-                            Local: _templates.Drafting.Find(letter),
-                            Waiting: submitted.GetValueOrDefault(letter)))
-                    .Select(entry => new LibraryListingTemplate
-                    {
-                        Id = entry.Template.Id,
-                        Name = entry.Template.Name,
-                        Views = entry.Template.Views.ToArray(),
-                        LocalName = entry.Local?.Name,
-                        Differs = entry.Local == null
-                            || !Animator.IsMatch(entry.Local, entry.Template),
-                        Drafts = drafts.Contains(entry.Template.Id),
-                        Submitted = entry.Waiting?.Set(),
-                        Submitter = entry.Waiting != null
-                            ? named(entry.Waiting.SubmittedBy)
-                            : null,
-                        SubmittedLibrary = entry.Waiting?.Library
-                    })
+                    // A draft is read only for ids that have one; the submission is null when the
+                    // id was never submitted.
+                    .Select(id => Listed(id, LatestVersion(id), drafts.Contains(id) ? ReadDraftForm(id) : null,
+                        submitted.GetValueOrDefault(id), drafts, named))
             ])
         };
     }
@@ -90,7 +66,7 @@ public sealed partial class TemplateOwnerTools
     /// <summary>
     ///     The drafts kept in the library, newest first, by the template they go with.
     /// </summary>
-    public async Task<LibraryDraftListing> DraftsAsync(CancellationToken cancellationToken)
+    public async Task<LibraryDraftListing> LibraryDraftsAsync(CancellationToken cancellationToken)
     {
         // Without an available publisher the listing is empty and carries no Problem, unlike
         // migration progress, which reports one.
@@ -108,20 +84,21 @@ public sealed partial class TemplateOwnerTools
                 return new LibraryDraftListing();
             }
 
-            var here = DraftIds();
             // A null listing counts as no folders. Only folders whose names pass
-            // TemplateIds.IsValid are read, and they are read concurrently.
-            var folders = await tree.ListAsync("_drafts", cancellationToken).ConfigureAwait(false);
+            // TemplateId.IsValid are read, and they are read concurrently.
+            var folders = await tree.ListAsync(LibraryDrafts.Folder, cancellationToken).ConfigureAwait(false);
             var drafts = await Task.WhenAll((folders ?? [])
-                .Where(folder => folder.Folder && TemplateIds.IsValid(folder.Name))
+                .Where(folder => folder.IsFolder && TemplateId.IsValid(folder.Name))
                 .Select(folder => folder.Name)
                 .Select(async letter =>
                 {
-                    // A folder with no readable draft is left out rather than failing the listing.
-                    var draft = await tree.ReadDraftAsync(letter, cancellationToken).ConfigureAwait(false);
-                    return draft is null
+                    // A folder with no readable record or form is left out rather than failing
+                    // the listing.
+                    var saved = LibraryDrafts.ParseSaved(await tree.ReadAsync(LibraryDrafts.PathOf(letter, LibraryDrafts.SavedFile), cancellationToken).ConfigureAwait(false));
+                    var form = saved is null ? null : FormOf(await tree.ReadAsync(LibraryDrafts.PathOf(letter, DraftForm), cancellationToken).ConfigureAwait(false));
+                    return form is null
                         ? null
-                        : Draft(letter, draft, here.Contains(letter));
+                        : new LibraryDraft { Id = letter, Name = form.Name, Kind = form.Kind, By = saved!.By, At = saved.At };
                 })).ConfigureAwait(false);
             var listing = new LibraryDraftListing
             {
