@@ -12,7 +12,8 @@ public abstract class Setting<T>
     private readonly T _default;
     private readonly TierScope _scope;
     private readonly bool _periodic;
-    private (T Value, bool Pinned)? _loaded;
+    /// <summary>The last reading, boxed so that a reader on another thread sees all of it or none.</summary>
+    private Tuple<T, bool>? _loaded;
 
     private protected Setting(string path, string name, T defaultValue, TierScope scope, bool periodic)
     {
@@ -35,7 +36,7 @@ public abstract class Setting<T>
                 throw new InvalidOperationException($@"{_path}\{_name} is set by policy.");
             }
             SettingsStore.Write(_scope.HasFlag(TierScope.User) ? SettingTier.User : SettingTier.Machine, _path, _name, ToStored(value));
-            _loaded = (value, false);
+            _loaded = Tuple.Create(value, false);
         }
     }
 
@@ -47,7 +48,7 @@ public abstract class Setting<T>
     {
         if (!_periodic && _loaded is { } loaded)
         {
-            return loaded;
+            return (loaded.Item1, loaded.Item2);
         }
         (T Value, bool Pinned) read = (_default, false);
         foreach ((TierScope allowed, SettingTier tier) in new[]
@@ -59,7 +60,7 @@ public abstract class Setting<T>
                 break;
             }
         }
-        _loaded = read;
+        _loaded = Tuple.Create(read.Value, read.Pinned);
         return read;
     }
 
