@@ -1,6 +1,7 @@
 using System.Net.Http;
 using System.Text.Json;
 using Lornetec.HttpListener.Common;
+using SessionRouting = Lornetec.HttpListener.Common.SessionRouting;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Lornetec.HttpListener.Create.Models;

@@ -4,4 +4,7 @@ namespace Lornetec.Licensing;
 public interface ILicenseEvents
 {
     event EventHandler<LicenseSnapshot> Changed;
+
+    /// <summary>Raises <see cref="Changed"/>; the SDK calls it after every change it makes.</summary>
+    void Raise(LicenseSnapshot licence);
 }

@@ -1,4 +1,3 @@
-using Lornetec.HttpListener.Configuration;
 using Lornetec.Settings;
 using Lornetec.Settings.Policy;
 

@@ -266,20 +266,19 @@ namespace Lornetec.HttpListener.Create.Licensing
                 // trial setting is taken to mean a renewal failed before.
                 return new CreateLicenceStatus(
                     Licensed: valid,
-                    CustomerName: valid ? snapshot.CustomerName : null,
+                    LicensedTo: valid ? snapshot.CustomerName : null,
                     DaysRemaining: valid && snapshot.ExpiresOnUtc is { } expires
                         ? (int)Math.Ceiling((expires - DateTimeProvider.UtcNow).TotalDays)
                         : null,
                     IsTrial: valid && snapshot.IsTrial,
-                    RenewalFailed: false,
-                    ExpiresAtUtc: snapshot.ExpiresOnUtc is { } expiresUtc
+                    ExpiresOn: snapshot.ExpiresOnUtc is { } expiresUtc
                         ? new DateTimeOffset(DateTime.SpecifyKind(expiresUtc, DateTimeKind.Utc))
                         : null,
-                    SubscriptionExpired: snapshot.Status == LicenseStatus.Expired,
+                    Expired: snapshot.Status == LicenseStatus.Expired,
                     KeyFromPolicy: _keyFromPolicy,
                     LicenceType: hasLicence ? snapshot.LicenseType : null,
-                    KeyMask: hasLicence ? snapshot.MaskedProductKey : null,
-                    RenewalHasFailedBefore:
+                    ProductKey: hasLicence ? snapshot.MaskedProductKey : null,
+                    TrialUsed:
                         !string.IsNullOrEmpty(_settings.GetTrialSettingForProductId(ProductName)));
             }
         }

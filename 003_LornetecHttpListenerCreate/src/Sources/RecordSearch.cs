@@ -1,8 +1,6 @@
 using System.Collections;
 using System.Runtime.CompilerServices;
 
-using Lornetec.HttpListener.Common.Entities.MatterLight;
-using Lornetec.HttpListener.Common.Entities.Sources;
 
 namespace Lornetec.HttpListener.Create.Sources;
 

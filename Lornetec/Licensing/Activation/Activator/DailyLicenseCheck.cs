@@ -15,11 +15,11 @@ public sealed class DailyLicenseCheck : IDisposable
 
     private readonly LicenseActivator _activator;
     private readonly IOfflineLicenseValidator _validator;
-    private readonly LicenseEvents _events;
+    private readonly ILicenseEvents _events;
     private readonly TimeProvider _clock;
     private ITimer? _timer;
 
-    public DailyLicenseCheck(LicenseActivator activator, IOfflineLicenseValidator validator, LicenseEvents events, TimeProvider clock)
+    public DailyLicenseCheck(LicenseActivator activator, IOfflineLicenseValidator validator, ILicenseEvents events, TimeProvider clock)
     {
         _activator = activator;
         _validator = validator;

@@ -26,7 +26,7 @@ public sealed class LicenseActivator : ILicenseActivator
     private readonly IProductKeyReader _keys;
     private readonly ISystemFingerprintProvider _fingerprint;
     private readonly LicenseActivatorConfig _config;
-    private readonly LicenseEvents _events;
+    private readonly ILicenseEvents _events;
     private readonly TimeProvider _clock;
 
     public LicenseActivator(
@@ -38,7 +38,7 @@ public sealed class LicenseActivator : ILicenseActivator
         IProductKeyReader keys,
         ISystemFingerprintProvider fingerprint,
         LicenseActivatorConfig config,
-        LicenseEvents events,
+        ILicenseEvents events,
         TimeProvider clock)
     {
         _server = new LicenseServerClient(http);
