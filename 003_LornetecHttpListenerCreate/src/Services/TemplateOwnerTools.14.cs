@@ -1,6 +1,7 @@
 using System.Globalization;
 using Lornetec.HttpListener.Create.Configuration;
 using Lornetec.HttpListener.Create.Extensibility;
+using Lornetec.HttpListener.Create.Models;
 using log4net;
 
 namespace Lornetec.HttpListener.Create.Services;
