@@ -46,4 +46,14 @@ public class DocxTests
         Assert.Same(plain, TrackedChanges.Accepted(plain, out var plainHad));
         Assert.False(plainHad);
     }
+
+    [Fact]
+    public void LegacyWordFilesOnADocSaysItCouldNotBeRead()
+    {
+        byte[] doc = [0xD0, 0xCF, 0x11, 0xE0, 0xA1, 0xB1, 0x1A, 0xE1, .. new byte[504]];
+
+        Assert.True(LegacyWordFiles.Converts("Letter.doc", doc));
+        var error = Assert.Throws<InvalidDataException>(() => LegacyWordFiles.ToWord("Letter.doc", doc));
+        Assert.StartsWith("it could not be read (", error.Message);
+    }
 }

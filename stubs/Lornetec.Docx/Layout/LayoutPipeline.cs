@@ -64,7 +64,7 @@ public sealed class LayoutPipeline
                 frames.Add(new ParagraphFrame
                 {
                     Bounds = bounds,
-                    ParaId = paragraph.ParagraphId?.Value,
+                    Paragraph = new() { ParaId = paragraph.ParagraphId?.Value },
                     ParagraphLines = [new LineFrame { Bounds = bounds, Runs = [run] }],
                 });
             }

@@ -23,17 +23,24 @@ public abstract class BlockFrame
 
 public sealed class ParagraphFrame : BlockFrame
 {
-    /// <summary>The paragraph's w14:paraId, or null where it has none.</summary>
-    public string? ParaId { get; init; }
-
-    /// <summary>The ids of further paragraphs laid into this frame.</summary>
-    public IReadOnlyList<string> MergedParaIds { get; init; } = [];
+    /// <summary>The document paragraph (or paragraphs) this frame lays.</summary>
+    public required LaidParagraphSource Paragraph { get; init; }
 
     /// <summary>Whether this frame holds the paragraph's first and its last line (both, where it is not split).</summary>
     public bool IsFirstFragment { get; init; } = true;
     public bool IsFinalFragment { get; init; } = true;
 
     public IReadOnlyList<LineFrame> ParagraphLines { get; init; } = [];
+}
+
+/// <summary>Which document paragraphs a paragraph frame lays.</summary>
+public sealed class LaidParagraphSource
+{
+    /// <summary>The paragraph's w14:paraId, or null where it has none.</summary>
+    public string? ParaId { get; init; }
+
+    /// <summary>The ids of further paragraphs laid into the same frame.</summary>
+    public IReadOnlyList<string> MergedParaIds { get; init; } = [];
 }
 
 public sealed class TableFrame : BlockFrame
