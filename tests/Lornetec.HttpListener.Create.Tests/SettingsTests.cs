@@ -1,4 +1,6 @@
 using Lornetec.HttpListener.Create.Configuration;
+using Lornetec.HttpListener.Create.Licensing;
+using Lornetec.Licensing.Activation.ProductKeys;
 
 namespace Lornetec.HttpListener.Create.Tests;
 
@@ -15,5 +17,26 @@ public class SettingsTests
         Assert.Equal("printed", CreateDocumentsPolicy.Wire(CreateDocumentsPolicy.Answers.Value));
         Assert.Equal("", CreateFilingPolicy.Target.Value);
         Assert.False(CreateLicensingPolicy.ProductKey.IsReadOnly);
+    }
+
+    /// <summary>User-tier settings read empty until written, then keep what was written for the running process.</summary>
+    [Fact]
+    public void UserTierSettingsReadTheirDefaultUntilWrittenThenWhatWasWritten()
+    {
+        var settings = new CreateLicenseActivationSettings();
+        Assert.Equal("", settings.GetTrialSettingForProductId("settings-tests"));
+        Assert.Equal(ProductKeyOrigin.Application, settings.GetActivationKeyOrigin());
+        Assert.Null(settings.GetLastLicenseValidation());
+
+        var at = new DateTime(2026, 3, 1, 9, 30, 0, DateTimeKind.Utc);
+        settings.SetTrialSettingForProductId("settings-tests", "used");
+        settings.SaveActivationKeyOrigin(ProductKeyOrigin.ManagedString);
+        settings.SetLastLicenseValidation(at);
+
+        var again = new CreateLicenseActivationSettings();
+        Assert.Equal("used", again.GetTrialSettingForProductId("settings-tests"));
+        Assert.Equal("", again.GetTrialSettingForProductId("settings-tests-other"));
+        Assert.Equal(ProductKeyOrigin.ManagedString, again.GetActivationKeyOrigin());
+        Assert.Equal(at, again.GetLastLicenseValidation());
     }
 }
