@@ -1,13 +1,11 @@
 using System.Text.Json;
 using Lornetec.Docx.Fields.Summarising;
 using Lornetec.HttpListener.Common.Transport;
-using Lornetec.HttpListener.Create.Bindings;
 using Lornetec.HttpListener.Create.Configuration;
 using Lornetec.HttpListener.Create.Controllers;
 using Lornetec.HttpListener.Create.Extensibility;
 using Lornetec.HttpListener.Create.Licensing;
 using Lornetec.HttpListener.Create.Models;
-using Lornetec.HttpListener.Create.Requests;
 using Lornetec.HttpListener.Create.Services;
 using Lornetec.HttpListener.Create.Sources;
 using Lornetec.WebFrame.Abstractions.Transport;

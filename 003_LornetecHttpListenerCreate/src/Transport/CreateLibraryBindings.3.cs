@@ -16,7 +16,6 @@ namespace Lornetec.HttpListener.Create.Transport
     using Lornetec.HttpListener.Create.Services;
     using Lornetec.HttpListener.Create.Sources;
     using Lornetec.HttpListener.Create.Telemetry;
-    using Lornetec.WebFrame.Services;
 
     /// <summary>Runs the Library's plumbing from its own page.</summary>
     public sealed partial class CreateLibraryBindings : IDisposable

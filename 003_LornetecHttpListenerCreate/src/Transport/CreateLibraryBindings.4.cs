@@ -7,7 +7,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Lornetec.HttpListener.Create.Configuration;
-using Lornetec.HttpListener.Create.Documents;
 using Lornetec.HttpListener.Create.Extensibility;
 using Lornetec.HttpListener.Create.Licensing;
 using Lornetec.HttpListener.Create.Models;

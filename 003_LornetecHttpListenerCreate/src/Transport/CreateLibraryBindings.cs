@@ -19,7 +19,6 @@ using Lornetec.HttpListener.Common.AsyncAnswerProperties;
 using Lornetec.HttpListener.Common.OpenXML;
 using Lornetec.HttpListener.Create.Configuration;
 using Lornetec.HttpListener.Create.Extensibility;
-using Lornetec.HttpListener.Create.Interchange;
 using Lornetec.HttpListener.Create.Licensing;
 using Lornetec.HttpListener.Create.Services;
 using Lornetec.HttpListener.Create.Sources;
