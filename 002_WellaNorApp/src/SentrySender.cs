@@ -52,10 +52,10 @@ internal sealed class SentrySender : ITelemetrySender, IDisposable
             CacheDirectoryPath = null,
             Debug = false,
             ShutdownTimeout = TimeSpan.FromSeconds(2),
-            BeforeSend = @event => Scrub(@event, installId),
         };
         // Turning off these hooks means only events handed to Send are reported. Dispose does the
         // flush at exit instead.
+        options.SetBeforeSend(@event => Scrub(@event, installId));
         options.DisableAppDomainUnhandledExceptionCapture();
         options.DisableTaskUnobservedTaskExceptionCapture();
         options.DisableAppDomainProcessExitFlush();
