@@ -9,7 +9,6 @@ using Lornetec.Dms.Imanage.Rest;
 using Lornetec.Dms.Imanage.Tools;
 using Lornetec.Dms.Windows.Imanage;
 using Lornetec.HttpListener.Create.Configuration;
-using Lornetec.HttpListener.Create.Parsing;
 using Lornetec.HttpListener.Create.Services;
 using Lornetec.HttpListener.Create.Telemetry;
 using Lornetec.WPF;
@@ -66,7 +65,7 @@ internal sealed partial class ImanageConnection : ISystemConnection, IImanageWor
     public static IReadOnlyList<ImanageConnection> All(FirmSettingsDocument? firm, string tokensFolder)
     {
         // Only iManage connections with a server are kept. A null server fails the length test.
-        List<FirmConnection> connections = (firm?.Connections ?? Array.Empty<FirmConnection>()).Where(c => c.System == FirmSystem.Imanage && c.Server?.Length > 0).ToList();
+        List<FirmConnection> connections = (firm?.Connections ?? Array.Empty<FirmConnection>()).Where(c => c.System == FirmSystems.Imanage && c.Server?.Length > 0).ToList();
         // With no iManage connections, no token store is created.
         if (connections.Count == 0) { return Array.Empty<ImanageConnection>(); }
         // One verification client for the lot, never a browser of their own.
@@ -162,7 +161,7 @@ internal sealed partial class ImanageConnection : ISystemConnection, IImanageWor
         // database and the direct lookup found nothing. Otherwise it is Access's reason, which is
         // null when everything named was found. For example, library ABC with X and Y listed reads
         // "can't see the ABC library. You can see: X, Y."
-        Problem = Identify(listed, _library) is null && _libraries is null && reach is null && found.Length == 0 && _library.Length > 0 ? ImanageConnection.CantSee(_library, listed.Select(l => l.Id).ToList()) : ImanageConnection.Access(listed, _library, _libraries).Reason;
+        Problem = Identify(listed, _library) is null && _libraries is null && reach is null && found.Length == 0 && _library.Length > 0 ? ImanageConnection.CantSee(_library, listed.Select(l => l.Id).ToList()) : ImanageConnection.Access(listed, _library, _libraries).Note;
         // When the library listing already reports the account, that is used and the account
         // request is skipped.
         if (reach is not null)
@@ -217,7 +216,7 @@ internal sealed partial class ImanageConnection : ISystemConnection, IImanageWor
                 (IReadOnlyList<LibraryInfo> listed, string? _) = await _rest.LibrariesAsync(_server, _config, token, cancellationToken);
                 return ImanageConnection.Access(listed, _library, _libraries);
             }
-            catch (Exception ex) when (ex is not (OperationCanceledException or UnauthorizedAccessException)) { return new ImanageAccess(null, ex.Message); }
+            catch (Exception ex) when (ex is not (OperationCanceledException or UnauthorizedAccessException)) { return new ImanageAccess(null!, ex.Message); }
         }, cancellationToken);
 
     internal static ImanageAccess Access(IReadOnlyList<LibraryInfo> listed, string? library, IReadOnlyList<string>? set)
@@ -226,14 +225,14 @@ internal sealed partial class ImanageConnection : ISystemConnection, IImanageWor
         // any library the account can see. An empty set therefore counts as none.
         IReadOnlyList<string> wanted = set is { Count: > 0 } ? set : library is { Length: > 0 } ? new[] { library } : new[] { "*" };
         // No library listed at all: pass on what was named, if anything.
-        if (listed.Count == 0) { return new ImanageAccess(wanted.Contains("*") ? library is { Length: > 0 } ? new[] { library } : null : wanted); }
+        if (listed.Count == 0) { return new ImanageAccess(wanted.Contains("*") ? library is { Length: > 0 } ? new[] { library } : null! : wanted, null); }
         List<string> own = new(); own.AddRange(listed.Select(l => l.Id));
         IReadOnlyList<string> usable = own;
-        if (wanted.Contains("*")) { return new ImanageAccess(usable, Reachable: usable); }
+        if (wanted.Contains("*")) { return new ImanageAccess(usable, null, Seen: usable); }
         // The named libraries the account can see, by id or by database.
         List<string> libraries = new(); libraries.AddRange(wanted.Select(n => Identify(listed, n)).OfType<string>().Distinct(StringComparer.OrdinalIgnoreCase));
         List<string> stillNeeded = wanted.Where(n => Identify(listed, n) is null).ToList();
-        if (stillNeeded.Count == 0) { return new ImanageAccess(libraries, Reachable: usable); }
+        if (stillNeeded.Count == 0) { return new ImanageAccess(libraries, null, Seen: usable); }
         // Named, and not all there: whatever the account can't see is left out, with the libraries that
         // are there or, failing those, every library the account can see.
         string reason = "Your firm's iManage set-up names the " + JoinNamed(stillNeeded) + ", which your iManage account can't see";
@@ -241,8 +240,8 @@ internal sealed partial class ImanageConnection : ISystemConnection, IImanageWor
         // the B library's matters are left out. If none are found, every listed library is used
         // instead.
         return libraries.Count > 0
-            ? new ImanageAccess(libraries, Reason: reason + ", so " + (stillNeeded.Count == 1 ? "its" : "their") + " matters are left out. Tell your Create administrator.", Named: stillNeeded, Reachable: usable)
-            : new ImanageAccess(usable, Reason: reason + ", so your matters may include other libraries you can see (" + string.Join(", ", own) + "). Tell your Create administrator.", Named: stillNeeded, Reachable: usable);
+            ? new ImanageAccess(libraries, null, Note: reason + ", so " + (stillNeeded.Count == 1 ? "its" : "their") + " matters are left out. Tell your Create administrator.", Unseen: stillNeeded, Seen: usable)
+            : new ImanageAccess(usable, null, Note: reason + ", so your matters may include other libraries you can see (" + string.Join(", ", own) + "). Tell your Create administrator.", Unseen: stillNeeded, Seen: usable);
     }
 
     /// <summary>
@@ -307,10 +306,10 @@ internal sealed partial class ImanageConnection : ISystemConnection, IImanageWor
         {
             try
             {
-                ImanageDocument document = await _rest.GetDocumentAsync(_server, _config, token, documentId, "java-eng/java", cancellationToken);
-                return new ImanageProfile(document.Name, document.Type, document.DesktopPath, document.Version);
+                ImanageSimplifiedDocument document = await _rest.GetDocumentAsync(_server, _config, token, documentId, "java-eng/java", cancellationToken);
+                return new ImanageProfile(document.Custom1, document.Custom2);
             }
-            catch (Exception ex) when (ex is not (OperationCanceledException or UnauthorizedAccessException)) { return new ImanageProfile(null, null, null, ex.Message); }
+            catch (Exception ex) when (ex is not (OperationCanceledException or UnauthorizedAccessException)) { _log.Info(Label + ": the document's profile was not read: " + ex.Message); return new ImanageProfile(null, null); }
         }, cancellationToken);
 
     private async Task<string> LastUpdatedAsync(string token, string documentId, CancellationToken cancellationToken)
@@ -342,8 +341,8 @@ internal sealed partial class ImanageConnection : ISystemConnection, IImanageWor
     {
         async Task<IReadOnlyList<ImanageWorkspace>> listAsync(string token, CancellationToken ct)
         {
-            using JsonDocument answer = await _rest.SearchAsync(_server, _config, token, ComplyReServices.WorkspaceSearch(string.Empty, search ?? new ImanageWorkspaceSearch(null, null, null), lastNumber: null), library, ct);
-            return ComplyReServices.Workspaces(answer);
+            using JsonDocument answer = await _rest.SearchAsync(_server, _config, token, ComplyReServices.WorkspaceSearch(string.Empty, search?.Custom1, search?.Custom2, search?.Name, lastNumber: null), library, ct);
+            return ComplyReServices.Workspaces(answer).Select(ToWorkspace).ToList();
         }
 
         return WithValidTokenAsync(listAsync, cancellationToken);
@@ -353,7 +352,7 @@ internal sealed partial class ImanageConnection : ISystemConnection, IImanageWor
     public Task<ImanageWorkspace> WorkspaceAsync(string workspaceId, CancellationToken cancellationToken)
     {
         async Task<ImanageWorkspace> getAsync(string token, CancellationToken ct)
-            => await _rest.GetWorkspaceAsync(_server, _config, token, workspaceId, ct);
+            => ToWorkspace(await _rest.GetWorkspaceAsync(_server, _config, token, workspaceId, ct));
 
         return WithValidTokenAsync(getAsync, cancellationToken);
     }
@@ -368,7 +367,7 @@ internal sealed partial class ImanageConnection : ISystemConnection, IImanageWor
         async Task<IReadOnlyList<ImanageWorkspace>> listAsync(string token, CancellationToken ct)
         {
             using JsonDocument answer = await _rest.SearchAsync(_server, _config, token, ComplyReServices.EditedSinceSearch(since, _rest.User, lastNumber: null), library, ct);
-            return ComplyReServices.Workspaces(answer);
+            return ComplyReServices.Workspaces(answer).Select(ToWorkspace).ToList();
         }
 
         return WithValidTokenAsync(listAsync, cancellationToken);
@@ -381,7 +380,7 @@ internal sealed partial class ImanageConnection : ISystemConnection, IImanageWor
         async Task<IReadOnlyList<ImanageWorkspace>> findAsync(string token, CancellationToken ct)
         {
             using JsonDocument answer = await _rest.SearchAsync(_server, _config, token, ComplyReServices.WorkspaceFindSearch(term ?? string.Empty, limit), library, ct);
-            return ComplyReServices.Workspaces(answer);
+            return ComplyReServices.Workspaces(answer).Select(ToWorkspace).ToList();
         }
 
         return WithValidTokenAsync(findAsync, cancellationToken);
@@ -392,8 +391,8 @@ internal sealed partial class ImanageConnection : ISystemConnection, IImanageWor
     {
         async Task<IReadOnlyList<ImanageWorkspace>> listAsync(string token, CancellationToken ct)
         {
-            using JsonDocument answer = await _rest.SearchAsync(_server, _config, token, ComplyReServices.WorkspaceSearch(string.Empty, new ImanageWorkspaceSearch(null, null, null), lastNumber: null), library, ct);
-            return ComplyReServices.Workspaces(answer);
+            using JsonDocument answer = await _rest.SearchAsync(_server, _config, token, ComplyReServices.WorkspaceSearch(string.Empty, null, null, null, lastNumber: null), library, ct);
+            return ComplyReServices.Workspaces(answer).Select(ToWorkspace).ToList();
         }
 
         return WithValidTokenAsync(listAsync, cancellationToken);
@@ -406,9 +405,337 @@ internal sealed partial class ImanageConnection : ISystemConnection, IImanageWor
         async Task<IReadOnlyList<ImanageWorkspace>> listAsync(string token, CancellationToken ct)
         {
             using JsonDocument answer = await _rest.SearchAsync(_server, _config, token, ComplyReServices.OwnedWorkspaceSearch(_rest.User), library, ct);
-            return ComplyReServices.Workspaces(answer);
+            return ComplyReServices.Workspaces(answer).Select(ToWorkspace).ToList();
         }
 
         return WithValidTokenAsync(listAsync, cancellationToken);
+    }
+
+
+    // ---- Joined from ImanageConnection.2–.7 (the older, result-style implementation), helpers renamed to this file's names ----
+
+    static ImanageConnection()
+    {
+        _dialogTools = new CefImanageDialogTools(new ImanageDialogStrings("Save to iManage Work", "Choose the document", "Save a new version", "Choose where to file"));
+        // Telemetry defaults to a no-op sink. The setter is static, so replacing it affects every
+        // connection.
+        _telemetry = NoTelemetry.Instance;
+    }
+
+    internal static ICreateTelemetry Telemetry
+    {
+        get => _telemetry!;
+        set => _telemetry = value;
+    }
+
+    private static ImanageWorkspace ToWorkspace(WorkspaceInfo w)
+    {
+        // The second description falls back to the workspace description when it is null.
+        return new ImanageWorkspace(w.Id, w.Name, w.Custom1, w.Custom2, w.Custom1Description, (w.Custom2Description ?? w.Description), w.Custom ?? default, w.EditDate);
+    }
+
+    public string WebLink(string documentId)
+    {
+        return Server + "/work/link/d/" + documentId;
+    }
+
+    public string? DesktopLink(string documentId)
+    {
+        // Callers must handle null when the desktop app is absent.
+        if (!ImanageWorkDesktop.IsInstalled)
+        {
+            return null;
+        }
+
+        return ImanageWorkDesktop.Link(Server, documentId);
+    }
+
+    private string LibraryOf(string id)
+    {
+        // An id of the form "LIB!123" yields "LIB". No '!' (-1) or a leading '!' (0) falls back to
+        // the connection's Library; a null id throws.
+        int bang = id.IndexOf('!', StringComparison.Ordinal);
+        if (bang <= 0)
+        {
+            return Library;
+        }
+
+        return id.Substring(0, bang);
+    }
+
+    private ImanageRefusedException Refused(string doing, ImanageFailure failure, string? library = default(string))
+    {
+        _log.Warn(Label + ": could not " + doing + ": " + (failure.Operation ?? "call") + " HTTP " + (failure.HttpStatus?.ToString(CultureInfo.InvariantCulture) ?? "none") + ", iManage code " + (failure.ErrorCode ?? "none") + (failure.IsConnectionFailure ? ", not reached" : string.Empty) + " - " + failure.ErrorMessage);
+        ImanageRefusedException ex = new ImanageRefusedException(RefusedWords(Label, doing, failure, library), failure.HttpStatus, failure.ErrorCode, failure.IsConnectionFailure, failure.Operation);
+        // Unreached-server failures are still logged above but kept out of telemetry.
+        if (!failure.IsConnectionFailure)
+        {
+            Telemetry.Error(ex, "desktop", "imanage." + (failure.Operation ?? "call"), true);
+        }
+
+        return ex;
+    }
+
+    internal static string RefusedWords(string label, string doing, ImanageFailure failure, string? library)
+    {
+        // A missing status counts as unreachable too, so that message never carries an HTTP
+        // suffix.
+        if (failure.IsConnectionFailure || !failure.HttpStatus.HasValue)
+        {
+            return label + " could not be reached. Check you are connected, then try again.";
+        }
+
+        int status = failure.HttpStatus.Value;
+        string words;
+        if (status >= 500)
+        {
+            words = label + " had a problem of its own when Create tried to " + doing + ". Try again shortly.";
+        }
+        else
+        {
+            string text;
+            switch (status)
+            {
+                case 401:
+                    text = label + " didn't accept your sign-in: sign in again from WellaNor's Settings, under Connections.";
+                    break;
+                case 403:
+                    text = "Your " + label + " account isn't allowed to " + doing + ". Ask your iManage administrator for access.";
+                    break;
+                case 404:
+                    // A given library means the 404 is reported as that library being invisible to
+                    // the user.
+                    text = ((library == null) ? (label + " couldn't find what Create asked for when trying to " + doing + ".") : ("Your iManage account can't see the " + library + " library. Ask your iManage admin for access, or pick one you can see."));
+                    break;
+                default:
+                    text = label + " refused to " + doing + ".";
+                    break;
+            }
+
+            words = text;
+        }
+
+        // For example, 403 with code "X" ends in "(HTTP 403, iManage code X)".
+        return words + " (HTTP " + status.ToString(CultureInfo.InvariantCulture) + ((failure.ErrorCode == null) ? string.Empty : (", iManage code " + failure.ErrorCode)) + ")";
+    }
+
+    /// <summary>Get an access token that is still good, telling a session that is gone from a server that
+    /// cannot be reached.</summary>
+    private async Task<string> GetValidAccessTokenAsync(CancellationToken cancellationToken)
+    {
+        try
+        {
+            return await _tokens.GetValidAccessTokenAsync(_server, _config, cancellationToken).ConfigureAwait(false);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            // With no refresh token still stored, the session is gone, so the user is marked signed
+            // out. If one is stored, the failure is reported as the server being unreachable.
+            if (!_store.TryGetRefreshToken(_server, _config, out ImanageStoredRefreshToken _))
+            {
+                SignedInAs = null;
+                throw new ImanageSignedOutException();
+            }
+
+            throw new ImanageRefusedException(Label + " could not be reached. Check you are connected, then try again.", null, null, true, null);
+        }
+    }
+
+    /// <summary>
+    /// Runs a call with a good token; when iManage turns the token away, renews it (unless another call
+    /// already did) and runs the call once more.
+    /// </summary>
+    private async Task<T> WithValidTokenAsync<T>(Func<string, CancellationToken, Task<T>> call, CancellationToken cancellationToken)
+    {
+        string token = await GetValidAccessTokenAsync(cancellationToken).ConfigureAwait(false);
+        ImanageTokens? access = _tokens.CurrentTokens(_server, _config);
+        try
+        {
+            return await call(token, cancellationToken).ConfigureAwait(false);
+        }
+        catch (UnauthorizedAccessException) when (access is not null)
+        {
+            string renewed = await _tokens.RefreshFreshAsync(_server, _config, shouldReplace: StillOurs(access), cancellationToken).ConfigureAwait(false);
+            return await call(renewed, cancellationToken).ConfigureAwait(false);
+        }
+    }
+
+    private Task WithValidTokenAsync(Func<string, CancellationToken, Task> call, CancellationToken cancellationToken) =>
+        WithValidTokenAsync<bool>(async (token, ct) => { await call(token, ct).ConfigureAwait(false); return true; }, cancellationToken);
+
+    /// <summary>Renew only while the tokens held are still the ones that were turned away.</summary>
+    private static Func<ImanageTokens?, bool> StillOurs(ImanageTokens access) =>
+        current => current is null || current.AccessToken == access.AccessToken;
+
+    public async Task<IReadOnlyList<ImanageFolder>> FoldersAsync(string workspaceId, CancellationToken cancellationToken)
+    {
+        string token = await GetValidAccessTokenAsync(cancellationToken).ConfigureAwait(false);
+        ImanageResponse<WorkspaceChildInfo[]> response = await _rest.GetWorkspaceChildrenAsync(
+            token, Server, context: LibraryOf(workspaceId), containerId: workspaceId, cancellationToken)
+            .ConfigureAwait(false);
+        if (response is not ImanageSuccess<WorkspaceChildInfo[]> success)
+        {
+            throw Refused("list a workspace's folders", (ImanageFailure)response, null);
+        }
+
+        // Only children whose kind is exactly "FOLDER" are kept. The match is case-sensitive.
+        return [.. success.Result.Where(c => c.Kind == "FOLDER").Select(c => new ImanageFolder(c.Id, c.Name))];
+    }
+
+    public async Task<IReadOnlyList<ImanageDocument>> DocumentsAsync(string folderId, CancellationToken cancellationToken)
+    {
+        string token = await GetValidAccessTokenAsync(cancellationToken).ConfigureAwait(false);
+        ImanageResponse<WorkspaceChildInfo[]> response = await _rest.GetFolderDocumentsAsync(
+            token, Server, context: LibraryOf(folderId), containerId: folderId, cancellationToken)
+            .ConfigureAwait(false);
+        if (response is not ImanageSuccess<WorkspaceChildInfo[]> success)
+        {
+            throw Refused("list a folder's documents", (ImanageFailure)response, null);
+        }
+
+        return [.. success.Result.Select(c => new ImanageDocument(c.Id, c.Name))];
+    }
+
+    public async Task<IReadOnlyList<ImanageFolder>> SubfoldersAsync(string folderId, CancellationToken cancellationToken = default)
+    {
+        var accessToken = await GetValidAccessTokenAsync(cancellationToken).ConfigureAwait(false);
+        var outcome = await _rest.GetFolderChildrenAsync(accessToken, Server, LibraryOf(folderId), folderId, cancellationToken).ConfigureAwait(false);
+
+        if (outcome is not ImanageSuccess<WorkspaceChildInfo[]> success)
+        {
+            throw Refused("list a folder's subfolders", (ImanageFailure)outcome, null);
+        }
+
+        var folders = new List<ImanageFolder>();
+        // Only children marked as folders are kept.
+        folders.AddRange(success.Result.Where(o => o.IsFolder == true).Select(o => new ImanageFolder(o.Id, o.Name)));
+
+        return folders;
+    }
+
+    /// <summary>
+    /// Files <paramref name="name"/> as a new folder in the workspace and returns it, under the
+    /// server's name for it when it gives one.
+    /// </summary>
+    public async Task<ImanageFolder> MakeFolderAsync(
+        string workspaceId,
+        string name,
+        CancellationToken cancellationToken)
+    {
+        var token = await GetValidAccessTokenAsync(cancellationToken).ConfigureAwait(false);
+        var children = await _rest.CreateWorkspaceFolderAsync(
+                token,
+                Server,
+                LibraryOf(workspaceId),
+                workspaceId,
+                name,
+                cancellationToken)
+            .ConfigureAwait(false);
+        if (children is not ImanageSuccess<WorkspaceChildInfo> success)
+        {
+            // Any result that is not a success is reported as a failure naming the folder.
+            throw Refused($"make a {name} folder in the matter's workspace", (ImanageFailure)children, null);
+        }
+        // An empty name from the server falls back to the requested name.
+        return new ImanageFolder(success.Result.Id, success.Result.Name.Length > 0 ? success.Result.Name : name);
+    }
+
+    public async Task<ImanageDocument?> PickDocumentAsync(string? start, CancellationToken cancellationToken)
+    {
+        var session = await GetValidAccessTokenAsync(cancellationToken).ConfigureAwait(false);
+        // The token only stops the picker from starting; once running, it is not cancelled.
+        var response = await Task.Run(() => _dialogTools.EditProfile(_server, start, session, "Save to"), cancellationToken).ConfigureAwait(false);
+
+        if (response is ImanageSuccess<ImanageFileDescriptor> { Result: var descriptor })
+        {
+            // The ID is library, "!", document number and, if present, ".version". For example
+            // "LIB", 123 and version 2 give "LIB!123.2", while "LIB" and 123 with no version give
+            // "LIB!123".
+            var id = descriptor.Version is { } version ? $"{descriptor.Library}!{descriptor.DocumentId}.{version}" : $"{descriptor.Library}!{descriptor.DocumentId}";
+
+            return new ImanageDocument(id, descriptor.OriginalFileName.ToString());
+        }
+
+        if (response is ImanageFailure failure) throw Refused("open the file picker", failure);
+
+        // A response that is neither success nor failure yields null rather than an error.
+        return null;
+    }
+
+    public async Task<string?> PickFolderAsync(string? start = null, CancellationToken cancellationToken = default)
+    {
+        var session = await GetValidAccessTokenAsync(cancellationToken).ConfigureAwait(false);
+        var response = await Task.Run(() => _dialogTools.PickFolder(_server, start, session), cancellationToken).ConfigureAwait(false);
+
+        // Only the second value of the picked pair is returned.
+        if (response is ImanageSuccess<(string, string)> { Result: var picked }) return picked.Item2;
+
+        if (response is ImanageFailure failure) throw Refused("open the folder picker", failure);
+
+        return null;
+    }
+
+    /// <summary>Look over what the signed-in account can see: its libraries, the one it prefers and, in the
+    /// chosen library, how many workspaces a search turns up.</summary>
+    public async Task<ImanageSurvey> SurveyAsync(string? library, CancellationToken cancellationToken)
+    {
+        const int workspaceLimit = 500;
+
+        var accessToken = await GetValidAccessTokenAsync(cancellationToken).ConfigureAwait(false);
+        var (libraries, libraryNote) = await ListLibrariesAsync(accessToken, cancellationToken).ConfigureAwait(false);
+        IReadOnlyList<string> names = libraries.Select(o => o.Id).ToList();
+
+        var preferred = Identify(libraries,
+            await _rest.GetPreferredLibraryAsync(accessToken, Server, cancellationToken).ConfigureAwait(false));
+        var survey = new ImanageSurvey(names, preferred!, Identify(libraries, library)!, libraryNote!, null!, null!);
+
+        string? picked = null;
+        // The requested library isn't among those listed. With several to choose from, stop and
+        // say so; with exactly one, use it and explain the swap in the result.
+        if (library != null && survey.Library == null && names.Count > 0)
+        {
+            if (names.Count > 1)
+            {
+                return survey with { Problem = CantSee(library, names) };
+            }
+
+            picked = $"Your iManage account can't see the {library} library, so Create picked {names[0]}, the only one it can see.";
+            survey = survey with { Library = names[0] };
+        }
+
+        // Search the library asked for if the account can see it, then the server's preferred one,
+        // then the only library when exactly one is listed; otherwise no search runs.
+        var searchIn = survey.Library ?? preferred ?? (names.Count == 1 ? names[0] : null);
+        if (searchIn == null)
+        {
+            return survey with
+            {
+                Found = names.Count == 0
+                    ? "Signed in, but iManage listed no libraries for this account."
+                    : $"Found {names.Count} libraries: pick the one your matters' workspaces are in.",
+            };
+        }
+
+        var outcome = await _rest.SearchWorkspacesAsync(accessToken, Server, searchIn,
+            new Dictionary<string, string>(StringComparer.Ordinal), workspaceLimit, 0, cancellationToken).ConfigureAwait(false);
+
+        if (outcome is not ImanageSuccess<WorkspaceInfo[]> success)
+        {
+            return survey with { Problem = Refused("look in " + searchIn, (ImanageFailure)outcome, searchIn).Message };
+        }
+
+        var count = success.Result.Length;
+        // The search asks for at most workspaceLimit results, so a count that reaches the limit is
+        // reported as more than it.
+        var found = count switch
+        {
+            1 => $"Found 1 workspace in {searchIn}.",
+            0 => $"Found no workspaces in {searchIn}.",
+            >= workspaceLimit => $"Found more than {workspaceLimit} workspaces in {searchIn}.",
+            _ => $"Found {count} workspaces in {searchIn}.",
+        };
+
+        // Put the note about the substituted library before the count.
+        return survey with { Found = picked == null ? found : picked + " " + found };
     }
 }
