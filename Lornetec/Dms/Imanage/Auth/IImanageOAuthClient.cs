@@ -3,6 +3,9 @@ namespace Lornetec.Dms.Imanage.Auth;
 /// <summary>Talks to an iManage Work server's OAuth endpoints.</summary>
 public interface IImanageOAuthClient
 {
+    /// <summary>Where the sign-in page sends the browser once the user has signed in (the code is in its query).</summary>
+    string RedirectUri { get; }
+
     /// <summary>The server's sign-in page for this client; it sends the browser on to the redirect address with a code.</summary>
     Uri AuthorizeUrl(string server, string clientId);
 

@@ -13,6 +13,8 @@ public sealed class ImanageOAuthClient(HttpClient? http, string? redirectUri, st
     private readonly string _redirect = redirectUri ?? DesktopRedirect;
     private readonly string _scope = scope ?? "user";
 
+    public string RedirectUri => _redirect;
+
     public Uri AuthorizeUrl(string server, string clientId) =>
         new(server.TrimEnd('/') + "/auth/oauth2/authorize?response_type=code&client_id=" + Uri.EscapeDataString(clientId)
             + "&redirect_uri=" + Uri.EscapeDataString(_redirect) + "&scope=" + Uri.EscapeDataString(_scope));
