@@ -738,4 +738,90 @@ internal sealed partial class ImanageConnection : ISystemConnection, IImanageWor
         // Put the note about the substituted library before the count.
         return survey with { Found = picked == null ? found : picked + " " + found };
     }
+
+    /// <summary>
+    /// The name the server knows <paramref name="library"/> by, looked up among the accessible
+    /// libraries; the name as given when it is empty or matches none.
+    /// </summary>
+    private async Task<string> ResolveLibraryAsync(string token, string library, CancellationToken cancellationToken)
+    {
+        // An empty name skips the lookup, so no server call is made.
+        if (library.Length == 0)
+        {
+            return library;
+        }
+        // A cached list is used when there is one; otherwise libraries are fetched.
+        IReadOnlyList<LibraryInfo> libraries = _listedLibraries
+            ?? (await ListLibrariesAsync(token, cancellationToken).ConfigureAwait(false)).Libraries;
+        // An empty result is not cached, so a failed or empty read is tried again on the next
+        // lookup.
+        if (libraries.Count > 0)
+        {
+            _listedLibraries = libraries;
+        }
+        // When no accessible library matches, the name is passed on as given.
+        return Identify(libraries, library) ?? library;
+    }
+
+    public async Task<IReadOnlyList<ImanageClass>?> ClassesAsync(string library, CancellationToken cancellationToken)
+    {
+        var accessToken = await GetValidAccessTokenAsync(cancellationToken).ConfigureAwait(false);
+        library = await ResolveLibraryAsync(accessToken, library, cancellationToken).ConfigureAwait(false);
+        var response = await _rest.GetClassesAsync(accessToken, Server, library, cancellationToken)
+            .ConfigureAwait(false);
+
+        // Any response that is not a success carrying class data is treated as a failure and
+        // thrown, so callers never get a partial list.
+        if (response is not ImanageSuccess<DocumentClassInfo[]> success)
+            throw Refused("read the library's document classes", (ImanageFailure)response, library);
+
+        var classes = new List<ImanageClass>();
+        foreach (var item in success.Result)
+        {
+            IReadOnlyList<ImanageClass>? subclasses = null;
+
+            // Subclasses are read only for classes that require one, with one request per such
+            // class made in order. Other classes keep a null subclass list, and one failed
+            // subclass read discards every class read so far.
+            if (item.SubclassRequired)
+            {
+                var subResponse = await _rest.GetSubclassesAsync(
+                    accessToken, Server, library, item.Id, cancellationToken).ConfigureAwait(false);
+
+                if (subResponse is not ImanageSuccess<DocumentClassInfo[]> subSuccess)
+                    throw Refused("read a class's subclasses", (ImanageFailure)subResponse, library);
+
+                var sub = new List<ImanageClass>();
+                // Subclasses keep their own required flag, but their own subclasses are never
+                // read, so the tree is at most one level deep.
+                sub.AddRange(subSuccess.Result.Select(arg => new ImanageClass(
+                    arg.Id,
+                    arg.Description,
+                    arg.SubclassRequired,
+                    arg.RequiredFields,
+                    null
+                )));
+                subclasses = sub;
+            }
+
+            classes.Add(new ImanageClass(item.Id, item.Description, item.SubclassRequired, item.RequiredFields, subclasses));
+        }
+
+        return classes;
+    }
+
+    public async Task<IReadOnlyDictionary<string, string>?> CustomFieldLabelsAsync(string library, CancellationToken cancellationToken)
+    {
+        var accessToken = await GetValidAccessTokenAsync(cancellationToken).ConfigureAwait(false);
+        library = await ResolveLibraryAsync(accessToken, library, cancellationToken).ConfigureAwait(false);
+        // Captions are requested in the current UI culture's language by its LCID.
+        var response = await _rest.GetCaptionsAsync(accessToken, Server, library,
+                CultureInfo.CurrentUICulture.LCID, cancellationToken)
+            .ConfigureAwait(false);
+
+        if (response is not ImanageSuccess<IReadOnlyDictionary<string, string>> success)
+            throw Refused("read the library's field names", (ImanageFailure)response, library);
+
+        return success.Result;
+    }
 }

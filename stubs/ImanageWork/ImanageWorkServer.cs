@@ -68,6 +68,10 @@ public static class ImanageWorkServer
         api.MapGet("/libraries", (HttpContext c) => Results.Json(new { data = store.LibrariesOf(Who(c)).Select(Library), user_id = Who(c).Id }));
         api.MapGet("/libraries/{lib}", (string lib) => Data(Library(lib)));
 
+        api.MapGet("/libraries/{lib}/classes", (string lib) => Data(Classes(store, lib, null)));
+        api.MapGet("/libraries/{lib}/classes/{id}/subclasses", (string lib, string id) => Data(Classes(store, lib, id)));
+        api.MapGet("/libraries/{lib}/captions", (string lib) => Data(store.Captions(lib).Select(c => new { field = c.Key, label = c.Value })));
+
         api.MapGet("/libraries/{lib}/workspaces/search", (string lib, string? anywhere, string? custom1, string? custom2, string? name, string? edit_date_from, int? limit, int? offset) =>
         {
             DateTimeOffset? since = edit_date_from is null ? null : DateTimeOffset.Parse(edit_date_from, System.Globalization.CultureInfo.InvariantCulture);
@@ -119,6 +123,9 @@ public static class ImanageWorkServer
     }
 
     private static ImanageWorkStore.User Who(HttpContext c) => (ImanageWorkStore.User)c.Items["user"]!;
+
+    private static IEnumerable<object> Classes(ImanageWorkStore store, string lib, string? parent) =>
+        store.Classes(lib, parent).Select(c => new { id = c.Class.Id, description = c.Class.Description, subclass_required = c.HasSubclasses, required_fields = c.Class.RequiredFields });
 
     private static IResult Children(ImanageWorkStore store, string lib, string id) =>
         store.ContainerExists(lib, id) ? Data(store.FoldersIn(lib, id).Select(f => new { id = f.Id, name = f.Name, wstype = "folder" })) : NotFound(id);

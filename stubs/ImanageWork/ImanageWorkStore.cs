@@ -17,6 +17,7 @@ public sealed class ImanageWorkStore
     public sealed record User(string Id, string FullName, List<string> Libraries);
     public sealed record Workspace(string Id, string Name, string? Custom1, string? Custom2, DateTimeOffset EditDate);
     public sealed record Folder(string Id, string Name, string Parent);
+    public sealed record DocumentClass(string Id, string Description, string? Parent, IReadOnlyList<string> RequiredFields);
     public sealed class Document
     {
         public required string Library { get; init; }
@@ -37,6 +38,8 @@ public sealed class ImanageWorkStore
         public List<Workspace> Workspaces { get; } = new();
         public List<Folder> Folders { get; } = new();
         public Dictionary<int, Document> Documents { get; } = new();
+        public List<DocumentClass> Classes { get; } = new();
+        public Dictionary<string, string> Captions { get; } = new(StringComparer.OrdinalIgnoreCase);
     }
 
     public TimeSpan AccessLifetime { get; set; } = TimeSpan.FromMinutes(30);
@@ -55,6 +58,27 @@ public sealed class ImanageWorkStore
             return w.Id;
         }
     }
+
+    /// <summary>A document class, or with <paramref name="parent"/> a subclass of one.</summary>
+    public void AddClass(string library, string id, string description, string? parent = null, params string[] requiredFields)
+    {
+        lock (_gate) { _libraries[library].Classes.Add(new DocumentClass(id, description, parent, requiredFields)); }
+    }
+
+    /// <summary>The classes under <paramref name="parent"/> (null: the top-level ones), each with whether it has subclasses.</summary>
+    public IReadOnlyList<(DocumentClass Class, bool HasSubclasses)> Classes(string library, string? parent)
+    {
+        lock (_gate)
+        {
+            List<DocumentClass> all = _libraries[library].Classes;
+            return all.Where(c => c.Parent == parent).Select(c => (c, all.Any(s => s.Parent == c.Id))).ToList();
+        }
+    }
+
+    /// <summary>The label a profile field shows (one language: the stand-in keeps no translations).</summary>
+    public void SetCaption(string library, string field, string label) { lock (_gate) { _libraries[library].Captions[field] = label; } }
+
+    public IReadOnlyDictionary<string, string> Captions(string library) { lock (_gate) { return new Dictionary<string, string>(_libraries[library].Captions); } }
 
     // OAuth: a code for a user who signed in, tokens for a code or a refresh token, a user for an access token.
     public string? IssueCode(string user) { lock (_gate) { if (!_users.ContainsKey(user)) { return null; } } return Remember(_codes, user); }

@@ -60,6 +60,12 @@ public sealed class ImanageClientTests : IAsyncLifetime
         var profile = await _rest.GetDocumentAsync(_server, Client, token, first[..^2], "java-eng/java", default);
         Assert.Equal(("letter", "2"), (profile.Name, profile.Version));
 
+        // Document classes: a class with subclasses must have one chosen.
+        _work.AddClass("ACTIVE", "LTR", "Letter", null, "author");
+        _work.AddClass("ACTIVE", "LTR-OUT", "Outgoing letter", "LTR");
+        var letter = Assert.Single(Assert.IsType<ImanageSuccess<DocumentClassInfo[]>>(await _rest.GetClassesAsync(token, _server, "ACTIVE", default)).Result);
+        Assert.Equal((true, "author"), (letter.SubclassRequired, Assert.Single(letter.RequiredFields)));
+
         // Past the read cap the document is refused rather than read.
         await Assert.ThrowsAsync<ImanageRestException>(() => _rest.DownloadDocumentAsync(_server, Client, token, first, "java-eng/java", trustLength: false, maximumBytes: 2, default));
     }

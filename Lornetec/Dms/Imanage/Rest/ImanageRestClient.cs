@@ -180,6 +180,24 @@ public sealed class ImanageRestClient
         ResultAsync("workspace.folder", HttpMethod.Post, server, $"/libraries/{Uri.EscapeDataString(context)}/workspaces/{Uri.EscapeDataString(workspaceId)}/folders", token,
             JsonContent(new Dictionary<string, string> { ["name"] = name }), root => Child(root.GetProperty("data")), cancellationToken);
 
+    /// <summary>The library's document classes.</summary>
+    public Task<ImanageResponse<DocumentClassInfo[]>> GetClassesAsync(string token, string server, string library, CancellationToken cancellationToken) =>
+        ResultAsync("classes.list", HttpMethod.Get, server, $"/libraries/{Uri.EscapeDataString(library)}/classes", token, null, Classes, cancellationToken);
+
+    /// <summary>A document class's subclasses.</summary>
+    public Task<ImanageResponse<DocumentClassInfo[]>> GetSubclassesAsync(string token, string server, string library, string classId, CancellationToken cancellationToken) =>
+        ResultAsync("subclasses.list", HttpMethod.Get, server, $"/libraries/{Uri.EscapeDataString(library)}/classes/{Uri.EscapeDataString(classId)}/subclasses", token, null, Classes, cancellationToken);
+
+    /// <summary>The labels of the library's profile fields, by field name, in the language <paramref name="lcid"/> names.</summary>
+    public Task<ImanageResponse<IReadOnlyDictionary<string, string>>> GetCaptionsAsync(string token, string server, string library, int lcid, CancellationToken cancellationToken) =>
+        ResultAsync<IReadOnlyDictionary<string, string>>("captions.list", HttpMethod.Get, server, $"/libraries/{Uri.EscapeDataString(library)}/captions?locale={lcid.ToString(CultureInfo.InvariantCulture)}", token, null,
+            root => root.GetProperty("data").EnumerateArray().ToDictionary(c => c.GetProperty("field").GetString()!, c => c.GetProperty("label").GetString()!, StringComparer.OrdinalIgnoreCase), cancellationToken);
+
+    private static DocumentClassInfo[] Classes(JsonElement root) => root.GetProperty("data").EnumerateArray().Select(c => new DocumentClassInfo(
+        c.GetProperty("id").GetString()!, Text(c, "description") ?? string.Empty,
+        c.TryGetProperty("subclass_required", out JsonElement r) && r.GetBoolean(),
+        c.TryGetProperty("required_fields", out JsonElement f) ? f.EnumerateArray().Select(x => x.GetString()!).ToList() : [])).ToArray();
+
     internal static WorkspaceInfo Workspace(JsonElement w) => new(
         w.GetProperty("id").GetString()!, w.GetProperty("name").GetString()!, Text(w, "description"), Text(w, "custom1"), Text(w, "custom2"),
         Text(w, "custom1_description"), Text(w, "custom2_description"), null,
