@@ -1,27 +1,20 @@
-using Microsoft.Win32;
+using Lornetec.Settings;
 
 namespace Lornetec.Licensing.Activation.ProductKeys;
 
 /// <summary>The policy reader for this machine.</summary>
 public static class ProductKeyPolicyReaderFactory
 {
-    public static IProductKeyPolicyReader Current { get; } = new RegistryPolicyReader();
+    public static IProductKeyPolicyReader Current { get; } = new SettingsPolicyReader();
 
-    /// <summary>
-    /// Group policy: the ProductKey value under HKLM\SOFTWARE\Policies\Lornetec\&lt;namespace&gt;.
-    /// Outside Windows there is no group policy, so no keys.
-    /// </summary>
-    private sealed class RegistryPolicyReader : IProductKeyPolicyReader
+    /// <summary>The ProductKey setting of the namespace, as the firm's policy or the machine sets it.</summary>
+    private sealed class SettingsPolicyReader : IProductKeyPolicyReader
     {
         public IEnumerable<string> ReadPolicyKeys(string policyNamespace)
         {
-            if (!OperatingSystem.IsWindows())
-            {
-                return [];
-            }
-
-            using RegistryKey? key = Registry.LocalMachine.OpenSubKey($@"SOFTWARE\Policies\Lornetec\{policyNamespace}");
-            return key?.GetValue("ProductKey") is string value && !string.IsNullOrWhiteSpace(value) ? [value.Trim()] : [];
+            string value = new SettingsNamespace(policyNamespace)
+                .LoadString("ProductKey", "", TierScope.PolicyAndMachine, false).Value;
+            return string.IsNullOrWhiteSpace(value) ? [] : [value.Trim()];
         }
     }
 }

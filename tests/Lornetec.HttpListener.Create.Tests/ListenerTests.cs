@@ -1,0 +1,78 @@
+using System.Net;
+using System.Net.Http.Headers;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.Logging;
+
+namespace Lornetec.HttpListener.Create.Tests;
+
+public class ListenerTests
+{
+    private const string Token = "0123456789abcdef0123456789abcdef0123456789abcdef0123456789abcdef";
+
+    // The listener's gates in front of a route that answers 200, on a free loopback port.
+    private static async Task<WebApplication> StartAsync(Action<WebApplication> gates)
+    {
+        WebApplicationBuilder builder = WebApplication.CreateBuilder();
+        builder.Logging.ClearProviders();
+        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        WebApplication app = builder.Build();
+        gates(app);
+        app.MapMethods("/create/v1/favourites", ["GET", "PUT"], () => "ok");
+        await app.StartAsync();
+        return app;
+    }
+
+    [Fact]
+    public async Task TokenGateRefusesChangesWithoutTheTokenAndPassesThemWithIt()
+    {
+        await using WebApplication app = await StartAsync(a => a.UseListenerToken(Token, "/tmp/listener-token"));
+        using HttpClient client = new() { BaseAddress = new Uri(app.Urls.First()) };
+
+        HttpResponseMessage without = await client.PutAsync("/create/v1/favourites", new StringContent("{}"));
+        Assert.Equal(HttpStatusCode.Unauthorized, without.StatusCode);
+        Assert.Contains("\"code\":\"tokenRequired\"", await without.Content.ReadAsStringAsync());
+
+        HttpRequestMessage wrong = new(HttpMethod.Put, "/create/v1/favourites");
+        wrong.Headers.Authorization = new AuthenticationHeaderValue("Bearer", Token[1..] + "0");
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.SendAsync(wrong)).StatusCode);
+
+        HttpRequestMessage bearer = new(HttpMethod.Put, "/create/v1/favourites");
+        bearer.Headers.Authorization = new AuthenticationHeaderValue("Bearer", Token);
+        Assert.Equal(HttpStatusCode.OK, (await client.SendAsync(bearer)).StatusCode);
+
+        HttpRequestMessage header = new(HttpMethod.Put, "/create/v1/favourites");
+        header.Headers.Add(ListenerToken.Header, Token);
+        Assert.Equal(HttpStatusCode.OK, (await client.SendAsync(header)).StatusCode);
+
+        Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/create/v1/favourites")).StatusCode);
+    }
+
+    [Fact]
+    public async Task SessionGateRefusesOtherAndUnknownSessionsUnlessOnlyOneIsSignedIn()
+    {
+        uint? caller = 2;
+        IReadOnlyCollection<uint> signedIn = [1, 2];
+        await using WebApplication app = await StartAsync(a => a.UseMiddleware<SessionGate>(
+            1u,
+            (Func<IPAddress, int, uint?>)((_, _) => caller),
+            (Func<IReadOnlyCollection<uint>>)(() => signedIn)));
+        using HttpClient client = new() { BaseAddress = new Uri(app.Urls.First()) };
+
+        HttpResponseMessage other = await client.GetAsync("/create/v1/favourites");
+        Assert.Equal(HttpStatusCode.Forbidden, other.StatusCode);
+        Assert.Contains("\"code\":\"otherSession\"", await other.Content.ReadAsStringAsync());
+
+        caller = null;
+        HttpResponseMessage unknown = await client.GetAsync("/create/v1/favourites");
+        Assert.Equal(HttpStatusCode.Forbidden, unknown.StatusCode);
+        Assert.Contains("\"code\":\"unknownSession\"", await unknown.Content.ReadAsStringAsync());
+
+        signedIn = [1];
+        Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/create/v1/favourites")).StatusCode);
+
+        caller = 1;
+        signedIn = [1, 2];
+        Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/create/v1/favourites")).StatusCode);
+    }
+}
