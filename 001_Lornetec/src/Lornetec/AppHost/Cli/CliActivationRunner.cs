@@ -68,10 +68,10 @@ namespace Lornetec.AppHost.Cli
         private static int GetExitCode(ActivationResponse? response) =>
             response?.ErrorType switch
             {
-                ActivationErrorType.NotFound => ExitNotFound,
-                ActivationErrorType.ProductMismatch => ExitProductMismatch,
-                ActivationErrorType.Expired => ExitExpired,
-                ActivationErrorType.TooMany => ExitTooMany,
+                ActivationErrorType.LicenseKeyRecordNotFound => ExitNotFound,
+                ActivationErrorType.LicenseKeyUnauthorisedForProduct => ExitProductMismatch,
+                ActivationErrorType.LicenseExpired => ExitExpired,
+                ActivationErrorType.TooMuchConnectionAttempts => ExitTooMany,
                 ActivationErrorType.CouldNotConnect => ExitCouldNotConnect,
                 _ => ExitOther,
             };
@@ -82,10 +82,10 @@ namespace Lornetec.AppHost.Cli
         private static string GetErrorCode(ActivationResponse? response) =>
             response?.ErrorType switch
             {
-                ActivationErrorType.NotFound => "NOT_FOUND",
-                ActivationErrorType.ProductMismatch => "PRODUCT_MISMATCH",
-                ActivationErrorType.Expired => "EXPIRED",
-                ActivationErrorType.TooMany => "TOO_MANY",
+                ActivationErrorType.LicenseKeyRecordNotFound => "NOT_FOUND",
+                ActivationErrorType.LicenseKeyUnauthorisedForProduct => "PRODUCT_MISMATCH",
+                ActivationErrorType.LicenseExpired => "EXPIRED",
+                ActivationErrorType.TooMuchConnectionAttempts => "TOO_MANY",
                 ActivationErrorType.CouldNotConnect => "COULD_NOT_CONNECT",
                 _ => "OTHER",
             };
