@@ -175,10 +175,10 @@ sealed class AppActions(IReadOnlyList<CreateConnection> connections, string temp
         // Signs in interactively only when no account is held and no token for the library scopes
         // comes silently.
         if (signIns[0].SignIn.Account is null
-            && await signIns[0].SignIn.TokenSilentAsync(FirmPlaceFinder.Libraries).ConfigureAwait(false) is null)
+            && await signIns[0].SignIn.TokenSilentAsync(FirmPlaceFinder.Scopes).ConfigureAwait(false) is null)
             await SignInAsync(cancellationToken).ConfigureAwait(false);
         return SharePointLibraryList.Libraries(
-            await signIns[0].Graph.ClientAsync(FirmPlaceFinder.Libraries).ConfigureAwait(false), null);
+            await signIns[0].Graph.ClientAsync(FirmPlaceFinder.Scopes).ConfigureAwait(false), null);
     }
 
     /// <inheritdoc />
@@ -195,7 +195,7 @@ sealed class AppActions(IReadOnlyList<CreateConnection> connections, string temp
                     "Your firm has no iManage connection. Add one in Firm settings, Connections, then try again.");
             try
             {
-                var folder = await connection.PickFolderAsync(cancellationToken: cancellationToken).ConfigureAwait(false);
+                var folder = await connection.PickFolderAsync(null, cancellationToken).ConfigureAwait(false);
                 // A null folder means the picker was dismissed. That gives empty files, not an
                 // error.
                 return folder is null ? new MigrationFiles([], [])

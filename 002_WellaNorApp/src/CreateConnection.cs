@@ -80,7 +80,7 @@ internal sealed class CreateConnection : IDisposable
             graph);
 
         M365SignIn signIn = new(auth,
-            connection.TenantId,
+            () => connection.TenantId,
             connection.Label ?? connection.Id,
             connection.ClientId,
             Authority(cloud));

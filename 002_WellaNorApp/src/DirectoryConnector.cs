@@ -94,10 +94,10 @@ internal sealed class DirectoryConnector(
                 directory.AddRange(people.Select(ToUser));
                 return people.Count;
             },
-            maxPages: 50000,
+            maxItems: 50000,
             what: "people in Entra",
             throttle: _throttle,
-            token: cancellationToken).ConfigureAwait(false);
+            cancellationToken: cancellationToken).ConfigureAwait(false);
 
         // The signed-in user is added even when the enabled-only filter or paging left them out,
         // so the merge always has them.

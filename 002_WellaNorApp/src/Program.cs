@@ -171,10 +171,10 @@ internal static partial class Program
                // ReleaseChannel falls back to "dev" when appSettings has none. The signed-in count
                // is read at each call.
                var telemetry = AppTelemetry.Start(Settings, DataRoot,
-                   releaseChannel:       ConfigurationManager.AppSettings["ReleaseChannel"] ?? "dev",
-                   build:                displayVersion,
+                   channel:              ConfigurationManager.AppSettings["ReleaseChannel"] ?? "dev",
+                   version:              displayVersion,
                    sentryDsn:            ConfigurationManager.AppSettings["SentryDsn"],
-                   connectionsSignedIn:  () => connections.Count);
+                   connections:          () => connections.Count);
                // This is set before live.Refresh below makes the first iManage connections.
                ImanageConnection.Telemetry = telemetry;
 

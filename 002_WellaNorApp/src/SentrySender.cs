@@ -57,7 +57,7 @@ internal sealed class SentrySender : ITelemetrySender, IDisposable
         // flush at exit instead.
         options.SetBeforeSend(@event => Scrub(@event, installId));
         options.DisableAppDomainUnhandledExceptionCapture();
-        options.DisableTaskUnobservedTaskExceptionCapture();
+        options.DisableUnobservedTaskExceptionCapture();
         options.DisableAppDomainProcessExitFlush();
         options.DisableDiagnosticSourceIntegration();
         if (transport is not null)

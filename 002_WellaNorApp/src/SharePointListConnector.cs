@@ -247,7 +247,7 @@ internal sealed class SharePointListConnector : IMatterConnector
 					request.QueryParameters.Expand = ["fields($select=" + string.Join(',', columns) + ")"];
 				}, token)
 				: items.Delta.WithUrl(link).GetAsDeltaGetResponseAsync(cancellationToken: token),
-			(token, next) => items.Delta.WithUrl(next).GetAsDeltaGetResponseAsync(cancellationToken: token),
+			(next, token) => items.Delta.WithUrl(next).GetAsDeltaGetResponseAsync(cancellationToken: token),
 			page => page.OdataNextLink,
 			page =>
 			{
@@ -283,7 +283,7 @@ internal sealed class SharePointListConnector : IMatterConnector
 				request.QueryParameters.Select = ["id"];
 				request.QueryParameters.Expand = [columns is null ? "fields" : "fields($select=" + string.Join(',', columns) + ")"];
 			}, token),
-			(token, next) => items.WithUrl(next).GetAsync(cancellationToken: token),
+			(next, token) => items.WithUrl(next).GetAsync(cancellationToken: token),
 			page => page.OdataNextLink,
 			page =>
 			{

@@ -71,7 +71,7 @@ internal static class SharePointMigrationSource
                 (link, token) => graph.Drives[driveId].Items[itemId].Children.WithUrl(link).GetAsync(cancellationToken: token),
                 page => page.OdataNextLink,
                 page => { children.AddRange(page.Value ?? []); return page.Value?.Count ?? 0; },
-                pageSize: 2000,
+                maxItems: 2000,
                 what: "a SharePoint folder's files",
                 throttle: throttle,
                 cancellationToken: cancellationToken).ConfigureAwait(false);
