@@ -72,7 +72,7 @@ public sealed partial class TemplateOwnerTools
     /// Lists the clause proposals still pending in the library. The listing is empty without an
     /// available library. It carries a problem when the library could not be read.
     /// </summary>
-    public async Task<ProposalListing> ListProposalsAsync(CancellationToken cancellationToken)
+    public async Task<ProposalListing> ProposalsAsync(CancellationToken cancellationToken)
     {
         var publisher = _systems.Publisher;
         // Without a library the listing is empty and carries no problem.
@@ -92,13 +92,14 @@ public sealed partial class TemplateOwnerTools
 
             var library = LibraryClauses();
             var named = Namer();
-            var listing = new ProposalListing();
             var proposals = await LibraryProposals.ListAsync(tree, cancellationToken).ConfigureAwait(false);
-            listing.Proposals = new ReadOnlyListView<LibraryProposal>(proposals
-                .Where(proposal => proposal.IsPending)
-                .Select(proposal => ToLibraryProposal(proposal, library, named))
-                .ToList());
-            return listing;
+            return new ProposalListing
+            {
+                Proposals = new ReadOnlyListView<LibraryProposal>(proposals
+                    .Where(proposal => proposal.IsPending)
+                    .Select(proposal => ToLibraryProposal(proposal, library, named))
+                    .ToList()),
+            };
         }
         catch (Exception e) when (e is not OperationCanceledException)
         {
@@ -110,7 +111,7 @@ public sealed partial class TemplateOwnerTools
     /// <summary>
     /// Publishes the template's draft to the library as its next version, then removes the draft.
     /// </summary>
-    public async Task<PublishResult> PublishAsync(string id, string mustUpdate, string notes, string by, string gateReason, CancellationToken cancellationToken)
+    public async Task<PublishResult> PublishAsync(string id, CancellationToken cancellationToken, string mustUpdate = null, string notes = null, string by = null, string gateReason = null)
     {
         RefuseUnderFourEyes();
         var publisher = Publisher("This computer has no template library to publish to. Set one in the Lornetec Create settings.");
