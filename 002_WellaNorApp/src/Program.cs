@@ -524,7 +524,7 @@ internal static partial class Program
     {
         switch (target)
         {
-            case LaunchTarget.Start:
+            case LaunchTarget.GetStarted:
                 tray.OpenSettings("start");
                 return;
             case LaunchTarget.Settings:
@@ -533,7 +533,7 @@ internal static partial class Program
             case LaunchTarget.TemplateLibrary:
                 tray.OpenTemplateLibrary();
                 return;
-            case LaunchTarget.ImanageStart:
+            case LaunchTarget.NewFromImanage:
                 NewFromImanage(tray, launch);
                 return;
             default:

@@ -59,7 +59,7 @@ public sealed class SharePointService(IAuthCoordinator auth, FileResolver resolv
         catch (ODataError refused)
         {
             Log.Warn($"Upload of {path} refused: {refused.Error?.Code} {refused.Error?.Message}");
-            return new SharePointFailure(refused.Error?.Message ?? refused.Message);
+            return new SharePointFailure($"{refused.ResponseStatusCode} {refused.Error?.Code} {refused.Error?.Message ?? refused.Message}");
         }
         catch (Exception failed) when (failed is IOException or HttpRequestException or ServiceException)
         {
