@@ -37,9 +37,6 @@ public sealed class PipeHttpServer : IServer
 
     public Task StopAsync(CancellationToken cancellationToken) => _kestrel.StopAsync(cancellationToken);
 
-    public void Dispose()
-    {
-        _kestrel.Dispose();
-        _kestrelHost.Dispose();
-    }
+    // The host's container made Kestrel, so disposing the host disposes it too.
+    public void Dispose() => _kestrelHost.Dispose();
 }
