@@ -67,7 +67,7 @@ namespace Lornetec.HttpListener.Create.Configuration
 
                 // The session is opened read-only and disposed when this method returns, after the
                 // sync has finished.
-                using var session = await backend.OpenAsync(writable: false, cancellationToken).ConfigureAwait(false);
+                using var session = await backend.OpenAsync(forWriting: false, cancellationToken).ConfigureAwait(false);
                 if (session == null)
                     return null;
 

@@ -46,7 +46,7 @@ public sealed class FolderLibrarySource(string root) : ILibrarySource
           file.FullName,
           file.Name,
           IsFolder: false,
-          Version: $"{file.LastWriteTimeUtc.Ticks}-{file.Length}"))
+          Stamp: $"{file.LastWriteTimeUtc.Ticks}-{file.Length}"))
       ];
 
       return Task.FromResult(items);

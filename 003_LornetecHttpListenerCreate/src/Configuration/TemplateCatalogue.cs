@@ -208,7 +208,7 @@ public sealed class TemplateCatalogue : ITemplateLibrary
     /// Everything a clause may be placed into: every library's templates, not only the primary's.
     /// </summary>
     public IEnumerable<Template> Offered() => _members.SelectMany(member =>
-        member.Templates.Ids.Select(member.Templates.Find).OfType<Template>());
+        member.Templates.Ids.Select(id => member.Templates.Find(id)).OfType<Template>());
 
     public event System.Action? Changed;
 

@@ -205,7 +205,7 @@ public sealed class TemplateLibraries : ILibraryWorkspaces, IDisposable
         // Reuses the loaded copy when only the entry changed, so its templates are not read again.
         var templates = was?.Templates ?? Read(root, entry.Key);
         var backends = _primaryBackends.For(entry, root.Root);
-        var sync = new FirmLibrarySync(backends, root.Templates, root.Journal, authoring: null);
+        var sync = new FirmLibrarySync(backends, root.Templates, root.Journal, authorsPath: null);
         var connector = new TemplateLibraryConnector(
             sync, templates, TemplateLibraryConnector.IdOf(entry.Key), entry.Name ?? entry.Key);
         // Other libraries' drafts go under their own root; only the primary uses the draftsRoot

@@ -322,9 +322,9 @@ public static partial class TemplatePublishing
                 // Everything previously declared, whether or not this version still uses it,
                 // keeps the slot it had: a document produced before this version names them,
                 // and a newer template wearing an old name is the ambiguity this exists to prevent.
-                Slots = new(previous.Retired.Slots.Concat(previous.Slots.Keys.Where(slot => !slots.ContainsKey(slot)))
+                Slots = new List<string>(previous.Retired.Slots.Concat(previous.Slots.Keys.Where(slot => !slots.ContainsKey(slot)))
                     .Distinct(StringComparer.Ordinal).Order(StringComparer.Ordinal)),
-                Regions = new(previous.Retired.Regions.Concat(
+                Regions = new List<string>(previous.Retired.Regions.Concat(
                         previous.Regions.Keys.Where(region => !form.Regions.ContainsKey(region)))
                     .Distinct(StringComparer.Ordinal).Order(StringComparer.Ordinal)),
 

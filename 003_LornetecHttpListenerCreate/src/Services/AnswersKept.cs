@@ -84,7 +84,7 @@ public static class AnswersKept
             .Concat(library is null
                 ? Enumerable.Empty<TemplateRegion>()
                 : ClauseForm.PlacedClauses(template).Concat(held ?? [])
-                    .Select(library.Find)
+                    .Select(id => library.Find(id))
                     .OfType<Template>().Where(clause => clause.IsClause)
                     .SelectMany(clause => clause.Regions.Values));
 

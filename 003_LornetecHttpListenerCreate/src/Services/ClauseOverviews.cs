@@ -13,7 +13,7 @@ public static class ClauseOverviews
     public static IReadOnlyList<ClauseOverview> Of(ITemplateLibrary library)
     {
         // OfType drops every id that Find resolves to null, so stale ids never reach the overview.
-        var all = library.Ids.Select(library.Find).OfType<Template>().ToList();
+        var all = library.Ids.Select(id => library.Find(id)).OfType<Template>().ToList();
         // Materialised once, because every clause below scans the whole list of documents for its
         // uses.
         var templates = all.Where(template => !template.IsClause).ToList();

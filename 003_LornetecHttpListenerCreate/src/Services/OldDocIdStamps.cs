@@ -19,7 +19,7 @@ public static partial class OldDocIdStamps
     private const string MacPacBookmark = "_zzmpTrailer";
     public static bool Handle(OpenXmlElement root, OldStampHandling handling, IReadOnlyCollection<string> firmFields)
     {
-        if (handling is OldStampHandling.Ignore)
+        if (handling is OldStampHandling.Leave)
             return false;
         // The list is built before any removal, so the tree is not changed while it is being
         // enumerated.
@@ -32,7 +32,7 @@ public static partial class OldDocIdStamps
     public static IReadOnlyList<OldStampPart> InParts(
         byte[] docx, OldStampHandling handling, IReadOnlyCollection<string> firmFields, string replaceIn)
     {
-        if (handling == OldStampHandling.Ignore)
+        if (handling == OldStampHandling.Leave)
             return [];
         // The bytes are copied into an expandable stream because editing the package can grow it,
         // and the caller's array is left unchanged.

@@ -93,8 +93,8 @@ public static class TemplateSlots
             .Where(found => found.tag != null)
             .Select(found => new FoundSlot
             {
-                TemplateId = found.tag!.Value.TemplateId,
-                SlotId = found.tag!.Value.SlotId,
+                TemplateId = found.tag!.Value.Template,
+                SlotId = found.tag!.Value.Slot,
                 WordId = found.sdt.SdtProperties?.GetFirstChild<SdtId>()?.Val?.Value ?? 0,
                 Text = found.sdt.InnerText
             }));

@@ -118,7 +118,7 @@ public sealed class UpdateService : IDisposable
         // the feed's own ability to update.
         if (_feed.DeployedByOrganisation)
         {
-            return new UpdateStatus(UpdateStage.DeployedByOrganisation, PerUserCopy: _feed.PerUserCopy);
+            return new UpdateStatus(UpdateStage.Managed, PerUserCopy: _feed.PerUserCopy);
         }
 
         if (!_allowed())

@@ -127,7 +127,7 @@ public sealed record VbaProject(VbaStatus Status, IReadOnlyList<VbaModule> Modul
             if (modules.Count > 0 && !anySource)
                 return new VbaProject(VbaStatus.NoSource, modules, "its modules hold no source") { Controls = controls };
 
-            return new VbaProject(project.Locked ? VbaStatus.Locked : VbaStatus.Readable, modules)
+            return new VbaProject(project.Locked ? VbaStatus.Locked : VbaStatus.Read, modules)
             {
                 Controls = controls,
             };

@@ -142,7 +142,7 @@ namespace Lornetec.HttpListener.Create.Sources
                 // 15, or 27 when the pick also holds the wanted role. Unlike the other sources,
                 // this one is not skipped for an empty query.
                 onMatter.AddRange(search.Matches(wanted, Fields).Select(match =>
-                    (match.Item, match.Weight + OnTheMatter + (InRole(match.Item, role, partyRoles ?? []) ? OnTheMatter : 0))));
+                    (match.Record, match.Score + OnTheMatter + (InRole(match.Record, role, partyRoles ?? []) ? OnTheMatter : 0))));
             }
             // An Author search with an empty query returns nothing, because the matter block above
             // is skipped for Author. A null kind never reaches the directory.
@@ -154,7 +154,7 @@ namespace Lornetec.HttpListener.Create.Sources
                 var index = DirectoryIndexes.GetValue(directoryPeople,
                     all => new SearchIndex<PersonRecord>(all, Fields));
                 onMatter.AddRange(index.Matches(search)
-                    .Select(match => (FromDirectory(match.Item), match.Weight)));
+                    .Select(match => (FromDirectory(match.Record), match.Score)));
             }
             if (!search.IsEmpty && kind != Author)
             {
