@@ -52,12 +52,12 @@ internal sealed class SentrySender : ITelemetrySender, IDisposable
             CacheDirectoryPath = null,
             Debug = false,
             ShutdownTimeout = TimeSpan.FromSeconds(2),
-            BeforeSend = @event => Scrub(@event, installId),
         };
         // Turning off these hooks means only events handed to Send are reported. Dispose does the
         // flush at exit instead.
+        options.SetBeforeSend(@event => Scrub(@event, installId));
         options.DisableAppDomainUnhandledExceptionCapture();
-        options.DisableTaskUnobservedTaskExceptionCapture();
+        options.DisableUnobservedTaskExceptionCapture();
         options.DisableAppDomainProcessExitFlush();
         options.DisableDiagnosticSourceIntegration();
         if (transport is not null)
