@@ -21,7 +21,7 @@ using Lornetec.WebFrame.PreWarm;
 
 namespace Lornetec.AppHost;
 
-using Velopack;
+using global::Velopack;
 
 public sealed class AppHostBuilder
 {
