@@ -7,7 +7,7 @@ namespace Lornetec.HttpListener.Create.Tests;
 
 public class DocxTests
 {
-    private static byte[] Docx(params OpenXmlElement[] body)
+    internal static byte[] Docx(params OpenXmlElement[] body)
     {
         using var stream = new MemoryStream();
         using (var document = WordprocessingDocument.Create(stream, WordprocessingDocumentType.Document))
