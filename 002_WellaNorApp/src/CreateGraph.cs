@@ -49,7 +49,7 @@ namespace WellaNor.App
             // The first handler in the chain is outermost, so the rate limiter sees each request
             // before Kiota's default handlers do.
             handlers.Insert(0, new RateLimitHandler());
-            var httpClient = new HttpClient(KiotaClientFactory.ChainHandlersCollectionAndGetFirstLink(_innerHandler, handlers.ToArray()) ?? _innerHandler,
+            var httpClient = new HttpClient(KiotaClientFactory.ChainHandlersCollectionAndGetFirstLink(_innerHandler, handlers.ToArray()) ?? (HttpMessageHandler)_innerHandler,
                 disposeHandler: false);                     // the pool is shared across clients, its handlers are per-client
 
             return new GraphServiceClient(httpClient, new BaseBearerTokenAuthenticationProvider(new Provider(_signIn, scopes)))

@@ -2,6 +2,7 @@ using Lornetec.Identity;
 using Microsoft.Graph;
 using Microsoft.Kiota.Abstractions.Authentication;
 using Microsoft.Kiota.Http.HttpClientLibrary;
+using Lornetec.Utilities.NetStandard.Utilities;
 
 namespace Lornetec.Dms.SharePoint.Graph;
 

@@ -1,6 +1,6 @@
 using System.Net;
 
-namespace Lornetec.Dms.SharePoint.Graph;
+namespace Lornetec.Utilities.NetStandard.Utilities;
 
 /// <summary>
 ///     Holds back every Graph request while the service has asked to wait: a 429 or 503 with
