@@ -19,7 +19,7 @@ public static class FourEyes
 
     // Only a value coming from policy or an override counts. An 'on' set any other way leaves the
     // rule off.
-    return (source is SettingSource.Policy or SettingSource.Override
+    return (source is SettingSource.Policy or SettingSource.Firm
       && string.Equals(settings.Get("fourEyes")?.Trim(), "on", StringComparison.OrdinalIgnoreCase));
   }
 

@@ -20,7 +20,7 @@ public static class OneDriveFallback
     /// firm's filing setting turns it off.
     /// </summary>
     public static bool Allowed(ICreateSettings settings) =>
-        settings.SourceOf("filing.oneDrive") is SettingSource.Default or SettingSource.File
+        settings.SourceOf("filing.oneDrive") is SettingSource.BuildDefault or SettingSource.Firm
             ? !string.Equals(
                 settings.Get("filing.oneDrive")?.Trim(),
                 "off",

@@ -65,7 +65,7 @@ public sealed class MatterSourceHost(
         var map = MatterFieldMap.Parse(src.Map, src.Key)
             ?? throw new InvalidOperationException(
                 $"The matter source '{src.Id}' has a map Create cannot read: "
-                + string.Join(" ", MatterFieldMap.Problems(src.Map)));
+                + string.Join(" ", MatterFieldMap.Problems(src.Map, [])));
 
         var rowContext = new MatterRowContext(src.Id, connector.Descriptor.Provenance, src.Connection, connections(),
             connector.FolderOf);
