@@ -2,7 +2,11 @@ namespace Lornetec.HttpListener.Create.Configuration;
 
 /// <summary>One proposal in the library's <c>_proposals</c> folder: its id (the folder's name), what the lawyer sent,
 /// and what the library's owners decided, if they have.</summary>
-public sealed record Proposal(string Id, ProposalRecord Record, ProposalDecision? Decision);
+public sealed record Proposal(string Id, ProposalRecord Record, ProposalDecision? Decision)
+{
+    /// <summary>Whether no owner has decided it yet.</summary>
+    public bool IsPending => Decision == null;
+}
 
 /// <summary>What a lawyer sent for the clause library: <c>proposal.json</c>.</summary>
 public sealed record ProposalRecord

@@ -1,3 +1,5 @@
+using Lornetec.HttpListener.Create.Services;
+
 namespace Lornetec.HttpListener.Create.Models;
 
 /// <summary>One gate decision taken on a draft, and when.</summary>

@@ -280,7 +280,7 @@ public static partial class DocumentGenerator
             // label.
             if (value is "" or NoHeaderSlots)
             {
-                return new SingleEnumerable<string>(string.Empty);
+                return new SingleItemList<string>(string.Empty);
             }
 
             // A code with no matching option is printed as given.
@@ -384,7 +384,7 @@ public static partial class DocumentGenerator
         // A check box control gets its glyph and check state from the answer.
         if (sdt.SdtProperties?.GetFirstChild<SdtContentCheckBox>() is { } checkBox)
         {
-            WriteLines(sdt, new SingleEnumerable<string>(CheckBox(checkBox, lines, out var font)));
+            WriteLines(sdt, new SingleItemList<string>(CheckBox(checkBox, lines, out var font)));
 
             // WriteLines has already thrown if there is no content element, so First cannot fail
             // here.

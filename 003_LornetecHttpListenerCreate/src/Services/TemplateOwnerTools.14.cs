@@ -161,7 +161,7 @@ public sealed partial class TemplateOwnerTools
         {
             return new PagePreview(new DraftLayoutResult(Array.Empty<LaidPage>(), string.Empty, Array.Empty<LaidMark>(), "", null), templates[0].Id, templates[0].Name, available)
             {
-                Notes = new SingleEnumerable<string>($"Create couldn't draw {string.Join(", ", templates.Take(3).Select(template => template.Name))}: {lastError.Message} Pick another template to see it on."),
+                Notes = new SingleItemList<string>($"Create couldn't draw {string.Join(", ", templates.Take(3).Select(template => template.Name))}: {lastError.Message} Pick another template to see it on."),
             };
         }
 

@@ -370,7 +370,7 @@ public sealed partial class TemplateOwnerTools
 			id,
 			source,
 			edits =>
-				TemplateAuthoring.Mark(edits, MigrationWorkspace.FindParagraph(edits, paragraph), start, words, question.FieldId),
+				TemplateAuthoring.Mark(edits, ParagraphAt(edits, paragraph), start, words, question.FieldId),
 			question.New ? new[] { new NewQuestion(question.FieldId, question.Name, "text") } : null,
 			force);
 	}

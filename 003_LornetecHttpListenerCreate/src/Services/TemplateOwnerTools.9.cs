@@ -685,12 +685,12 @@ namespace Lornetec.HttpListener.Create.Services
             using (var tree = await TreeAsync(publisher, cancellationToken).ConfigureAwait(false))
             {
                 // One submission of a template waits at a time.
-                var folders = await LibraryAsks(() => publisher.FoldersAsync(cancellationToken))
+                var folders = await LibraryAsks(() => tree.ListAsync(id + "/" + TemplateSubmissions.Folder, cancellationToken))
                     .ConfigureAwait(false) ?? [];
                 foreach (var folder in folders)
                 {
                     var pending = await LibraryAsks(
-                            () => TemplateSubmissions.FetchAsync(tree, folder, cancellationToken))
+                            () => TemplateSubmissions.ReadAsync(tree, id, folder.Name, cancellationToken))
                         .ConfigureAwait(false);
                     if (pending is { IsPending: true })
                     {
@@ -710,7 +710,7 @@ namespace Lornetec.HttpListener.Create.Services
                 if (version is not null)
                 {
                     var requests = await LibraryAsks(
-                            () => publisher.RequestsAsync(cancellationToken))
+                            () => tree.ListAsync(id + "/versions/" + version.Version, cancellationToken))
                         .ConfigureAwait(false);
                     if (requests is not null)
                     {

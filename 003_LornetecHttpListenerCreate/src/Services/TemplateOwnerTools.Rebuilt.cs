@@ -95,8 +95,8 @@ public sealed partial class TemplateOwnerTools
         if (first > last)
             (first, last) = (last, first);
 
-        var start = MigrationWorkspace.FindParagraph(paragraphs, first);
-        var end = MigrationWorkspace.FindParagraph(paragraphs, last);
+        var start = ParagraphAt(paragraphs, first);
+        var end = ParagraphAt(paragraphs, last);
         if (start.Ancestors<Body>().FirstOrDefault() == null)
             throw Refused(OwnerToolsRefusedException.Kinds.Unprocessable, "partOutsideBody",
                 "A part is in the body of the document, not a header or footer.");
@@ -272,7 +272,7 @@ public sealed partial class TemplateOwnerTools
             foreach (var paragraph in edits.ToList())
             {
                 // From the last match back, so marking one leaves the earlier offsets as they were.
-                foreach (var at in WholeWordsAt(paragraph.InnerText, wording).Reverse())
+                foreach (var at in WholeWordsAt(ParagraphRuns.TextOf(paragraph), wording).Reverse())
                 {
                     TemplateAuthoring.Mark(edits, paragraph, at, wording, question.FieldId);
                     marked++;
