@@ -67,7 +67,8 @@ public static class ListenerToken
             {
                 // A token somebody else can read is handed to them with the
                 // file, so the file is made owner-only whenever it is read.
-                new FileInfo(path).SetAccessControl(OwnerOnly());
+                if (OperatingSystem.IsWindows()) new FileInfo(path).SetAccessControl(OwnerOnly());
+                else File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite);
                 return have;
             }
 
@@ -80,7 +81,9 @@ public static class ListenerToken
                 RandomNumberGenerator.GetBytes(Bytes));
             try
             {
-                using FileStream stream = new FileInfo(path).Create(
+                using FileStream stream = !OperatingSystem.IsWindows()
+                    ? new FileStream(path, new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write, UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite })
+                    : new FileInfo(path).Create(
                     FileMode.CreateNew,
                     FileSystemRights.Write,
                     FileShare.None,

@@ -75,4 +75,22 @@ public class ListenerTests
         signedIn = [1, 2];
         Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/create/v1/favourites")).StatusCode);
     }
+
+    [Fact]
+    public void TokenIsMintedOwnerOnlyKeptAcrossLoadsAndReplacedWhenDamaged()
+    {
+        string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), ListenerToken.FileName);
+        string token = ListenerToken.LoadOrCreate(path);
+        Assert.Matches("^[0-9a-f]{64}$", token);
+        Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(path));
+        File.SetUnixFileMode(path, (UnixFileMode)0b110_100_100);
+        Assert.Equal(token, ListenerToken.LoadOrCreate(path));
+        Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(path));
+
+        File.WriteAllText(path, "not a token");
+        string minted = ListenerToken.LoadOrCreate(path);
+        Assert.NotEqual(token, minted);
+        Assert.Equal(minted, ListenerToken.TryRead(path));
+        Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(path));
+    }
 }
