@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Lornetec.Docx.Fields.Summarising;
-using Lornetec.HttpListener.Common.Transport;
 using Lornetec.HttpListener.Create.Configuration;
 using Lornetec.HttpListener.Create.Controllers;
 using Lornetec.HttpListener.Create.Extensibility;
