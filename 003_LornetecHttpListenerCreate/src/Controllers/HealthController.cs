@@ -56,15 +56,15 @@ public sealed class HealthController : ControllerBase
             Status: "healthy",
             Product: "create",
             Version: Version,
-            HostVersion: _host.HostVersion,
+            DesktopVersion: _host.HostVersion,
             ProtocolVersion: ProtocolVersion,
             TemplateCount: TemplateCatalogue.Of(_templates).Offered().Count(),
-            ReseedRunning: _templates.Reading,
+            LibraryReading: _templates.Reading,
             Licensed: _host.Licence.Status.Licensed,
-            LicenceInitializing: _host.Licence.Initializing,
+            Initializing: _host.Licence.Initializing,
             // The preview signal. Driectly sourced off Licence.
             Preview: _host.Licence.Status.Preview,
-            PendingUpdateVersion: _host.Updates?.Status is { Stage: Services.UpdateStage.Ready } status
+            UpdateReady: _host.Updates?.Status is { Stage: Services.UpdateStage.Ready } status
                 ? status.AvailableVersion
                 : null));
     }

@@ -501,7 +501,7 @@ namespace Lornetec.HttpListener.Create.Transport
             yield return new ReadOnlySetting<List<ICreateConnectorSync>>("app.syncs",
                 () => (_host.App?.LastSync?.Report.Connectors ?? Array.Empty<SyncReport.ConnectorSync>())
                     .Select(CreateConnectorSync.From)
-                    .ToList());
+                    .ToList<ICreateConnectorSync>());
 
             // The template libraries in the catalogue.
             yield return new ReadOnlySetting<List<ICreateLibrary>>("app.libraries",
@@ -539,11 +539,11 @@ namespace Lornetec.HttpListener.Create.Transport
 
             // The telemetry sent recently; the window is told when more is sent.
             yield return new ReadOnlySetting<List<ICreateSentTelemetry>>("app.telemetrySent",
-                () => _host.Telemetry.Recent.Select(CreateSentTelemetry.From).ToList());
+                () => _host.Telemetry.Recent.Select(CreateSentTelemetry.From).ToList<ICreateSentTelemetry>());
 
             // The integrations the catalogue offers.
             yield return new ReadOnlySetting<List<ICreateIntegration>>("app.integrations",
-                () => Catalogue().Select(CreateIntegration.From).ToList());
+                () => Catalogue().Select(CreateIntegration.From).ToList<ICreateIntegration>());
         }
 
         /// <summary>The integrations the plugins offer; an empty registry's where there are none.</summary>
