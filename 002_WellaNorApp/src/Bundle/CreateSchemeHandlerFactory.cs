@@ -18,6 +18,10 @@ public sealed class CreateSchemeHandlerFactory : ISchemeHandlerFactory
     /// <summary>The bundle's folder.</summary>
     public string Root { get; } = Path.Combine(AppContext.BaseDirectory, "app");
 
+    /// <summary>Chromium's handler for a request under the scheme: the bundled file, or null (not found).</summary>
+    public IResourceHandler? Create(IBrowser browser, IFrame frame, string schemeName, IRequest request) =>
+        Resolve(request.Url) is { } file ? ResourceHandler.FromFilePath(file.Path, file.MimeType) : null;
+
     /// <summary>The file and media type for an address under createapp://app/; a folder gets its index.html.</summary>
     public (string Path, string MimeType)? Resolve(string address)
     {
