@@ -232,7 +232,7 @@ public sealed partial class DmsTargetRegistry : IDmsTarget
             var id = await target.DocIdOfAsync(address, cancellationToken).ConfigureAwait(false);
             // System is overwritten with the answering target's Id, whatever that target set on
             // it.
-            if (id is not null) return id.Value with { System = target.Id };
+            if (id is not null) return id with { System = target.Id };
         }
         return null;
     }

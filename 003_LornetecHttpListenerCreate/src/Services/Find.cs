@@ -3,10 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Lornetec.HttpListener.Create.Access;
 using Lornetec.HttpListener.Create.Configuration;
-using Lornetec.HttpListener.Create.Services.Microsoft365;
-using Lornetec.HttpListener.Create.Workflow;
 
 namespace Lornetec.HttpListener.Create.Services;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using Lornetec.HttpListener.Create.Access;
 using Microsoft.Win32;
 
 namespace Lornetec.HttpListener.Create.Services;

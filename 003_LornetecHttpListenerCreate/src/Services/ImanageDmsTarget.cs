@@ -601,7 +601,7 @@ namespace Lornetec.HttpListener.Create.Services
             var found = new List<ImanageWorkspace>();
             foreach (var library in libraries)
             {
-                found.AddRange(await cmd.SearchAsync(library, search, cancellationToken).ConfigureAwait(false));
+                found.AddRange(await cmd.WorkspacesAsync(library, search, cancellationToken).ConfigureAwait(false));
             }
 
             return found;

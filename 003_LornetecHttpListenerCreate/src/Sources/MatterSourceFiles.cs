@@ -19,7 +19,7 @@ public sealed record MatterSourceFiles(
     bool HandKept)
 {
     /// <summary>The files of a matter <paramref name="source"/>, relative to the data root.</summary>
-    public static MatterSourceFiles For(FirmMatterSource source, string dataRoot, string listState, string connectionLabel)
+    public static MatterSourceFiles For(FirmMatterSource source, string dataRoot, string listState, string? connectionLabel = null)
     {
         // Both the id and the system must be "sharepoint-list"; a source with only one of them
         // matching falls through to the other cases. Its state path is passed in as it is.
