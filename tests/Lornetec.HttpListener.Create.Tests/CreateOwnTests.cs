@@ -5,7 +5,7 @@ using Lornetec.HttpListener.Create.Services;
 
 namespace Lornetec.HttpListener.Create.Tests;
 
-public class CreateOwnTests
+public partial class CreateOwnTests
 {
     [Fact]
     public void RedlineGivesSameDeletedAndInsertedStretchesThatRebuildBothTexts()
