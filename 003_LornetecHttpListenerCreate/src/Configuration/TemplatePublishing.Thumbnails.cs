@@ -13,6 +13,12 @@ public static partial class TemplatePublishing
         await library.CreateAsync($"{folder}/{SmallThumbnail}", drawn.Small, cancellationToken).ConfigureAwait(false)
         && await library.CreateAsync($"{folder}/{LargeThumbnail}", drawn.Large, cancellationToken).ConfigureAwait(false);
 
+    /// <summary>Files a thumbnail drawn later for a published version, without overwriting: false when the version
+    /// already has one.</summary>
+    public static Task<bool> FileLateThumbnailAsync(ILibraryPublisher library, string templateId, int version,
+        Services.TemplateThumbnail drawn, CancellationToken cancellationToken) =>
+        CreateThumbnailAsync(library, $"{templateId}/versions/{version.ToString(System.Globalization.CultureInfo.InvariantCulture)}", drawn, cancellationToken);
+
     /// <summary>Files a thumbnail for what was just written; what it is for stands without it, so a refusal is logged, not thrown.</summary>
     public static async Task FileThumbnailAsync(ILibraryPublisher library, string folder, Services.TemplateThumbnail thumbnail, CancellationToken cancellationToken)
     {

@@ -107,7 +107,7 @@ public sealed partial class BookmarkImporter : ITemplateImporter
             Form = fields.Count == 0 ? null : new Template
             {
                 Id = context.TemplateId,
-                Name = Path.GetFileNameWithoutExtension(context.FileName) is { Length: > 0 } name ? name : context.TemplateId,
+                Name = Path.GetFileNameWithoutExtension(context.FileName) is { Length: > 0 } stem ? stem : context.TemplateId,
                 Version = 0,
                 Fields = fields,
             },

@@ -1,6 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
 using Lornetec.HttpListener.Create.Configuration;
-using Lornetec.HttpListener.Create.Library;
 using Lornetec.HttpListener.Create.Transport;
 using Lornetec.WebFrame.Abstractions;
 

@@ -300,7 +300,7 @@ public static partial class MarkupConditions
 
                 // Booleans with equals op.
 
-                var booleanOp = operand is "\"Y" or "\"y" or "\"true" or "\"True"
+                MarkupCondition booleanOp = operand is "\"Y" or "\"y" or "\"true" or "\"True"
                     ? new MarkupCondition.Truth(subject)
                     : operand is "\"N" or "\"n" or "\"false" or "\"False"
                         ? new MarkupCondition.Not(new MarkupCondition.Truth(subject))

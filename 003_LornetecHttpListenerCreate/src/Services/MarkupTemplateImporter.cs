@@ -225,7 +225,7 @@ public sealed partial class MarkupTemplateImporter : ITemplateImporter
                 Fields = fields,
                 Regions = regions,
             },
-            Notes = new ListView<string>(findings.Where(finding => finding.Confidence != ImportFindingConfidence.Clean).Select(finding => finding.Text).ToList()),
+            Notes = new ListView<string>(findings.Where(finding => finding.Confidence != ImportConfidence.Carried).Select(finding => finding.Text).ToList()),
             Findings = findings,
         };
     }

@@ -56,7 +56,6 @@ public sealed record MarkupToken(MarkupKind Kind, string Text)
     public bool Structural => Kind
         is MarkupKind.If
         or MarkupKind.Repeat
-        or MarkupKind.EndIf
-        or MarkupKind.EndRepeat
-        or MarkupKind.Note;
+        or MarkupKind.End
+        or MarkupKind.Comment;
 }

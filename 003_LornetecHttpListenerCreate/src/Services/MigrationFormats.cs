@@ -735,10 +735,10 @@ public static partial class MigrationFormats
         {
             // Named counts tokens other than plain variables and Other, in each grammar's own
             // reading.
-            var hotdocsNamed = hotdocs.Count(token => token.Kind is not (MarkupKind.Variable or MarkupKind.Other));
-            var xpressDoxNamed = xpressDox.Count(token => token.Kind is not (MarkupKind.Variable or MarkupKind.Other));
-            var namedSet = hotdocs.Count(token => token.Kind == MarkupKind.Variable && new HotDocsGrammar().Named(token.Name) is not null);
-            var spacedNames = hotdocs.Count(token => token.Kind == MarkupKind.Variable && token.Name.Contains(' '));
+            var hotdocsNamed = hotdocs.Count(token => token.Kind is not (MarkupKind.Field or MarkupKind.Other));
+            var xpressDoxNamed = xpressDox.Count(token => token.Kind is not (MarkupKind.Field or MarkupKind.Other));
+            var namedSet = hotdocs.Count(token => token.Kind == MarkupKind.Field && new HotDocsGrammar().Named(token.Name) is not null);
+            var spacedNames = hotdocs.Count(token => token.Kind == MarkupKind.Field && token.Name.Contains(' '));
             var chevronFields = hotdocs.Count(token => token.Kind == MarkupKind.Field);
             // The strongest sign sets the confidence: a component file 0.98, HotDocs constructs
             // 0.92, HotDocs-style variable names 0.85, names with spaces 0.65, otherwise 0.55.
@@ -872,7 +872,7 @@ public static partial class MigrationFormats
         var vba = VbaProject.Of(document);
         // Absent is the only status without a candidate. Locked, sourceless and unreadable
         // projects are still offered, with the reason given in the evidence.
-        if (vba.Status != VbaStatus.Absent)
+        if (vba.Status != VbaStatus.None)
         {
             var found = VbaPatterns.Find(vba);
             var caveat = vba.Status switch

@@ -168,7 +168,7 @@ public static partial class MigrationProofs
                     };
                     if (field.Type == "enum")
                     {
-                        shown.Options = [.. field.Options.Select(option => option.Label)];
+                        shown = shown with { Options = [.. field.Options.Select(option => option.Label)] };
                     }
 
                     return shown;
@@ -597,7 +597,7 @@ public static partial class MigrationProofs
     }
 
     private static bool Typed(MarkupToken token) =>
-        token.Gist is MarkupGists.DraftingNote or MarkupGists.Figure;
+        token.Gist == MarkupGists.DraftingNote || token.Gist == MarkupGists.Figure;
 
     [System.Text.RegularExpressions.GeneratedRegex("\\bCOUNT\\s*\\(\\s*(?<list>[A-Za-z_][\\w .]*?)\\s*\\)", System.Text.RegularExpressions.RegexOptions.IgnoreCase)]
     private static partial Regex Count();

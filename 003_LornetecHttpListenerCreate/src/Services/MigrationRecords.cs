@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Lornetec.HttpListener.Create.Configuration;
+using Lornetec.HttpListener.Create.Models;
 
 namespace Lornetec.HttpListener.Create.Services;
 
