@@ -21,7 +21,7 @@ public sealed class TemplateGateRecord
     public int Failed { get; init; }
 
     /// <summary>What stopped the run before its cases, which no case is to blame for.</summary>
-    public string? Reason { get; init; }
+    public string? Reason { get; set; }
 
     /// <summary>Each failure's case name and first line — bounded, because a result's message can carry the whole of the stamped words as evidence and this record outlives the run that wrote it.</summary>
     public IReadOnlyList<string> Failures { get; init; } = [];

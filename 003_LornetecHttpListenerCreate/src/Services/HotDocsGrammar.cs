@@ -107,8 +107,8 @@ public sealed partial class HotDocsGrammar : MarkupGrammar
         switch (variable.Trim().ToUpperInvariant())
         {
             // Matched regardless of case or surrounding spaces.
-            case "TODAY": return new MarkupVariable(Place: "text", Label: "Today's date", Computation: "today");
-            case "COUNTER": return new MarkupVariable(Place: "itemNumber");
+            case "TODAY": return new MarkupVariable(Type: "text", Label: "Today's date", Computed: "today");
+            case "COUNTER": return new MarkupVariable(Type: "itemNumber");
         }
 
         // A component field: its suffix names its type.
@@ -117,12 +117,12 @@ public sealed partial class HotDocsGrammar : MarkupGrammar
             // TE, T and DI fall to text, as does any suffix not listed.
             return suffixed.Groups["suffix"].Value.ToUpperInvariant() switch
             {
-                "DA" or "D" => new MarkupVariable(Place: "date"),
-                "TF" => new MarkupVariable(Place: "bool"),
-                "NU" or "N" => new MarkupVariable(Place: "number"),
-                "MC" => new MarkupVariable(Place: "enum"),
-                "CO" or "C" => new MarkupVariable(Place: "computation"),
-                _ => new MarkupVariable(Place: "text"),
+                "DA" or "D" => new MarkupVariable(Type: "date"),
+                "TF" => new MarkupVariable(Type: "bool"),
+                "NU" or "N" => new MarkupVariable(Type: "number"),
+                "MC" => new MarkupVariable(Type: "enum"),
+                "CO" or "C" => new MarkupVariable(Type: "computation"),
+                _ => new MarkupVariable(Type: "text"),
             };
         }
 

@@ -9,7 +9,7 @@ namespace Lornetec.HttpListener.Create.Services;
 /// </summary>
 internal static class ParagraphRuns
 {
-    public static List<Run> Typed(Paragraph paragraph)
+    public static List<Run> Typed(this Paragraph paragraph)
     {
         var runs = new List<Run>();
         var fieldDepth = 0;
@@ -66,12 +66,12 @@ internal static class ParagraphRuns
         }
     }
 
-    public static string TextOf(Paragraph paragraph)
+    public static string TextOf(this Paragraph paragraph)
     {
         return string.Concat(Typed(paragraph).Select(TextOf));
     }
 
-    public static string TextOf(Run run)
+    public static string TextOf(this Run run)
     {
         return string.Concat(run.Elements<Text>().Select(text => text.Text));
     }

@@ -49,7 +49,7 @@ public sealed class VbaTemplateImporter : ITemplateImporter
             .Concat(census.Reading.Conditions.Keys).Distinct(StringComparer.OrdinalIgnoreCase).Count();
         return census.Assess(
             MigrationCensus.Reads.Fields | MigrationCensus.Reads.Macros,
-            macroRules: readable);
+            bookmarksRead: readable);
     }
 
     public ImportResult Import(Stream source, ImportContext context)
@@ -219,7 +219,7 @@ public sealed class VbaTemplateImporter : ITemplateImporter
                     .. findings.Count > MaxMacroNotes
                         ? [$"and {findings.Count - MaxMacroNotes} more things the macros do; " +
                             "Details for IT lists every one"]
-                        : [],
+                        : Array.Empty<string>(),
                 ],
             Findings =
                 [
