@@ -35,7 +35,7 @@ public sealed class FiledDocument
     public bool ReopensInWord { get; init; }
 
     /// <summary>The Lornetec ID this filing wrote into the document, when the firm has one.</summary>
-    public DocIdParts? DocId { get; init; }
+    public DocIdParts? DocId { get; set; }
 
     /// <summary>Whether this copy had the Lornetec ID written into it.</summary>
     public bool Stamped { get; init; }
