@@ -47,6 +47,9 @@ public static class NetDocumentsRegions
 /// <summary>What a firm is asked for, and what its partners agreed to.</summary>
 public sealed record FirmSettingsDocument
 {
+    /// <summary>A document that says nothing: what a firm that has not published reads as.</summary>
+    public static FirmSettingsDocument Empty { get; } = new();
+
     public int Version { get; init; }
 
     /// <summary>The firm's name on every partner's drafting server.</summary>

@@ -23,8 +23,8 @@ public sealed class ImanageMatterSync : ICreateConnector
             new ImanageWorkspaceConnector(id => id == this.connection ? (work, library) : null),
             () => MigratedSource(this.connection),
             Array.Empty<FirmConnection>,
-            new MatterSourceFiles($"imanage-matters-{this.connection}", $"{label} workspaces", mattersPath),
-            label: label);
+            new MatterSourceFiles($"imanage-matters-{this.connection}", $"{label} workspaces", mattersPath, Path.ChangeExtension(mattersPath, ".delta.json"), false),
+            summaryFrom: label);
     }
 
     private readonly MatterSourceHost host;
