@@ -167,7 +167,7 @@ public sealed partial class CreateLibraryBindings : IDisposable
                 .ConfigureAwait(false);
 
             // ReadAs passes again: true, while the first assessment below passes false.
-            return await Kept(TrackAssessed(assessment, again: true), cancellationToken).ConfigureAwait(false);
+            return await Kept(TrackAssessed(assessment, chosen: true), cancellationToken).ConfigureAwait(false);
         });
 
         Answer<MigrationSourceRef>("library.migration.assess", async (request, cancellationToken) =>
@@ -176,7 +176,7 @@ public sealed partial class CreateLibraryBindings : IDisposable
                     () => _tools.AssessMigration(_migration, request.Source), cancellationToken)
                 .ConfigureAwait(false);
 
-            return await Kept(TrackAssessed(answer, again: false), cancellationToken).ConfigureAwait(false);
+            return await Kept(TrackAssessed(answer, chosen: false), cancellationToken).ConfigureAwait(false);
         });
 
         // Whether a locked macro's source is shown follows the host policy.
@@ -280,7 +280,7 @@ public sealed partial class CreateLibraryBindings : IDisposable
                     Code = "appUnavailable", Message = "This needs the Lornetec Create app on your computer."
                 });
             // The folder is chosen before packing, so a cancelled choice costs no zip.
-            string? folder = await app.ChooseFolderAsync("Choose where to save the zip")
+            string? folder = await app.ChooseFolderAsync("Choose where to save the zip", null)
                 .ConfigureAwait(false);
             // The caller gets null here, the same value a successful call never returns.
             if (folder is null)
