@@ -77,8 +77,10 @@ public sealed class MigrationWorkspace
         entry.Kind is "word97" or "rtf" ? LegacyWordFiles.ToWord(entry.Name, Bytes(entry)) : (entry.Name, Bytes(entry));
 
     /// <summary>The file a source names: its folder and name, with either slash and in any case, or its key.</summary>
-    public Entry? Find(string source)
+    public Entry? Find(string? source)
     {
+        if (string.IsNullOrWhiteSpace(source))
+            return null;
         var wanted = source.Trim().Replace('\\', '/').Trim('/');
         lock (_gate)
             return _entries.FirstOrDefault(entry => entry.Id.Equals(wanted, StringComparison.OrdinalIgnoreCase))
@@ -103,7 +105,8 @@ public sealed class MigrationWorkspace
         lock (_gate)
         {
             foreach (var (name, bytes, folder) in files)
-                added.AddRange(Add(Path.GetFileName(name.Replace('\\', '/')), bytes, Clean(folder), null));
+                if (Path.GetFileName(name.Replace('\\', '/')) is { Length: > 0 } leaf)
+                    added.AddRange(Add(leaf, bytes, Clean(folder ?? string.Empty), null));
             Link(importers);
         }
         return added;
