@@ -90,7 +90,7 @@ internal static class AppTelemetry
     {
         // Every switch other than ErrorReports, including any added later, follows
         // usageStatistics.
-        return stream is TelemetrySwitch.ErrorReports
+        return stream is TelemetrySwitch.Errors
             ? CreateSettingKeys.IsOn(settings, "errorReports")
             : CreateSettingKeys.IsOn(settings, "usageStatistics");
     }
@@ -110,7 +110,7 @@ internal static class AppTelemetry
     {
         bool tagged = areas.TryGetValue(exception, out string? area);
         // reported is true only for exceptions tagged through From.
-        Current.Error(exception, tagged ? area! : "desktop", outcome: null, reported: area != null);
+        Current.Error(exception, tagged ? area! : "desktop", stage: null, handled: area != null);
     }
 
     // Null where the text is missing, empty or not hex.

@@ -1,3 +1,4 @@
+using Microsoft.Graph;
 using Lornetec.HttpListener.Create.Extensibility;
 using Lornetec.HttpListener.Create.Services;
 using Lornetec.Dms.SharePoint;
@@ -107,8 +108,8 @@ sealed class GraphLibraryBackend : ITemplateLibraryBackend
                 .Select(item => new Configuration.LibraryItem(
                     item.Id,
                     item.Name,
-                    isFolder: item.Folder is not null,
-                    version: item.Folder is null ? (item.CTag ?? item.ETag) : null)));
+                    IsFolder: item.Folder is not null,
+                    Stamp: item.Folder is null ? (item.CTag ?? item.ETag) : null)));
             return items;
         }
 

@@ -66,7 +66,7 @@ internal sealed class SharePointListConnector : IMatterConnector
 			[
 				new ConnectorSetting("site", "Site address", "url", Required: true),
 				new ConnectorSetting("list", "List name", "text", Required: true),
-				new ConnectorSetting("connection", "Microsoft 365 organisation", "connection:microsoft365"),
+				new ConnectorSetting("connection", "Microsoft 365 organisation", "connection:microsoft365", Required: false),
 			],
 			KeyField = "the list item's id",
 			DefaultMap = MatterSourceList.Migrated("https://x", "x", [])[0].Map,
