@@ -53,7 +53,7 @@ public static class LogicPath
 
     public static string Of(string id, string? item) => item == null ? id : id + ItemSeparator + item;
 
-    public static (string Id, string? Item) Split(string path)
+    public static (string Head, string? Item) Split(string path)
     {
         var separator = path.IndexOf(ItemSeparator, StringComparison.Ordinal);
         // The split is at the first '#', so an item may itself contain '#'.

@@ -50,4 +50,13 @@ public static class AnswerTypes
         decimal.TryParse(text?.Trim(), NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out decimal number)
             ? number
             : null;
+
+    /// <summary>Whether an answer reads as what the field holds; an empty answer, and any text, does.</summary>
+    public static bool Reads(TemplateField field, string? value) => string.IsNullOrWhiteSpace(value) || KindOf(field) switch
+    {
+        Calculations.Kind.Money => ReadMoney(value) is not null,
+        Calculations.Kind.Date => ReadDate(value) is not null,
+        Calculations.Kind.Number => ReadNumber(value) is not null,
+        _ => true
+    };
 }

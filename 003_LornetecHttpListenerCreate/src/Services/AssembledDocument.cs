@@ -256,7 +256,7 @@ public sealed class AssembledDocument : IDisposable
 
             // Nothing to print and the slot holds only its marker: the marker itself rides along.
             // Otherwise a required field left blank, not computed, gets its placeholder.
-            string inline = slot.Element.InnerText;
+            string inline = sdt.InnerText;
             // The marker is kept only when every line is empty. Whitespace-only lines instead lead
             // to the placeholder test, which item-number slots never pass.
             if (lines.All(string.IsNullOrEmpty) && PlaceholderImporter.IsMarker(inline))

@@ -58,7 +58,7 @@ public static class ClauseCheck
         Template? superseded = history ? TemplateSuccession.Successor(library, held.ClauseId) : null;
         // The held version when the library still keeps it, else the current clause.
         Template? pinned = library.Find(held.ClauseId, held.Version) ?? current;
-        ClauseFamily? family = pinned is null ? null : library.FamilyOf(pinned);
+        ClauseFamily? family = pinned is null ? null : ClausePositions.FamilyOf(library, pinned);
         return new ClauseCheckResult
         {
             ClauseId = held.ClauseId,

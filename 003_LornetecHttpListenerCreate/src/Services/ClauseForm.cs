@@ -152,7 +152,7 @@ public static class ClauseForm
                             Any = entry.When.OfType<TemplateCondition>().ToList(),
                         },
             };
-        }));
+        })).ToList();
 
         // When the template keeps its questions in groups, the clauses'
         // questions get a group of their own, so the chooser says they are

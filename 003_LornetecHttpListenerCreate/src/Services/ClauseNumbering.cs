@@ -18,7 +18,7 @@ public static class ClauseNumbering
 	/// Template entries come first and region entries override them for the same old id. When
 	/// neither has entries, the shared empty map is returned.
 	/// </summary>
-	public static IReadOnlyDictionary<string, string> StylesFor(Configuration.Template host, Configuration.TemplateRegion? place)
+	public static IReadOnlyDictionary<string, string> StylesFor(Configuration.Template host, Configuration.TemplateRegion? place = null)
 	{
 		IReadOnlyDictionary<string, string>? hostStyles = host.ClauseStyles;
 		if (hostStyles is null || hostStyles.Count <= 0)

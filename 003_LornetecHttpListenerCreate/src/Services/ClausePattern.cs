@@ -7,6 +7,7 @@ using System.Text;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
+using Lornetec.HttpListener.Create.Configuration;
 
 namespace Lornetec.HttpListener.Create.Services;
 

@@ -124,7 +124,7 @@ public static partial class DocIdStamp
         var source = settings.SourceOf(key);
         // Only firm policy and office defaults count, so a user-level value of these keys is
         // ignored. A blank value also reads as null so that callers fall back.
-        return source is SettingSource.FirmPolicy or SettingSource.OfficeDefault
+        return source is SettingSource.Policy or SettingSource.Firm
             && settings.Get(key)?.Trim() is { Length: > 0 } value ? value : null;
     }
 
@@ -594,7 +594,7 @@ public static partial class DocIdStamp
     {
         // The custom properties part and its root are created when the document has none.
         var part = document.CustomFilePropertiesPart ?? document.AddCustomFilePropertiesPart();
-        part.Properties ??= new Properties();
+        part.Properties ??= new DocumentFormat.OpenXml.CustomProperties.Properties();
         var properties = part.Properties;
         // Existing properties with the names about to be written are dropped first, so each name
         // appears once afterwards.

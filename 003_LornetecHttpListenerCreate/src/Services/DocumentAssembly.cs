@@ -98,7 +98,7 @@ public static partial class DocumentAssembly
 	{
 		var runs = new Dictionary<string, string>(StringComparer.Ordinal);
 		foreach (var parent in body.Descendants<SdtElement>()
-			.Where(sdt => RegionTag.Parse(TagOf(sdt))?.Template == template.Id)
+			.Where(sdt => RegionTag.Parse(TagOf(sdt))?.TemplateId == template.Id)
 			.Select(sdt => UnitOf(sdt, template).Parent)
 			.OfType<OpenXmlElement>()
 			.Distinct())
@@ -146,25 +146,25 @@ public static partial class DocumentAssembly
 				var words = work.Runs.GetValueOrDefault(head, head);
 
 				regions.Add(new PlacedRegion(
-					Key: key,
-					Head: head,
-					Sub: sub,
+					Path: key,
+					RegionId: head,
+					Item: sub,
 					Parent: ParentPath(sdt, template),
-					Runs: rule is {Repeat: not null} ? words : LogicPath.Of(words, sub),
+					Run: rule is {Repeat: not null} ? words : LogicPath.Of(words, sub),
 					Kind: rule is {Repeat: not null} && sdt.Ancestors<TableRow>().Any() ? "row" : "block"));
 			}
 			else if (ClauseTag.Parse(tag) is var (name, number))
 			{
 				var parent = ParentPath(sdt, template);
 				regions.Add(new PlacedRegion(
-					Key: LogicPath.Clause(name),
-					Head: name,
-					Sub: null,
+					Path: LogicPath.Clause(name),
+					RegionId: name,
+					Item: null,
 					Parent: parent,
-					Runs: parent + "/clauses",
+					Run: parent + "/clauses",
 					Kind: "clause",
-					Clause: name,
-					Number: number));
+					ClauseId: name,
+					ClauseVersion: number));
 			}
 		}
 
@@ -178,7 +178,7 @@ public static partial class DocumentAssembly
 		foreach (var sdt in element.Ancestors<SdtElement>())
 		{
 			var tag = TagOf(sdt);
-			if (RegionTag.Parse(tag) is {Template: var owner, Key: var key} && owner == template.Id)
+			if (RegionTag.Parse(tag) is {TemplateId: var owner, Path: var key} && owner == template.Id)
 			{
 				return key;
 			}

@@ -2,7 +2,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.Text;
 using System.Xml;
-using Calculations;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.CustomProperties;
 using DocumentFormat.OpenXml.Office2010.Word;
@@ -10,7 +9,6 @@ using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.VariantTypes;
 using DocumentFormat.OpenXml.Wordprocessing;
 using Lornetec.HttpListener.Create.Configuration;
-using Lornetec.Logic;
 using Checked_ = DocumentFormat.OpenXml.Office2010.Word.Checked;
 
 namespace Lornetec.HttpListener.Create.Services;
@@ -227,7 +225,7 @@ public static partial class DocumentGenerator
             ?? document.MainDocumentPart.AddNewPart<DocumentSettingsPart>();
 
         // A newly added settings part has no root element yet.
-        settings.Settings ??= new Settings();
+        settings.Settings ??= new DocumentFormat.OpenXml.Wordprocessing.Settings();
 
         var existing = settings.Settings.GetFirstChild<AttachedTemplate>();
 
@@ -280,7 +278,7 @@ public static partial class DocumentGenerator
             // label.
             if (value is "" or NoHeaderSlots)
             {
-                return new SingleEnumerable<string>(string.Empty);
+                return new SingleItemList<string>(string.Empty);
             }
 
             // A code with no matching option is printed as given.
@@ -306,7 +304,7 @@ public static partial class DocumentGenerator
         }
         else if (field?.Type == "money")
         {
-            if (Money.Read(value) is { } parsed)
+            if (Calculations.Money.Read(value) is { } parsed)
             {
                 // The input's own form decides whether decimals are printed: decimals appear only
                 // when the answer was typed with a point. An amount that does not parse is left as
@@ -384,7 +382,7 @@ public static partial class DocumentGenerator
         // A check box control gets its glyph and check state from the answer.
         if (sdt.SdtProperties?.GetFirstChild<SdtContentCheckBox>() is { } checkBox)
         {
-            WriteLines(sdt, new SingleEnumerable<string>(CheckBox(checkBox, lines, out var font)));
+            WriteLines(sdt, new SingleItemList<string>(CheckBox(checkBox, lines, out var font)));
 
             // WriteLines has already thrown if there is no content element, so First cannot fail
             // here.
@@ -420,9 +418,9 @@ public static partial class DocumentGenerator
             : OnOffValues.Zero;
 
         // The glyph's own font.
-        var value = (on ? checkBox.CheckedState : checkBox.UncheckedState)?.Val?.Value;
+        var value = (on ? (CheckBoxSymbolType?)checkBox.CheckedState : checkBox.UncheckedState)?.Val?.Value;
 
-        font = (on ? checkBox.CheckedState : checkBox.UncheckedState)?.Font?.Value ?? "MS Gothic";
+        font = (on ? (CheckBoxSymbolType?)checkBox.CheckedState : checkBox.UncheckedState)?.Font?.Value ?? "MS Gothic";
 
         // The state value is read as hex, so "2612" gives U+2612. A missing or unreadable value
         // falls back to the literal glyphs.
@@ -526,7 +524,7 @@ public static partial class DocumentGenerator
     {
         var part = document.CustomFilePropertiesPart ?? document.AddCustomFilePropertiesPart();
 
-        var properties = part.Properties ??= new Properties();
+        var properties = part.Properties ??= new DocumentFormat.OpenXml.CustomProperties.Properties();
 
         // A template that was itself generated already carries stamps. Clearing every name with
         // the prefix keeps the names unique. Because the filed-copy names share this prefix, a
@@ -619,7 +617,7 @@ public static partial class DocumentGenerator
         {
             var part = document.CustomFilePropertiesPart ?? document.AddCustomFilePropertiesPart();
 
-            var properties = part.Properties ??= new Properties();
+            var properties = part.Properties ??= new DocumentFormat.OpenXml.CustomProperties.Properties();
 
             // Only the two filed names are replaced. Every other stamp stays as it was.
             foreach (

@@ -51,11 +51,12 @@ public static partial class ListAnswers
 
     /// <summary>A list answer holding these items, in order.</summary>
     public static string ToAnswer(IEnumerable<ListAnswerItem> items) =>
-        JsonSerializer.Serialize(items.Select(item => new Dictionary<string, object>
+        JsonSerializer.Serialize(items.Select(item => new Dictionary<string, object?>
         {
             ["key"] = item.Key,
             ["values"] = item.Values,
-        }));
+            ["from"] = item.From,
+        }.Where(entry => entry.Value is not null).ToDictionary()));
 
     /// <summary>The codes a clauses answer chooses, in the order chosen; none when it chooses none or is not a clauses answer.</summary>
     public static IReadOnlyList<string> Chosen(string? answer)

@@ -460,7 +460,7 @@ public sealed class TemplateGate
             // differ by when they were made.
             return new Making(
                 DocumentGenerator.Generate(
-                    template, answers, generatedBy: "gate", _made,
+                    template, answers, docId: "gate", _made,
                     matterId: matterId, libraryId: _library.Identity?.LibraryId.ToString(),
                     new LogicSources(_library, null, null, null, null),
                     null, null, "all", null),

@@ -92,7 +92,7 @@ public sealed class TemplateLayout
                 // region first: region A holding B holding this control gives [A, B]. Controls
                 // that are not regions drop out at OfType.
                 var nesting = around
-                    .Select(around => RegionTag.Parse(DocumentAssembly.TagOf(around))?.Under)
+                    .Select(around => RegionTag.Parse(DocumentAssembly.TagOf(around))?.Path)
                     .OfType<string>()
                     .Reverse();
                 // Kept as a list so regions beside it in the row can be added below.
@@ -110,7 +110,7 @@ public sealed class TemplateLayout
                             && !other.Descendants().Contains(sdt)
                             && other.Ancestors<TableRow>().FirstOrDefault() == row))
                     {
-                        var beside = RegionTag.Parse(DocumentAssembly.TagOf(other))?.Under;
+                        var beside = RegionTag.Parse(DocumentAssembly.TagOf(other))?.Path;
                         if (beside is not null && !containing.Contains(beside))
                         {
                             // Regions beside it go ahead of the nesting, as outermost. Several

@@ -160,7 +160,7 @@ namespace Lornetec.HttpListener.Create.Sources
             {
                 // The contacts on the matters.
                 onMatter.AddRange(RecordSearch.Contacts(matters).Matches(search)
-                    .Select(match => (FromContact(match.Item), match.Weight))
+                    .Select(match => (FromContact(match.Record), match.Score))
                     .Where(match => Wanted(match.Item1, kind)));
                 // The firm's own address book.
                 onMatter.AddRange(search.Matches(
