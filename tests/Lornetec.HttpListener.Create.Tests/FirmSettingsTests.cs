@@ -27,12 +27,14 @@ public class FirmSettingsTests
             Connections = [London],
             Settings = new Dictionary<string, string> { ["matterList.site"] = "https://firm.sharepoint.com/sites/m", ["matterList.list"] = "Matters" },
         };
-        var sources = MatterSourceList.Of(new Said { Document = older });
+        var sources = MatterSourceList.Of(new Said(("matterList.site", "https://firm.sharepoint.com/sites/m", SettingSource.Firm),
+            ("matterList.list", "Matters", SettingSource.Firm)) { Document = older });
 
         Assert.Equal(new[] { "sharepoint-list", "imanage-london" }, sources.Select(source => source.Id));
         Assert.Equal("Matters", sources[0].List);
         Assert.Equal("Organisation", sources[0].Map["connection"]);
         Assert.Equal("london", sources[1].Connection);
+        Assert.Equal(sources.Select(MatterSourceHost.Fingerprint), MatterSourceList.Explicit(older).MatterSources.Select(MatterSourceHost.Fingerprint));
         Assert.Empty(MatterSourceList.Problems(sources, older.Connections, []));
         // The migrated iManage source keeps its files under its connection's name.
         Assert.Equal("imanage-matters-london", MatterSourceFiles.For(sources[1], "root", "state").ConnectorId);

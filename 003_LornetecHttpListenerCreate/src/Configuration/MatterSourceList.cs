@@ -13,11 +13,14 @@ public static class MatterSourceList
 {
     private const string SharePointListId = MatterSourceSystems.SharePointList;
 
-    /// <summary>The firm's matter sources as this installation's settings give them.</summary>
+    /// <summary>
+    /// The firm's matter sources as this installation's settings give them: those the firm lists,
+    /// else the ones the matter list settings (wherever they are set) and the firm's connections imply.
+    /// </summary>
     public static IReadOnlyList<FirmMatterSource> Of(ICreateSettings settings) =>
-        settings.Firm is { } firm
-            ? Explicit(firm).MatterSources
-            : Migrated(settings.Get("matterList.site"), settings.Get("matterList.list"), []);
+        settings.Firm is { MatterSources.Count: > 0 } firm
+            ? firm.MatterSources
+            : Migrated(settings.Get("matterList.site"), settings.Get("matterList.list"), settings.Firm?.Connections ?? []);
 
     /// <summary>
     /// The document with its matter sources written out: one that lists none gets the sources its
