@@ -296,6 +296,9 @@ namespace Lornetec.HttpListener.Create.Services
         /// <summary>The tag a content control carries.</summary>
         private static string TagOf(SdtElement sdt) => sdt.SdtProperties?.GetFirstChild<Tag>()?.Val?.Value;
 
+        /// <summary>Whether a content control is one of the drafter's slots.</summary>
+        private static bool IsSlotControl(SdtElement sdt) => SlotTag.Parse(TagOf(sdt)) is not null;
+
         /// <summary>
         /// Whether a paragraph is a heading — by its outline level, or by a paragraph style whose
         /// id or name says heading or title.
