@@ -17,6 +17,9 @@ public class SettingsTests
         Assert.Equal("printed", CreateDocumentsPolicy.Wire(CreateDocumentsPolicy.Answers.Value));
         Assert.Equal("", CreateFilingPolicy.Target.Value);
         Assert.False(CreateLicensingPolicy.ProductKey.IsReadOnly);
+        ICreatePolicy policy = new RegistryCreatePolicy();
+        Assert.Null(policy.Pinned(CreateSettingKeys.ErrorReports));
+        Assert.Null(policy.Pinned(CreateSettingKeys.DocumentAnswers));
     }
 
     /// <summary>User-tier settings read empty until written, then keep what was written for the running process.</summary>
