@@ -379,7 +379,7 @@ public static class CreateSettingKeys
     /// Whether the firm's seats setting says one-seat working. Only the
     /// firm's value counts, not the person's.
     /// </summary>
-    public static bool IsOneSeat(ICreateSettings settings) =>
+    public static bool IsOneSeat(this ICreateSettings settings) =>
         settings.SourceOf(Seats) == SettingSource.Firm && IsOneSeat(settings.Get(Seats));
 
     /// <summary>
@@ -389,7 +389,7 @@ public static class CreateSettingKeys
     public static string OnOff(bool on) => on ? "on" : "off";
 
     /// <summary>Whether a setting is on: anything but "off" counts as on.</summary>
-    public static bool IsOn(ICreateSettings settings, string key) => settings.Get(key) != "off";
+    public static bool IsOn(this ICreateSettings settings, string key) => settings.Get(key) != "off";
 
     /// <summary>The policy behind each of the named text settings.</summary>
     internal static readonly IReadOnlyDictionary<string, StringSetting> ByName =
