@@ -8,7 +8,6 @@ namespace Lornetec.HttpListener.Create.Transport
     using System.Linq;
     using System.Threading;
     using System.Threading.Tasks;
-    using Lornetec.HttpListener.Common.Transport;
     using Lornetec.HttpListener.Create.Configuration;
     using Lornetec.HttpListener.Create.Extensibility;
     using Lornetec.HttpListener.Create.Licensing;

@@ -29,7 +29,7 @@ namespace Lornetec.HttpListener.Create.Transport
 {
     public sealed partial class CreateLibraryBindings : IDisposable
     {
-        private static readonly ILog Log = Logging.For<CreateLibraryBindings>();
+        private static readonly ILog Log = LogManager.GetLogger(typeof(CreateLibraryBindings));
 
         private readonly TemplateCatalogue _catalogue;
 
@@ -58,10 +58,8 @@ namespace Lornetec.HttpListener.Create.Transport
         private const string EmailSubject = "Templates for Lornetec to migrate";
 
         private static readonly string[] OwnImporters =
-            ExtensionTypes.OfRole<IConfigurationImporter>()
-                .Select(type => CollectionDescriptions.Describe(type))
-                .Where(info => info.KnowsOwnExport)
-                .SelectMany(info => info.OwnExportFileNames)
+            CreateExtensions.BuiltIn().Importers.Importers
+                .Select(importer => importer.Id)
                 .ToArray();
 
         /// <summary>
