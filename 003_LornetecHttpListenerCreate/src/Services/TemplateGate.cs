@@ -68,9 +68,9 @@ public sealed class TemplateGate
         // out. The list fixes what each slot holds; which thread fills it is all
         // that is left to the scheduler.
         var work = new List<Func<TemplateGateRow>>();
-        work.AddRange(fixtures.Select(fixture => () => Fixture(version, fixture, accepted)));
-        work.AddRange(edges.Cases.Select(edge => () => Edge(version, edge, accepted)));
-        work.AddRange(replay.Documents.Select(
+        work.AddRange(fixtures.Select<TemplateGateFixture, Func<TemplateGateRow>>(fixture => () => Fixture(version, fixture, accepted)));
+        work.AddRange(edges.Cases.Select<TemplateEdgeCase, Func<TemplateGateRow>>(edge => () => Edge(version, edge, accepted)));
+        work.AddRange(replay.Documents.Select<TemplateGateReplayDocument, Func<TemplateGateRow>>(
             document => () => Replay(withVersion, version, document, accepted)));
         // Only versions older than the added one that the library still finds are replayed, one
         // row per entry of replayFixtures. Three earlier versions and two fixtures make six rows.

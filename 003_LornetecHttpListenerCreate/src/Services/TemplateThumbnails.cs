@@ -37,7 +37,7 @@ public static class TemplateThumbnails
         TemplateGateFixture? first, Func<Template, string?, IReadOnlyDictionary<string, string>> prefill)
     {
         // The template as filed for no matter, which is what the prefill is given.
-        var asFiled = ClauseForm.Effective(version, library, matter: null);
+        var asFiled = ClauseForm.Effective(version, library, null);
 
         // A field with no default shows its label in brackets, so a field labelled Name reads
         // "[Name]" and still takes up space in the picture.
@@ -52,7 +52,7 @@ public static class TemplateThumbnails
         }
 
         // the fixture's own answers win over the prefill
-        foreach (var (id, value) in first?.Answers ?? [])
+        foreach (var (id, value) in first?.Answers ?? new Dictionary<string, string>())
         {
             answers[id] = value;
         }
