@@ -62,7 +62,7 @@ public sealed class OwnerToolsController(
     public IActionResult Prepare(string id, PrepareRequest request)
         => Answer(() =>
         {
-            var result = _tools.Prepare(id, request.WordFileBase64, importer: request.Importer,
+            var result = _tools.Prepare(id, request.WordFileBase64, importerId: request.Importer,
                 newQuestions: request.NewQuestions);
             // Tracked only after Prepare returns, so a refused prepare is never counted. Only
             // counts and the importer are sent, not the document.

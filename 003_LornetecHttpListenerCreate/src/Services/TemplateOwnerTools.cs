@@ -195,7 +195,7 @@ public sealed partial class TemplateOwnerTools
                 row.Id,
                 Convert.ToBase64String(shaped.Docx),
                 fileName: $"{row.Id}.docx",
-                importer: "contentControls",
+                importerId: "contentControls",
                 kind: "clause");
 
             // The draft the clause was stood up as: the owner's decisions win where they
@@ -564,7 +564,7 @@ public sealed partial class TemplateOwnerTools
         string id,
         string wordFileBase64,
         string? fileName = null,
-        string? importer = null,
+        string? importerId = null,
         string? kind = null,
         IReadOnlyList<NewQuestion>? newQuestions = null)
     {
@@ -582,6 +582,6 @@ public sealed partial class TemplateOwnerTools
             throw new OwnerToolsRefusedException(OwnerToolsRefusedException.Kinds.Invalid, "invalidDocument", "That is not a Word file.");
         }
 
-        return Prepare(id, docx, fileName, importer, kind, null, false, newQuestions);
+        return Prepare(id, docx, fileName, importerId, kind, null, false, newQuestions);
     }
 }
