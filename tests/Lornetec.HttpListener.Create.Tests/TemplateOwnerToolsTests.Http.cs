@@ -52,7 +52,7 @@ public sealed class OwnerToolsHttpTests : IAsyncLifetime
     }
 
     /// <summary>A Word file saying "Dear " and then a content control tagged clientName, labelled Client name.</summary>
-    private static byte[] Letter()
+    internal static byte[] Letter(int paragraphs = 0)
     {
         using var stream = new MemoryStream();
         using (var document = WordprocessingDocument.Create(stream, DocumentFormat.OpenXml.WordprocessingDocumentType.Document))
@@ -63,6 +63,9 @@ public sealed class OwnerToolsHttpTests : IAsyncLifetime
                     new SdtProperties(new SdtAlias { Val = "Client name" }, new Tag { Val = "clientName" }, new SdtId { Val = 1 }),
                     new SdtContentRun(new Run(new Text("Client"))))),
                 new SectionProperties()));
+            var body = document.MainDocumentPart.Document.Body!;
+            for (var at = 1; at < paragraphs; at++)
+                body.InsertBefore(new Paragraph(new Run(new Text("Paragraph " + at))), body.LastChild);
         }
 
         return stream.ToArray();
@@ -73,24 +76,6 @@ public sealed class OwnerToolsHttpTests : IAsyncLifetime
             new Template { Id = id, Name = name, Version = 1, Kind = "letter" }, Letter(), CancellationToken.None);
 
     private static T Body<T>(IActionResult result) => Assert.IsType<T>(Assert.IsType<OkObjectResult>(result).Value);
-
-    private sealed class App : IAppActions
-    {
-        public List<string> Opened { get; } = [];
-        public string? SignedInAs => null;
-        public string Channel => "stable";
-        public string LogFolder => Path.GetTempPath();
-        public bool SigningIn => false;
-        public bool StartWithWindows { get; set; }
-        public Task<string?> WhoIsSignedInAsync(CancellationToken cancellationToken) => Task.FromResult<string?>(null);
-        public Task<SyncReport> SignInAsync(CancellationToken cancellationToken) => throw new NotSupportedException();
-        public Task<SyncReport> SyncAsync(CancellationToken cancellationToken) => throw new NotSupportedException();
-        public void OpenFolder(string which) { }
-        public void OpenTemplateLibrary() { }
-        public Task<string> ExportLogsAsync(CancellationToken cancellationToken) => throw new NotSupportedException();
-        public void RestartToUpdate() { }
-        public void OpenInWord(string path) => Opened.Add(path);
-    }
 
     /// <summary>Job 16: GET admin/library lists the published template, a draft beside it, and that this library can be published to.</summary>
     [Fact]
@@ -153,7 +138,7 @@ public sealed class OwnerToolsHttpTests : IAsyncLifetime
     public async Task OpeningATemplateInWordHandsTheAppACopyOfIt()
     {
         await Publish("letter", "Letter");
-        var app = new App();
+        var app = new SignedInApp("ann@firm.example");
 
         Assert.IsType<NoContentResult>(Controller(app).Open("letter"));
 

@@ -84,4 +84,86 @@ public sealed class TemplateOwnerToolsTests : IDisposable
 
         Assert.Equal(("fourEyesOff", "noLibrary"), (approve.Code, identity.Code));
     }
+
+    /// <summary>Settings with four-eyes publishing pinned on by policy.</summary>
+    private sealed class FourEyesOn : ICreateSettings
+    {
+        public string Get(string key) => key == "fourEyes" ? "on" : null!;
+        public bool IsPinned(string key) => key == "fourEyes";
+    }
+
+    /// <summary>Owner tools over a folder library that a folder publisher writes to, as the listener's sources give them.</summary>
+    private TemplateOwnerTools Owner(IAppActions app)
+    {
+        var library = Path.Combine(_root, "library");
+        var systems = (CreateSources.FromFolder(_root) with { Publisher = new FolderLibraryPublisher(library) }).Systems;
+        return new TemplateOwnerTools(TemplateCatalogue.Of(new TemplateLibraryFolder(library, Path.Combine(_root, "checked"), null)),
+            systems, TimeProvider.System, CreateExtensions.BuiltIn().Importers, new FourEyesOn(), app);
+    }
+
+    [Fact]
+    public async Task ApprovingAnotherOwnersRetirementRetiresItOnceAndNeverTheSubmittersOwn()
+    {
+        var library = new FolderLibraryPublisher(Path.Combine(_root, "library"));
+        await TemplatePublishing.PublishAsync(library, new Template { Id = "letter", Name = "Letter", Version = 1, Kind = "letter" },
+            OwnerToolsHttpTests.Letter(), CancellationToken.None);
+        var ann = Owner(new SignedInApp("ann@firm.example", "Create.Approver"));
+        var ben = Owner(new SignedInApp("ben@firm.example", "Create.Approver"));
+
+        var submitted = await ann.SubmitRetireAsync("letter", CancellationToken.None);
+        var own = await Assert.ThrowsAsync<OwnerToolsRefusedException>(() => ann.ApproveAsync("letter", submitted.Id, CancellationToken.None));
+        var approved = await ben.ApproveAsync("letter", submitted.Id, CancellationToken.None);
+        var again = await Assert.ThrowsAsync<OwnerToolsRefusedException>(() => ben.ApproveAsync("letter", submitted.Id, CancellationToken.None));
+
+        Assert.Equal(("ownSubmission", "retire", "alreadyDecided"), (own.Code, approved.Action, again.Code));
+        var listing = await ben.LibraryAsync(CancellationToken.None);
+        Assert.Equal("approved", Assert.Single(listing.Submissions!).State);
+        Assert.False(Assert.Single(listing.Templates).Offered);
+    }
+
+    [Fact]
+    public void APartMarkedOnTheDraftPageWrapsTheParagraphsAndUnmarkingKeepsTheirWords()
+    {
+        var tools = Owner(new SignedInApp("ann@firm.example"));
+        tools.Prepare("letter", Convert.ToBase64String(OwnerToolsHttpTests.Letter(3)), importerId: "contentControls");
+        string Source() => DraftLayout.SourceOf(File.ReadAllBytes(Path.Combine(_root, "drafts", "letter", "template.docx")));
+
+        var marked = tools.MarkPart("letter", Source(), 2, 1, " Schedule ", null, null);
+        var region = Assert.Single(marked.Regions);
+        var across = Assert.Throws<OwnerToolsRefusedException>(() => tools.MarkPart("letter", Source(), 0, 2, "Both", null, null));
+        var unmarked = tools.UnmarkPart("letter", Source(), region.Key);
+        var gone = Assert.Throws<OwnerToolsRefusedException>(() => tools.UnmarkPart("letter", Source(), region.Key));
+
+        Assert.Equal(("partAcrossContainers", "regionNotFound"), (across.Code, gone.Code));
+        Assert.Empty(unmarked.Regions);
+        Assert.Equal("Dear ClientParagraph 1Paragraph 2", tools.WordTemplate("letter") is var file
+            ? WordText(Convert.FromBase64String(file.DocxBase64)) : null);
+    }
+
+    private static string WordText(byte[] docx)
+    {
+        using var document = DocumentFormat.OpenXml.Packaging.WordprocessingDocument.Open(new MemoryStream(docx), false);
+        return document.MainDocumentPart!.Document!.Body!.InnerText;
+    }
+}
+
+/// <summary>The desktop app as the owner tools see it: who is signed in, with which roles, and what it was asked to open in Word.</summary>
+internal sealed class SignedInApp(string? name, params string[] roles) : IAppActions
+{
+    public List<string> Opened { get; } = [];
+    public string? SignedInAs => name;
+    public string? SignedInId => name;
+    public IReadOnlyList<string>? Roles => name is null ? null : roles;
+    public string Channel => "stable";
+    public string LogFolder => Path.GetTempPath();
+    public bool SigningIn => false;
+    public bool StartWithWindows { get; set; }
+    public Task<string?> WhoIsSignedInAsync(CancellationToken cancellationToken) => Task.FromResult(name);
+    public Task<SyncReport> SignInAsync(CancellationToken cancellationToken) => throw new NotSupportedException();
+    public Task<SyncReport> SyncAsync(CancellationToken cancellationToken) => throw new NotSupportedException();
+    public void OpenFolder(string which) { }
+    public void OpenTemplateLibrary() { }
+    public Task<string> ExportLogsAsync(CancellationToken cancellationToken) => throw new NotSupportedException();
+    public void RestartToUpdate() { }
+    public void OpenInWord(string path) => Opened.Add(path);
 }
