@@ -218,7 +218,7 @@ public sealed class TransportLibraryBindingsTests : IAsyncLifetime
         var notHis = await Assert.ThrowsAsync<OwnerToolsRefusedException>(() => ben.WithdrawAsync("letter", submitted.Id, CancellationToken.None));
         await ann.WithdrawAsync("letter", submitted.Id, CancellationToken.None);
 
-        Assert.NotNull(notHis.Code);
+        Assert.Equal("notYours", notHis.Code);
         Assert.Equal("withdrawn", (await ann.LibraryAsync(CancellationToken.None)).Submissions!.Single().State);
     }
 
@@ -241,16 +241,33 @@ public sealed class TransportLibraryBindingsTests : IAsyncLifetime
         Assert.Empty(left);
     }
 
-    /// <summary>L11: library.clauseBank.read splits a Word file into clauses.</summary>
+    /// <summary>L11: library.clauseBank.read splits a Word file into clauses at its level-1 headings.</summary>
     [Fact]
-    public void AClauseBankIsReadFromAWordFile()
+    public void AClauseBankIsReadFromAWordFileAtItsHeadings()
     {
         var tools = Tools();
 
-        var proposal = tools.ReadClauseBank(CreateExtensions.BuiltIn().ClauseBanks, Base64Letter(3), "bank.docx", new ClauseBankSplit());
+        var proposal = tools.ReadClauseBank(CreateExtensions.BuiltIn().ClauseBanks, Convert.ToBase64String(Bank()), "bank.docx",
+            new ClauseBankSplit { By = "headings" });
 
-        Assert.NotNull(proposal.Reader);
-        Assert.NotNull(proposal.Clauses);
+        Assert.Equal("headings", proposal.Reader);
+        Assert.Equal(2, proposal.Clauses.Count);
+    }
+
+    /// <summary>A clause bank: two level-1 headings, each over one paragraph of wording.</summary>
+    private static byte[] Bank()
+    {
+        using var stream = new MemoryStream();
+        using (var document = DocumentFormat.OpenXml.Packaging.WordprocessingDocument.Create(stream, DocumentFormat.OpenXml.WordprocessingDocumentType.Document))
+        {
+            static DocumentFormat.OpenXml.Wordprocessing.Paragraph Line(string text, bool heading) => new(
+                new DocumentFormat.OpenXml.Wordprocessing.ParagraphProperties(heading ? new DocumentFormat.OpenXml.Wordprocessing.OutlineLevel { Val = 0 } : null!),
+                new DocumentFormat.OpenXml.Wordprocessing.Run(new DocumentFormat.OpenXml.Wordprocessing.Text(text)));
+            document.AddMainDocumentPart().Document = new DocumentFormat.OpenXml.Wordprocessing.Document(new DocumentFormat.OpenXml.Wordprocessing.Body(
+                Line("Confidentiality", true), Line("Each party keeps the other's information confidential.", false),
+                Line("Term", true), Line("This agreement lasts two years.", false)));
+        }
+        return stream.ToArray();
     }
 
     /// <summary>L12: library.proposals and proposals.decline.</summary>
@@ -265,13 +282,16 @@ public sealed class TransportLibraryBindingsTests : IAsyncLifetime
         await Assert.ThrowsAsync<OwnerToolsRefusedException>(() => tools.DeclineProposalAsync("nothing", CancellationToken.None));
     }
 
-    /// <summary>L13: library.drafts and drafts.open.</summary>
+    /// <summary>L13: library.drafts and drafts.open: none uploaded, and an unknown one is refused.</summary>
     [Fact]
     public async Task AnUnknownUploadedDraftIsRefused()
     {
         var tools = Tools(new SignedInApp("ann@firm.example", "Create.TemplateOwner"));
 
-        Assert.NotNull(await tools.LibraryDraftsAsync(CancellationToken.None));
+        var drafts = await tools.LibraryDraftsAsync(CancellationToken.None);
+
+        Assert.Empty(drafts.Drafts);
+        Assert.Null(drafts.Problem);
         await Assert.ThrowsAsync<OwnerToolsRefusedException>(() => tools.OpenLibraryDraftAsync("nothing", CancellationToken.None));
     }
 
@@ -289,7 +309,7 @@ public sealed class TransportLibraryBindingsTests : IAsyncLifetime
         var entry = Assert.Single(workspace.Entries);
         var assessed = tools.AssessMigration(workspace, entry.Id);
 
-        Assert.NotNull(assessed.Status);
+        Assert.Equal(("ready", "contentControls", "letter"), (assessed.Status, assessed.Importer, assessed.ProposedId));
     }
 
     /// <summary>L15: library.seeds and updateFromSeed with no seed pack loaded.</summary>
