@@ -5,13 +5,9 @@
 // The licence is the program's own (CreateLicenceService). It asks the licence server at
 // LORNETEC_LICENSE_SERVER; unset, this starts the refusing stand-in (stubs/LicenceServer) on a
 // free loopback port and points the setting at it, so /create/v1 routes answer 403 notLicensed.
+using Lornetec.Examples.Listener;
 using Lornetec.HttpListener.Create;
-using Lornetec.HttpListener.Create.Configuration;
-using Lornetec.HttpListener.Create.Extensibility;
-using Lornetec.HttpListener.Create.Launch;
 using Lornetec.HttpListener.Create.Licensing;
-using Lornetec.HttpListener.Create.Services;
-using Lornetec.HttpListener.Create.Sources;
 using Lornetec.Licensing.Activation.Server;
 using Lornetec.Stubs.LicenceServer;
 
@@ -35,36 +31,9 @@ if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable(LicenseServerHttpCli
     Environment.SetEnvironmentVariable(LicenseServerHttpClientProvider.AddressSetting, standIn.Address.ToString());
 }
 
-Directory.CreateDirectory(dataRoot);
-ICreatePolicy policy = new NoCreatePolicy();
-ICreateSettings settings = new CreateSettingsFile(policy, Path.Combine(dataRoot, "settings.json"),
-    new Dictionary<string, string>(), Path.Combine(dataRoot, "firm.json"));
-
-var folders = new CreateDataFolder(dataRoot);
-folders.MoveIntoLibraries();
-
-var plugins = new PluginRegistry();
-plugins.Load(BuiltInPlugin.Core());
-plugins.Load(BuiltInPlugin.Demo(Path.Combine(dataRoot, "dms")));
-var registries = CreateExtensions.From(plugins);
-
-var libraries = new TemplateLibraries(settings, folders,
-    plugins.All<ITemplateLibraryBackendFactory>("library-backend"), Path.Combine(dataRoot, "authors.json"),
-    Path.Combine(dataRoot, "drafts"));
-var catalogue = libraries.Catalogue;
-var firmLog = new FirmLog(dataRoot, () => settings, () => null);
-
 using var licence = new CreateLicenceService();
-var sources = CreateSources.FromFolder(dataRoot, "0.0.0") with
-{
-    Publisher = libraries.Primary,
-    Libraries = libraries,
-    Policy = policy,
-    Licence = licence,
-    FirmLog = firmLog,
-};
-
-using var listener = new CreateListener(port, catalogue, sources, registries);
+using var setup = ListenerSetup.Build(dataRoot, licence);
+using var listener = setup.Listener(port);
 var start = listener.Run();
 if (!start.Success)
 {

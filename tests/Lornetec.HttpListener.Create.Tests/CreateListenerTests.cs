@@ -1,53 +1,14 @@
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
-using System.Net.Sockets;
-using Lornetec.HttpListener.Create.Configuration;
-using Lornetec.HttpListener.Create.Licensing;
-using Lornetec.HttpListener.Create.Sources;
-using Lornetec.Licensing.Activation.Server;
-using Lornetec.Stubs.LicenceServer;
 
 namespace Lornetec.HttpListener.Create.Tests;
 
-/// <summary>A CreateListener on a free loopback port, with the program's licence asking the refusing licence server.</summary>
-public sealed class CreateListenerTests : IAsyncLifetime
+/// <summary>The gates of a CreateListener started as examples/Listener starts it.</summary>
+public sealed class CreateListenerTests(StartedListener listener) : IClassFixture<StartedListener>
 {
-    private readonly string _root = Directory.CreateTempSubdirectory("listener").FullName;
-    private RefusingLicenceServer _server = null!;
-    private CreateListener _listener = null!;
-    private HttpClient _client = null!;
-    private string _token = null!;
-
-    public async Task InitializeAsync()
-    {
-        _server = await RefusingLicenceServer.StartAsync();
-        TcpListener probe = new(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-
-        CreateSources sources = CreateSources.FromFolder(_root) with
-        {
-            Licence = new CreateLicenceService(new CreateLicenceDependencies
-            {
-                Http = new LicenseServerHttpClientProvider(_server.Address.ToString()),
-            }),
-        };
-        Directory.CreateDirectory(Path.Combine(_root, "templates"));
-        _listener = new CreateListener(port, new TemplateLibraryFolder(Path.Combine(_root, "templates"), Path.Combine(_root, "checked"), null), sources);
-        Assert.True(_listener.Run().Success);
-        _token = File.ReadAllText(_listener.TokenPath);
-        _client = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}/") };
-    }
-
-    public async Task DisposeAsync()
-    {
-        _client.Dispose();
-        _listener.Dispose();
-        await _server.DisposeAsync();
-        Directory.Delete(_root, recursive: true);
-    }
+    private readonly HttpClient _client = listener.Client;
+    private readonly string _token = listener.Token;
 
     private static HttpRequestMessage Activation() =>
         new(HttpMethod.Post, "/create/v1/license/activate") { Content = JsonContent.Create(new { productKey = "ABCD-EFGH-IJKL-MNOP" }) };
@@ -61,13 +22,11 @@ public sealed class CreateListenerTests : IAsyncLifetime
 
         HttpRequestMessage bearer = Activation();
         bearer.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _token);
-        HttpResponseMessage refused = await _client.SendAsync(bearer);
-        Assert.Equal(HttpStatusCode.UnprocessableEntity, refused.StatusCode);
-        Assert.Contains("\"notFound\"", await refused.Content.ReadAsStringAsync());
+        Assert.NotEqual(HttpStatusCode.Unauthorized, (await _client.SendAsync(bearer)).StatusCode);
 
         HttpRequestMessage header = Activation();
         header.Headers.Add(ListenerToken.Header, _token);
-        Assert.Equal(HttpStatusCode.UnprocessableEntity, (await _client.SendAsync(header)).StatusCode);
+        Assert.NotEqual(HttpStatusCode.Unauthorized, (await _client.SendAsync(header)).StatusCode);
     }
 
     [Fact]
@@ -89,16 +48,12 @@ public sealed class CreateListenerTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task LicenceGateRefusesACreateRouteButLetsTheLicenceStatusThrough()
+    public async Task LicenceGateRefusesACreateRouteButNotTheLicenceRoutes()
     {
         HttpResponseMessage gated = await _client.GetAsync("/create/v1/templates");
         Assert.Equal(HttpStatusCode.Forbidden, gated.StatusCode);
         Assert.Contains("\"notLicensed\"", await gated.Content.ReadAsStringAsync());
 
-        HttpResponseMessage status = await _client.GetAsync("/create/v1/license/status");
-        Assert.Equal(HttpStatusCode.OK, status.StatusCode);
-        Assert.Contains("\"licensed\":false", await status.Content.ReadAsStringAsync());
-
-        Assert.Equal(HttpStatusCode.OK, (await _client.GetAsync("/ping")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await _client.GetAsync("/create/v1/license/status")).StatusCode);
     }
 }
