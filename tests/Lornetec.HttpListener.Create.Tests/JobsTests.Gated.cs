@@ -70,10 +70,9 @@ public sealed partial class GatedJobsTests : IDisposable
         public void OpenSettings(string? page = null) => Asked.Add("settings " + page);
     }
 
-    [Fact]
-    public async Task OpenApiDescribesTheRoutesWithTheErrorCodesAndNullsAsWritten()
+    /// <summary>The listener's own MVC and reference registrations over this setup's host, without the gates in front of them.</summary>
+    private async Task<WebApplication> ControllersAsync()
     {
-        // The listener's own registrations for its reference, without the gates in front of it.
         WebApplicationBuilder builder = WebApplication.CreateBuilder();
         builder.Logging.ClearProviders();
         builder.WebHost.UseUrls("http://127.0.0.1:0");
@@ -81,11 +80,18 @@ public sealed partial class GatedJobsTests : IDisposable
             .AddJsonOptions(options => CreateJson.Configure(options.JsonSerializerOptions));
         builder.Services.AddListenerOpenApi("Lornetec Create listener", CreateJson.Configure);
         builder.Services.Configure<OpenApiOptions>(CreateListener.OpenApiDocument, CreateErrorCodeSchema.AddTo);
-        await using WebApplication app = builder.Build();
+        builder.Services.AddSingleton(Sources.Host);
+        WebApplication app = builder.Build();
         app.MapControllers();
         app.MapListenerOpenApi("/create/v1");
         await app.StartAsync();
+        return app;
+    }
 
+    [Fact]
+    public async Task OpenApiDescribesTheRoutesWithTheErrorCodesAndNullsAsWritten()
+    {
+        await using WebApplication app = await ControllersAsync();
         using HttpClient client = new() { BaseAddress = new Uri(app.Urls.First()) };
         using JsonDocument document = JsonDocument.Parse(await client.GetStringAsync("/create/v1/openapi.json"));
         JsonElement paths = document.RootElement.GetProperty("paths");

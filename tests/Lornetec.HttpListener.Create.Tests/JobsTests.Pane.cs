@@ -1,7 +1,10 @@
+using System.Net;
+using System.Net.Http.Json;
 using System.Text.Json;
 using Lornetec.HttpListener.Create.Controllers;
 using Lornetec.HttpListener.Create.Services;
 using Lornetec.HttpListener.Create.Telemetry;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Mvc;
 
 namespace Lornetec.HttpListener.Create.Tests;
@@ -26,6 +29,30 @@ public sealed partial class GatedJobsTests
         // A missing set is refused, not taken for an empty one.
         Assert.Equal((400, "favouritesInvalid"), Refusal(favourites.Replace(new()).Result));
         Assert.Equal(["future", "nda", "lease"], Ok(favourites.List()).TemplateIds);
+    }
+
+    [Fact]
+    public async Task PaneOnlyJobsRefuseAPageFromAnotherOriginButNotThePaneOrALocalCaller()
+    {
+        await using WebApplication app = await ControllersAsync();
+        using HttpClient client = new() { BaseAddress = new Uri(app.Urls.First()) };
+        async Task<HttpResponseMessage> Post(string? origin, string message)
+        {
+            HttpRequestMessage request = new(HttpMethod.Post, "/create/v1/pane-log")
+            {
+                Content = JsonContent.Create(new { entries = new[] { new { level = "error", message } } }),
+            };
+            if (origin is not null)
+                request.Headers.Add("Origin", origin);
+            return await client.SendAsync(request);
+        }
+
+        HttpResponseMessage refused = await Post("https://elsewhere.example", "from a page");
+        Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
+        Assert.Contains("\"originRefused\"", await refused.Content.ReadAsStringAsync());
+        Assert.Equal(HttpStatusCode.NoContent, (await Post("https://compare.example", "from the pane")).StatusCode);
+        Assert.Equal(HttpStatusCode.NoContent, (await Post(null, "from a local caller")).StatusCode);
+        Assert.Equal(["from the pane", "from a local caller"], Sources.PaneLog.Entries.Select(entry => entry.Message));
     }
 
     private sealed class At(DateTimeOffset now) : TimeProvider
