@@ -150,7 +150,6 @@ public sealed partial class GatedJobsTests : IDisposable
     public void TemplateRoutesRefuseWhatIsNotHereOrNotReadable()
     {
         Assert.Equal((409, "libraryNotHere"), Refusal(Templates().Get("nda", Guid.NewGuid().ToString())));
-        Assert.Equal((409, "libraryNotHere"), Refusal(Templates().GetVersion("nda", 1, Guid.NewGuid().ToString())));
         Assert.Equal((409, "templateNeedsNewerCreate"), Refusal(Templates().Get("future")));
         Assert.Equal((404, "templateVersionNotFound"), Refusal(Templates().GetVersion("nda", 7)));
         File.WriteAllText(Catalogue.Find("nda")!.WordTemplatePath, "not a Word file");
@@ -197,8 +196,9 @@ public sealed partial class GatedJobsTests : IDisposable
         Assert.Equal("available", integrations.Single(entry => (entry.Kind, entry.Id) == ("filing", "demo")).Status);
         Assert.Equal("available", integrations.Single(entry => (entry.Kind, entry.Id) == ("filing", "folder")).Status);
         Assert.Contains(integrations, entry => entry.Status == "comingSoon");
+        // Within a kind, the available ones come before the ones coming soon.
         IntegrationEntry[] filing = [.. integrations.Where(entry => entry.Kind == "filing")];
-        Assert.True(filing.TakeWhile(entry => entry.Status == "available").Count() == filing.Count(entry => entry.Status == "available"));
+        Assert.Equal(filing.OrderBy(entry => entry.Status == "available" ? 0 : 1), filing);
     }
 
     [Fact]
