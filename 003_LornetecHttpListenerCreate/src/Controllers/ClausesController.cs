@@ -44,7 +44,7 @@ public sealed class ClausesController : ControllerBase
         _host      = host;
         // Until an action calls Document, clauses resolve in the primary library and host
         // templates resolve across the whole catalogue.
-        _templates = catalogue.In(catalogue.Primary, writable: true);
+        _templates = catalogue.In(catalogue.Primary, clauses: true);
         _own       = catalogue;
     }
 
@@ -62,8 +62,8 @@ public sealed class ClausesController : ControllerBase
         // ASP.NET Core builds a new controller for each request, so repointing these fields
         // affects only this request. Both must move together so clause and host lookups answer
         // from the same library.
-        _templates = _catalogue.In(member, writable: true);
-        _own       = _catalogue.In(member, writable: false);
+        _templates = _catalogue.In(member, clauses: true);
+        _own       = _catalogue.In(member, clauses: false);
         return null;
     }
 
@@ -131,38 +131,38 @@ public sealed class ClausesController : ControllerBase
             : matches;
 
         List<PaneClause> list = chosen.Select(clause => new PaneClause(
-            Key:            clause.Key,
+            Id:             clause.Key,
             Library:        LibraryOf(clause),
             Name:           clause.Name,
             Description:    clause.Description,
             Version:        clause.Version,
             Category:       clause.Category,
             Fields:         clause.Fields.Select(field => field.Label).ToArray(),
-            Wording:        Wording(clause),
-            PublishedNotes: clause.Published?.Notes,
+            Text:           Wording(clause),
+            VersionNote:    clause.Published?.Notes,
             MustUpdate:     clause.MustUpdate?.Reason,
-            HasTerms:       clause.Terms is { Count: > 0 },
+            Terms:          clause.Terms is { Count: > 0 },
             Tags:           clause.Tags,
             Position:       families[clause.Key] is null ? null : ClausePositions.PositionOfClause(clause),
             NegotiationNotes: clause.NegotiationNotes,
             Positions: families[clause.Key] is { } family ? family.Positions.Select(position => new PaneClausePosition(
-                Key:            position.Key,
+                Id:             position.Key,
                 Name:           position.Name,
                 Description:    position.Description,
                 Version:        position.Version,
                 Category:       position.Category,
                 Fields:         position.Fields.Select(field => field.Label).ToArray(),
-                Wording:        Wording(position),
-                PublishedNotes: position.Published?.Notes,
+                Text:           Wording(position),
+                VersionNote:    position.Published?.Notes,
                 MustUpdate:     position.MustUpdate?.Reason,
-                HasTerms:       position.Terms is { Count: > 0 },
+                Terms:          position.Terms is { Count: > 0 },
                 Tags:           position.Tags,
                 Position:       ClausePositions.PositionOfClause(position),
                 NegotiationNotes: position.NegotiationNotes)).ToArray() : null)).ToList();
 
         List<CategoryCount> categoryCounts = categories.ToList();
         // Also counted over the entries before filtering, like the category counts.
-        List<TagCount> tagCounts = TemplateTags.Counted(entries).Select(entry => new TagCount(entry.Name, entry.Count)).ToList();
+        List<TagCount> tagCounts = TemplateTags.Counted(entries).Select(entry => new TagCount(entry.Tag, entry.Count)).ToList();
 
         return Ok(new PaneClauseList(list, categoryCounts, tagCounts, morePublished));
     }
@@ -269,8 +269,8 @@ public sealed class ClausesController : ControllerBase
             Version:         clause.Version,
             Name:            clause.Name,
             Ooxml:           RegionOoxml.Block(built, placed),
-            FieldIds:        clause.Fields.Where(field => field.Args.GetValueOrDefault("type", string.Empty) != "conditionalParagraph").Select(field => field.Label).ToArray(),
-            DefaultsApplied: defaults));
+            Unanswered:      clause.Fields.Where(field => field.Type != "conditionalParagraph").Select(field => field.Label).ToArray(),
+            Defaulted:       defaults));
     }
 
     /// <summary>
@@ -339,9 +339,9 @@ public sealed class ClausesController : ControllerBase
             return Ok(new ClauseCompared(
                 ClauseId:      clauseId,
                 Name:          one.Name,
-                Version:       one.Version,
-                OtherVersion:  other?.Version,
-                Subject:       request.Text is not null ? "document" : request.Other is not null ? "clause" : "version",
+                From:          one.Version,
+                To:            other?.Version,
+                Against:       request.Text is not null ? "document" : request.Other is not null ? "clause" : "version",
                 OtherClauseId: request.Other is not null ? other?.Id   : null,
                 OtherName:     request.Other is not null ? other?.Name : null,
                 Changes:       result.Changes,
@@ -394,12 +394,12 @@ public sealed class ClausesController : ControllerBase
                 entry.Clause.NegotiationNotes,
                 new ClauseRef(entry.Family!.Preferred.Id, entry.Family.Preferred.Name),
                 entry.Family.Members.Select(member => new PositionMember(
-                    Id:       member.Id,
+                    ClauseId: member.Id,
                     Name:     member.Name,
                     Version:  member.Version,
                     Position: ClausePositions.PositionOfClause(member),
                     NegotiationNotes: member.NegotiationNotes,
-                    Verdict:  playbook?.Invoke(member.Id))).ToList(),
+                    Playbook: playbook?.Invoke(member.Id))).ToList(),
                 playbook?.Invoke(entry.Key)));
 
     /// <summary>
@@ -537,7 +537,7 @@ public sealed class ClausesController : ControllerBase
             report = ParagraphMatch.Run(request.Candidates,
                 _catalogue.Members.Select(member =>
                 {
-                    ITemplateLibrary library = _catalogue.In(member, writable: false);
+                    ITemplateLibrary library = _catalogue.In(member, clauses: false);
                     // The primary library is passed with no key, and every other library with its
                     // own key.
                     return (library, member.Primary ? null : member.Key, ParagraphMatch.IndexOf(library));

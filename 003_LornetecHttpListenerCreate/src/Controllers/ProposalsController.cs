@@ -190,8 +190,8 @@ public sealed class ProposalsController(
 
                              Proposed = new SubmissionStep(host.Clock.GetUtcNow(),
                                                             proposer.Trim(),
-                                                            By:   host.App?.SignedInId,
-                                                            What: null)
+                                                            ById: host.App?.SignedInId,
+                                                            Note: null)
                          },
                      selection.Docx,
                      HttpContext.RequestAborted).ConfigureAwait(false);
@@ -322,7 +322,7 @@ public sealed class ProposalsController(
 
         // Ids that no longer resolve, or resolve to something other than a Template, are dropped.
         // The Word file's presence is checked again each time the sequence is enumerated.
-        return primary.Ids.Select(catalogue.Find).OfType<Template>()
+        return primary.Ids.Select(id => catalogue.Find(id)).OfType<Template>()
                        .Where(clause => clause.IsClause && System.IO.File.Exists(clause.WordTemplatePath))
                        .Select(clause => ClauseSimilarity.Candidate.Of(clause.Id,
                                                                        clause.Name,
