@@ -15,7 +15,7 @@ public sealed class TemplateLibraryFolder : ITemplateLibrary
 {
     private static readonly ILog Log = LogManager.GetLogger(typeof(TemplateLibraryFolder));
 
-    private readonly string _library;
+    private readonly string? _library;
     private readonly Lock _reading = new();
     private volatile Snapshot _read = Snapshot.Empty;
     private volatile bool _busy;
@@ -32,7 +32,7 @@ public sealed class TemplateLibraryFolder : ITemplateLibrary
     {
         Root = root;
         CheckedPath = checkedPath;
-        _library = library ?? string.Empty;
+        _library = library;
         if (read)
         {
             Refresh();
