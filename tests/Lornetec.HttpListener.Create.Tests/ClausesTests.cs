@@ -73,9 +73,9 @@ public sealed class ClausesTests : IDisposable
     }
 
     /// <summary>One template version: its form, and a Word file holding the wording with each {slot} as a tagged content control.</summary>
-    private void Put(string id, int version, string name, string wording, string kind = "clause", string more = "")
+    private void Put(string id, int version, string name, string wording, string kind = "clause", string more = "", string library = "templates")
     {
-        string folder = Path.Combine(_root, "templates", id, "versions", version.ToString());
+        string folder = Path.Combine(_root, library, id, "versions", version.ToString());
         Directory.CreateDirectory(folder);
         File.WriteAllText(Path.Combine(folder, Template.FormFile), $$"""{"id":"{{id}}","version":{{version}},"name":"{{name}}","kind":"{{kind}}"{{more}}}""");
         using WordprocessingDocument document = WordprocessingDocument.Create(Path.Combine(folder, Template.WordTemplateFile), WordprocessingDocumentType.Document);
@@ -189,6 +189,24 @@ public sealed class ClausesTests : IDisposable
         Assert.Equal("libraryNotHere", Code(Clauses().Compare("indemnity", new ClauseCompareRequest { LibraryId = elsewhere }), 409));
         Assert.Equal("libraryNotHere", Code(Clauses().Check(new ClauseCheckRequest { LibraryId = elsewhere }), 409));
         Assert.Equal("libraryNotHere", Code(Clauses().Positions(new ClausePositionsRequest { LibraryId = elsewhere }), 409));
+    }
+
+    [Fact]
+    public void WithSeveralLibrariesAClauseReachesADocumentFromAnotherUnlessItsLibraryHasOneUnderTheSameId()
+    {
+        Put("confidentiality", 1, "Team confidentiality", "The parties keep everything they learn secret forever.", library: "team");
+        Put("warranty", 1, "Warranty", "The goods will be fit for purpose and of merchantable quality on delivery.", library: "team");
+        string team = Path.Combine(_root, "team");
+        TemplateCatalogue catalogue = new([_catalogue.Primary,
+            new TemplateCatalogue.Member(new LibraryEntry("team", team, "Team", null, false, null), new TemplateLibraryFolder(team, Path.Combine(_root, "checked-team"), "team"))]);
+
+        PaneClauseList all = Body<PaneClauseList>(new ClausesController(catalogue, _sources.Host).List(null, null, null, null));
+        Assert.Contains(all.Clauses, clause => clause is { Id: "warranty@team", Library: "Team" });
+        Assert.Contains(all.Clauses, clause => clause is { Id: "confidentiality", Library: "Firm clauses" });
+
+        Assert.Equal("warranty", Body<PlacedClause>(new ClausesController(catalogue, _sources.Host).Placed("warranty", new ClauseAtCursorRequest())).ClauseId);
+        Assert.Equal("warranty", Body<PlacedClause>(new ClausesController(catalogue, _sources.Host).Placed("warranty@team", new ClauseAtCursorRequest())).ClauseId);
+        Assert.Equal("clauseClash", Code(new ClausesController(catalogue, _sources.Host).Placed("confidentiality@team", new ClauseAtCursorRequest()), 409));
     }
 
     // Job 11
