@@ -100,6 +100,24 @@ public sealed class TransportLibraryBindingsTests : IAsyncLifetime
         Assert.Empty(Directory.GetDirectories(Templates));
     }
 
+    /// <summary>The window hears library.changed whenever its catalogue changes, and nothing once it is closed.</summary>
+    [Fact]
+    public void TheWindowIsToldWhenTheLibraryChangesUntilItIsClosed()
+    {
+        var sent = new List<JObject>();
+        var transport = new TransportHost(message => { lock (sent) sent.Add(JObject.Parse(message)); });
+        var catalogue = TemplateCatalogue.Of(Library());
+        CreateSources sources = Sources();
+        var bindings = new CreateLibraryBindings(transport, sources.Systems, sources.Host, catalogue);
+
+        catalogue.Set(catalogue.Members);
+        bindings.Dispose();
+        catalogue.Set(catalogue.Members);
+
+        JObject changed = Assert.Single(sent);
+        Assert.Equal(("event", "library.changed"), (changed.Value<string>("kind"), changed.Value<string>("name")));
+    }
+
     /// <summary>L1: library.setUpIdentity mints the library's identity once.</summary>
     [Fact]
     public async Task TheLibrarysIdentityIsMintedOnceAndThenKept()
@@ -139,19 +157,19 @@ public sealed class TransportLibraryBindingsTests : IAsyncLifetime
         Assert.Equal("Letter", tools.Draft("letter")!.Name);
     }
 
-    /// <summary>L4: library.makeQuestion, notAQuestion and undoPageEdit on the draft's questionnaire.</summary>
+    /// <summary>L4: library.makeQuestion turns words on the draft's page into a question, undoPageEdit takes it back, and
+    /// words the page does not hold are refused.</summary>
     [Fact]
-    public void WordsMadeAQuestionCanBeDroppedAndThePageEditUndone()
+    public void WordsMadeAQuestionAreTakenBackByUndo()
     {
         var tools = Tools();
         tools.Prepare("letter", Base64Letter(2), importerId: "contentControls");
 
         var made = tools.MakeQuestion("letter", "Paragraph 1", "Opening");
-        var field = Assert.Single(made.Form!.Fields, field => field.Label == "Opening");
-        var dropped = tools.NotAQuestion("letter", field.Id);
+        var undone = tools.UndoPageEdit("letter");
 
-        Assert.DoesNotContain(tools.Draft("letter")!.Fields, kept => kept.Id == field.Id);
-        Assert.NotNull(dropped);
+        Assert.Contains(made.Form!.Fields, field => field.Label == "Opening");
+        Assert.DoesNotContain(undone.Form!.Fields, field => field.Label == "Opening");
         Assert.Throws<OwnerToolsRefusedException>(() => tools.MakeQuestion("letter", "Words not in it", "Missing"));
     }
 
