@@ -32,4 +32,22 @@ public class LaunchTests
         Assert.Equal(["wellanor://settings"], LaunchRequest.AsLink(["--template-library", "--settings"]));
         Assert.Equal(["--Settings"], LaunchRequest.AsLink(["--Settings"]));
     }
+
+    [Fact]
+    public void A_pane_start_claims_the_first_run_and_later_opens_settings()
+    {
+        Assert.Equal(LaunchTarget.GetStarted, LaunchRequest.AtStart("wellanor://start", () => true));
+        Assert.Equal(LaunchTarget.Settings, LaunchRequest.AtStart("\"WELLANOR://Start\"", () => false));
+        Assert.Equal(LaunchTarget.TemplateLibrary, LaunchRequest.Parse("Item · WellaNor://Template-Library"));
+    }
+
+    [Fact]
+    public void An_imanage_start_link_is_read_before_the_words_in_its_query()
+    {
+        const string launch = "\"wellanor://new?type=workspace&id=7&name=Acme%20://settings&custom1=%20\" --other";
+        Assert.Equal(LaunchTarget.NewFromImanage, LaunchRequest.Parse(launch));
+        var link = ImanageStartLink.Read(launch)!;
+        Assert.Equal(("7", "Acme ://settings", "7", "Acme ://settings", null), (link.Id, link.Name, link.WorkspaceId, link.WorkspaceName, link.Custom1));
+        Assert.Null(ImanageStartLink.Read("wellanor://settings"));
+    }
 }
