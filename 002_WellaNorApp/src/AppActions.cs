@@ -476,7 +476,7 @@ sealed class AppActions(IReadOnlyList<CreateConnection> connections, string temp
             new SupportZipFile($"logs/{Path.GetFileName(log)}", "the app's log", Path: log)));
         files.Add(new SupportZipFile("logs/cef.log", "the app window's browser log", Path: cefLog));
         files.Add(new SupportZipFile("settings.json", "each setting in use and where it came from",
-            Content: new
+            Json: new
             {
                 installed = CreateUpdater.InstalledVersion(), channel = Channel,
                 ownerToolsAllowed = Program.Policy.OwnerToolsAllowed,
@@ -491,7 +491,7 @@ sealed class AppActions(IReadOnlyList<CreateConnection> connections, string temp
             }));
         files.Add(new SupportZipFile("pane-log.json",
             "the Word pane's recent errors and warnings, oldest first",
-            Content: paneLog));
+            Json: paneLog));
         files.Add(new SupportZipFile("telemetry-sent.json",
             "Recently sent: the usage and error events this computer sent since Create started, newest first, exactly as sent",
             null, sent, false));

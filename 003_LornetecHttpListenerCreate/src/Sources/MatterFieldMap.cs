@@ -58,7 +58,7 @@ public sealed class MatterFieldMap
     }
 
     /// every cell the map reads, its key's included.
-    public IReadOnlyList<(string Query, string Name)> Reads =>
+    public IReadOnlyList<(string Column, string? Field)> Reads =>
         _map.Values.Append(_key)
             .OfType<SourceExpression>()
             .SelectMany(expression => expression.Reads)
