@@ -185,9 +185,9 @@ public class TransportSettingsBindingsTests : IDisposable
 
             Assert.Equal("That matter is no longer in the matter list. Sync, then choose it again.", gone.Value<string>("message"));
             Assert.Equal("Shared folder files only to a matter. Choose one to file the test document to.", none.Value<string>("message"));
-            Assert.StartsWith("Filed a test document to Shared folder", filed.Value<string>("message"));
+            Assert.Equal("Filed a test document to Shared folder, then removed it.", filed.Value<string>("message"));
         }
-        Assert.True(Directory.Exists(Path.Combine(root, "1001 Lease")));
+        Assert.Empty(Directory.GetFiles(Path.Combine(root, "1001 Lease")));
 
         (TransportHost appless, CreateSettingsBindings without) = Window();
         using (without)

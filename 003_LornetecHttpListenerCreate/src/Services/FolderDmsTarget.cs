@@ -49,6 +49,13 @@ public sealed class FolderDmsTarget(string folderRoot, string displayName, strin
 
     public bool? Exists(string locator) => File.Exists(locator);
 
+    /// <summary>Removes the filed file (a test filing's round trip ends here).</summary>
+    public Task DeleteAsync(string locator, CancellationToken cancellationToken)
+    {
+        File.Delete(locator);
+        return Task.CompletedTask;
+    }
+
     /// <summary>A name with the characters no file name may hold replaced by '_'; "document" for a blank one.</summary>
     public static string Safe(string name)
     {
