@@ -20,6 +20,10 @@ public sealed class CreateListenerTests(StartedListener listener) : IClassFixtur
         Assert.Equal(HttpStatusCode.Unauthorized, without.StatusCode);
         Assert.Contains("\"tokenRequired\"", await without.Content.ReadAsStringAsync());
 
+        HttpRequestMessage wrong = Activation();
+        wrong.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _token[1..] + "0");
+        Assert.Equal(HttpStatusCode.Unauthorized, (await _client.SendAsync(wrong)).StatusCode);
+
         HttpRequestMessage bearer = Activation();
         bearer.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _token);
         Assert.NotEqual(HttpStatusCode.Unauthorized, (await _client.SendAsync(bearer)).StatusCode);

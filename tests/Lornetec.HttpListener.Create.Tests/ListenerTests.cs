@@ -8,8 +8,6 @@ namespace Lornetec.HttpListener.Create.Tests;
 
 public class ListenerTests
 {
-    private const string Token = "0123456789abcdef0123456789abcdef0123456789abcdef0123456789abcdef";
-
     // The listener's gates in front of a route that answers 200, on a free loopback port.
     private static async Task<WebApplication> StartAsync(Action<WebApplication> gates)
     {
@@ -21,31 +19,6 @@ public class ListenerTests
         app.MapMethods("/create/v1/favourites", ["GET", "PUT"], () => "ok");
         await app.StartAsync();
         return app;
-    }
-
-    [Fact]
-    public async Task TokenGateRefusesChangesWithoutTheTokenAndPassesThemWithIt()
-    {
-        await using WebApplication app = await StartAsync(a => a.UseListenerToken(Token, "/tmp/listener-token"));
-        using HttpClient client = new() { BaseAddress = new Uri(app.Urls.First()) };
-
-        HttpResponseMessage without = await client.PutAsync("/create/v1/favourites", new StringContent("{}"));
-        Assert.Equal(HttpStatusCode.Unauthorized, without.StatusCode);
-        Assert.Contains("\"code\":\"tokenRequired\"", await without.Content.ReadAsStringAsync());
-
-        HttpRequestMessage wrong = new(HttpMethod.Put, "/create/v1/favourites");
-        wrong.Headers.Authorization = new AuthenticationHeaderValue("Bearer", Token[1..] + "0");
-        Assert.Equal(HttpStatusCode.Unauthorized, (await client.SendAsync(wrong)).StatusCode);
-
-        HttpRequestMessage bearer = new(HttpMethod.Put, "/create/v1/favourites");
-        bearer.Headers.Authorization = new AuthenticationHeaderValue("Bearer", Token);
-        Assert.Equal(HttpStatusCode.OK, (await client.SendAsync(bearer)).StatusCode);
-
-        HttpRequestMessage header = new(HttpMethod.Put, "/create/v1/favourites");
-        header.Headers.Add(ListenerToken.Header, Token);
-        Assert.Equal(HttpStatusCode.OK, (await client.SendAsync(header)).StatusCode);
-
-        Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/create/v1/favourites")).StatusCode);
     }
 
     [Fact]
