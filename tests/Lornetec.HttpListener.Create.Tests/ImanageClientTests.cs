@@ -57,8 +57,6 @@ public sealed class ImanageClientTests : IAsyncLifetime
         Assert.Equal([1, 2, 3], (await _rest.DownloadDocumentAsync(_server, Client, token, first, "java-eng/java", trustLength: true, maximumBytes: 100, default)).Bytes);
         var listed = Assert.IsType<ImanageSuccess<WorkspaceChildInfo[]>>(await _rest.GetFolderDocumentsAsync(token, _server, "ACTIVE", folder.Id, default)).Result;
         Assert.Equal(second, Assert.Single(listed).Id);
-        var profile = await _rest.GetDocumentAsync(_server, Client, token, first[..^2], "java-eng/java", default);
-        Assert.Equal(("letter", "2"), (profile.Name, profile.Version));
 
         // Document classes: a class with subclasses must have one chosen.
         _work.AddClass("ACTIVE", "LTR", "Letter", null, "author");

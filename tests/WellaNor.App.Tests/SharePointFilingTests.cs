@@ -45,7 +45,7 @@ public sealed class SharePointFilingTests
             Assert.Equal((driveId, itemId), ("d1", "d1"));
             Files.Add(path);
             Uploaded.Add(path);
-            return Task.FromResult<SharePointResult>(new SharePointSuccess("i"));
+            return Task.FromResult<SharePointResult>(new SharePointSuccess());
         }
     }
 

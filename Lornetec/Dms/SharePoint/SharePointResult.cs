@@ -6,8 +6,8 @@ public abstract record SharePointResult
     public abstract bool Succeeded { get; }
 }
 
-/// <summary>Done; the item's id.</summary>
-public sealed record SharePointSuccess(string? ItemId) : SharePointResult
+/// <summary>Done.</summary>
+public sealed record SharePointSuccess : SharePointResult
 {
     public override bool Succeeded => true;
 }

@@ -19,9 +19,6 @@ public sealed class SharePointService(IAuthCoordinator auth, FileResolver resolv
     /// <summary>Upload slices: a multiple of 320 KiB, as Graph asks.</summary>
     private const int SliceBytes = 320 * 1024 * 16;
 
-    internal IAuthCoordinator Auth { get; } = auth;
-    internal FileResolver Resolver { get; } = resolver;
-
     public async Task<GraphServiceClient?> GetGraphClient(bool promptedAllowed = false, bool readOnly = false, bool interactiveReauth = false)
     {
         var scopes = readOnly ? SharePointScopes.ReadOnly : SharePointScopes.Default;
@@ -53,7 +50,7 @@ public sealed class SharePointService(IAuthCoordinator auth, FileResolver resolv
             var upload = new LargeFileUploadTask<DriveItem>(session, stream, SliceBytes, client.RequestAdapter);
             var result = await upload.UploadAsync().ConfigureAwait(false);
             return result.UploadSucceeded
-                ? new SharePointSuccess(result.ItemResponse?.Id)
+                ? new SharePointSuccess()
                 : new SharePointFailure("The upload did not finish.");
         }
         catch (ODataError refused)

@@ -121,8 +121,7 @@ public sealed class ImanageRestClient
     {
         using JsonDocument answer = await SendAsync("document.read", HttpMethod.Get, server, DocumentPath(documentId), token, application, null, cancellationToken).ConfigureAwait(false);
         JsonElement d = answer.RootElement.GetProperty("data");
-        return new ImanageSimplifiedDocument(d.GetProperty("id").GetString()!, d.GetProperty("name").GetString()!, Text(d, "type"), Text(d, "path"),
-            d.TryGetProperty("version", out JsonElement v) ? v.GetInt32().ToString(CultureInfo.InvariantCulture) : null, Text(d, "custom1"), Text(d, "custom2"));
+        return new ImanageSimplifiedDocument(d.GetProperty("id").GetString()!, Text(d, "custom1"), Text(d, "custom2"));
     }
 
     /// <summary>The documents whose <paramref name="field"/> is <paramref name="value"/>, in the library given or the id's own.</summary>
@@ -131,7 +130,7 @@ public sealed class ImanageRestClient
         string lib = library ?? LibraryOf(value);
         using JsonDocument answer = await SendAsync("documents.search", HttpMethod.Get, server, $"/libraries/{Uri.EscapeDataString(lib)}/documents/search?{Uri.EscapeDataString(field)}={Uri.EscapeDataString(value)}", token, application, null, cancellationToken).ConfigureAwait(false);
         return answer.RootElement.GetProperty("data").EnumerateArray()
-            .Select(d => new ComplyReDocument(d.GetProperty("id").GetString()!, d.GetProperty("name").GetString()!, d.TryGetProperty("edit_date", out JsonElement e) ? e.GetDateTime() : default))
+            .Select(d => new ComplyReDocument(d.TryGetProperty("edit_date", out JsonElement e) ? e.GetDateTime() : default))
             .ToList();
     }
 

@@ -1,4 +1,4 @@
 namespace Lornetec.Dms.Imanage.Tools;
 
 /// <summary>A document a profile search found.</summary>
-public sealed record ComplyReDocument(string Id, string Name, DateTime LastUpdate);
+public sealed record ComplyReDocument(DateTime LastUpdate);

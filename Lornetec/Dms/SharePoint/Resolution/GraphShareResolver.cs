@@ -7,9 +7,6 @@ namespace Lornetec.Dms.SharePoint.Resolution;
 /// <summary>Turns a SharePoint or OneDrive address into the drive item Graph holds for it.</summary>
 public sealed class GraphShareResolver(GraphClientFactory graph, IAuthCoordinator auth)
 {
-    internal GraphClientFactory Graph { get; } = graph;
-    internal IAuthCoordinator Auth { get; } = auth;
-
     /// <summary>
     ///     The id Graph's /shares takes for a sharing or item address: "u!" and the address in
     ///     unpadded base64url.

@@ -105,11 +105,11 @@ public sealed class LicenseActivator : ILicenseActivator
         ActivationResponse response = Keep(await _server.SendAsync("renew", Request(key)).ConfigureAwait(false));
         if (!response.IsSuccess)
         {
-            return new LicenseRenewalResult(LicenseRenewalOutcome.Failed, response);
+            return new LicenseRenewalResult(LicenseRenewalOutcome.Failed);
         }
 
         Changed();
-        return new LicenseRenewalResult(LicenseRenewalOutcome.Renewed, response);
+        return new LicenseRenewalResult(LicenseRenewalOutcome.Renewed);
     }
 
     /// <summary>Tells the server the key leaves this machine, then forgets the key and the licence.</summary>

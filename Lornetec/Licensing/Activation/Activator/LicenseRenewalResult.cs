@@ -10,8 +10,8 @@ public enum LicenseRenewalOutcome
 
     Renewed,
 
-    /// <summary>The server gave no licence; the response says why.</summary>
+    /// <summary>The server gave no licence.</summary>
     Failed,
 }
 
-public sealed record LicenseRenewalResult(LicenseRenewalOutcome Outcome, ActivationResponse? Response = null);
+public sealed record LicenseRenewalResult(LicenseRenewalOutcome Outcome);

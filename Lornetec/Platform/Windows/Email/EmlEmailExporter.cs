@@ -6,8 +6,8 @@ using Lornetec.Platform.Email;
 
 namespace Lornetec.Platform.Windows.Email;
 
-/// <summary>The outcome of composing a draft: the .eml written, or why not.</summary>
-public sealed record EmailExportResult(bool Success, string? Path, string? Problem);
+/// <summary>The outcome of composing a draft: whether the .eml was written and opened.</summary>
+public sealed record EmailExportResult(bool Success);
 
 /// <summary>
 ///     Writes a draft as an unsent .eml (X-Unsent: 1) and opens it, so the mail program that owns
@@ -24,13 +24,13 @@ public sealed class EmlEmailExporter
         {
             await File.WriteAllTextAsync(path, Eml(draft), Encoding.ASCII).ConfigureAwait(false);
             Process.Start(new ProcessStartInfo(path) { UseShellExecute = true })?.Dispose();
-            return new EmailExportResult(true, path, null);
+            return new EmailExportResult(true);
         }
         catch (Exception failed) when (failed is IOException or UnauthorizedAccessException
                                            or System.ComponentModel.Win32Exception or InvalidOperationException)
         {
             Log.Warn($"The email draft could not be opened: {failed.Message}");
-            return new EmailExportResult(false, null, failed.Message);
+            return new EmailExportResult(false);
         }
     }
 
