@@ -105,7 +105,7 @@ public sealed class OwnerToolsHttpTests : IAsyncLifetime
         var controller = Controller();
         var word = Convert.ToBase64String(Letter());
 
-        var found = Body<PrepareResult>(controller.Prepare("letter", new PrepareRequest { WordFileBase64 = word, Importer = "contentControls" }));
+        var found = Body<PrepareResult>(controller.Prepare("letter", new PrepareRequest { WordFileBase64 = word }));
         Assert.Equal("contentControls", found.Importer);
         Assert.Equal(["clientName"], found.UndeclaredFields);
 

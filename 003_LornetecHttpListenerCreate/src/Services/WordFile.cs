@@ -17,10 +17,10 @@ public static class WordFile
             MarkupCompatibilityProcessMode.ProcessAllParts, FileFormatVersions.Microsoft365),
     };
 
-    /// <summary>Whether a file is a Word document or template: a Word file name and a zip package's first bytes.</summary>
+    /// <summary>Whether a file is a Word document or template: a Word file name (or none, as the pane's Word file comes)
+    /// and a zip package's first bytes.</summary>
     public static bool Is(string? fileName, ReadOnlySpan<byte> head) =>
-        fileName is not null
-        && Extensions.Contains(Path.GetExtension(fileName), StringComparer.OrdinalIgnoreCase)
+        (string.IsNullOrEmpty(fileName) || Extensions.Contains(Path.GetExtension(fileName), StringComparer.OrdinalIgnoreCase))
         && head.StartsWith("PK\u0003\u0004"u8);
 
     /// <summary>Whether a failure opening or reading a file means it is not a readable Word file, rather than a fault of Create's.</summary>
