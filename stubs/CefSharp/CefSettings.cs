@@ -10,7 +10,6 @@ public sealed class CefSettings
     public string LogFile { get; set; } = "";
     public int RemoteDebuggingPort { get; set; }
     public IDictionary<string, string> CefCommandLineArgs { get; } = new Dictionary<string, string>();
-    public IReadOnlyList<CefCustomScheme> CefCustomSchemes => _schemes;
 
     public void RegisterScheme(CefCustomScheme scheme) => _schemes.Add(scheme);
 }

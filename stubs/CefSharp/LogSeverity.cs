@@ -3,11 +3,5 @@ namespace CefSharp;
 
 public enum LogSeverity
 {
-    Default,
-    Verbose,
-    Info,
-    Warning,
     Error,
-    Fatal,
-    Disable = 99
 }

@@ -6,7 +6,6 @@ public class ResourceHandler : IResourceHandler
 {
     public Stream? Stream { get; set; }
     public string MimeType { get; set; } = "text/html";
-    public int StatusCode { get; set; } = 200;
 
     public static ResourceHandler FromFilePath(string fileName, string? mimeType = null) =>
         new() { Stream = File.OpenRead(fileName), MimeType = mimeType ?? "application/octet-stream" };

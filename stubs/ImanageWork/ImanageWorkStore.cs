@@ -75,9 +75,6 @@ public sealed class ImanageWorkStore
         }
     }
 
-    /// <summary>The label a profile field shows (one language: the stand-in keeps no translations).</summary>
-    public void SetCaption(string library, string field, string label) { lock (_gate) { _libraries[library].Captions[field] = label; } }
-
     public IReadOnlyDictionary<string, string> Captions(string library) { lock (_gate) { return new Dictionary<string, string>(_libraries[library].Captions); } }
 
     // OAuth: a code for a user who signed in, tokens for a code or a refresh token, a user for an access token.

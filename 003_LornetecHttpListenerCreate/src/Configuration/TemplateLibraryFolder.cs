@@ -31,7 +31,6 @@ public sealed class TemplateLibraryFolder : ITemplateLibrary
     private TemplateLibraryFolder(string root, string checkedPath, string? library, bool read)
     {
         Root = root;
-        CheckedPath = checkedPath;
         _library = library;
         if (read)
         {
@@ -48,9 +47,6 @@ public sealed class TemplateLibraryFolder : ITemplateLibrary
     }
 
     public string Root { get; }
-
-    /// <summary>Where the check marks made against these templates are kept.</summary>
-    public string CheckedPath { get; }
 
     public IReadOnlyList<string> Ids => _read.Current.Keys.ToList();
 

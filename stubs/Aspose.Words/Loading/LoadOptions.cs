@@ -14,7 +14,6 @@ public interface IResourceLoadingCallback
 
 public enum ResourceLoadingAction
 {
-    Default,
     Skip,
 }
 

@@ -9,7 +9,9 @@ public abstract class SaveOptions
     public bool UpdateLastPrintedProperty { get; set; }
 }
 
-public sealed class OoxmlSaveOptions(SaveFormat saveFormat) : SaveOptions
+public sealed class OoxmlSaveOptions : SaveOptions
 {
-    public SaveFormat SaveFormat { get; } = saveFormat;
+    public OoxmlSaveOptions(SaveFormat saveFormat)
+    {
+    }
 }

@@ -3,6 +3,5 @@ namespace Lornetec.Docx.Layout;
 
 public enum FieldUpdateMode
 {
-    None,
     StaleFields,
 }

@@ -8,9 +8,11 @@ using Lornetec.Docx.Rendering.Painting;
 
 namespace Lornetec.Docx.Rendering.Png;
 
-public sealed class PngRenderer(PagePainter painter)
+public sealed class PngRenderer
 {
-    public PagePainter Painter { get; } = painter;
+    public PngRenderer(PagePainter painter)
+    {
+    }
 
     public void RenderPage(PageFrame page, string file, RenderingOptions options)
     {
