@@ -18,7 +18,7 @@ public sealed class LicenseActivationModule : BaseIocModule
     public override void Register(IocContainer container)
     {
         container.RegisterSingleton<LicenseActivator, LicenseActivator>();
-        container.RegisterSingleton<ILicenseActivator, LicenseActivator>();
+        container.RegisterSingleton<ILicenseActivator>(() => container.Get<LicenseActivator>());
         container.RegisterSingleton<DailyLicenseCheck, DailyLicenseCheck>();
         container.RegisterSingleton<ILicenseEvents, LicenseEvents>();
         container.RegisterSingleton<ILicenseStore, FileLicenseStore>();
