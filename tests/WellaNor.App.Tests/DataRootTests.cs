@@ -17,7 +17,7 @@ public class DataRootTests
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", scratch);
         try
         {
-            if (!Program.DataRoot.StartsWith(scratch, StringComparison.Ordinal)) return;
+            Assert.StartsWith(scratch, Program.DataRoot);
             var move = () => typeof(Program).GetMethod("MoveLegacyDataRoot", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, null);
             var legacy = Path.Combine(scratch, "WellaNor");
 

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Lornetec.Docx.Fields.Summarising;
 using Lornetec.HttpListener.Create.Configuration;
 using Lornetec.HttpListener.Create.Controllers;
 using Lornetec.HttpListener.Create.Extensibility;

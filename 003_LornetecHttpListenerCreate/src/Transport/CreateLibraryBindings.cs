@@ -12,7 +12,6 @@ using System.Threading.Tasks;
 using Lornetec.Docx.Format;
 using Lornetec.Docx.Layout;
 using Lornetec.Docx.Rendering;
-using Lornetec.Docx.Rendering.Converters;
 using Lornetec.HttpListener.Common;
 using Lornetec.HttpListener.Create.Configuration;
 using Lornetec.HttpListener.Create.Extensibility;
