@@ -174,7 +174,7 @@ internal sealed class TrayIcon : IDisposable
 
     public void OpenSettings(string? page)
     {
-        var address = "createapp://app/settings/" + (page is null ? "" : page + "/");
+        var address = "createapp://app/settings/" + (page is null ? "" : "#" + page);
         if (settings is { IsLoaded: true } open)
         {
             open.BringForward();
