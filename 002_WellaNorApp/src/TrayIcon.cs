@@ -52,7 +52,12 @@ internal sealed class TrayIcon : IDisposable
             ContextMenuStrip = new ContextMenuStrip(),
             Visible = true,
         };
-        icon.ContextMenuStrip.Opening += (_, _) => BuildMenu();
+        // A strip with no items opens cancelled; it has them once built.
+        icon.ContextMenuStrip.Opening += (_, opening) =>
+        {
+            BuildMenu();
+            opening.Cancel = false;
+        };
         icon.DoubleClick += (_, _) => OpenSettings(null);
         updates.Changed += _ => BuildMenu();
         if (startProblem is not null) Balloon(startProblem, ToolTipIcon.Warning);
@@ -221,6 +226,13 @@ internal sealed class TrayIcon : IDisposable
 
     private void BuildMenu()
     {
+        // Updates (and callers off the UI thread) rebuild it on the dispatcher.
+        var ui = System.Windows.Application.Current.Dispatcher;
+        if (!ui.CheckAccess())
+        {
+            ui.BeginInvoke(new Action(BuildMenu));
+            return;
+        }
         var menu = icon.ContextMenuStrip!;
         menu.Items.Clear();
         menu.Items.Add(new ToolStripMenuItem($"WellaNor {version}") { Enabled = false });

@@ -16,6 +16,9 @@ public sealed class NamedPipeServer(
 {
     private static readonly ILog Log = LogManager.GetLogger(typeof(NamedPipeServer));
 
+    /// <summary>The ready event, held so it stays named while the server runs.</summary>
+    private EventWaitHandle? _ready;
+
     /// <summary>
     /// Returns once the first pipe instance exists and the ready event is set.
     /// </summary>
@@ -24,8 +27,9 @@ public sealed class NamedPipeServer(
         var first = Listen();
         if (!string.IsNullOrEmpty(config.ServerReadyEventName))
         {
-            // Left open for the process lifetime, so clients can still open the event.
-            new EventWaitHandle(false, EventResetMode.ManualReset, config.ServerReadyEventName).Set();
+            // Kept open for the server's lifetime, so clients can still open the event.
+            _ready = new EventWaitHandle(false, EventResetMode.ManualReset, config.ServerReadyEventName);
+            _ready.Set();
         }
 
         _ = Task.Run(() => ServeAsync(first));
