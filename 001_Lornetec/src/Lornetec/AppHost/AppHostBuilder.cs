@@ -287,13 +287,14 @@ public sealed class AppHostBuilder
             try
             {
                 await RunWpfStartup(ctx, cefSettings);
-                // Set only after startup succeeds, so secondary copies forwarding messages stay
-                // blocked until the primary can handle them.
+                // Set after startup succeeds, so secondary copies forwarding messages stay
+                // blocked until the primary can handle them; also set on failure to release them.
                 _sync.MarkAppAsReady();
             }
             catch (Exception e)
             {
                 _log.Fatal("Fatal error in RunWpfStartup", e);
+                _sync.MarkAppAsReady();
                 Application.Current.Shutdown(-1);
             }
         };
