@@ -196,7 +196,8 @@ internal sealed partial class ImanageConnection : ISystemConnection, IImanageWor
         (IReadOnlyList<LibraryInfo> Listed, string? Reach) crawled;
         try { crawled = await _rest.LibrariesAsync(_server, _config, token, cancellationToken); }
         catch (UnauthorizedAccessException) { throw; }
-        catch (Exception ex) { SignedInAs = "Sign-in problem: " + ex.Message; throw new UnauthorizedAccessException("iManage sign-in failed", ex); }
+        catch (OperationCanceledException) { throw; }
+        catch (Exception ex) { Problem = "Sign-in problem: " + ex.Message; throw new UnauthorizedAccessException("iManage sign-in failed", ex); }
         listed = crawled.Listed;
         return (listed, crawled.Reach);
     }
