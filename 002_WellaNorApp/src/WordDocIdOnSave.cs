@@ -71,8 +71,10 @@ namespace WellaNor.App
         {
             stopping.Set();
             // Dispose waits at most 5 s for the polling thread.
-            thread.Join(TimeSpan.FromSeconds(5));
-            stopping.Dispose();
+            if (thread.Join(TimeSpan.FromSeconds(5)))
+            {
+                stopping.Dispose();
+            }
         }
 
         private void Discover()
