@@ -122,6 +122,19 @@ public sealed class TemplateOwnerToolsTests : IDisposable
     }
 
     [Fact]
+    public async Task APublishCancelledWhileWritingLeavesTheVersionFreeToPublishAgain()
+    {
+        var library = new FolderLibraryPublisher(Path.Combine(_root, "library"));
+        var letter = new Template { Id = "letter", Name = "Letter", Version = 1, Kind = "letter" };
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+            TemplatePublishing.PublishAsync(library, letter, OwnerToolsHttpTests.Letter(), new CancellationToken(canceled: true)));
+        await TemplatePublishing.PublishAsync(library, letter, OwnerToolsHttpTests.Letter(), CancellationToken.None);
+
+        Assert.True(File.Exists(Path.Combine(_root, "library", "letter", "versions", "1", "template.json")));
+    }
+
+    [Fact]
     public void APartMarkedOnTheDraftPageWrapsTheParagraphsAndUnmarkingKeepsTheirWords()
     {
         var tools = Owner(new SignedInApp("ann@firm.example"));

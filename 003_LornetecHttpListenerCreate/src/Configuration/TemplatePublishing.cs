@@ -184,19 +184,31 @@ public sealed class FolderLibraryPublisher(string root) : ILibraryPublisher
     {
         var target = Resolve(path);
 
+        FileStream file;
         try
         {
             // CreateNew is the check and the write in one step. If two computers race, exactly one
             // of them gets the file.
-            await using var file = new FileStream(target, FileMode.CreateNew, FileAccess.Write);
-            await file.WriteAsync(content, cancellationToken).ConfigureAwait(false);
-            // A false return is only ever produced by the exception filter below, when the file
-            // already exists.
-            return true;
+            file = new FileStream(target, FileMode.CreateNew, FileAccess.Write);
         }
         // Only something already being there is a refusal; anything else is the share not being reachable or not
         // allowing the write, which is not the template already being published and must not read as such.
         catch (IOException) when (File.Exists(target)) { return false; }
+
+        try
+        {
+            await using (file)
+                await file.WriteAsync(content, cancellationToken).ConfigureAwait(false);
+            // A false return is only ever produced by the exception filter above, when the file
+            // already exists.
+            return true;
+        }
+        catch
+        {
+            // A file this call created but could not fill is taken back, so the version stays free.
+            File.Delete(target);
+            throw;
+        }
     }
 
     public Task DeleteAsync(string path, CancellationToken cancellationToken)
