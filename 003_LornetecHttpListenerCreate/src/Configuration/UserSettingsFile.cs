@@ -57,11 +57,13 @@ public sealed class UserSettingsFile(string path)
             node[segments[^1]] = value.Trim();
         }
 
-        // When the innermost object is left empty, the key's top-level entry is removed. Clearing
+        // Objects on the key's path that are left empty are removed, innermost first. Clearing
         // a.b from {"a":{"b":"x"}} leaves {}.
-        if (segments.Length > 1 && node.Count == 0)
+        for (var depth = segments.Length - 1; depth > 0 && node.Count == 0; depth--)
         {
-            document.Remove(segments[0]);
+            var parent = (JsonObject)node.Parent!;
+            parent.Remove(segments[depth - 1]);
+            node = parent;
         }
 
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
