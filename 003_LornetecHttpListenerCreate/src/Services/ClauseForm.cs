@@ -303,7 +303,7 @@ public static class ClauseForm
 
     private static Template? Clause(ITemplateLibrary? library, string id)
     {
-        Template? found = library!.Find(id);
+        Template? found = library?.Find(id);
         // An id naming a template that is not a clause is treated as absent.
         return found?.IsClause == true ? found : null;
     }
