@@ -1,4 +1,6 @@
 using System.Text;
+using DocumentFormat.OpenXml.Packaging;
+using W = DocumentFormat.OpenXml.Wordprocessing;
 using Lornetec.HttpListener.Create.Configuration;
 using Lornetec.HttpListener.Create.Extensibility;
 using Lornetec.HttpListener.Create.Services;
@@ -22,6 +24,30 @@ public partial class CreateOwnTests
         Assert.Equal(standard, string.Concat(compared.Segments.Where(segment => segment.Kind != "inserted").Select(segment => segment.Text)));
         Assert.Equal(other, string.Concat(compared.Segments.Where(segment => segment.Kind != "deleted").Select(segment => segment.Text)));
         Assert.DoesNotContain(compared.Segments.Zip(compared.Segments.Skip(1)), pair => pair.First.Kind == pair.Second.Kind);
+    }
+
+    [Fact]
+    public void WordingMadeBoldKeepsTheRunPropertiesInTheOrderWordReads()
+    {
+        using var stream = new MemoryStream();
+        using (var document = WordprocessingDocument.Create(stream, DocumentFormat.OpenXml.WordprocessingDocumentType.Document))
+        {
+            document.AddMainDocumentPart().Document = new W.Document(new W.Body(
+                new W.Paragraph(new W.Run(
+                    new W.RunProperties(new W.FontSize { Val = "28" }),
+                    new W.Text("The goods")))));
+        }
+        var wording = ClauseWordingMap.Read(stream.ToArray());
+        var paragraph = Assert.Single(wording.Paragraphs);
+
+        var written = ClauseWordingMap.Write(stream.ToArray(), wording with
+        {
+            Paragraphs = [paragraph with { Inlines = [Assert.Single(paragraph.Inlines) with { Bold = true }] }],
+        });
+
+        using var read = WordprocessingDocument.Open(new MemoryStream(written), false);
+        var properties = read.MainDocumentPart!.Document!.Body!.Descendants<W.RunProperties>().Single();
+        Assert.Equal(["b", "sz"], properties.ChildElements.Select(element => element.LocalName));
     }
 
     private sealed class Plugin(PluginManifest manifest, Action<IExtensionRegistrar> register) : ICreatePlugin

@@ -247,7 +247,7 @@ public static class ClauseWordingMap
 
         current()?.Remove();
         if (on)
-            properties.Append(make());
+            properties.AddChild(make());
     }
 
     // No val means on, which is how Word writes a bare <w:b/>.
