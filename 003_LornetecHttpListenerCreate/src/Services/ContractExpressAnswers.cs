@@ -59,7 +59,8 @@ public static class ContractExpressAnswers
         System.Text.Json.JsonDocument document;
         try
         {
-            document = System.Text.Json.JsonDocument.Parse(bytes);
+            document = System.Text.Json.JsonDocument.Parse(
+                bytes.AsMemory(bytes.AsSpan().StartsWith(Encoding.UTF8.Preamble) ? Encoding.UTF8.Preamble.Length : 0));
         }
         catch (System.Text.Json.JsonException)
         {
