@@ -85,7 +85,7 @@ public sealed partial class ContractExpressGrammar : MarkupGrammar
     /// Turns a rule spelled in words into the symbols the condition parser reads.
     private static string Spelled(string rule)
     {
-        var quoted = Regex.Replace(rule, "'(?<name>[^']+)'", "${name}");
+        var quoted = rule;
         quoted = Regex.Replace(quoted, @"\bKnown\s*\(", "answered(", RegexOptions.IgnoreCase);
         // Matching is whole-word and case-insensitive, so "Is" does not touch "IsNot" or a name
         // such as "Island".
@@ -94,8 +94,9 @@ public sealed partial class ContractExpressGrammar : MarkupGrammar
             ("IsNot", "!="), ("IsMoreThan", ">"), ("IsLessThan", "<"),
             ("IsAtLeast", ">="), ("IsAtMost", "<="), ("Is", "="),
         })
-            quoted = Regex.Replace(quoted, $@"\b{word}\b", symbol, RegexOptions.IgnoreCase);
-        return quoted;
+            quoted = Regex.Replace(quoted, $@"'[^']+'|\b{word}\b",
+                m => m.Value[0] == '\'' ? m.Value : symbol, RegexOptions.IgnoreCase);
+        return Regex.Replace(quoted, "'(?<name>[^']+)'", "${name}");
     }
 
     public override void Rewrite(WordprocessingDocument document)
