@@ -118,10 +118,13 @@ public static class HouseStyleSpecimen
                 placeholders.Add(text);
                 body.Append(BuildParagraph(null, $"The {Labels[index - 1].ToLowerInvariant()} is {text}."));
             }
-            // A square-bracket placeholder is always present. If no configured mark is "[" and
+            // A square-bracket placeholder is always present. If no mark written above is "[" and
             // "]", the last label is written in brackets.
-            if (!marks.Any(mark => mark is { Open: "[", Close: "]" }))
+            if (!marks.Take(Labels.Length - 1).Any(mark => mark is { Open: "[", Close: "]" }))
+            {
+                placeholders.Add($"[{Labels[^1]}]");
                 body.Append(BuildParagraph(null, $"The {Labels[^1].ToLowerInvariant()} is [{Labels[^1]}]."));
+            }
 
             IReadOnlyList<string> guidance = aids.GuidanceStyles.Count > 0
                 ? aids.GuidanceStyles
