@@ -314,9 +314,9 @@ public static partial class MarkupConditions
                             : new MarkupCondition.Is(subject, operand[1..]); // eating that quote mark;
 
                 // `Married = "Y"` gives Truth(Married), `Status = 'Open'` gives Is(Status, "Open")
-                // and `Age = 5` gives Unread("Age = 5"). For `!=` and `<>` the result is wrapped
+                // and `Age = 5` gives Unread("Age = 5"). For `!=` and `<>` a read result is wrapped
                 // in Not, so `Married != no` gives Not(Not(Truth(Married))).
-                return comparator is "!=" or "<>" ? new MarkupCondition.Not(booleanOp) : booleanOp;
+                return comparator is "!=" or "<>" && booleanOp is not MarkupCondition.Unread ? new MarkupCondition.Not(booleanOp) : booleanOp;
             }
 
             // Greater/lesser than - is kept as written.
