@@ -79,7 +79,7 @@ public sealed partial class MarkupTemplateImporter : ITemplateImporter
         var fields = tokens.Count(token => token.Kind == MarkupKind.Field) + prints;
         var conditions = tokens.Count(token => token.Kind == MarkupKind.If);
         var repeats = tokens.Count(token => token.Kind == MarkupKind.Repeat);
-        var left = tokens.Count - placed;
+        var left = tokens.Count - (placed - prints);
         return new ImportAssessment
         {
             Score = (double)placed / places,
