@@ -661,10 +661,20 @@ public static partial class MigrationFormats
     // A HotDocs package: a zip of Word templates and component files, counted.
     private static IEnumerable<DetectedFormat> Package(byte[] bytes)
     {
-        using var archive = new System.IO.Compression.ZipArchive(new MemoryStream(bytes, writable: false), System.IO.Compression.ZipArchiveMode.Read);
-        // FullName includes folders, so templates and component files in subfolders are counted
-        // too.
-        var names = archive.Entries.Select(entry => entry.FullName).ToList();
+        List<string> names;
+        try
+        {
+            using var archive = new System.IO.Compression.ZipArchive(new MemoryStream(bytes, writable: false), System.IO.Compression.ZipArchiveMode.Read);
+            // FullName includes folders, so templates and component files in subfolders are counted
+            // too.
+            names = archive.Entries.Select(entry => entry.FullName).ToList();
+        }
+        catch (InvalidDataException)
+        {
+            // A damaged package yields no candidate, so Detect names it Unreadable at 0.6.
+            yield break;
+        }
+
         yield return Format(
             HotDocsAuthor,
             0.95,
