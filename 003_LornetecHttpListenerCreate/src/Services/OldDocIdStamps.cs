@@ -195,8 +195,10 @@ public static partial class OldDocIdStamps
             return;
         // A paragraph is dropped only if nothing remains in it but properties, bookmarks and
         // proofing marks.
+        // A table cell's only paragraph is kept, because a cell must hold at least one paragraph.
         foreach (var paragraph in paragraphs.Where(paragraph => !paragraph.Elements().Any(element =>
-            element is not (ParagraphProperties or BookmarkStart or BookmarkEnd or ProofError))))
+            element is not (ParagraphProperties or BookmarkStart or BookmarkEnd or ProofError)) &&
+            !(paragraph.Parent is TableCell cell && cell.Elements<Paragraph>().Count() == 1)))
             paragraph.Remove();
     }
 
