@@ -97,7 +97,7 @@ internal static class ParagraphRuns
             position += length;
         }
 
-        return true;
+        return at <= position;
     }
 
     // The part before the offset stays in the run; the rest moves into new runs
