@@ -164,7 +164,7 @@ public sealed partial class PrecedentGrammar : MarkupGrammar
                 // Underlines become ⟦label⟧ first; then any blank, including the new ones, with no
                 // usable label and no slash takes the words beside it or "Blank".
                 var spelt = Blanks().Replace(Line().Replace(wordRun, line =>
-                    "⟦" + Beside(paragraph, run, line.Index) + "⟧"), blank =>
+                    "⟦" + (Beside(paragraph, run, line.Index) ?? "Blank") + "⟧"), blank =>
                         LabelFor(blank.Groups["body"].Value) is { }
                         || blank.Groups["body"].Value.Contains('/')
                             ? blank.Value
