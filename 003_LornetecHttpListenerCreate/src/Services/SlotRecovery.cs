@@ -99,7 +99,7 @@ public static class SlotRecovery
                 row = rows.Count - 1;
             }
 
-            if (text.Length > 0 && !step.Reworded)
+            if (text.Length > 0 && !step.Reworded && !step.PrintsItemNumber)
             {
                 if (Given(member, text.Replace('\v', '\n')) is { } answer)
                     rows[row].Values.TryAdd(member.Id, answer);
