@@ -472,9 +472,10 @@ public static partial class TemplateLogicRules
         // comparison. In an item's check these are the item's own questions.
         var computed = template.Fields
             .Where(field => field.Compute is not null)
+            .GroupBy(field => field.Id, StringComparer.Ordinal)
             .ToDictionary(
-                field => field.Id,
-                field => field.Compute!,
+                group => group.Key,
+                group => group.First().Compute!,
                 StringComparer.Ordinal);
 
         Calculations.Kind? KindOf(string input)
