@@ -329,6 +329,7 @@ public sealed partial class TemplateOwnerTools
 
     private GeneratedDocument Tried(string id, IReadOnlyList<AnswerDto> answers, bool drawPageOne)
     {
+        RequireTemplateId(id);
         Template template;
         // The draft is used only when both its form and its Word document exist. Otherwise the
         // latest version is tested.
