@@ -123,7 +123,8 @@ public static class TemplateThumbnails
             return (await task.WaitAsync(budget, cancellationToken).ConfigureAwait(false), false);
         }
         catch (Exception error) when (error is TimeoutException
-            || (error is OperationCanceledException && within.IsCancellationRequested))
+            || (error is OperationCanceledException && within.IsCancellationRequested
+                && !cancellationToken.IsCancellationRequested))
         {
             // The ceiling rather than the visitor leaving: the wait times out, or the drawing
             // is cancelled by it
