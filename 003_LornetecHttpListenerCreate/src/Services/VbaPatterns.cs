@@ -1120,7 +1120,7 @@ public static partial class VbaPatterns
             // Target is tried only after the loop check. An insert into a bookmark inside a loop
             // is reported as a repeat, while a plain assignment inside a loop still reads as a
             // fill.
-            if (Target(text) is { } target)
+            if (!VbaPatterns.BookmarkDelete().IsMatch(text) && Target(text) is { } target)
             {
                 Filled(statement, frames, target.Kind, target.Name, target.Value);
                 return;
