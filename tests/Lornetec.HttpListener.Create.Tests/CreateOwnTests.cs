@@ -50,6 +50,28 @@ public partial class CreateOwnTests
         Assert.Equal(["b", "sz"], properties.ChildElements.Select(element => element.LocalName));
     }
 
+    [Fact]
+    public void ASupportZipHashesEveryPartOfTheAddressesItsLogsHold()
+    {
+        var folder = Directory.CreateTempSubdirectory("support-zip-").FullName;
+        var log = Path.Combine(folder, "create.log");
+        File.WriteAllLines(log,
+        [
+            "GET https://graph.example.com/v1.0/sites?access_token=abc123&site=SmithMatters",
+            "Opened https%3A%2F%2Ffirm.sharepoint.com%2Fsites%2FJonesMatters",
+            "Opened https://firm.sharepoint.com/sites/Brown%20Matters/lease.docx",
+        ]);
+        var zip = Path.Combine(folder, "support.zip");
+
+        SupportZip.Write(zip, [new SupportZipFile("create.log", "the log", log)], new Telemetry.SupportRedactor([]), "1.0", DateTimeOffset.Now);
+
+        using var archive = System.IO.Compression.ZipFile.OpenRead(zip);
+        var written = new StreamReader(archive.GetEntry("create.log")!.Open()).ReadToEnd();
+        Assert.Equal(3, written.Split('\n', StringSplitOptions.RemoveEmptyEntries).Length);
+        Assert.DoesNotContain("Matters", written);
+        Directory.Delete(folder, recursive: true);
+    }
+
     private sealed class Plugin(PluginManifest manifest, Action<IExtensionRegistrar> register) : ICreatePlugin
     {
         public PluginManifest Manifest { get; } = manifest;

@@ -67,15 +67,16 @@ public sealed partial class SupportRedactor
         // Order matters: JWTs go before the bearer rule, and secret values go before addresses, so
         // a token inside a query string is already a placeholder by the time the address is
         // hashed.
+        // Decoding comes first, so an escaped "%40" is read as "@" and the decoded text is still
+        // checked by every rule. A plain address keeps its escapes, so an escaped space does not
+        // end it before it is hashed.
+        text = PercentEncoded().Replace(text, m => m.Value.Contains("://") ? m.Value : Uri.UnescapeDataString(m.Value));
         text = Jwt().Replace(text, "<token>");
         text = Bearer().Replace(text, "Bearer <token>");
         // The key and its separator survive and only the value is replaced. An auth scheme word is
         // counted as part of the value.
         text = SecretValue().Replace(text, m => $"{m.Groups["key"].Value}<token>");
         text = Url().Replace(text, Address);
-        // Decoding comes after addresses but before e-mail and path rules, so an escaped "%40" is
-        // read as "@" and the decoded text is still checked.
-        text = PercentEncoded().Replace(text, m => Uri.UnescapeDataString(m.Value));
         text = Email().Replace(text, m => Mark("email", m.Value));
         text = WindowsPath().Replace(text, m =>
             $"{m.Groups["q"].Value}{LocalPath(m.Groups["path"].Value)}{m.Groups["q"].Value}");
@@ -253,7 +254,7 @@ public sealed partial class SupportRedactor
                     @"(?<value>(?:(?:Basic|Bearer|Negotiate|NTLM)\s+)?[^\s""',;&<]+)")]
     private static partial Regex SecretValue();
 
-    [GeneratedRegex(@"(?i)\b(?:[a-z][a-z0-9+.-]*://|file:/{1,2})[^\s""<>]+")]
+    [GeneratedRegex(@"(?i)\b(?:[a-z][a-z0-9+.-]*://|file:/{1,2})(?:[^\s""<>]|<token>)+")]
     private static partial Regex Url();
 
     // A quoted path runs to its closing quote; an unquoted one stops at characters a path
