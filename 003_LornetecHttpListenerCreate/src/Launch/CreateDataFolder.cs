@@ -274,7 +274,7 @@ public sealed class CreateDataFolder(string root)
         // has been seeded.
         List<(string name, string source, string target)> forward = [];
 
-        // The starter libraries seeded now, claimed for the library sync.
+        // The starter templates seeded now, claimed for the library sync.
         HashSet<string> adopted = new(StringComparer.Ordinal);
 
         foreach (string source in Directory.EnumerateFiles(starter, "*", SearchOption.AllDirectories))
@@ -317,12 +317,12 @@ public sealed class CreateDataFolder(string root)
 
             seeded.Add(relative);
 
-            // The second segment names the library, and a file lying straight in templates names
+            // The second segment names the template, and a file lying straight in templates names
             // none. For example, templates/leases/x/current.json adopts leases.
             if (firstLibrary &&
-                relative.Split(Path.DirectorySeparatorChar) is [LibraryFolder.TemplatesName, var library, _, ..])
+                relative.Split(Path.DirectorySeparatorChar) is [LibraryFolder.TemplatesName, var templateId, _, ..])
             {
-                adopted.Add(library);
+                adopted.Add(templateId);
             }
         }
 
@@ -405,9 +405,9 @@ public sealed class CreateDataFolder(string root)
 
     private bool MovesForward(string relative, string source, string target)
     {
-        // Only a template's current.json, in a library this machine has claimed for the library sync.
-        if (relative.Split(Path.DirectorySeparatorChar) is not ["templates", var library, "current.json"] ||
-            !TemplateLibrarySync.IsClaimed(LibrarySyncJournal, library))
+        // Only the current.json of a template this machine has claimed for the library sync.
+        if (relative.Split(Path.DirectorySeparatorChar) is not ["templates", var templateId, "current.json"] ||
+            !TemplateLibrarySync.IsClaimed(LibrarySyncJournal, templateId))
         {
             return false;
         }
