@@ -413,7 +413,7 @@ internal sealed partial class ImanageConnection : ISystemConnection, IImanageWor
     }
 
 
-    // ---- Joined from ImanageConnection.2–.7 (the older, result-style implementation), helpers renamed to this file's names ----
+    // ---- Joined from ImanageConnection.Older*.cs (the older, result-style implementation), helpers renamed to this file's names ----
 
     static ImanageConnection()
     {

@@ -1,90 +1,168 @@
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
-
-using W = DocumentFormat.OpenXml.Wordprocessing;
+using DocumentFormat.OpenXml.Wordprocessing;
 
 namespace Lornetec.HttpListener.Create.Services;
 
 /// <summary>
-/// The tag of a slot's content control: <c>dc:{templateId}:{slotId}</c>.
+/// Slot checks read only content controls whose tag parses as a slot tag; any other control is left
+/// alone.
 /// </summary>
-public static class SlotTag
+public static class TemplateSlots
 {
-  public const string Prefix = "dc:";
+    /// <summary>Everything in a wordprocessingml document that can hold a control: the body, and
+    /// every header and footer its main part points at.</summary>
+    public static IEnumerable<OpenXmlElement> Stories(WordprocessingDocument document)
+    {
+        var main = document.MainDocumentPart;
 
-  /// <summary>The protocol's tag for one slot of one template.</summary>
-  public static string Of(string templateId, string slotId) => $"{Prefix}{templateId}:{slotId}";
+        if (main == null)
+        {
+            // A package with no main part yields nothing, so it reads as a template with no
+            // controls at all.
+            yield break;
+        }
 
-  /// <summary>
-  /// A tag's template and slot, or <c>null</c> for a foreign one. The slot id
-  /// is everything after the first colon that follows the prefix, so it may
-  /// itself contain colons.
-  /// </summary>
-  public static (string Template, string Slot)? Parse(string? tag)
-  {
-    // The prefix is matched case-sensitively, so a tag starting with DC: counts as foreign.
-    if (tag is null || !tag.StartsWith(Prefix, StringComparison.Ordinal)) return null;
-    var rest = tag[Prefix.Length..];
-    var cut = rest.IndexOf(':', StringComparison.Ordinal);
-    // Both parts must be non-empty. dc:t1:a:b gives (t1, a:b), while dc::a, dc:t1: and dc:t1 give
-    // null.
-    return cut > 0 && cut < rest.Length - 1 ? (rest[..cut], rest[(cut + 1)..]) : null;
-  }
-}
+        var body = main.Document?.Body;
 
-/// <summary>One slot as found in a document: its full tag, and where it lives.</summary>
-public sealed class FoundSlot
-{
-  public required string TemplateId { get; init; }
-  public required string SlotId { get; init; }
+        if (body != null)
+        {
+            yield return body;
+        }
 
-  /// <summary>The id of the slot's <c>w:sdt</c> content control.</summary>
-  public int WordId { get; init; }
+        // Every header and footer part is searched, not only the ones a section uses, so a control
+        // in an unused header still counts.
+        foreach (var part in main.HeaderParts)
+        {
+            var header = part.Header;
 
-  public string Text { get; init; } = string.Empty;
-}
+            if (header != null)
+            {
+                yield return header;
+            }
+        }
 
-/// <summary>
-/// The slots a form declares compared with the slots its file embeds; the
-/// file is publishable only when they agree.
-/// </summary>
-public sealed class SlotReconciliation
-{
-  /// <summary>Declared by the form, not embedded in the file: add the content control.</summary>
-  public required IReadOnlyList<string> SlotsNotInWordTemplate { get; init; }
+        foreach (var part in main.FooterParts)
+        {
+            var footer = part.Footer;
 
-  /// <summary>Embedded in the file, not declared by the form: declare it, or remove the control.</summary>
-  public required IReadOnlyList<string> SlotsNotInForm { get; init; }
+            if (footer != null)
+            {
+                yield return footer;
+            }
+        }
+    }
 
-  /// <summary>Embedded more than once.</summary>
-  public required IReadOnlyList<string> DuplicateSlots { get; init; }
+    public static IEnumerable<Paragraph> Paragraphs(WordprocessingDocument document) =>
+        Stories(document).SelectMany(story => story.Descendants<Paragraph>());
 
-  /// <summary>Embedded from another template.</summary>
-  public required IReadOnlyList<string> ForeignSlots { get; init; }
+    /// <summary>Why a control cannot carry a slot, or <c>null</c> if it can.</summary>
+    public static string? Unplaceable(SdtElement sdt)
+    {
+        // The text box check runs first, so a row control inside a text box reports the text box.
+        if (sdt.Ancestors<TextBoxContent>().Any())
+        {
+            return "is in a text box, where Create cannot read it back to update it; "
+                + "move it into the text";
+        }
 
-  /// <summary>Fields printed nowhere.</summary>
-  public required IReadOnlyList<string> FieldsWithoutSlots { get; init; }
+        if (sdt is SdtRow)
+        {
+            return "goes round table rows, which Word widens to the whole table when a document "
+                + "is made; put a control in each cell instead";
+        }
 
-  /// <summary>True when the file is fillable as declared, and safe to publish.</summary>
-  public bool Publishable =>
-    SlotsNotInWordTemplate.Count == 0 && SlotsNotInForm.Count == 0 &&
-    DuplicateSlots.Count == 0 && ForeignSlots.Count == 0 && FieldsWithoutSlots.Count == 0;
+        return null;
+    }
 
-  /// <summary>
-  /// Only non-empty groups are joined, so a publishable reconciliation prints as an empty string.
-  /// </summary>
-  public override string ToString() => string.Join("; ", new[]
-  {
-    Named("slots not in the Word template", SlotsNotInWordTemplate),
-    Named("slots the form does not declare", SlotsNotInForm),
-    Named("slots tagged twice", DuplicateSlots),
-    Named("slots of another template", ForeignSlots),
-    Named("fields printed nowhere", FieldsWithoutSlots)
-  }.Where(part => part.Length > 0));
+    public static IReadOnlyList<FoundSlot> Read(string path)
+    {
+        using var document = WordprocessingDocument.Open(path, false, WordFile.Settings);
+        return Read(document);
+    }
 
-  /// <summary>
-  /// An empty list gives an empty string, which ToString then drops.
-  /// </summary>
-  private static string Named(string what, IReadOnlyList<string> ids) =>
-    ids.Count == 0 ? string.Empty : $"{what}: {string.Join(", ", ids)}";
+    public static IReadOnlyList<FoundSlot> Read(WordprocessingDocument document)
+    {
+        var found = new List<FoundSlot>();
+
+        // Descendants also finds controls nested inside other controls, so each nested tagged
+        // control becomes its own slot. A control without an id gets WordId 0.
+        found.AddRange(Stories(document)
+            .SelectMany(story => story.Descendants<SdtElement>())
+            .Select(sdt => (sdt, tag: SlotTag.Parse(sdt.SdtProperties?.GetFirstChild<Tag>()?.Val?.Value)))
+            .Where(found => found.tag != null)
+            .Select(found => new FoundSlot
+            {
+                TemplateId = found.tag!.Value.Template,
+                SlotId = found.tag!.Value.Slot,
+                WordId = found.sdt.SdtProperties?.GetFirstChild<SdtId>()?.Val?.Value ?? 0,
+                Text = found.sdt.InnerText
+            }));
+
+        return found;
+    }
+
+    /// <summary>Compares what a form's template names against the controls found in its Word file.</summary>
+    public static SlotReconciliation Reconcile(
+        Configuration.Template template,
+        IReadOnlyList<FoundSlot> found)
+    {
+        // Only this template's slots count as missing or duplicated; controls tagged for another
+        // template are listed only as foreign.
+        var slots = found
+            .Where(slot => slot.TemplateId == template.Id)
+            .ToList();
+
+        var inWordTemplate = slots
+            .Select(slot => slot.SlotId)
+            .ToHashSet(StringComparer.Ordinal);
+
+        // Fields that some slot prints; a field can be printed by several slots.
+        var printed = template.Slots.Values
+            .Select(slot => slot.Field)
+            .ToHashSet(StringComparer.Ordinal);
+
+        // what other fields depend on, with no control in the template: filled on the form instead
+        var drivers = template.Fields
+            .SelectMany(field => field.DependsOn)
+            .ToHashSet(StringComparer.Ordinal);
+
+        // and what logic reads
+        drivers.UnionWith(TemplateLogicRules.UsedByLogic(template));
+
+        // Recorded fields are kept without being printed, so they are not reported as lacking a
+        // slot either.
+        drivers.UnionWith(template.Fields
+            .Where(field => field.IsRecorded)
+            .Select(field => field.Id));
+
+        // Every list is sorted ordinally, so the same template always gives the same report.
+        return new SlotReconciliation
+        {
+            SlotsNotInWordTemplate = [..template.Slots.Keys
+                .Where(id => !inWordTemplate.Contains(id))
+                .Order(StringComparer.Ordinal)],
+
+            SlotsNotInForm = [..inWordTemplate
+                .Where(id => !template.Slots.ContainsKey(id))
+                .Order(StringComparer.Ordinal)],
+
+            DuplicateSlots = [..slots
+                .GroupBy(slot => slot.SlotId)
+                .Where(group => group.Count() > 1)
+                .Select(group => group.Key)
+                .Order(StringComparer.Ordinal)],
+
+            ForeignSlots = [..found
+                .Where(slot => slot.TemplateId != template.Id)
+                .Select(slot => SlotTag.Of(slot.TemplateId, slot.SlotId))
+                .Distinct()
+                .Order(StringComparer.Ordinal)],
+
+            FieldsWithoutSlots = [..template.Fields
+                .Select(field => field.Id)
+                .Where(id => !printed.Contains(id) && !drivers.Contains(id))
+                .Order(StringComparer.Ordinal)]
+        };
+    }
 }

@@ -11,7 +11,7 @@ namespace Lornetec.HttpListener.Create.Services;
 /// <summary>
 /// Members of the owner tools that callers use and no piece holds as source: ApproveAsync, Part,
 /// UnwrapRegion, ToLibraryProposal and the listing entry (Listed) are rebuilt from the closure
-/// classes in TemplateOwnerTools.12/.13; the rest are written from their callers.
+/// classes in TemplateOwnerTools.OlderClosures.cs/.OlderListingClosures.cs; the rest are written from their callers.
 /// </summary>
 public sealed partial class TemplateOwnerTools
 {

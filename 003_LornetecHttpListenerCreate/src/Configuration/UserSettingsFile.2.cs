@@ -1,1 +1,0 @@
-namespace Lornetec.HttpListener.Create.Configuration;
