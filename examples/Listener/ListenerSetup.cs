@@ -9,7 +9,7 @@ using Lornetec.HttpListener.Create.Sources;
 namespace Lornetec.Examples.Listener;
 
 /// <summary>
-/// What the desktop program's startup (002_WellaNorApp/src/Program.cs, OnWpfStartup) builds for
+/// What the desktop program's startup (WellaNor.App/src/Program.cs, OnWpfStartup) builds for
 /// the listener over a data folder, less what needs WPF, Word or a Microsoft 365 sign-in: no
 /// tray, no app actions, no connections, no update bucket, no telemetry sender.
 /// </summary>

@@ -1,5 +1,5 @@
 // Starts WellaNor's local service, CreateListener, as the desktop program's startup does
-// (002_WellaNorApp/src/Program.cs, OnWpfStartup), leaving out what needs WPF, Word or a
+// (WellaNor.App/src/Program.cs, OnWpfStartup), leaving out what needs WPF, Word or a
 // Microsoft 365 sign-in: no tray, no windows, no connections, no update bucket.
 //   dotnet run --project examples/Listener -- [--port 5046] [--data <folder>]
 // The licence is the program's own (CreateLicenceService). It asks the licence server at
