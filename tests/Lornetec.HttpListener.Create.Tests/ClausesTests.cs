@@ -18,7 +18,7 @@ using Microsoft.AspNetCore.Mvc;
 namespace Lornetec.HttpListener.Create.Tests;
 
 /// <summary>
-/// The clause library and clause proposals (listener jobs 9-15), called on the controllers with the services CreateListener
+/// The clause library and clause proposals, called on the controllers with the services CreateListener
 /// gives them: the catalogue over a library folder, and the sources' host and systems. The licence gate stands in front of
 /// these routes; these tests call past it and never pass it.
 /// </summary>
@@ -120,7 +120,6 @@ public sealed class ClausesTests : IDisposable
         return Assert.IsType<CreateError>(refused.Value).Code;
     }
 
-    // Job 9
     [Fact]
     public void SearchFindsAClauseWithItsPositionsUnderIt()
     {
@@ -157,7 +156,6 @@ public sealed class ClausesTests : IDisposable
         Assert.Equal(new[] { new TagCount("risk", 1) }, limited.Tags);
     }
 
-    // Job 10
     [Fact]
     public void PlacingAClauseFillsItsSlotsInATaggedRegionAndDefaultsWhatIsUnanswered()
     {
@@ -209,7 +207,6 @@ public sealed class ClausesTests : IDisposable
         Assert.Equal("clauseClash", Code(new ClausesController(catalogue, _sources.Host).Placed("confidentiality@team", new ClauseAtCursorRequest()), 409));
     }
 
-    // Job 11
     [Fact]
     public void UpdatesAndCheckReportPlacedClausesTheLibraryHasMovedPast()
     {
@@ -251,7 +248,6 @@ public sealed class ClausesTests : IDisposable
         Assert.Equal(new ClauseCheckCounts(5, 0, 1, 1, 3), report.Counts);
     }
 
-    // Job 12
     [Fact]
     public void CompareRedlinesOneVersionAgainstAnotherFilledWithTheSameAnswers()
     {
@@ -279,7 +275,6 @@ public sealed class ClausesTests : IDisposable
         Assert.Equal("templateVersionNotFound", Code(clauses.Compare("indemnity", new ClauseCompareRequest { Other = "missing" }), 404));
     }
 
-    // Job 13
     [Fact]
     public void PositionsGiveEachFamilyMemberItsPlaybookVerdict()
     {
@@ -309,7 +304,6 @@ public sealed class ClausesTests : IDisposable
             capped.Members.Select(member => (member.ClauseId, member.Playbook.Verdict)));
     }
 
-    // Job 14
     [Fact]
     public void MatchReadsEachParagraphAgainstTheLibraryClauses()
     {
@@ -328,7 +322,6 @@ public sealed class ClausesTests : IDisposable
         Assert.Equal((3, 1, 1, 1), (report.Counts.Candidates, report.Counts.Unchanged, report.Counts.Edited, report.Counts.NotInLibrary));
     }
 
-    // Job 15
     [Fact]
     public async Task AProposalIsReadThenSentIntoTheLibrarysProposalsFolder()
     {

@@ -77,7 +77,7 @@ public sealed class OwnerToolsHttpTests : IAsyncLifetime
 
     private static T Body<T>(IActionResult result) => Assert.IsType<T>(Assert.IsType<OkObjectResult>(result).Value);
 
-    /// <summary>Job 16: GET admin/library lists the published template, a draft beside it, and that this library can be published to.</summary>
+    /// <summary>GET admin/library lists the published template, a draft beside it, and that this library can be published to.</summary>
     [Fact]
     public async Task TheLibraryListingShowsPublishedTemplatesAndDrafts()
     {
@@ -96,7 +96,7 @@ public sealed class OwnerToolsHttpTests : IAsyncLifetime
     }
 
     /// <summary>
-    /// Job 17: a Word file's content control is found on prepare and, declared as a new question, asked by the draft;
+    /// A Word file's content control is found on prepare and, declared as a new question, asked by the draft;
     /// the question is then named, and a mis-read one stops being a question. A bad file and an unknown field are refused by kind.
     /// </summary>
     [Fact]
@@ -131,7 +131,7 @@ public sealed class OwnerToolsHttpTests : IAsyncLifetime
     }
 
     /// <summary>
-    /// Job 18: POST templates/{id}/open hands the app a copy of the library template to open in Word; without the app
+    /// POST templates/{id}/open hands the app a copy of the library template to open in Word; without the app
     /// it is a 409, and a template the library doesn't hold is a 404.
     /// </summary>
     [Fact]

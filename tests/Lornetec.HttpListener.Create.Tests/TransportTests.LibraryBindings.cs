@@ -13,8 +13,8 @@ using Newtonsoft.Json.Linq;
 namespace Lornetec.HttpListener.Create.Tests;
 
 /// <summary>
-/// The Template Library window's bindings (listener-jobs §4.2). Every query passes the licence gate first, and the
-/// licence here is the refusing licence server's, so one test covers the gate through a TransportHost; each job L1-L19
+/// The Template Library window's bindings. Every query passes the licence gate first, and the
+/// licence here is the refusing licence server's, so one test covers the gate through a TransportHost; each job
 /// is then tested through the rules its query calls once past the gate: the library's TemplateOwnerTools as the
 /// bindings build them, over a folder library and a folder publisher, or the service the query calls directly.
 /// </summary>
@@ -118,7 +118,7 @@ public sealed class TransportLibraryBindingsTests : IAsyncLifetime
         Assert.Equal(("event", "library.changed"), (changed.Value<string>("kind"), changed.Value<string>("name")));
     }
 
-    /// <summary>L1: library.setUpIdentity mints the library's identity once.</summary>
+    /// <summary>library.setUpIdentity mints the library's identity once.</summary>
     [Fact]
     public async Task TheLibrarysIdentityIsMintedOnceAndThenKept()
     {
@@ -132,7 +132,7 @@ public sealed class TransportLibraryBindingsTests : IAsyncLifetime
         Assert.NotNull(again.Identity);
     }
 
-    /// <summary>L2: library.version gives a published version; one never published is refused.</summary>
+    /// <summary>library.version gives a published version; one never published is refused.</summary>
     [Fact]
     public async Task AVersionIsReadAsPublishedAndAnUnpublishedOneIsRefused()
     {
@@ -143,7 +143,7 @@ public sealed class TransportLibraryBindingsTests : IAsyncLifetime
         Assert.Throws<OwnerToolsRefusedException>(() => tools.Version("letter", 2));
     }
 
-    /// <summary>L3: library.startDraft and library.wordTemplate: a draft starts from the published version's Word file.</summary>
+    /// <summary>library.startDraft and library.wordTemplate: a draft starts from the published version's Word file.</summary>
     [Fact]
     public async Task ADraftStartsFromThePublishedWordFile()
     {
@@ -157,7 +157,7 @@ public sealed class TransportLibraryBindingsTests : IAsyncLifetime
         Assert.Equal("Letter", tools.Draft("letter")!.Name);
     }
 
-    /// <summary>L4: library.makeQuestion turns words on the draft's page into a question, undoPageEdit takes it back, and
+    /// <summary>library.makeQuestion turns words on the draft's page into a question, undoPageEdit takes it back, and
     /// words the page does not hold are refused.</summary>
     [Fact]
     public void WordsMadeAQuestionAreTakenBackByUndo()
@@ -173,7 +173,7 @@ public sealed class TransportLibraryBindingsTests : IAsyncLifetime
         Assert.Throws<OwnerToolsRefusedException>(() => tools.MakeQuestion("letter", "Words not in it", "Missing"));
     }
 
-    /// <summary>L5: library.draftPages lays out the draft's pages.</summary>
+    /// <summary>library.draftPages lays out the draft's pages.</summary>
     [Fact]
     public async Task TheDraftsPagesAreLaidOut()
     {
@@ -185,7 +185,7 @@ public sealed class TransportLibraryBindingsTests : IAsyncLifetime
         Assert.Null(await tools.DraftPagesAsync("nothing", 1, CancellationToken.None));
     }
 
-    /// <summary>L6: library.test fills the draft with the answers given.</summary>
+    /// <summary>library.test fills the draft with the answers given.</summary>
     [Fact]
     public void ATestFillsTheDraftWithTheAnswers()
     {
@@ -198,7 +198,7 @@ public sealed class TransportLibraryBindingsTests : IAsyncLifetime
         Assert.Empty(tools.MatterAnswers("letter", null));
     }
 
-    /// <summary>L7: matters.search ranks the firm's matter list (the bindings' systems' Matters).</summary>
+    /// <summary>matters.search ranks the firm's matter list (the bindings' systems' Matters).</summary>
     [Fact]
     public void MattersAreFoundByNumberOrClient()
     {
@@ -210,7 +210,7 @@ public sealed class TransportLibraryBindingsTests : IAsyncLifetime
         Assert.Equal("2002", Assert.Single(matters.Ranked("2002", new HashSet<string>())).Number);
     }
 
-    /// <summary>L8: library.publish and library.retire.</summary>
+    /// <summary>library.publish and library.retire.</summary>
     [Fact]
     public async Task APublishedDraftIsOfferedUntilRetired()
     {
@@ -224,7 +224,7 @@ public sealed class TransportLibraryBindingsTests : IAsyncLifetime
         Assert.False((await tools.LibraryAsync(CancellationToken.None)).Templates.Single().Offered);
     }
 
-    /// <summary>L9: library.submit and withdraw under four eyes.</summary>
+    /// <summary>library.submit and withdraw under four eyes.</summary>
     [Fact]
     public async Task ASubmittedDraftCanBeWithdrawnByItsSubmitterOnly()
     {
@@ -240,7 +240,7 @@ public sealed class TransportLibraryBindingsTests : IAsyncLifetime
         Assert.Equal("withdrawn", (await ann.LibraryAsync(CancellationToken.None)).Submissions!.Single().State);
     }
 
-    /// <summary>L10: library.saveFixture, fixtures, gate and deleteFixture.</summary>
+    /// <summary>library.saveFixture, fixtures, gate and deleteFixture.</summary>
     [Fact]
     public async Task AFixtureIsKeptRunByTheGateAndDeleted()
     {
@@ -259,7 +259,7 @@ public sealed class TransportLibraryBindingsTests : IAsyncLifetime
         Assert.Empty(left);
     }
 
-    /// <summary>L11: library.clauseBank.read splits a Word file into clauses at its level-1 headings.</summary>
+    /// <summary>library.clauseBank.read splits a Word file into clauses at its level-1 headings.</summary>
     [Fact]
     public void AClauseBankIsReadFromAWordFileAtItsHeadings()
     {
@@ -288,7 +288,7 @@ public sealed class TransportLibraryBindingsTests : IAsyncLifetime
         return stream.ToArray();
     }
 
-    /// <summary>L12: library.proposals and proposals.decline.</summary>
+    /// <summary>library.proposals and proposals.decline.</summary>
     [Fact]
     public async Task WithNoProposalsThereIsNothingToDecline()
     {
@@ -300,7 +300,7 @@ public sealed class TransportLibraryBindingsTests : IAsyncLifetime
         await Assert.ThrowsAsync<OwnerToolsRefusedException>(() => tools.DeclineProposalAsync("nothing", CancellationToken.None));
     }
 
-    /// <summary>L13: library.drafts and drafts.open: none uploaded, and an unknown one is refused.</summary>
+    /// <summary>library.drafts and drafts.open: none uploaded, and an unknown one is refused.</summary>
     [Fact]
     public async Task AnUnknownUploadedDraftIsRefused()
     {
@@ -313,7 +313,7 @@ public sealed class TransportLibraryBindingsTests : IAsyncLifetime
         await Assert.ThrowsAsync<OwnerToolsRefusedException>(() => tools.OpenLibraryDraftAsync("nothing", CancellationToken.None));
     }
 
-    /// <summary>L14: library.migration.addFolder and assess.</summary>
+    /// <summary>library.migration.addFolder and assess.</summary>
     [Fact]
     public void AMigrationFolderIsReadAndItsTemplateAssessed()
     {
@@ -330,7 +330,7 @@ public sealed class TransportLibraryBindingsTests : IAsyncLifetime
         Assert.Equal(("ready", "contentControls", "letter"), (assessed.Status, assessed.Importer, assessed.ProposedId));
     }
 
-    /// <summary>L15: library.seeds and updateFromSeed with no seed pack loaded.</summary>
+    /// <summary>library.seeds and updateFromSeed with no seed pack loaded.</summary>
     [Fact]
     public void WithNoSeedPackThereIsNothingToUpdateFrom()
     {
@@ -340,7 +340,7 @@ public sealed class TransportLibraryBindingsTests : IAsyncLifetime
         Assert.Throws<OwnerToolsRefusedException>(() => tools.UpdateFromSeed("letter"));
     }
 
-    /// <summary>L16: firm.read and firm.check.</summary>
+    /// <summary>firm.read and firm.check.</summary>
     [Fact]
     public async Task FirmSettingsAreReadFromTheLibraryAndCheckedBeforePublishing()
     {
@@ -354,7 +354,7 @@ public sealed class TransportLibraryBindingsTests : IAsyncLifetime
         Assert.Contains("'Filing' is not a setting a firm sets.", check.Problems);
     }
 
-    /// <summary>L17: firm.preview and previewSearch: a source no plugin reads, or whose map lacks the matter number.</summary>
+    /// <summary>firm.preview and previewSearch: a source no plugin reads, or whose map lacks the matter number.</summary>
     [Fact]
     public void AMatterSourceNeedsAPluginAndAMapWithTheNumber()
     {
@@ -363,7 +363,7 @@ public sealed class TransportLibraryBindingsTests : IAsyncLifetime
         Assert.NotEmpty(MatterFieldMap.Problems(new Dictionary<string, string> { ["description"] = "Title" }, []));
     }
 
-    /// <summary>L18: firm.docIdPreview draws a library template's page with the document id; with none published there is nothing to draw.</summary>
+    /// <summary>firm.docIdPreview draws a library template's page with the document id; with none published there is nothing to draw.</summary>
     [Fact]
     public async Task ADocumentIdPreviewIsDrawn()
     {
@@ -377,7 +377,7 @@ public sealed class TransportLibraryBindingsTests : IAsyncLifetime
         Assert.Empty(preview.Notes);
     }
 
-    /// <summary>L19: log.export with the usage log off, and with days the wrong way round.</summary>
+    /// <summary>log.export with the usage log off, and with days the wrong way round.</summary>
     [Fact]
     public void TheFirmLogIsExportedOnlyWhenOnAndForADayRange()
     {

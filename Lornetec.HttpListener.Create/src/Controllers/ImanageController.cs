@@ -55,7 +55,7 @@ public sealed class ImanageController : ControllerBase
     }
 
     /// <summary>
-    /// The firm at hand, not just any firm (DIS-635). The connection whose server matches
+    /// The firm at hand, not just any firm. The connection whose server matches
     /// the referrer's authority is chosen. A request with no referrer (a deep link) or
     /// no match falls back to the first connection in the file.
     /// </summary>

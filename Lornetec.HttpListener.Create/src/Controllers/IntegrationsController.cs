@@ -7,7 +7,7 @@ using Microsoft.AspNetCore.Mvc;
 namespace Lornetec.HttpListener.Create.Controllers;
 
 /// <summary>
-/// The integrations Create knows how to reach (DIS-542): every system the directory
+/// The integrations Create knows how to reach: every system the directory
 /// offers, and whether each one is available yet, in directory order.
 /// </summary>
 [Route("create/v1/integrations")]

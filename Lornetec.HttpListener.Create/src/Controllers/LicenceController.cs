@@ -7,7 +7,7 @@ using Microsoft.AspNetCore.Mvc;
 namespace Lornetec.HttpListener.Create.Controllers;
 
 /// <summary>
-/// The owner's licence face (DIS-601): what the firm holds, plus the activation paste.
+/// The owner's licence face: what the firm holds, plus the activation paste.
 /// The status is a read of the licence's current state. Activation goes through the
 /// licence's own service.
 /// </summary>

@@ -10,7 +10,7 @@ using Microsoft.Extensions.DependencyInjection;
 namespace Lornetec.HttpListener.Create.Controllers;
 
 /// <summary>
-/// The owner's tools' edge gate (DIS-601 decision 3). When the host's access rules
+/// The owner's tools' edge gate. When the host's access rules
 /// refuse the owner's tools, the action is answered with 403 and the refusal. It is
 /// applied to individual actions or controllers rather than as a blanket filter.
 /// </summary>

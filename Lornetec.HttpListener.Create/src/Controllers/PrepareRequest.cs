@@ -8,10 +8,10 @@ namespace Lornetec.HttpListener.Create.Controllers;
 /// </summary>
 public sealed class PrepareRequest
 {
-///<summary>The Word file as base64 - what Create's API sends, so the shared client shape (DIS-528) holds here too.</summary>
+///<summary>The Word file as base64 - what Create's API sends, so the shared client shape holds here too.</summary>
 public required string WordFileBase64 { get; init; }
 ///<summary>Which importer produced questions.json ("word" or "fluent").</summary>
 public string? Importer { get; init; }
-///<summary>Questions with Create's identity attached at the door - the hosted desktop's banked additions (DIS-507); null for every direct request.</summary>
+///<summary>Questions with Create's identity attached at the door - the hosted desktop's banked additions; null for every direct request.</summary>
 public IReadOnlyList<NewQuestion>? NewQuestions { get; init; }
 }

@@ -64,7 +64,7 @@ public static class LogicPath
     public static string ClauseSlot(string clauseId, string slotId) => clauseId + ":" + slotId;
 
     // A clause's child region, addressed under the clause node: `clause:{clauseId}`
-    // (dcs:#17) — the clause in the document and the region in the tree are one thing,
+    // — the clause in the document and the region in the tree are one thing,
     // so its edit tracking and feedback target it like any other region.
     public static string Clause(string clauseId) => "clause:" + clauseId;
 
@@ -77,7 +77,7 @@ public static class LogicPath
 }
 
 /// <summary>
-/// The clause content-control tag: <c>dc-clause:{clauseId}:{version}</c> (dcs:#17) —
+/// The clause content-control tag: <c>dc-clause:{clauseId}:{version}</c> —
 /// which definition a clause's text is, and at which of its versions.
 /// </summary>
 public static class ClauseTag
@@ -132,12 +132,12 @@ public static class Anchor
 /// <summary>
 /// A region's made text — its rendering with blanks elided — as a short digest
 /// (<see cref="RegionText.MadeDigest"/>): a stateless addressing key for a rendered element,
-/// so a policy finding can name the element that violates (#47).
+/// so a policy finding can name the element that violates.
 /// </summary>
 public static class RegionText
 {
     /// <summary>A stateless addressing key for made text: the digest of its words and
-    /// numerals, 16 lower-case hex — FNV-1a over the lower-cased letters and digits (#47).</summary>
+    /// numerals, 16 lower-case hex — FNV-1a over the lower-cased letters and digits.</summary>
     public static string MadeDigest(string text)
     {
         var kept = new StringBuilder();

@@ -9,7 +9,7 @@ namespace Lornetec.HttpListener.Create.Services;
 
 /// <summary>
 /// The administrator's firm settings: read the published document, check a draft against what is published and
-/// against the library, and publish it (§16.10).
+/// against the library, and publish it.
 ///
 /// Lost updates are refused, not blended: a draft built on version 4 refuses to publish once version 5 is there, so
 /// two administrators cannot silently overwrite each other (I3).
@@ -51,7 +51,7 @@ public sealed class FirmSettingsTools
     public BindingResolverRegistry? Resolvers { get; init; }
 
     /// <summary>
-    /// The plug-in's profile writers (§16.13), so the checks can say what Create believes a binding will not deliver — before
+    /// The plug-in's profile writers, so the checks can say what Create believes a binding will not deliver — before
     /// it is published, not at the moment a lawyer saves and wonders why a field is empty.
     /// </summary>
     public IReadOnlyList<IProfileWriter> ProfileWriters { get; init; } = Array.Empty<IProfileWriter>();
@@ -65,7 +65,7 @@ public sealed class FirmSettingsTools
         _app == null || CreateRoles.IsTemplateOwner(_app.Roles) || Alone(current, draft);
 
     /// <summary>
-    /// A single-seat firm (§16.10): the published settings say so, or, before the first publish, the draft does.
+    /// A single-seat firm: the published settings say so, or, before the first publish, the draft does.
     /// </summary>
     private static bool Alone(FirmSettingsDocument? current, FirmSettingsDocument? draft) =>
         OneSeat(current) || (current is null && OneSeat(draft));
@@ -171,7 +171,7 @@ public sealed class FirmSettingsTools
                 "Someone published firm settings just now. Read them again, then make your change.");
         }
 
-        // The lawyers' drafting marks (§16.8) are one document the firm publishes beside its settings, written only when
+        // The lawyers' drafting marks are one document the firm publishes beside its settings, written only when
         // they differ from what the library holds. A firm that has never chosen them publishes nothing, and everyone sees
         // the built-in defaults.
         var aidsChange = AidsChange(published, aids);
@@ -191,14 +191,14 @@ public sealed class FirmSettingsTools
         var entries = earlier.Append(new FirmSettingsHistoryEntry(published.Version, published.PublishedBy, published.PublishedAt, published.Note));
         await _publisher.WriteAsync(HistoryPath, JsonSerializer.SerializeToUtf8Bytes(entries, Json), cancellationToken).ConfigureAwait(false);
 
-        // Turning proposals on sets up the library's proposals folder (§16.8).
+        // Turning proposals on sets up the library's proposals folder.
         if (published.ProposalsOn)
         {
             // This runs on every publish with proposals on, not only the one that turns them on.
             await LibraryProposals.SetUpAsync(_publisher, cancellationToken).ConfigureAwait(false);
         }
 
-        // Whatever else waits for the firm's settings to be published (§16.9).
+        // Whatever else waits for the firm's settings to be published.
         if (_afterPublish is not null)
         {
             // This runs last, and only after the pointer and history are written.
@@ -250,7 +250,7 @@ public sealed class FirmSettingsTools
         }, confirmed, cancellationToken).ConfigureAwait(false);
     }
 
-    /// <summary>Stamps a library the firm's catalogue already knows with its ID (§16.9).</summary>
+    /// <summary>Stamps a library the firm's catalogue already knows with its ID.</summary>
     private FirmLibrary IdentifiedHere(FirmLibrary library)
     {
         // An ID already set is kept. Otherwise the first catalogue member at the same location
@@ -294,7 +294,7 @@ public sealed class FirmSettingsTools
                 : $"'{filing}' is not a document system this Create files to.");
         }
 
-        // What changing routing would send somewhere else (§16.10).
+        // What changing routing would send somewhere else.
         var routing = new List<string>();
         // Connection IDs must be unique within the published settings, because ToDictionary throws
         // on a duplicate key.
@@ -318,12 +318,12 @@ public sealed class FirmSettingsTools
                      || (old.Libraries == null) != (connection.Libraries == null))
             {
                 // The comparison above leaves the libraries out: narrowing an iManage connection to another class of
-                // matters is a routing change, and rides the same confirmation (§7.7).
+                // matters is a routing change, and rides the same confirmation.
                 routing.Add($"Changes which iManage libraries {connection.Label ?? connection.Id}'s matters come from.");
             }
             else if (!FirmProfiles.Same(FirmProfiles.Of(old), FirmProfiles.Of(connection)))
             {
-                // The profile is what the document itself is found again by (§16.13), so changing it — even with the
+                // The profile is what the document itself is found again by, so changing it — even with the
                 // connection unchanged — changes which organisation's DMS may refuse a matter that used to file.
                 routing.Add($"Changes what documents filed through {connection.Label ?? connection.Id} are profiled with.");
             }
@@ -368,21 +368,21 @@ public sealed class FirmSettingsTools
             routing.Add($"Removes the template library {beforeLibraries[removed].Name ?? removed}: its templates are no longer offered, and its documents' answers cannot be updated until it is back.");
         }
 
-        // Defaults are a template owner's edit; routing an administrator's (§21.2).
+        // Defaults are a template owner's edit; routing an administrator's.
         var changesDefaults = Playbooks.Changed(current?.Playbooks ?? Array.Empty<Playbook>(), draft.Playbooks)
             || (current?.ProposalsOn ?? false) != draft.ProposalsOn
             || AidsChange(draft, aids) != null
             || current?.AttachTemplate != draft.AttachTemplate;
 
-        // Which APPROVED FILES the serious playbooks name (§21.4): a missing one is a note to publish, not a reason to
+        // Which APPROVED FILES the serious playbooks name: a missing one is a note to publish, not a reason to
         // block — it only begins to matter when someone submits under that playbook, so it stops at the check that
-        // says what is missing (§21.4 "the publish-time check"). Skipped offline: the types come from the library.
+        // says what is missing (the publish-time check). Skipped offline: the types come from the library.
         if (Libraries != null)
         {
             problems.AddRange(Playbooks.Problems(draft.Playbooks, Libraries));
         }
 
-        // Every other setting counts as a default or as a routing change, by its section (§16.10).
+        // Every other setting counts as a default or as a routing change, by its section.
         foreach (var (key, section) in FirmSettings.Settable)
         {
             var was = SettingValue(current, key);
@@ -410,7 +410,7 @@ public sealed class FirmSettingsTools
             warnings.Add($"{connection.Label ?? connection.Id} is on a drive letter, which can name another folder on another computer. A \\\\server\\share address is the same on every one.");
         }
 
-        // An organisation this computer has not signed in to cannot be checked from here (§10.6.4).
+        // An organisation this computer has not signed in to cannot be checked from here.
         var statuses = (_app?.Connections ?? Array.Empty<ConnectionStatus>()).Where(status => status.Id != null).ToDictionary(status => status.Id!, StringComparer.Ordinal);
         foreach (var connection in draft.Connections)
         {
@@ -418,7 +418,7 @@ public sealed class FirmSettingsTools
             if (!statuses.TryGetValue(connection.Id, out var status))
             {
                 // Create only learns of an organisation it did not already have from its own copy of the
-                // document at startup (§7.5), so a brand-new one cannot be used until it restarts.
+                // document at startup, so a brand-new one cannot be used until it restarts.
                 if (connection.System == "microsoft365")
                 {
                     warnings.Add($"{connection.Label ?? connection.Id} is new: once you publish, restart Lornetec Create to use it on this computer.");
@@ -446,11 +446,11 @@ public sealed class FirmSettingsTools
             warnings.Add("Lawyers can send clauses only once they can write to the library's _proposals folder. Create makes the folder when you publish; then give your lawyers' group Contribute on it (SharePoint: the folder's Manage access) or Modify (a network share), and on nothing else.");
         }
 
-        // A binding that filled once and now does not (§6.3): left silent it is invisible — the lawyer just retypes.
+        // A binding that filled once and now does not: left silent it is invisible — the lawyer just retypes.
         warnings.AddRange(UnfilledBindings(draft));
 
         // A PROFILE Create cannot write into is left blank without a word unless someone says so here — and the
-        // way that hurts is silent, because the document still files and still records (§16.13).
+        // way that hurts is silent, because the document still files and still records.
         warnings.AddRange(UnwrittenProfiles(draft));
 
         return new FirmSettingsCheck
@@ -463,7 +463,7 @@ public sealed class FirmSettingsTools
     }
 
     /// <summary>
-    /// Warnings, not publish problems: a binding left unfilled degrades to typing, which the product tolerates (§6.3).
+    /// Warnings, not publish problems: a binding left unfilled degrades to typing, which the product tolerates.
     /// It is still a thing a firm should know before publishing what it thinks is one filled form.
     /// </summary>
     private IEnumerable<string> UnfilledBindings(FirmSettingsDocument draft)
@@ -472,7 +472,7 @@ public sealed class FirmSettingsTools
         if (Libraries == null)
         {
             // Offline, there is no catalogue to enumerate — and no claim to make either ("we could not check" is
-            // not "everything filled", D8).
+            // not "everything filled").
             yield break;
         }
 
@@ -486,7 +486,7 @@ public sealed class FirmSettingsTools
         }
     }
 
-    /// <summary>The profile a document's DMS is asked to make (§16.13) that Create cannot write — said as a warning,
+    /// <summary>The profile a document's DMS is asked to make that Create cannot write — said as a warning,
     /// because unset is a legal value and the only harm is that the profile looks bare.</summary>
     private IEnumerable<string> UnwrittenProfiles(FirmSettingsDocument draft)
     {
@@ -511,7 +511,7 @@ public sealed class FirmSettingsTools
                 }
 
                 // A literal or a template this Create understands is one this profile understands — at publish time,
-                // not filing time (§16.13). Anything else is NAMED and SKIPPED, not refused.
+                // not filing time. Anything else is NAMED and SKIPPED, not refused.
                 if (!value.StartsWith("=", StringComparison.Ordinal)
                     && !writer.Prefixes.Any(prefix => value.StartsWith(prefix, StringComparison.Ordinal))
                     && bindings.Reason(value) is { } reason)
@@ -537,7 +537,7 @@ public sealed class FirmSettingsTools
 
     /// <summary>
     /// The drafting marks that must be uploaded beside the firm's settings, or <c>null</c> when they are already what
-    /// the library holds — republishing an unchanged setting writes nothing (D10).
+    /// the library holds — republishing an unchanged setting writes nothing.
     /// </summary>
     private static DraftingAids? AidsChange(FirmSettingsDocument draft, DraftingAids? current)
     {

@@ -12,7 +12,7 @@ namespace Lornetec.HttpListener.Create.Services;
 /// spanned blocks with their section properties, body-scoped style definitions merged in, and
 /// every numbering, header, footer and footnotes part the document draws on. So a region is
 /// laid out on its own at its own width, with its original OOXML properties — shading and
-/// margins included (dcs:#28) — and its own layout measures the band it actually needs
+/// margins included — and its own layout measures the band it actually needs
 /// instead of estimating the block's height out of proportion.
 /// </summary>
 public static class RegionOoxml
@@ -44,7 +44,7 @@ public static class RegionOoxml
     }
 
     /// <summary>
-    /// The standalone package for the original table containing a placed row (dcs:#29),
+    /// The standalone package for the original table containing a placed row,
     /// carrying the source grid and its non-row properties around a single authored row —
     /// so the layout service's column resolver sees the original split and width constraints
     /// rather than a bare row (which draws at natural cell widths above the container).
@@ -64,7 +64,7 @@ public static class RegionOoxml
         return Package(assembled.Document, [new Table([.. parts])]);
     }
 
-    /// <summary>Each cell's background color as the source document draws it (dcs:#34), aligned
+    /// <summary>Each cell's background color as the source document draws it, aligned
     /// with <see cref="Cells"/> — empty when the cell has none. These are painted under the
     /// layout service's output, so a cell exactly as wide as its layout band doesn't vanish under
     /// the transparent work area.</summary>
