@@ -1,6 +1,4 @@
 using Lornetec.Collections;
-using Int = System.Int32;
-using Str = System.String;
 
 namespace Lornetec.HttpListener.Create.Configuration;
 
@@ -100,7 +98,7 @@ public sealed class TemplateCatalogue : ITemplateLibrary
     /// <summary>
     /// The member with the given key; the primary one where the key is absent or "primary".
     /// </summary>
-    public Member? ByKey(Str key) =>
+    public Member? ByKey(string key) =>
         key switch { null or "primary" => Primary, _ => _members.FirstOrDefault(member => member.Key == key) };
 
     /// <summary>
@@ -126,7 +124,7 @@ public sealed class TemplateCatalogue : ITemplateLibrary
     /// the document names none, and none where it names a library this catalogue doesn't hold —
     /// unless the primary's own id is still unknown.
     /// </summary>
-    public Member? ForDocument(Str libraryId)
+    public Member? ForDocument(string libraryId)
     {
         // A null, empty or whitespace id means the document names no library.
         if (string.IsNullOrWhiteSpace(libraryId))
@@ -150,13 +148,13 @@ public sealed class TemplateCatalogue : ITemplateLibrary
     /// <summary>
     /// A template's key within the catalogue: bare for the primary library, keyed for every other.
     /// </summary>
-    public static Str KeyIn(Member member, Str id) => TemplateKey.Of(id, member.Primary ? null : member.Key);
+    public static string KeyIn(Member member, string id) => TemplateKey.Of(id, member.Primary ? null : member.Key);
 
     /// <summary>
     /// What a library is called: a held member's name, else the listed library's name or id.
     /// Null where neither names it.
     /// </summary>
-    public Str? NameOfLibrary(Str? libraryId, IReadOnlyList<FirmLibrary> listed)
+    public string? NameOfLibrary(string? libraryId, IReadOnlyList<FirmLibrary> listed)
     {
         // Guid.TryParse returns false for null, so a null id names nothing.
         if (!Guid.TryParse(libraryId, out var id))
@@ -182,7 +180,7 @@ public sealed class TemplateCatalogue : ITemplateLibrary
     /// The key a cited template goes by, in the library the document was written for; null where
     /// that library is none this catalogue holds.
     /// </summary>
-    public Str? KeyFor(Str? libraryId, Str templateId)
+    public string? KeyFor(string? libraryId, string templateId)
     {
         // A null or blank id goes to the primary, whose keys are the bare template id.
         var member = ForDocument(libraryId);
@@ -194,7 +192,7 @@ public sealed class TemplateCatalogue : ITemplateLibrary
     /// The key a document refers to a template by: the bare id where the template belongs to the
     /// library asked of, and the template's own library-scoped key where it doesn't.
     /// </summary>
-    public Str Relative(Template template, Member scope)
+    public string Relative(Template template, Member scope)
     {
         // A template whose library isn't held counts as the primary's.
         var member = MemberOf(template);
@@ -223,21 +221,21 @@ public sealed class TemplateCatalogue : ITemplateLibrary
     /// </summary>
     ITemplateLibrary PrimaryScope => In(Primary);
 
-    public Str Root => this.Primary.Templates.Root;
+    public string Root => this.Primary.Templates.Root;
 
     /// <summary>
     /// Every lookup through the catalogue goes to the primary's scope without clause search. Keyed
     /// ids reach other libraries, but bare ids reach only the primary.
     /// </summary>
-    public IReadOnlyList<Str> Ids => this.PrimaryScope.Ids;
+    public IReadOnlyList<string> Ids => this.PrimaryScope.Ids;
 
-    public Template? Find(Str id) => this.PrimaryScope.Find(id);
+    public Template? Find(string id) => this.PrimaryScope.Find(id);
 
-    public Template? Find(Str id, Int version) => this.PrimaryScope.Find(id, version);
+    public Template? Find(string id, int version) => this.PrimaryScope.Find(id, version);
 
-    public IReadOnlyList<Int> Versions(Str id) => this.PrimaryScope.Versions(id);
+    public IReadOnlyList<int> Versions(string id) => this.PrimaryScope.Versions(id);
 
-    public Str? SupersededBy(Str id) => this.PrimaryScope.SupersededBy(id);
+    public string? SupersededBy(string id) => this.PrimaryScope.SupersededBy(id);
 
     /// <summary>
     /// The primary library's identity.
@@ -263,7 +261,7 @@ public sealed class TemplateCatalogue : ITemplateLibrary
     /// </summary>
     public sealed record Member(LibraryEntry Entry, ITemplateLibrary Templates)
     {
-        public Str Key => Entry.Key;
+        public string Key => Entry.Key;
 
         public bool Primary => Entry.Primary;
 
@@ -271,7 +269,7 @@ public sealed class TemplateCatalogue : ITemplateLibrary
         /// The entry's name where it has one, what the library names itself by otherwise, the key
         /// where neither is known.
         /// </summary>
-        public Str Name => Entry.Name is { Length: > 0 } entered ? entered
+        public string Name => Entry.Name is { Length: > 0 } entered ? entered
             : Templates.Identity?.Name is { Length: > 0 } own ? own
             : Entry.Key;
 
@@ -289,10 +287,10 @@ public sealed class TemplateCatalogue : ITemplateLibrary
         /// <summary>
         /// Which library — and with which id there — a requested one lands in, if any.
         /// </summary>
-        (ITemplateLibrary Target, Str Id)? Route(Str id)
+        (ITemplateLibrary Target, string Id)? Route(string id)
         {
             // A null id is treated as empty, which routes to this scope's own library.
-            var (bare, library) = TemplateKey.Parse(id ?? Str.Empty);
+            var (bare, library) = TemplateKey.Parse(id ?? string.Empty);
 
             // A key naming no held library routes nowhere, so lookups give null or empty rather
             // than falling back to the primary. The key "primary" reaches the first member.
@@ -304,26 +302,26 @@ public sealed class TemplateCatalogue : ITemplateLibrary
         /// <summary>
         /// Every other library, searched only where the scope is for clauses and the id carries no key.
         /// </summary>
-        IEnumerable<ITemplateLibrary> Elsewhere(Str id) => !clauses || id.Contains(TemplateKey.Separator, StringComparison.Ordinal)
+        IEnumerable<ITemplateLibrary> Elsewhere(string id) => !clauses || id.Contains(TemplateKey.Separator, StringComparison.Ordinal)
             ? []
             : catalogue.Members.Where(member => member != own).Select(member => member.Templates);
 
-        public Str Root => own.Templates.Root;
+        public string Root => own.Templates.Root;
 
         /// <summary>
         /// Lists only this library's own ids, even in a clause scope that can find templates
         /// elsewhere.
         /// </summary>
-        public IReadOnlyList<Str> Ids => own.Templates.Ids;
+        public IReadOnlyList<string> Ids => own.Templates.Ids;
 
         /// <summary>
         /// Other libraries are asked only after the own library misses, and only a clause is
         /// accepted from them. Member order decides between several matches.
         /// </summary>
-        public Template? Find(Str id) =>
+        public Template? Find(string id) =>
             Route(id) is ({ } target, var bare) ? target.Find(bare) ?? Elsewhere(id).Select(library => library.Find(id)).OfType<Template>().FirstOrDefault(found => found.IsClause) : null;
 
-        public Template? Find(Str id, Int version) => Route(id) is ({ } target, var bare)
+        public Template? Find(string id, int version) => Route(id) is ({ } target, var bare)
             ? target.Find(bare, version) ?? Elsewhere(id).Select(library => library.Find(id, version)).OfType<Template>().FirstOrDefault(found => found.IsClause)
             : null;
 
@@ -331,14 +329,14 @@ public sealed class TemplateCatalogue : ITemplateLibrary
         /// Versions from elsewhere come from the first library that has any for the id. No clause
         /// check applies here.
         /// </summary>
-        public IReadOnlyList<Int> Versions(Str id) => Route(id) is ({ } target, var bare)
-            ? target.Versions(bare) is { Count: > 0 } found ? found : Elsewhere(id).Select(library => library.Versions(id)).FirstOrDefault(other => other.Count > 0) ?? System.Array.Empty<Int>()
-            : System.Array.Empty<Int>();
+        public IReadOnlyList<int> Versions(string id) => Route(id) is ({ } target, var bare)
+            ? target.Versions(bare) is { Count: > 0 } found ? found : Elsewhere(id).Select(library => library.Versions(id)).FirstOrDefault(other => other.Count > 0) ?? System.Array.Empty<int>()
+            : System.Array.Empty<int>();
 
         /// <summary>
         /// Never searches other libraries, even in a clause scope.
         /// </summary>
-        public Str? SupersededBy(Str id) => Route(id) is ({ } target, var bare) ? target.SupersededBy(bare) : null;
+        public string? SupersededBy(string id) => Route(id) is ({ } target, var bare) ? target.SupersededBy(bare) : null;
 
         /// <summary>
         /// Refreshes only the own library, not the libraries reached by key.

@@ -1,6 +1,4 @@
 using System.Text.Json.Serialization;
-using Int = System.Int32;
-using Str = System.String;
 
 namespace Lornetec.HttpListener.Create.Configuration;
 
@@ -14,75 +12,75 @@ public sealed class TemplateCompute
     /// Spellings as written in the seed. Units lists all five, so a new unit belongs in both
     /// places.
     /// </summary>
-    public const Str Days = "days";
+    public const string Days = "days";
 
-    public const Str BusinessDays = "businessDays";
+    public const string BusinessDays = "businessDays";
 
-    public const Str Weeks = "weeks";
+    public const string Weeks = "weeks";
 
-    public const Str Months = "months";
+    public const string Months = "months";
 
-    public const Str Years = "years";
+    public const string Years = "years";
 
     /// <summary>
     /// The units a date shift may be given in.
     /// </summary>
-    public static readonly IReadOnlyList<Str> Units = [Days, BusinessDays, Weeks, Months, Years];
+    public static readonly IReadOnlyList<string> Units = [Days, BusinessDays, Weeks, Months, Years];
 
-    public IReadOnlyList<Str>? Sum { get; init; }
+    public IReadOnlyList<string>? Sum { get; init; }
 
-    public Str? Gst { get; init; }
+    public string? Gst { get; init; }
     public Decimal? Rate { get; init; }
 
     /// <summary>
     /// The id of the date the value is shifted from.
     /// </summary>
-    public Str? Date { get; init; }
+    public string? Date { get; init; }
 
     /// <summary>
     /// Add &lt; 0 is false for a null Add, so only an actual negative shift makes IsCountOrFormat
     /// true.
     /// </summary>
-    public Int? Add { get; init; }
+    public int? Add { get; init; }
 
     /// <summary>
     /// One of the Units above; nothing in this class checks it.
     /// </summary>
-    public Str? Unit { get; init; }
+    public string? Unit { get; init; }
 
-    public Str? AddPeriod { get; init; }
+    public string? AddPeriod { get; init; }
 
     /// <summary>
     /// Whether the result is the day before the shifted date.
     /// </summary>
     public bool DayBefore { get; init; }
 
-    public IReadOnlyList<Str>? YearsBetween { get; init; }
+    public IReadOnlyList<string>? YearsBetween { get; init; }
 
     /// <summary>
     /// The date shifted to the first of its own calendar month.
     /// </summary>
     public bool FirstOfMonth { get; init; }
 
-    public Str? Multiply { get; init; }
+    public string? Multiply { get; init; }
 
     /// <summary>
     /// The constant <see cref="Multiply"/>'s operand is multiplied by.
     /// </summary>
     public Decimal? By { get; init; }
 
-    public IReadOnlyList<Str>? Subtract { get; init; }
+    public IReadOnlyList<string>? Subtract { get; init; }
 
-    public IReadOnlyList<Str>? Join { get; init; }
+    public IReadOnlyList<string>? Join { get; init; }
 
     /// <summary>
     /// The separator that Join's members are joined with here.
     /// </summary>
-    public Str? Separator { get; init; }
+    public string? Separator { get; init; }
 
-    public Str? Count { get; init; }
+    public string? Count { get; init; }
 
-    public Str? Formatted { get; init; }
+    public string? Formatted { get; init; }
 
     /// <summary>
     /// How many decimal places a formatted amount shows.
@@ -106,7 +104,7 @@ public sealed class TemplateCompute
     [JsonIgnore]
     public bool IsCalculation => Multiply != null || Subtract != null || Join != null || FirstOfMonth;
 
-    public Str? Lookup { get; init; }
+    public string? Lookup { get; init; }
 
     public IReadOnlyList<TemplateComputeRow>? Table { get; init; }
 }

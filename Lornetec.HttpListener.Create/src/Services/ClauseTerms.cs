@@ -6,8 +6,6 @@ using Lornetec.HttpListener.Create.Configuration;
 
 namespace Lornetec.HttpListener.Create.Services
 {
-	using WordParagraph = Paragraph;
-
 	/// <summary>Resolving the defined-term marks in a clause's wording from its own and its host's sets.</summary>
 	/// <remarks>
 	/// A clause's generic wording — "the Disclosing Party", "Confidential Information" — is its default,
@@ -104,9 +102,9 @@ namespace Lornetec.HttpListener.Create.Services
 
 			// A paragraph block counts as itself. Any other block, such as a table, gives the
 			// paragraphs inside it.
-			foreach (var paragraph in blocks.SelectMany(block => block is WordParagraph p
+			foreach (var paragraph in blocks.SelectMany(block => block is Paragraph p
 				? [p]
-				: (IEnumerable<WordParagraph>)block.Descendants<WordParagraph>()))
+				: (IEnumerable<Paragraph>)block.Descendants<Paragraph>()))
 			{
 				foreach (var element in paragraph.Descendants())
 				{

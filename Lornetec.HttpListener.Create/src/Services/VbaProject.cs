@@ -1,8 +1,6 @@
 using System.Buffers.Binary;
 using System.Text;
 using DocumentFormat.OpenXml.Packaging;
-using VbaFile = Lornetec.HttpListener.Create.Services.VbaCompoundFile;
-using VbaLayout = Lornetec.HttpListener.Create.Services.VbaCompression;
 
 namespace Lornetec.HttpListener.Create.Services;
 
@@ -87,10 +85,10 @@ public sealed record VbaProject(VbaStatus Status, IReadOnlyList<VbaModule> Modul
     {
         try
         {
-            VbaFile compound = VbaFile.Open(bin);
+            VbaCompoundFile compound = VbaCompoundFile.Open(bin);
             // Decompressed dir and module source are each capped at 16 MiB, so a small compressed
             // stream cannot expand without bound.
-            DirInfo dir = ReadDir(VbaLayout.Decompress(compound.Read("VBA/dir")
+            DirInfo dir = ReadDir(VbaCompression.Decompress(compound.Read("VBA/dir")
                                                         ?? throw new InvalidDataException("it has no VBA/dir stream"),
                                                        16 * 1024 * 1024));
 
@@ -113,7 +111,7 @@ public sealed record VbaProject(VbaStatus Status, IReadOnlyList<VbaModule> Modul
                 // so there is nothing to decompress.
                 byte[] source = module.Offset == (uint) body.Length
                     ? []
-                    : VbaLayout.Decompress(body.AsSpan((int) module.Offset), 16 * 1024 * 1024);
+                    : VbaCompression.Decompress(body.AsSpan((int) module.Offset), 16 * 1024 * 1024);
 
                 List<string> lines = Lines(Encoding.GetEncoding(dir.CodePage).GetString(source));
                 anySource |= lines.Count > 0;
