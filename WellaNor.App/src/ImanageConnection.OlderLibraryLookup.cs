@@ -26,7 +26,7 @@ namespace WellaNor.App
                 return library;
             }
             // A cached list is used when there is one; otherwise libraries are fetched.
-            IReadOnlyList<LibraryInfo> libraries = RrkKeH5Di0
+            IReadOnlyList<LibraryInfo> libraries = _listedLibraries
                 ?? (await LibrariesAndUserAsync(token, cancellationToken).ConfigureAwait(false)).Libraries;
             // When no accessible library matches, the name is passed on as given.
             return Identify(libraries, library) ?? library;
@@ -40,9 +40,9 @@ namespace WellaNor.App
             string token,
             CancellationToken cancellationToken)
         {
-            var libraryResult = await TkXKVVYsqJ.GetLibrariesAsync(token, Server, cancellationToken)
+            var libraryResult = await _rest.GetLibrariesAsync(token, Server, cancellationToken)
                 .ConfigureAwait(false);
-            var userResult = await TkXKVVYsqJ.GetUserInfoAsync(token, Server, cancellationToken)
+            var userResult = await _rest.GetUserInfoAsync(token, Server, cancellationToken)
                 .ConfigureAwait(false);
             string userId = userResult.Item1;
             // Blank names are dropped, and names differing only by case count as one, keeping the
@@ -56,7 +56,7 @@ namespace WellaNor.App
             // lookup.
             if (accessible.Count > 0)
             {
-                RrkKeH5Di0 = accessible;
+                _listedLibraries = accessible;
             }
             return (accessible, userId);
         }
@@ -70,11 +70,11 @@ namespace WellaNor.App
             string name,
             CancellationToken cancellationToken)
         {
-            var token = await PfrK9o3W6v(cancellationToken).ConfigureAwait(false);
-            var children = await TkXKVVYsqJ.CreateWorkspaceFolderAsync(
+            var token = await GetValidAccessTokenAsync(cancellationToken).ConfigureAwait(false);
+            var children = await _rest.CreateWorkspaceFolderAsync(
                     token,
                     Server,
-                    gnwKYa97V8(workspaceId),
+                    LibraryOf(workspaceId),
                     workspaceId,
                     name,
                     cancellationToken)
@@ -82,7 +82,7 @@ namespace WellaNor.App
             if (children is not ImanageSuccess<WorkspaceChildInfo> success)
             {
                 // Any result that is not a success is reported as a failure naming the folder.
-                throw I25KnaOgdl($"make a {name} folder in the matter's workspace", (ImanageFailure)children, null);
+                throw Refused($"make a {name} folder in the matter's workspace", (ImanageFailure)children, null);
             }
             // An empty name from the server falls back to the requested name.
             return new ImanageFolder(success.Result.Id, success.Result.Name.Length > 0 ? success.Result.Name : name);
@@ -100,14 +100,14 @@ namespace WellaNor.App
             {
                 return Array.Empty<ImanageWorkspace>();
             }
-            string token = await PfrK9o3W6v(cancellationToken).ConfigureAwait(false);
+            string token = await GetValidAccessTokenAsync(cancellationToken).ConfigureAwait(false);
             library = await ResolveLibraryAsync(token, library, cancellationToken).ConfigureAwait(false);
-            var response = await TkXKVVYsqJ
+            var response = await _rest
                 .GetMyMattersAsync(token, Server, library, userId, cancellationToken)
                 .ConfigureAwait(false);
             if (response is not ImanageSuccess<string[]> mine)
             {
-                throw I25KnaOgdl("read your My Matters", (ImanageFailure)response, library);
+                throw Refused("read your My Matters", (ImanageFailure)response, library);
             }
             var workspaces = new List<ImanageWorkspace>();
 
@@ -129,7 +129,7 @@ namespace WellaNor.App
         /// </summary>
         private async Task ReadSignedInAsync(string token, CancellationToken cancellationToken)
         {
-            var vidp = await Task.Run(() => YeTKP8a71(token), cancellationToken).ConfigureAwait(false);
+            var vidp = await Task.Run(() => AccountOf(token), cancellationToken).ConfigureAwait(false);
             // A blank identity still marks the user as signed in, under a generic label.
             SignedInAs = string.IsNullOrWhiteSpace(vidp) ? "your iManage account" : vidp;
             Problem = null;
@@ -144,14 +144,14 @@ namespace WellaNor.App
             string token,
             CancellationToken cancellationToken)
         {
-            var descriptor = i8ZKGH2GKl(documentId);
+            var descriptor = ParseFileDescriptor(documentId);
 
             // An id that cannot be parsed is returned without a server call.
             if (descriptor == null)
             {
                 return documentId;
             }
-            var response = await TkXKVVYsqJ.GetVersionsAsync(token, Server, descriptor, cancellationToken)
+            var response = await _rest.GetVersionsAsync(token, Server, descriptor, cancellationToken)
                 .ConfigureAwait(false);
             // The highest version number is used, whatever its place in the list. For versions 1,
             // 3 and 2 of document 1234 in LIB, this gives "LIB!1234.3". Invariant culture keeps
@@ -165,7 +165,7 @@ namespace WellaNor.App
             // A success with no versions returns the id silently; only a failure is logged.
             if (response is ImanageFailure failure)
             {
-                VkYKtyKcsw.Warn($"{Label}: version history refused, HTTP {((failure.HttpStatus.HasValue ? failure.HttpStatus.GetValueOrDefault().ToString(CultureInfo.InvariantCulture) : null) ?? "none")}, " + $"iManage code {failure.ErrorCode ?? "none"}; reading the version filed.");
+                _log.Warn($"{Label}: version history refused, HTTP {((failure.HttpStatus.HasValue ? failure.HttpStatus.GetValueOrDefault().ToString(CultureInfo.InvariantCulture) : null) ?? "none")}, " + $"iManage code {failure.ErrorCode ?? "none"}; reading the version filed.");
             }
 
             return documentId;

@@ -18,11 +18,11 @@ internal sealed partial class ImanageConnection : ISystemConnection, IImanageWor
 {
     static ImanageConnection()
     {
-        VkYKtyKcsw = LogManager.GetLogger(typeof(ImanageConnection));
-        UtBKvYAoBb = new CefImanageDialogTools(new ImanageDialogStrings("Save to iManage Work", "Choose the document", "Save a new version", "Choose where to file"));
+        _log = LogManager.GetLogger(typeof(ImanageConnection));
+        _dialogTools = new CefImanageDialogTools(new ImanageDialogStrings("Save to iManage Work", "Choose the document", "Save a new version", "Choose where to file"));
         // Telemetry defaults to a no-op sink. The setter is static, so replacing it affects every
         // connection.
-        ugJKcuEVQx = NoTelemetry.Instance;
+        _telemetry = NoTelemetry.Instance;
     }
 
     private static ImanageWorkspace ToWorkspace(WorkspaceInfo w)
@@ -95,18 +95,18 @@ internal sealed partial class ImanageConnection : ISystemConnection, IImanageWor
     {
         get
         {
-            return ugJKcuEVQx;
+            return _telemetry;
         }
 
         set
         {
-            ugJKcuEVQx = value;
+            _telemetry = value;
         }
     }
 
     private ImanageRefusedException Refused(string doing, ImanageFailure failure, string library = default(string))
     {
-        VkYKtyKcsw.Warn(Label + ": could not " + doing + ": " + (failure.Operation ?? "call") + " HTTP " + (failure.HttpStatus?.ToString(CultureInfo.InvariantCulture) ?? "none") + ", iManage code " + (failure.ErrorCode ?? "none") + (failure.IsConnectionFailure ? ", not reached" : string.Empty) + " - " + failure.ErrorMessage);
+        _log.Warn(Label + ": could not " + doing + ": " + (failure.Operation ?? "call") + " HTTP " + (failure.HttpStatus?.ToString(CultureInfo.InvariantCulture) ?? "none") + ", iManage code " + (failure.ErrorCode ?? "none") + (failure.IsConnectionFailure ? ", not reached" : string.Empty) + " - " + failure.ErrorMessage);
         ImanageRefusedException ex = new ImanageRefusedException(RefusedWords(Label, doing, failure, library), failure.HttpStatus, failure.ErrorCode, failure.IsConnectionFailure, failure.Operation);
         // Unreached-server failures are still logged above but kept out of telemetry.
         if (!failure.IsConnectionFailure)
@@ -162,7 +162,7 @@ internal sealed partial class ImanageConnection : ISystemConnection, IImanageWor
 
     private ImanageResponse<ImanageTokenBundle> InteractiveLogin()
     {
-        return A0LKOpjwJo.InteractiveLogin(Server, ClientId);
+        return _oauth.InteractiveLogin(Server, ClientId);
     }
 
     private sealed class CefTokenStorePathProvider : IImanageTokenStorePathProvider
