@@ -109,7 +109,7 @@ internal sealed class SharePointDmsTarget : IDmsTarget
 
     public async Task<OpenDocId?> DocIdOfAsync(string address, CancellationToken cancellationToken)
     {
-        if (!Uri.TryCreate(address, UriKind.Absolute, out var item) || item.Scheme != Uri.UriSchemeHttps)
+        if (!Uri.TryCreate(address, UriKind.Absolute, out var itemUri) || itemUri.Scheme != Uri.UriSchemeHttps)
             return null;
         var graph = await sharePoint.GetGraphClient(interactiveReauth: false).ConfigureAwait(false);
         if (graph is null) throw new DmsTargetException($"Sign in to {this.account} to stamp this document's DocID: choose Sign in from the WellaNor tray icon, then try again.", needsSignIn: true);
@@ -120,18 +120,18 @@ internal sealed class SharePointDmsTarget : IDmsTarget
         {
             // The query and fragment are dropped, so the address of an open document resolves to
             // the item itself.
-            var share = Lornetec.Dms.SharePoint.Resolution.GraphShareResolver.ToSharingToken(item.GetLeftPart(UriPartial.Path));
+            var share = Lornetec.Dms.SharePoint.Resolution.GraphShareResolver.ToSharingToken(itemUri.GetLeftPart(UriPartial.Path));
             var resolved = await graph.Shares[share].DriveItem
                 .GetAsync(cfg => cfg.QueryParameters.Select = ["id", "parentReference"], cancellationToken).ConfigureAwait(false);
             var drive = resolved?.ParentReference?.DriveId;
-            var item2 = resolved?.Id;
-            if (drive is null || item2 is null) return null;
+            var itemId = resolved?.Id;
+            if (drive is null || itemId is null) return null;
 
             // SharePoint's versions are the id's history, so the current number is its count.
-            var versions = await VersionCount(graph.Drives[drive].Items[item2].Versions, cancellationToken).ConfigureAwait(false);
+            var versions = await VersionCount(graph.Drives[drive].Items[itemId].Versions, cancellationToken).ConfigureAwait(false);
             // An item whose version history is empty still counts as version 1.
             var number = Math.Max(1, versions);
-            var id = await StableItemId(graph, drive, item2, cancellationToken).ConfigureAwait(false) ?? item2;
+            var id = await StableItemId(graph, drive, itemId, cancellationToken).ConfigureAwait(false) ?? itemId;
             return new OpenDocId(new DocIdParts(id, number, $"{id} v{number}"));
         }
         catch (ODataError error) when (error.ResponseStatusCode is 403 or 404)
@@ -157,8 +157,8 @@ internal sealed class SharePointDmsTarget : IDmsTarget
         string? previousItemId = null;
         // No matter is no folder on the record, and what to do about that is the IT's choice,
         // not the software's: OneDrive only when they allowed it.
-        var firm = filing.Folder is { TargetId: var t1 } folder && t1 == this.Id ? folder.Locator : null;
-        var folderAddress = firm ?? (matter?.Folder is { TargetId: var t2 } h && t2 == this.Id ? h.Locator : null);
+        var pickedFolder = filing.Folder is { TargetId: var targetId } folder && targetId == this.Id ? folder.Locator : null;
+        var folderAddress = pickedFolder ?? (matter?.Folder is { TargetId: var matterTargetId } matterFolder && matterTargetId == this.Id ? matterFolder.Locator : null);
         // The refusal comes before any Graph client is fetched, so a refused filing never needs
         // sign-in.
         if (string.IsNullOrEmpty(folderAddress) && !this.FilesWithoutMatter)
@@ -191,9 +191,9 @@ internal sealed class SharePointDmsTarget : IDmsTarget
                 $"The SharePoint folder to file to could not be found ({folderAddress}). It may have been moved or removed: ask whoever keeps the matter list. The document is still open in Word.", needsSignIn: false, reason: "notFound");
             itemId = position.Id!;
             // Under the firm's subfolder, unless the filer picked a folder.
-            var sub = firm == null ? SubfolderSegments(this.subfolder()) : [];
+            var sub = pickedFolder == null ? SubfolderSegments(this.subfolder()) : [];
             path = string.Join('/', [.. sub, safeName]);
-            label = firm != null
+            label = pickedFolder != null
                 ? $"SharePoint, {position.Name}"
                 : string.Join(" / ", [$"SharePoint, {matterNumber}", .. sub]);
         }
@@ -311,8 +311,8 @@ internal sealed class SharePointDmsTarget : IDmsTarget
         {
             // With no Document ID column value, the drive item's own id serves as the DocID.
             var stableId = await StableItemId(graph, driveId, filedId, cancellationToken).ConfigureAwait(false);
-            var item3 = stableId ?? filedId;
-            filed.DocId = new DocIdParts(item3, Math.Max(1, versions), $"{item3} v{Math.Max(1, versions)}");
+            var docId = stableId ?? filedId;
+            filed.DocId = new DocIdParts(docId, Math.Max(1, versions), $"{docId} v{Math.Max(1, versions)}");
         }
         return filed;
         }

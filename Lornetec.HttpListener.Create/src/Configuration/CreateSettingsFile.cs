@@ -57,8 +57,8 @@ namespace Lornetec.HttpListener.Create.Configuration
                 return (theirs.Trim(), SettingSource.Firm);
 
             // The per-user file is never consulted for the document answers.
-            if (key != "documentAnswers" && _file.Read(key) is { } mine2)
-                return (mine2, SettingSource.User);
+            if (key != "documentAnswers" && _file.Read(key) is { } userValue)
+                return (userValue, SettingSource.User);
 
             // The build defaults may be null.
             if (_defaults != null && _defaults.TryGetValue(key, out var built))

@@ -482,7 +482,7 @@ public sealed class TemplateLibrarySync
             // example, with a local pointer at 3 and the library's at 5, folders 1 to 3 already
             // here are kept. Folders 4 or 5 left by a pass whose pointer was never written are
             // deleted and fetched again.
-            int pointer1 = ReadCurrent(Path.Combine(pass.Local, "current.json"))?.Version ?? 0;
+            int localVersion = ReadCurrent(Path.Combine(pass.Local, "current.json"))?.Version ?? 0;
             foreach (LibraryItem version in await _source.ChildrenAsync(versions.Id, cancellationToken).ConfigureAwait(false))
             {
                 // NumberStyles.None accepts digits only, with no sign or spaces, so "-1" is
@@ -497,7 +497,7 @@ public sealed class TemplateLibrarySync
                 // came down for a pointer that was never written, and is fetched afresh.
                 if (Directory.Exists(VersionPath(pass, version)))
                 {
-                    if (number <= pointer1)
+                    if (number <= localVersion)
                     {
                         continue;
                     }

@@ -83,8 +83,8 @@ public sealed class CreateDataFolder(string root)
     /// </summary>
     public bool MoveIntoLibraries()
     {
-        string library = Path.Combine(Root, LibrariesFolder);
-        string target = Path.Combine(library, PrimaryFolder);
+        string librariesFolder = Path.Combine(Root, LibrariesFolder);
+        string target = Path.Combine(librariesFolder, PrimaryFolder);
 
         // Checked before the lock is taken, so every start after the move costs only this
         // directory test.
@@ -94,11 +94,11 @@ public sealed class CreateDataFolder(string root)
         }
 
         // The lock is taken on this folder, so the folder is created first.
-        Directory.CreateDirectory(library);
+        Directory.CreateDirectory(librariesFolder);
 
         // Another copy of this very routine may hold the lock while it is still moving; waiting it out finds the move
         // already made.
-        using var locked = StoreLock.Hold(library, MoveWait);
+        using var locked = StoreLock.Hold(librariesFolder, MoveWait);
 
         // Checked again under the lock, because a copy that held it first may have finished the
         // move in the meantime.
@@ -110,7 +110,7 @@ public sealed class CreateDataFolder(string root)
         // Moving piece by piece straight into the place would leave half a library behind whenever one thing would not
         // move. So every piece goes into a staging folder first, and only the one move at the end puts the library in
         // its place.
-        string staging = Path.Combine(library, ".primary.partial");
+        string staging = Path.Combine(librariesFolder, ".primary.partial");
         // A staging folder left by an earlier failed start is reused as it is, and the pieces
         // already in it are skipped below.
         Directory.CreateDirectory(staging);

@@ -823,7 +823,7 @@ public static class ClauseReferences
                 /*
                  * Start and end share one id.
                  */
-                var id2 = (
+                var bookmarkId = (
                     nextId++
                 ).ToString(
                     System.Globalization.CultureInfo.InvariantCulture
@@ -833,7 +833,7 @@ public static class ClauseReferences
                 // counted as 0. For example, existing ids "3" and "x" make the first new id 4, and
                 // an empty body starts at 1.
                 var start = new BookmarkStart {
-                    Id = id2,
+                    Id = bookmarkId,
                     Name = bookmark
                 };
 
@@ -868,7 +868,7 @@ public static class ClauseReferences
                 paragraph
                     .Append(
                         new BookmarkEnd {
-                            Id = id2
+                            Id = bookmarkId
                         }
                     );
             }

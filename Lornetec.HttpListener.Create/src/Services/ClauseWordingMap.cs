@@ -127,8 +127,8 @@ public static class ClauseWordingMap
                 continue;
             switch (child)
             {
-                case Text text1:
-                    text.Append(text1.Text);
+                case Text textElement:
+                    text.Append(textElement.Text);
                     break;
                 case TabChar:
                     text.Append('\t');
@@ -164,20 +164,20 @@ public static class ClauseWordingMap
 
     private static Paragraph ParagraphOf(WordingParagraph paragraph, IReadOnlyList<WordingKind> kinds, OpenXmlElement root)
     {
-        var out_ = new Paragraph();
+        var built = new Paragraph();
         // An out-of-range kind, such as -1, gives a paragraph with no properties.
         if (paragraph.Kind >= 0 && paragraph.Kind < kinds.Count
             && kinds[paragraph.Kind].Properties is { Length: > 0 } reparsed)
-            out_.Append(Parsed(reparsed, root));
+            built.Append(Parsed(reparsed, root));
 
         foreach (var inline in paragraph.Inlines)
         {
-            out_.Append(inline.Keep != null
+            built.Append(inline.Keep != null
                 ? Parsed(inline.Keep, root)
                 : RunOf(inline, root));
         }
 
-        return out_;
+        return built;
     }
 
     private static Run RunOf(WordingInline inline, OpenXmlElement root)
@@ -304,7 +304,7 @@ public static class ClauseWordingMap
         Hyperlink => "a link",
         InsertedRun or DeletedRun or Inserted or Deleted => "tracked changes",
         Run run when run.Descendants<Drawing>().Any() || run.Descendants<Picture>().Any() => "a picture",
-        Run run2 when run2.Descendants<FieldChar>().Any() || run2.Descendants<FieldCode>().Any() => "a field",
+        Run run when run.Descendants<FieldChar>().Any() || run.Descendants<FieldCode>().Any() => "a field",
         Run => "something in a run it can't show",
         SimpleField => "a field",
         _ => "a " + element.LocalName + " element"

@@ -49,14 +49,14 @@ public static partial class Conditions
             List<ListAnswerItem> narrowed = items.Select(item =>
             {
                 Dictionary<string, string> kept = new(item.Values, StringComparer.Ordinal);
-                foreach (TemplateField item2 in InDependencyOrder(field.Fields))
+                foreach (TemplateField itemField in InDependencyOrder(field.Fields))
                 {
                     // The scope is rebuilt for each field from kept, so later fields see removals
                     // made earlier in the same entry.
                     AnswerScope scope = new(template, result, field, item with { Values = kept });
-                    if (item2.When is not null && !Holds(item2.When, scope))
+                    if (itemField.When is not null && !Holds(itemField.When, scope))
                     {
-                        kept.Remove(item2.Id);
+                        kept.Remove(itemField.Id);
                     }
                 }
 

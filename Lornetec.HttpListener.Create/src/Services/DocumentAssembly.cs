@@ -459,9 +459,9 @@ public static partial class DocumentAssembly
 					? BlockWords(answer, owner, scope, item, formatting)
 					: [Plain(ClauseTerms.Word(word, string.Concat(content.Select(run => run.InnerText)), block, owner), formatting)];
 
-				foreach (var word2 in replacement)
+				foreach (var element in replacement)
 				{
-					term.InsertBeforeSelf(word2);
+					term.InsertBeforeSelf(element);
 				}
 
 				term.Remove();
@@ -611,20 +611,20 @@ public static partial class DocumentAssembly
 						{
 							// The next row takes the anchor at the start of its first cell.
 							var paragraph = FirstCellParagraphs(next).First();
-							var start2 = new BookmarkStart {Id = id, Name = name};
+							var bookmarkStart = new BookmarkStart {Id = id, Name = name};
 							var properties = paragraph.GetFirstChild<ParagraphProperties>();
 							if (properties is not null)
 							{
 								// The bookmark goes after the paragraph properties, which must
 								// stay the paragraph's first child.
-								properties.InsertAfterSelf(start2);
+								properties.InsertAfterSelf(bookmarkStart);
 							}
 							else
 							{
-								paragraph.PrependChild(start2);
+								paragraph.PrependChild(bookmarkStart);
 							}
 
-							start2.InsertAfterSelf(new BookmarkEnd {Id = id});
+							bookmarkStart.InsertAfterSelf(new BookmarkEnd {Id = id});
 							placed[key] = new AnchorPlacement(name, "before");
 						}
 						else if (children.Take(start).Select(RowOf).LastOrDefault(row => row is not null) is {} previous)
@@ -652,18 +652,18 @@ public static partial class DocumentAssembly
 					}
 					else if (index + 1 < children.Count && children[index + 1] is Paragraph after)
 					{
-						var start2 = new BookmarkStart {Id = id, Name = name};
+						var bookmarkStart = new BookmarkStart {Id = id, Name = name};
 						var properties = after.GetFirstChild<ParagraphProperties>();
 						if (properties is not null)
 						{
-							properties.InsertAfterSelf(start2);
+							properties.InsertAfterSelf(bookmarkStart);
 						}
 						else
 						{
-							after.PrependChild(start2);
+							after.PrependChild(bookmarkStart);
 						}
 
-						start2.InsertAfterSelf(new BookmarkEnd {Id = id});
+						bookmarkStart.InsertAfterSelf(new BookmarkEnd {Id = id});
 						placed[key] = new AnchorPlacement(name, "before");
 					}
 					else if (start > 0 && children[start - 1] is Paragraph before)

@@ -94,7 +94,7 @@ public static partial class DocumentGenerator
                     .Regions.DistinctBy(region => region.Path)
                     .ToDictionary(region => region.Path, _ => string.Empty);
 
-        var kept1 = AnswersKept.Keep(
+        var keptAnswers = AnswersKept.Keep(
             kept,
             built.Template,
             slots.Select(slot => slot.FieldId),
@@ -105,7 +105,7 @@ public static partial class DocumentGenerator
         // When Keep returns null, no part XML is made. No chunk properties are then stamped, and
         // WritePart only clears any old part.
         partXml =
-            kept1 == null
+            keptAnswers == null
                 ? null
                 : DocumentPart.ToXml(
                     new DocumentPartContent
@@ -116,7 +116,7 @@ public static partial class DocumentGenerator
                         LibraryId = libraryId,
                         FirmId = firmId,
                         MatterId = matterId,
-                        Answers = kept1,
+                        Answers = keptAnswers,
                         Kept = kept == "all" ? null : kept,
                         Filled = slots.ToDictionary(slot => slot.SlotId, slot => slot.Text),
                         Regions = regionRecord,

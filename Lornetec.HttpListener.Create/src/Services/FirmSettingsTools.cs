@@ -541,11 +541,11 @@ public sealed class FirmSettingsTools
     /// </summary>
     private static DraftingAids? AidsChange(FirmSettingsDocument draft, DraftingAids? current)
     {
-        var checked_ = draft.DraftingAids is { } marks ? DraftingAids.Usable(marks) : null;
+        var usable = draft.DraftingAids is { } marks ? DraftingAids.Usable(marks) : null;
         // Null when the draft has no marks, when they are not usable, or when their JSON matches
         // what the library holds, or the defaults if it holds none. A draft carrying exactly the
         // defaults on a firm that never chose any therefore writes nothing.
-        return checked_ == null || checked_.ToJson() == (current ?? DraftingAids.Default).ToJson() ? null : checked_;
+        return usable == null || usable.ToJson() == (current ?? DraftingAids.Default).ToJson() ? null : usable;
     }
 
     /// <summary>Null when the firm has chosen none.</summary>

@@ -129,8 +129,8 @@ public sealed partial class MarkupTemplateImporter : ITemplateImporter
     /// <inheritdoc/>
     public ImportResult Import(Stream source, ImportContext context)
     {
-        using var source2 = new MemoryStream();
-        source.CopyTo(source2);
+        using var working = new MemoryStream();
+        source.CopyTo(working);
 
         var printedByFields = new List<TemplateField>();
         var notes = new List<string>();
@@ -139,17 +139,17 @@ public sealed partial class MarkupTemplateImporter : ITemplateImporter
         {
             // When the grammar prints through Word fields, the field importer runs first and its
             // output replaces the working bytes; everything after this works on that output. The
-            // check and the import each read their own read-only copy, so source2 is untouched
+            // check and the import each read their own read-only copy, so the working copy is untouched
             // until it is overwritten.
-            source2.Position = 0;
-            using var check = WordprocessingDocument.Open(new MemoryStream(source2.ToArray(), writable: false), isEditable: false, WordFile.Settings);
+            working.Position = 0;
+            using var check = WordprocessingDocument.Open(new MemoryStream(working.ToArray(), writable: false), isEditable: false, WordFile.Settings);
             if (WordFieldImporter.HasPlaces(check))
             {
-                var imported = new WordFieldImporter().Import(new MemoryStream(source2.ToArray(), writable: false), context);
+                var imported = new WordFieldImporter().Import(new MemoryStream(working.ToArray(), writable: false), context);
                 // The stream is truncated before writing so that no tail of the original bytes
                 // survives. The write leaves the position at the end, hence the reset below.
-                source2.SetLength(0);
-                source2.Write(imported.Docx);
+                working.SetLength(0);
+                working.Write(imported.Docx);
                 notes.AddRange(imported.Notes);
                 findings.AddRange(ImportFindings.Of(imported));
                 // These are kept so Adopt can rename the ones inside repeats and Form can keep
@@ -158,9 +158,9 @@ public sealed partial class MarkupTemplateImporter : ITemplateImporter
             }
         }
 
-        source2.Position = 0;
+        working.Position = 0;
         var work = new Work(this.Grammar, this.Grammar.Declared(context));
-        using (var document = WordprocessingDocument.Open(source2, isEditable: true, WordFile.Settings))
+        using (var document = WordprocessingDocument.Open(working, isEditable: true, WordFile.Settings))
         {
             var body = document.MainDocumentPart?.Document?.Body
                 ?? throw new InvalidDataException("The Word file has no body.");
@@ -197,7 +197,7 @@ public sealed partial class MarkupTemplateImporter : ITemplateImporter
                     : string.Empty);
             }
 
-            // The parts changed here are saved explicitly before the document closes into source2,
+            // The parts changed here are saved explicitly before the document closes into the working copy,
             // which is read by ToArray below.
             document.MainDocumentPart!.Document!.Save();
             foreach (var part in document.MainDocumentPart.HeaderParts)
@@ -216,7 +216,7 @@ public sealed partial class MarkupTemplateImporter : ITemplateImporter
         findings.AddRange(work.Findings(regions));
         return new ImportResult
         {
-            Docx = source2.ToArray(),
+            Docx = working.ToArray(),
             Form = fields.Count == 0 && regions.Count == 0 ? null : new Template
             {
                 Id = context.TemplateId,
@@ -305,28 +305,28 @@ public sealed partial class MarkupTemplateImporter : ITemplateImporter
                 continue;
             }
 
-            var alone1 = new Paragraph();
+            var tagLine = new Paragraph();
             // The new line copies the old line's paragraph properties, so its style and numbering
             // carry over.
             if (paragraph.ParagraphProperties?.CloneNode(deep: true) is ParagraphProperties properties)
             {
-                alone1.Append(properties);
+                tagLine.Append(properties);
             }
 
             foreach (var run in cut)
             {
                 run.Remove();
-                alone1.Append(run);
+                tagLine.Append(run);
             }
 
             // A tag that starts its line goes above what is left; any other tag goes below it.
             if (alone)
             {
-                paragraph.InsertBeforeSelf(alone1);
+                paragraph.InsertBeforeSelf(tagLine);
             }
             else
             {
-                paragraph.InsertAfterSelf(alone1);
+                paragraph.InsertAfterSelf(tagLine);
             }
         }
     }
@@ -1349,10 +1349,10 @@ public sealed partial class MarkupTemplateImporter : ITemplateImporter
                 // Places printed by fields inside the repeat become items of the list.
                 foreach (var (oldId, newId) in this._adopted.Where(adopted => adopted.List == list).Select(adopted => (adopted.OldId, adopted.NewId)).Distinct())
                 {
-                    var firm = printedByFields.FirstOrDefault(field1 => field1.Id == oldId);
-                    if (firm is not null && items.All(field1 => field1.Id != newId))
+                    var printedField = printedByFields.FirstOrDefault(field1 => field1.Id == oldId);
+                    if (printedField is not null && items.All(field1 => field1.Id != newId))
                     {
-                        items.Add(newId == oldId ? firm : Renamed(firm, list));
+                        items.Add(newId == oldId ? printedField : Renamed(printedField, list));
                     }
 
                     // The field importer's field moves into the list unrenamed, so its top-level

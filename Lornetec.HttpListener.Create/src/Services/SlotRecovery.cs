@@ -39,13 +39,13 @@ public static class SlotRecovery
             if (template.Field(group.Key) is not { } field || field.Binding?.SourceId == "computed")
                 continue;
 
-            var answers_ = group.Select(slot => filled[slot.Key]).Distinct(StringComparer.Ordinal).ToList();
+            var printedTexts = group.Select(slot => filled[slot.Key]).Distinct(StringComparer.Ordinal).ToList();
             // Slots that disagree, or that are empty, give no answer rather than a guessed one.
-            if (answers_.Count != 1 || answers_[0].Length == 0)
+            if (printedTexts.Count != 1 || printedTexts[0].Length == 0)
                 continue;
 
             // Vertical tabs in the printed text become newlines in the answer.
-            var text = answers_[0].Replace('\v', '\n');
+            var text = printedTexts[0].Replace('\v', '\n');
             if (Given(field, text) is { } answer)
                 answers[field.Id] = answer;
         }

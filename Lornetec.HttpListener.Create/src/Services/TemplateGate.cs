@@ -190,36 +190,36 @@ public sealed class TemplateGate
 
         // The rules the person filling the form can see: a document the
         // service will not make is a row that is not made.
-        var problems = AnswerChecks.Problems(effective, answersFor);
+        var answerProblems = AnswerChecks.Problems(effective, answersFor);
         // A document the form would refuse is never made, so expectations and opening are not
         // checked for it.
-        if (problems.Count > 0)
+        if (answerProblems.Count > 0)
             return Failed(
                 row, check: "made",
-                problems.Select(problem => problem.Label + ": " + problem.Message).ToList());
+                answerProblems.Select(problem => problem.Label + ": " + problem.Message).ToList());
 
         var made = Make(version, answersFor, fixture.Matter);
         if (made.Document is not { } document)
             return Failed(row, check: "made", [made.Failure!]);
 
         // Notes from assembling the document count as made failures.
-        var problems_ = new List<TemplateGateProblem>(
+        var problems = new List<TemplateGateProblem>(
             document.Assembly.Notes.Select(note => new TemplateGateProblem("made", note)));
 
         // Paragraphs are joined with "|", so an expectation matches across two paragraphs only if
         // it contains that bar itself. Matching is ordinal and case-sensitive.
         var text = BodyText(document.Docx);
-        problems_.AddRange(fixture.Expect
+        problems.AddRange(fixture.Expect
             .Where(expected => !text.Contains(expected, StringComparison.Ordinal))
             .Select(expected => Expected("It does not say “" + expected + "”.")));
-        problems_.AddRange(fixture.Absent
+        problems.AddRange(fixture.Absent
             .Where(absent => text.Contains(absent, StringComparison.Ordinal))
             .Select(absent => Expected("It says “" + absent + "”, which it should not.")));
 
         var laid = document.Assembly.Regions
             .Select(region => region.RegionId)
             .ToHashSet(StringComparer.Ordinal);
-        problems_.AddRange(fixture.Regions
+        problems.AddRange(fixture.Regions
             .Where(region => !laid.Contains(region))
             .Select(region => Expected("It leaves out the region “" + RegionName(version, region) + "”.")));
 
@@ -228,23 +228,23 @@ public sealed class TemplateGate
             .Concat(document.Assembly.Blocks.Keys)
             .ToHashSet(StringComparer.Ordinal);
         // A clause that is not in the library is named by its key.
-        problems_.AddRange(fixture.Clauses
+        problems.AddRange(fixture.Clauses
             .Where(clause => !placed.Contains(clause))
             .Select(clause => Expected("It does not place the clause “"
                 + (_library.Find(clause)?.Name ?? clause) + "”.")));
         // Required questions that were answered but print nothing fail what was expected.
-        problems_.AddRange(Unprinted(effective, document, answersFor));
+        problems.AddRange(Unprinted(effective, document, answersFor));
 
         // Whether it opens is checked only where the fixture asks for it.
         var opening = fixture.OpensCleanly ? Opens(document.Docx, accepted) : null;
-        if (opening is not null) problems_.AddRange(opening);
+        if (opening is not null) problems.AddRange(opening);
 
         return row with
         {
-            Made = Outcome(problems_, "made"),
-            Expected = Outcome(problems_, "expected"),
-            Opens = opening is null ? "skip" : Outcome(problems_, "opens"),
-            Problems = problems_,
+            Made = Outcome(problems, "made"),
+            Expected = Outcome(problems, "expected"),
+            Opens = opening is null ? "skip" : Outcome(problems, "opens"),
+            Problems = problems,
         };
     }
 
@@ -270,15 +270,15 @@ public sealed class TemplateGate
         // choice, is one no one will submit, so it is reported rather than
         // made and stopping nothing.
         var effective = ClauseForm.Effective(version, _library);
-        var problems = AnswerChecks.Problems(effective, edge.Answers);
+        var answerProblems = AnswerChecks.Problems(effective, edge.Answers);
         // A refused edge is marked made "skip" with no problems, so it fails nothing. Expected and
         // Opens stay unset.
-        if (problems is not null && problems.Count > 0)
+        if (answerProblems is not null && answerProblems.Count > 0)
             return row with
             {
                 Made = "skip",
                 Detail = $"Not run: the form does not take these answers"
-                    + $" ({problems[0].Label}: {problems[0].Message})",
+                    + $" ({answerProblems[0].Label}: {answerProblems[0].Message})",
             };
 
         // Edges are made without a matter, so no prefill or matter-specific text takes part.
@@ -286,15 +286,15 @@ public sealed class TemplateGate
         if (made.Document is not { } document)
             return Failed(row, check: "made", [made.Failure!]);
 
-        var problems_ = new List<TemplateGateProblem>(
+        var problems = new List<TemplateGateProblem>(
             document.Assembly.Notes.Select(note => new TemplateGateProblem("made", note)));
 
-        problems_.AddRange(Unprinted(effective, document, edge.Answers));
+        problems.AddRange(Unprinted(effective, document, edge.Answers));
 
         // Only text and long text questions whose typed answer contains the marker are checked,
         // and only where the printed slot lacks it.
         if (edge.Prints is { } prints)
-            problems_.AddRange(document.Slots
+            problems.AddRange(document.Slots
                 .Where(slot => effective.Field(slot.FieldId) is { Type: "text" or "longText" } field
                     && (edge.Answers.GetValueOrDefault(slot.FieldId)?.Contains(prints, StringComparison.Ordinal) ?? false)
                     && !slot.Text.Contains(prints, StringComparison.Ordinal))
@@ -303,14 +303,14 @@ public sealed class TemplateGate
                     + Shorten(slot.Text) + "”, not what was typed.")));
 
         // Unlike fixtures, every edge that is made is checked for opening.
-        problems_.AddRange(Opens(document.Docx, accepted));
+        problems.AddRange(Opens(document.Docx, accepted));
 
         return row with
         {
-            Made = Outcome(problems_, "made"),
-            Expected = Outcome(problems_, "expected"),
-            Opens = Outcome(problems_, "opens"),
-            Problems = problems_,
+            Made = Outcome(problems, "made"),
+            Expected = Outcome(problems, "expected"),
+            Opens = Outcome(problems, "opens"),
+            Problems = problems,
         };
     }
 

@@ -144,10 +144,10 @@ public static class TemplateVersions
             foreach (var migration in template.Migrations.Where((migration) => from < migration.Before))
             {
                 if (carried.TryGetValue(migration.Field, out var value)
-                    && migration.Map.TryGetValue(value, out var to_))
+                    && migration.Map.TryGetValue(value, out var mapped))
                 {
                     // A value mapped here can be mapped again by a later version's migration.
-                    carried[migration.Field] = to_;
+                    carried[migration.Field] = mapped;
                 }
             }
         }

@@ -208,7 +208,7 @@ public static class VbaForms
         // A larger count is cut, so a bad count cannot drive an unbounded loop.
         int sites = (int)Math.Min(read.U32(), MaxControls);
         read.Skip(4);
-        int info2 = read.At;
+        int siteDataStart = read.At;
 
         // A length byte with its top bit set stands for a run of sites and takes one more byte.
         // For example, 0x83 accounts for three sites. Math.Max makes every entry count for at
@@ -221,7 +221,7 @@ public static class VbaForms
             if ((length & 0x80) != 0) { read.Skip(1); entries -= Math.Max(1, length & 0x7F); }
             else entries--;
         }
-        read.Align(info2, 4);
+        read.Align(siteDataStart, 4);
 
         var result = new List<Site>(sites);
         for (int index = 0; index < sites; index++) result.Add(OneSite(read, encoding));

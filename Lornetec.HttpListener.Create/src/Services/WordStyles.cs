@@ -138,10 +138,10 @@ public static class WordStyles
                 return value;
             }
 
-            var base_ = current.BasedOn?.Val?.Value;
+            var basedOnId = current.BasedOn?.Val?.Value;
             // A base identifier that no listed style has ends the chain, as does a style with no
             // basedOn.
-            current = base_ is not null && byId.TryGetValue(base_, out var next) ? next : null;
+            current = basedOnId is not null && byId.TryGetValue(basedOnId, out var next) ? next : null;
         }
 
         return null;

@@ -19,29 +19,29 @@ public static class MatterMerge
         IEnumerable<MatterRecord> held, IEnumerable<MatterRecord> listed)
     {
         // each input is enumerated only once.
-        var held_ = held as IReadOnlyList<MatterRecord> ?? [..held];
-        var listed_ = listed as IReadOnlyList<MatterRecord> ?? [..listed];
+        var heldList = held as IReadOnlyList<MatterRecord> ?? [..held];
+        var listedList = listed as IReadOnlyList<MatterRecord> ?? [..listed];
 
         // one held matter per key, and per number among those whose key no listed matter claims
-        var byKey = held_.Where(matter => matter.Key is not null)
+        var byKey = heldList.Where(matter => matter.Key is not null)
                          .GroupBy(matter => matter.Key!, StringComparer.Ordinal)
                          .ToDictionary(group => group.Key, group => group.First(), StringComparer.Ordinal);
 
         // held matters whose key a listed matter claims are kept out of byNumber, so another
         // listed matter with the same number cannot fold into them too.
-        var claimed = listed_.Where(matter => matter.Key is not null && byKey.ContainsKey(matter.Key))
+        var claimed = listedList.Where(matter => matter.Key is not null && byKey.ContainsKey(matter.Key))
                              .Select(matter => matter.Key!)
                              .ToHashSet(StringComparer.Ordinal);
         // numbers match ignoring case ("a-12" finds held "A-12"); the first held matter per number
         // wins.
-        var byNumber = held_.Where(matter => matter.Key is null || !claimed.Contains(matter.Key))
+        var byNumber = heldList.Where(matter => matter.Key is null || !claimed.Contains(matter.Key))
                             .GroupBy(matter => matter.Number, StringComparer.OrdinalIgnoreCase)
                             .ToDictionary(group => group.Key, group => group.First(), StringComparer.OrdinalIgnoreCase);
 
         var merged = new List<MatterRecord>();
         // a listed key with no held match falls back to the number; more than one listed matter
         // can fold into the same held one.
-        merged.AddRange(listed_.Select(matter =>
+        merged.AddRange(listedList.Select(matter =>
             (matter.Key is { } key && byKey.TryGetValue(key, out var was)
                 ? was
                 : byNumber.GetValueOrDefault(matter.Number)) is { } found

@@ -644,9 +644,9 @@ namespace Lornetec.HttpListener.Create.Transport
                 }
                 _libraries = found;
                 bool unset = string.IsNullOrWhiteSpace(Value("templateLibrary"));
-                string found_ = found.Count <= 1 ? found.Count.ToString(CultureInfo.InvariantCulture) : "several";
+                string foundCount = found.Count <= 1 ? found.Count.ToString(CultureInfo.InvariantCulture) : "several";
                 string has = unset ? "none set" : CurrentLibrary() is not null ? "the one set" : "another set";
-                Log.Info($"Firm library discovery: {found_} found; {has}");
+                Log.Info($"Firm library discovery: {foundCount} found; {has}");
 
                 // && binds tighter than ||. A switch needs exactly one place found and the one set
                 // not among them. It also needs either nothing set, or the found place being the

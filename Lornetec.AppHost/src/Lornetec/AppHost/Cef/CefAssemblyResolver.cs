@@ -29,12 +29,12 @@ namespace Lornetec.AppHost.Cef
                     return Overwrite();
                 }
 
-                string path =
+                string appFolder =
                     AppDomain.CurrentDomain.SetupInformation.ApplicationBase
                     ?? throw new InvalidOperationException("ApplicationBase is not set");
 
                 string explicitBrowserSubprocessExe = Path.Combine(
-                    path,
+                    appFolder,
                     "CefSharp.BrowserSubprocess.exe");
 
                 if (File.Exists(explicitBrowserSubprocessExe))
@@ -42,11 +42,11 @@ namespace Lornetec.AppHost.Cef
                     return explicitBrowserSubprocessExe;
                 }
 
-                string targeting = (Environment.Is64BitProcess ? "x64" : "x86");
-                string path2 = Path.Combine(path, targeting, "CefSharp.BrowserSubprocess.exe");
-                if (File.Exists(path2))
+                string platform = (Environment.Is64BitProcess ? "x64" : "x86");
+                string platformSubprocessExe = Path.Combine(appFolder, platform, "CefSharp.BrowserSubprocess.exe");
+                if (File.Exists(platformSubprocessExe))
                 {
-                    return path2;
+                    return platformSubprocessExe;
                 }
 
                 return explicitBrowserSubprocessExe;
@@ -62,17 +62,17 @@ namespace Lornetec.AppHost.Cef
             if (args.Name.StartsWithMatchingCase("CefSharp"))
             {
                 // E.g. "CefSharp.Core, Version=..., Culture=neutral" becomes "CefSharp.Core.dll".
-                string text = args.Name.Split(',')[0] + ".dll";
+                string assemblyFile = args.Name.Split(',')[0] + ".dll";
                 string? path = Path.GetDirectoryName(SubprocessPath);
                 if (path is null)
                 {
                     return null;
                 }
 
-                string path2 = Path.Combine(path, text);
-                if (File.Exists(path2))
+                string assemblyPath = Path.Combine(path, assemblyFile);
+                if (File.Exists(assemblyPath))
                 {
-                    return Assembly.LoadFile(path2);
+                    return Assembly.LoadFile(assemblyPath);
                 }
             }
 

@@ -50,14 +50,14 @@ namespace Lornetec.AppHost.Cli
 
                 int exitCode = GetExitCode(response);
                 string errorCode = GetErrorCode(response);
-                EmitErrorJson(errorCode, response?.FriendlyErrorMessage);
+                EmitError(errorCode, response?.FriendlyErrorMessage);
                 Log.Error($"CLI activation failed: {response?.FriendlyErrorMessage} (exit {exitCode}).");
                 return exitCode;
             }
             catch (Exception ex)
             {
                 Log.Fatal("CLI activation crashed.", ex);
-                EmitErrorJson("UNEXPECTED", $"Activation failed: {ex.Message}");
+                EmitError("UNEXPECTED", $"Activation failed: {ex.Message}");
                 return ExitOther;
             }
         }
@@ -93,7 +93,7 @@ namespace Lornetec.AppHost.Cli
         /// <summary>
         /// Writes "error_code: &lt;code&gt;", then the message if non-empty, to standard error.
         /// </summary>
-        private static void EmitErrorJson(string errorCode, string? message)
+        private static void EmitError(string errorCode, string? message)
         {
             using WinFormsConsoleWriter writer = new WinFormsConsoleWriter();
             writer.WriteLine($"error_code: {errorCode}", Console.Error);
