@@ -133,7 +133,7 @@ public static partial class TemplateSubmissions
             return decoded as T;
         }
 
-        var read = Parse<T>(await tree.ReadAsync(file, cancellationToken).ConfigureAwait(false)) as T;
+        var read = Parse<T>(await tree.ReadAsync(file, cancellationToken).ConfigureAwait(false));
         // Only a decode that succeeds is kept, so a broken file is read again each time.
         if (read is not null && file.Stamp is { } kept)
         {

@@ -84,14 +84,14 @@ public static partial class ClauseBankShaping
 
             // Footnotes and endnotes: the references go, and the note's text with them.
             Count(changes,
-                Remove(((OpenXmlElement)body).Descendants<FootnoteReference>().Cast<OpenXmlElement>()
-                    .Concat(((OpenXmlElement)body).Descendants<EndnoteReference>())),
+                Remove(body.Descendants<FootnoteReference>().Cast<OpenXmlElement>()
+                    .Concat(body.Descendants<EndnoteReference>())),
                 "footnote", "footnotes", "taken out; the note's text was not kept");
 
             // Comment anchors and references.
             Remove(body.Descendants<CommentRangeStart>().Cast<OpenXmlElement>()
-                .Concat((IEnumerable<OpenXmlElement>)((OpenXmlElement)body).Descendants<CommentRangeEnd>())
-                .Concat((IEnumerable<OpenXmlElement>)((OpenXmlElement)body).Descendants<CommentReference>()));
+                .Concat((IEnumerable<OpenXmlElement>)body.Descendants<CommentRangeEnd>())
+                .Concat((IEnumerable<OpenXmlElement>)body.Descendants<CommentReference>()));
 
             // Links to an address keep their text and lose the link.
             Count(changes, Unlink(body), "link to an address", "links to addresses", "kept as plain text");
@@ -137,7 +137,7 @@ public static partial class ClauseBankShaping
 
             // The clause's own parts. A paragraph the list pass restyled as a clause item
             // keeps that style.
-            List<Paragraph> paragraphs = ((OpenXmlElement)body).Elements<Paragraph>().ToList();
+            List<Paragraph> paragraphs = body.Elements<Paragraph>().ToList();
             int restyled = 0;
             bool headingNumberTaken = false;
 

@@ -314,7 +314,7 @@ public static partial class DocumentAssembly
 
 			foreach (var option in options)
 			{
-				var clone = (OpenXmlElement)unit.CloneNode(true);
+				var clone = unit.CloneNode(true);
 				Retag(clone, owner.Id, option.Key);
 				// Each clone goes in before the original unit, so the copies keep the answer
 				// order. The original stays as the insertion point until it is removed after the

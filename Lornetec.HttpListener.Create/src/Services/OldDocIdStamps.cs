@@ -88,7 +88,7 @@ public static partial class OldDocIdStamps
             if (source.StyleDefinitionsPart is { } styles)
                 main.AddPart(styles);
             var copies = root.ChildElements.Select(child =>
-                (OpenXmlElement)child.CloneNode(true)).ToArray();
+                child.CloneNode(true)).ToArray();
             main.Document = new Document(new Body(copies));
             main.Document.Save();
             return package.ToFlatOpcString();

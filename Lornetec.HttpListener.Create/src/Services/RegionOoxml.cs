@@ -59,8 +59,8 @@ public static class RegionOoxml
         // The order is properties, grid, then the row, which is the order a table takes them in.
         // The table's other rows are left out, so the row keeps the source column split.
         var parts = source.Elements<TableProperties>().Concat<OpenXmlElement>(source.Elements<TableGrid>())
-            .Select(part => (OpenXmlElement)part.CloneNode(true)).ToList();
-        parts.Add((OpenXmlElement)row.CloneNode(true));
+            .Select(part => part.CloneNode(true)).ToList();
+        parts.Add(row.CloneNode(true));
         return Package(assembled.Document, [new Table([.. parts])]);
     }
 
@@ -127,7 +127,7 @@ public static class RegionOoxml
         {
             var body = package.AddMainDocumentPart();
             // The blocks are cloned so the source document's tree is never reparented or changed.
-            var copied = blocks.Select(block => (OpenXmlElement)block.CloneNode(true)).ToList();
+            var copied = blocks.Select(block => block.CloneNode(true)).ToList();
             var sourceBody = source.MainDocumentPart!;
             // Style and numbering definitions come along whole — the formatting the blocks
             // point at, including linked character styles and the hyperlink style. Everything

@@ -383,12 +383,12 @@ public static partial class TemplateAuthoring
 
         // The run's own styling is kept, so the number prints as the word around
         // it did.
-        var runProps = ((OpenXmlElement)sdt).Descendants<RunProperties>().FirstOrDefault();
+        var runProps = sdt.Descendants<RunProperties>().FirstOrDefault();
         // Each run goes in before the control in turn, so the runs keep their order. The field
         // shows "[clauseId]" until Word updates it.
         foreach (var run in ClauseReferences.Field(clauseId, $"[{clauseId}]", runProps))
-            ((OpenXmlElement)sdt).InsertBeforeSelf(run);
-        ((OpenXmlElement)sdt).Remove();
+            sdt.InsertBeforeSelf(run);
+        sdt.Remove();
         return new() { Was = was, Note = "refers to a clause by its number, which Word keeps up to date" };
     }
 

@@ -163,7 +163,7 @@ public sealed partial class TemplateOwnerTools
             .Select(static paragraph => paragraph.Ancestors<OpenXmlPartRootElement>().First())
             .Distinct()
             .SelectMany(static story => story.Descendants<SdtId>())
-            .Select(static sdt => (int)(sdt.Val?.Value ?? 0))
+            .Select(static sdt => sdt.Val?.Value ?? 0)
             .DefaultIfEmpty(0)
             .Max() + 1;
 

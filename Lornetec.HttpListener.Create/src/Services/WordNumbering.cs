@@ -109,8 +109,8 @@ public sealed class WordNumbering
         {
             return null;
         }
-        return ((int)(properties?.NumberingId?.Val?.Value ?? styleNumbering!.Value.NumberId),
-            (int)(properties?.NumberingLevelReference?.Val?.Value ?? styleNumbering?.Level ?? 0));
+        return (properties?.NumberingId?.Val?.Value ?? styleNumbering!.Value.NumberId,
+            properties?.NumberingLevelReference?.Val?.Value ?? styleNumbering?.Level ?? 0);
     }
 
     /// <summary>
@@ -128,9 +128,9 @@ public sealed class WordNumbering
             {
                 continue;
             }
-            var numberId = (int)(properties.NumberingId?.Val?.Value ?? 0);
+            var numberId = properties.NumberingId?.Val?.Value ?? 0;
             return (numberId,
-                (int)(properties.NumberingLevelReference?.Val?.Value ?? LevelNaming(numberId, styleId) ?? 0));
+                properties.NumberingLevelReference?.Val?.Value ?? LevelNaming(numberId, styleId) ?? 0);
         }
         return null;
     }
@@ -167,12 +167,12 @@ public sealed class WordNumbering
             return null;
         }
         var overrides = _instances[numId].Elements<LevelOverride>()
-            .GroupBy(o => (int)(o.LevelIndex?.Value ?? 0))
+            .GroupBy(o => o.LevelIndex?.Value ?? 0)
             .ToDictionary(group => group.Key, group => group.First());
         var levels = new List<LevelFormat>();
         foreach (var level in abstractDefinition.Elements<Level>().OrderBy(level => level.LevelIndex?.Value ?? 0))
         {
-            var index = (int)(level.LevelIndex?.Value ?? levels.Count);
+            var index = level.LevelIndex?.Value ?? levels.Count;
             var start = overrides.GetValueOrDefault(index)?.StartOverrideNumberingValue?.Val?.Value ??
                 level.StartNumberingValue?.Val?.Value ?? 1;
             var format = level.NumberingFormat?.Val?.InnerText ?? "decimal";
