@@ -84,7 +84,6 @@ internal static partial class Program
 
         CorporateProxy.SignInAsUser();
 
-        a:
         args = Relaunch.WaitIfAsked(args, Relaunch.Wait);
 
         // Before anything reads DataRoot: an older copy's data folder moves into it once.

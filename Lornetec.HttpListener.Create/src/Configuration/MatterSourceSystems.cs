@@ -6,7 +6,7 @@ public static class MatterSourceSystems
     public const string ImanageWorkspaces = "imanage-workspaces";
 
     /// <summary>
-    /// These repeat the two constants' values, so keep them in step.
+    /// The two constants, in this order.
     /// </summary>
-    public static readonly IReadOnlyList<string> All = new ReadOnlyArray<string>(new[] { "sharepoint-list", "imanage-workspaces" });
+    public static readonly IReadOnlyList<string> All = new ReadOnlyArray<string>(new[] { SharePointList, ImanageWorkspaces });
 }

@@ -7,7 +7,7 @@ public static class SameMatterRules
     public const string None = "none";
 
     /// <summary>
-    /// These repeat Number and None, so keep them in step.
+    /// Number and None, in this order.
     /// </summary>
-    public static readonly IReadOnlyList<string> All = new ReadOnlyArray<string>(new[] { "number", "none" });
+    public static readonly IReadOnlyList<string> All = new ReadOnlyArray<string>(new[] { Number, None });
 }

@@ -32,7 +32,7 @@ public static class TemplateFormat
     public const int CountsAndFormats = 7;
 
     /// <summary>The highest one this Create writes, and the highest one it reads.</summary>
-    public const int Known = 7;
+    public const int Known = CountsAndFormats;
 
     /// <summary>The first Create that reads schema 3.</summary>
     public const string LogicDesktop = "1.1.7";

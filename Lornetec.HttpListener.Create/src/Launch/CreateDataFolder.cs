@@ -406,7 +406,7 @@ public sealed class CreateDataFolder(string root)
     private bool MovesForward(string relative, string source, string target)
     {
         // Only the current.json of a template this machine has claimed for the library sync.
-        if (relative.Split(Path.DirectorySeparatorChar) is not ["templates", var templateId, "current.json"] ||
+        if (relative.Split(Path.DirectorySeparatorChar) is not [LibraryFolder.TemplatesName, var templateId, "current.json"] ||
             !TemplateLibrarySync.IsClaimed(LibrarySyncJournal, templateId))
         {
             return false;

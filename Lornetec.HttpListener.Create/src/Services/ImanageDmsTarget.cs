@@ -355,7 +355,7 @@ namespace Lornetec.HttpListener.Create.Services
                     401 => ("signedOut", $"Sign in to {cmg} again from Lornetec Create's Settings, under Connections, then try again."),
                     403 => ("denied", "Your iManage account cannot open it. Ask your records team for access."),
                     404 => ("notFound", "It may have been deleted or moved. Choose another, or fill in the form."),
-                    _ => refused.Unreachable ? ("network", "Check you are connected to the firm's network, then try again.") : ("other", "If it keeps happening, send your logs from Lornetec Create's Settings, Support, Export logs."),
+                    _ => refused.Unreachable ? ("network", "Check you are connected to the firm's network, then try again.") : ("other", SendLogs),
                 };
 
                 throw new DmsTargetException($"The earlier document could not be opened from {cmg}. {advice}{Said(refused)}", reason: reason);

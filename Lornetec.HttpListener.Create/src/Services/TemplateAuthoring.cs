@@ -558,7 +558,7 @@ public static partial class TemplateAuthoring
     private static partial Regex FieldIdPattern();
 
     /// <summary>Each way an answer is printed, and any parameters its area has.</summary>
-    private static readonly (string Prefix, string? NamesAs, string? Parameter)[] Printings = [("number:", null, "itemNumber"), ("upper:", "upper", null), ("sentence:", "sentence", null), ("words:", null, "words")];
+    private static readonly (string Prefix, string? NamesAs, string? Parameter)[] Printings = [(NumberPrefix, null, "itemNumber"), (UpperPrefix, "upper", null), (SentencePrefix, "sentence", null), (WordsPrefix, null, "words")];
 
     private static readonly HashSet<string> LegacySettings = new(StringComparer.Ordinal) { "doNotEmbedSmartTags" };
 
