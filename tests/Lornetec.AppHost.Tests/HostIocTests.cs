@@ -16,7 +16,7 @@ public class HostIocTests
         public static int Registrations;
 
         // The exceptions module comes in as a dependency, before this one.
-        public override IReadOnlyCollection<BaseIocModule> Dependencies => new SingleItemCollection<BaseIocModule>(new ExceptionsHandlingModule());
+        public override IReadOnlyCollection<BaseIocModule> Dependencies => [new ExceptionsHandlingModule()];
 
         public override void Register(IocContainer container)
         {

@@ -53,10 +53,9 @@ public static class ClausePositions
     /// Known excludes Preferred, and its order sets the order in the "fallback or walkAway"
     /// messages.
     /// </summary>
-    public static readonly IReadOnlyList<string> Known = new ReadOnlyArray<string>(new[]
-    {
+    public static readonly IReadOnlyList<string> Known = [
         Fallback, WalkAway,
-    });
+    ];
 
     /// <summary>
     /// Whether a version's claim is well-formed on its own terms. Null when

@@ -26,7 +26,7 @@ public static class FirmMicrosoft365Connections
         var connections = new List<FirmConnection>();
         connections.AddRange((firm?.Connections ?? Array.Empty<FirmConnection>())
             .Where(connection => connection.System == "microsoft365"));
-        return new ReadOnlyListView<FirmConnection>(connections);
+        return [.. connections];
     }
 
     /// <summary>

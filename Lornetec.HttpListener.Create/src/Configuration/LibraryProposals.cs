@@ -178,7 +178,7 @@ public static partial class LibraryProposals
         var ordered = new List<Proposal>();
         // OrderBy is stable, so proposals with equal times keep their listing order.
         ordered.AddRange(found.OrderBy(proposal => proposal.Record.Proposed.At));
-        return new ReadOnlyListView<Proposal>(ordered);
+        return [.. ordered];
     }
 
     public static async Task<Proposal?> ReadAsync(LibraryTree tree, string id, CancellationToken cancellationToken)

@@ -8,5 +8,5 @@ public static class MatterSourceSystems
     /// <summary>
     /// The two constants, in this order.
     /// </summary>
-    public static readonly IReadOnlyList<string> All = new ReadOnlyArray<string>(new[] { SharePointList, ImanageWorkspaces });
+    public static readonly IReadOnlyList<string> All = [SharePointList, ImanageWorkspaces];
 }

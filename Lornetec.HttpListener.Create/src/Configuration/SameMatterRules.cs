@@ -9,5 +9,5 @@ public static class SameMatterRules
     /// <summary>
     /// Number and None, in this order.
     /// </summary>
-    public static readonly IReadOnlyList<string> All = new ReadOnlyArray<string>(new[] { Number, None });
+    public static readonly IReadOnlyList<string> All = [Number, None];
 }

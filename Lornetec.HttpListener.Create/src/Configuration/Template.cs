@@ -310,7 +310,7 @@ public sealed record Template
             var missing = new List<string>();
             missing.AddRange(TemplateRequirements.Known.Where(name =>
                 (Requires ?? Array.Empty<string>()).Contains(name) || AlsoRequires.Contains(name)));
-            return new ReadOnlyListView<string>(missing);
+            return [.. missing];
         }
     }
 

@@ -1,5 +1,3 @@
-using Lornetec.Collections;
-
 namespace Lornetec.HttpListener.Create.Configuration;
 
 /// <summary>

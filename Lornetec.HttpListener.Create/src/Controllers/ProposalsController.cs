@@ -3,7 +3,6 @@ using System.Linq;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 
-using Lornetec.Collections;
 using Lornetec.HttpListener.Create.Configuration;
 using Lornetec.HttpListener.Create.Models;
 using Lornetec.HttpListener.Create.Services;

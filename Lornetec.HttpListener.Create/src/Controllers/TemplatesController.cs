@@ -71,7 +71,7 @@ public sealed class TemplatesController : ControllerBase
         var several = _templates.Several;
         // Null entries, companion-only templates and clauses are left out, as are templates not
         // matching the tag. The library name is set only when there are several.
-        var templates = new ReadOnlyListView<TemplateSummary>(_templates.Offered().Where(template => template is not null && !template.CompanionOnly && !template.IsClause && TemplateTags.Has(template, tag))
+        IReadOnlyList<TemplateSummary> templates = [.. _templates.Offered().Where(template => template is not null && !template.CompanionOnly && !template.IsClause && TemplateTags.Has(template, tag))
                 .Select(template => new TemplateSummary(
                     template.Key,
                     several ? _templates.MemberOf(template).Name : null,
@@ -84,12 +84,12 @@ public sealed class TemplatesController : ControllerBase
                     template.Fields.Count,
                     ClauseForm.Needs(template, _templates.ScopeOf(template)),
                     template.NeedsNewerCreate,
-                    _host.Seeds.NoticeFor(template))).ToList());
+                    _host.Seeds.NoticeFor(template)))];
         var reading = _templates.Reading;
         var library = LibraryStates.Of(_templates, _host);
         // Null when there is a single library, so a pane shows a list only when there is a choice.
-        var libraries = several
-            ? new ReadOnlyListView<TemplateLibraryState>(_templates.Members.Select(member => new TemplateLibraryState(member.Key, member.Name, member.Primary, LibraryStates.Of(member, _host))).ToList())
+        IReadOnlyList<TemplateLibraryState>? libraries = several
+            ? [.. _templates.Members.Select(member => new TemplateLibraryState(member.Key, member.Name, member.Primary, LibraryStates.Of(member, _host)))]
             : null;
         // True only when no owner-tools refusal is returned.
         return Ok(new TemplateList(templates, reading, library, libraries, CanAddTemplates: CreateAccess.OwnerToolsRefusal(_host, _templates) is null));

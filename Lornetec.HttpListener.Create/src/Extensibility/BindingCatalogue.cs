@@ -53,8 +53,7 @@ public sealed class BindingCatalogue(
 
   /// <summary>The published version's bindings the firm's settings cannot fill, against a set of declared fields read once.</summary>
   public IReadOnlyList<BindingProblem> Problems(Template version, IReadOnlyList<MatterField> declared) =>
-    new ReadOnlyListView<BindingProblem>(
-      version.Fields
+    [.. version.Fields
         .Where(field => field.Binding is not null)
         .Select(field => new { Field = field, Reason = this.Reason(field.Binding!.EntityPath, declared) })
         .Where(bound => bound.Reason is not null)
@@ -63,8 +62,7 @@ public sealed class BindingCatalogue(
             FieldId = bound.Field.Id,
             Path = bound.Field.Binding!.EntityPath!,
             Reason = bound.Reason!
-          })
-        .ToList());
+          })];
 
   /// <summary>The draft's binding problems, leaving out bindings the last publish already had unchanged.</summary>
   /// <param name="draft">The version being published.</param>
@@ -99,7 +97,7 @@ public sealed class BindingCatalogue(
       .Where(problem => !unchanged.Contains(problem.FieldId))
       .ToList();
 
-    return new ReadOnlyListView<BindingProblem>(problems);
+    return [.. problems];
   }
 
   /// <summary>What the field and summary dialogs offer to bind to, one entry per path.</summary>
@@ -125,7 +123,7 @@ public sealed class BindingCatalogue(
       EntityPath = "matter.custom." + field.Name
     }));
 
-    return new ReadOnlyListView<TemplateBinding>(result);
+    return [.. result];
   }
 
   /// <summary>The single sentence a refusal carries when the firm's settings cannot fill the design.</summary>

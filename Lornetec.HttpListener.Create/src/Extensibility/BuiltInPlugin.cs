@@ -53,12 +53,11 @@ public sealed class BuiltInPlugin : ICreatePlugin
             "binding-resolver", "template-format", "clause-bank", "library-backend");
         // The kinds "filing", "matters" and "contacts" are not among the points this plugin
         // provides. They name the extension points each integration is chosen for.
-        manifest.Integrations = new ReadOnlyArray<PluginIntegration>(new[]
-        {
+        manifest.Integrations = [
             Integration("filing", "demo", "Demo folder", "Files to a folder per matter on this computer, for trying Create out."),
             Integration("matters", "demo", "Demo matters", "The demo firm's matters, until a matter system is set."),
             Integration("contacts", "matter-contacts", "Matter contacts", "The people each matter lists, from whichever system holds the matter."),
-        });
+        ];
 
         // The resolvers for entity paths, in the order they are asked.
         return new BuiltInPlugin(manifest, registrar =>

@@ -29,8 +29,7 @@ public static class ComingSoonIntegrations
         new() { Id = id, Kind = kind, Label = label, Description = description };
 
     /// <summary>The filing, matter and contact integrations listed as coming.</summary>
-    public static readonly IReadOnlyList<PluginIntegration> All = new ReadOnlyArray<PluginIntegration>(new[]
-    {
+    public static readonly IReadOnlyList<PluginIntegration> All = [
         Filing("worldox", "Worldox", "Files to Worldox on the firm's own servers."),
         Filing("epona", "Epona DMS", "Files to the matter in Epona DMS."),
         Matters("intapp", "Intapp", "Matters and clients from Intapp."),
@@ -44,5 +43,5 @@ public static class ComingSoonIntegrations
         Contacts("salesforce", "Salesforce", "Contacts and accounts from Salesforce."),
         Contacts("dynamics365", "Microsoft Dynamics 365", "Contacts and accounts from Dynamics 365."),
         Contacts("clio", "Clio contacts", "The people on Clio Manage's matters and contact list."),
-    });
+    ];
 }

@@ -73,7 +73,7 @@ public sealed class ConnectorRegistry
             List<ICreateConnector> connectors = [];
             connectors.AddRange(Fixed);
             connectors.AddRange(Sourced());
-            return new ReadOnlyListView<ICreateConnector>(connectors);
+            return [.. connectors];
         }
     }
 
@@ -83,7 +83,7 @@ public sealed class ConnectorRegistry
         {
             using Lock.Scope scope = _lock.EnterScope();
             // This is a snapshot: a connector added after this returns is not in it.
-            return new ReadOnlyArray<ICreateConnector>(_connectors.ToArray());
+            return [.. _connectors];
         }
     }
 

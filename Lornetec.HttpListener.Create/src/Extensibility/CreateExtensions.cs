@@ -19,13 +19,12 @@ public sealed record CreateExtensions
     /// <summary>Where Create looks for clause text — by default its own sources, which take a
     /// clause's words from its own document.</summary>
     public ClauseBankImporterRegistry ClauseBanks { get; init; } =
-        new(new ReadOnlyArray<IClauseBankImporter>(new IClauseBankImporter[]
-        {
+        new([
             new GlossaryClauseBank(),
             new HeadingClauseBank(),
             new ContentControlClauseBank(),
             new PastedClauseBank(),
-        }));
+        ]);
 
     /// <summary>The matter interfaces Create can be run from.</summary>
     public MatterConnectorRegistry MatterConnectors { get; init; } = new(Array.Empty<IMatterConnector>());

@@ -26,10 +26,9 @@ public static class IntegrationKinds
     /// The position in this list is the section order on the settings screen, and Rank reads it
     /// from here.
     /// </summary>
-    public static readonly IReadOnlyList<string> All = new ReadOnlyArray<string>(new[]
-    {
+    public static readonly IReadOnlyList<string> All = [
         Filing, Matters, Contacts, Directory,
-    });
+    ];
 }
 
 /// <summary>
@@ -103,7 +102,7 @@ public static class IntegrationCatalogue
             .ThenBy(item => item.Entry.Available ? 0 : 1)
             .ThenBy(item => item.Index)
             .Select(item => item.Entry));
-        return new ReadOnlyListView<CatalogueEntry>(ranked);
+        return [.. ranked];
     }
 
     private static int Rank(string kind)

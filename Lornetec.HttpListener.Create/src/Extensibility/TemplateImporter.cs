@@ -167,10 +167,10 @@ public static class ImportFindings
     public static IReadOnlyList<ImportNote> Of(ImportResult result) =>
         result.Findings.Count > 0
             ? result.Findings
-            : new ReadOnlyListView<ImportNote>(new List<ImportNote>(result.Notes.Select(note => new ImportNote
+            : [.. result.Notes.Select(note => new ImportNote
             {
                 Kind = "other", Confidence = ImportConfidence.Check, Text = note,
-            })));
+            })];
 
     /// <summary>
     /// The assessment of a result: the places the converted document holds against the notes telling the
@@ -196,8 +196,8 @@ public static class ImportFindings
         {
             Score = places == 0 ? 0 : (double)places / (places + leaves),
             Places = places,
-            Reads = places == 0 ? Array.Empty<string>() : new SingleItemList<string>(MigrationCensus.Count(places, "place", "places")),
-            Leaves = leaves == 0 ? Array.Empty<string>() : new SingleItemList<string>(MigrationCensus.Count(leaves, "thing to rebuild", "things to rebuild")),
+            Reads = places == 0 ? Array.Empty<string>() : [MigrationCensus.Count(places, "place", "places")],
+            Leaves = leaves == 0 ? Array.Empty<string>() : [MigrationCensus.Count(leaves, "thing to rebuild", "things to rebuild")],
         };
     }
 }

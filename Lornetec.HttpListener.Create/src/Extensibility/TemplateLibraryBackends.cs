@@ -118,7 +118,7 @@ public sealed class TemplateLibraryBackends : ILibraryPublisher
             using (this._lock.EnterScope())
             {
                 // A copy, so a later Add does not change a list already handed out.
-                return new ReadOnlyArray<ITemplateLibraryBackendFactory>(this._factories.ToArray());
+                return [.. this._factories];
             }
         }
     }

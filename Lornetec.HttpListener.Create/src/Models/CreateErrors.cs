@@ -18,8 +18,7 @@ public static class CreateErrorCodes
     /// <summary>
     /// Every code in the set, in alphabetical order.
     /// </summary>
-    public static readonly IReadOnlyList<string> All = new ReadOnlyArray<string>(new[]
-    {
+    public static readonly IReadOnlyList<string> All = [
         "alreadyDecided", "answersInvalid", "appFault", "appUnavailable", "approvalRequired",
         "clauseClash", "clauseMissing", "clauseNotFound", "companionNotDeclared",
         "companionQuestionsUnanswered", "compareUnavailable", "datesInvalid", "docIdOff",
@@ -44,5 +43,5 @@ public static class CreateErrorCodes
         "submissionStale", "successorInvalid", "templateIdInvalid", "templateNeedsNewerCreate",
         "templateNotFound", "templateVersionNotFound", "tokenRequired", "trackedChanges",
         "unknownSession", "wordingNotFound", "wordingTooShort", "wordTemplateUnreadable"
-    });
+    ];
 }

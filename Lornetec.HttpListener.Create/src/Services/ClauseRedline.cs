@@ -1,4 +1,3 @@
-using Lornetec.Collections;
 using Lornetec.CDiff;
 using Lornetec.Utilities.NetCore;
 

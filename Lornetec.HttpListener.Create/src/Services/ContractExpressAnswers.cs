@@ -45,7 +45,7 @@ public static class ContractExpressAnswers
                     .SelectMany(answer => answer.Values)
                     .Select(Shown))))
             .Where(answer => answer.Value.Length > 0));
-        return new ReadOnlyListView<MigrationProofAnswer>(shared);
+        return [.. shared];
     }
 
     /// <summary>
@@ -146,7 +146,7 @@ public static class ContractExpressAnswers
                 values.AddRange(e.Elements()
                         .Where(value => value.Name.LocalName == "Value")
                         .Select(value => value.Value));
-                return new Answer(name, ItemOf(e.Attribute("Name")!.Value, repeat), new ReadOnlyListView<string>(values));
+                return new Answer(name, ItemOf(e.Attribute("Name")!.Value, repeat), [.. values]);
             });
     }
 

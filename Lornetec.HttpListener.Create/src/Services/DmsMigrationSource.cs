@@ -128,7 +128,7 @@ public static class DmsMigrationSource
 
             // Distinct is needed because the depth note can be added once for each folder at the
             // limit.
-            return new MigrationFiles(_files, new ReadOnlyListView<string>(_notes.Distinct().ToList()));
+            return new MigrationFiles(_files, [.. _notes.Distinct()]);
         }
     }
 }

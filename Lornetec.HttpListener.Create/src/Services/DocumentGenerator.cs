@@ -278,7 +278,7 @@ public static partial class DocumentGenerator
             // label.
             if (value is "" or NoHeaderSlots)
             {
-                return new SingleItemList<string>(string.Empty);
+                return [string.Empty];
             }
 
             // A code with no matching option is printed as given.
@@ -320,7 +320,7 @@ public static partial class DocumentGenerator
         // counts as one break.
         bits.AddRange(value.Split(LineBreaks, StringSplitOptions.None).Select(Printable));
 
-        return new ListView<string>(bits);
+        return [.. bits];
     }
 
     private static readonly string[] LineBreaks =
@@ -347,7 +347,7 @@ public static partial class DocumentGenerator
 
         cased.AddRange(lines.Skip(1));
 
-        return new ListView<string>(cased);
+        return [.. cased];
     }
 
     private static string Printable(string line)
@@ -382,7 +382,7 @@ public static partial class DocumentGenerator
         // A check box control gets its glyph and check state from the answer.
         if (sdt.SdtProperties?.GetFirstChild<SdtContentCheckBox>() is { } checkBox)
         {
-            WriteLines(sdt, new SingleItemList<string>(CheckBox(checkBox, lines, out var font)));
+            WriteLines(sdt, [CheckBox(checkBox, lines, out var font)]);
 
             // WriteLines has already thrown if there is no content element, so First cannot fail
             // here.

@@ -89,7 +89,7 @@ public sealed class FirmSettingsTools
         return new FirmSettingsListing
         {
             Current = visible,
-            History = new ListView<FirmSettingsHistoryEntry>((await HistoryAsync(cancellationToken).ConfigureAwait(false)).OrderByDescending(entry => entry.Version).ToList()),
+            History = [.. (await HistoryAsync(cancellationToken).ConfigureAwait(false)).OrderByDescending(entry => entry.Version)],
             CanChangeRouting = Administrator(current),
             CanChangeDefaults = Owner(current),
             CanChooseSeats = current is null || Administrator(current),
@@ -155,7 +155,7 @@ public sealed class FirmSettingsTools
         var published = MatterSourceList.Explicit(draft) with
         {
             Version = version + 1,
-            Libraries = new ListView<FirmLibrary>(draft.Libraries.Select(IdentifiedHere).ToList()),
+            Libraries = [.. draft.Libraries.Select(IdentifiedHere)],
             FirmId = current?.FirmId ?? Guid.NewGuid().ToString(),
             TelemetrySecret = current?.TelemetrySecret ?? Convert.ToHexString(RandomNumberGenerator.GetBytes(32)),
             PublishedBy = _app?.SignedInAs,
@@ -227,7 +227,7 @@ public sealed class FirmSettingsTools
     private FirmSettingsDocument AsPublishedNow(FirmSettingsDocument settings) =>
         MatterSourceList.Explicit(settings) with
         {
-            Libraries = new ListView<FirmLibrary>(settings.Libraries.Select(IdentifiedHere).ToList()),
+            Libraries = [.. settings.Libraries.Select(IdentifiedHere)],
             DraftingAids = settings.DraftingAids ?? DraftingAids.Default
         };
 

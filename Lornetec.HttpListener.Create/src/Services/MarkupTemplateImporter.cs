@@ -117,7 +117,7 @@ public sealed partial class MarkupTemplateImporter : ITemplateImporter
         read.AddRange(stories
             .SelectMany(story => story.Descendants<Paragraph>())
             .SelectMany(paragraph => this.Grammar.Tags.Matches(ParagraphRuns.TextOf(paragraph)).Select(this.Grammar.Read)));
-        return new ListView<MarkupToken>(read);
+        return [.. read];
     }
 
     /// <summary>
@@ -183,7 +183,7 @@ public sealed partial class MarkupTemplateImporter : ITemplateImporter
             // Adopt runs after Structure and Inline because it decides from the wrapped repeats
             // whether a place printed by fields sits in a list.
             work.Inline(stories, ref nextId);
-            work.Adopt(stories, new ListView<string>(printedByFields.Select(field => field.Id).ToList()));
+            work.Adopt(stories, [.. printedByFields.Select(field => field.Id)]);
 
             // Text the grammar protected with marks is printed without them, unless it is itself a rule.
             foreach (var text in stories.SelectMany(story => story.Descendants<Text>()).Where(text => text.Text.IndexOfAny(['⟦', '⟧']) >= 0))
@@ -225,7 +225,7 @@ public sealed partial class MarkupTemplateImporter : ITemplateImporter
                 Fields = fields,
                 Regions = regions,
             },
-            Notes = new ListView<string>(findings.Where(finding => finding.Confidence != ImportConfidence.Carried).Select(finding => finding.Text).ToList()),
+            Notes = [.. findings.Where(finding => finding.Confidence != ImportConfidence.Carried).Select(finding => finding.Text)],
             Findings = findings,
         };
     }
@@ -1440,7 +1440,7 @@ public sealed partial class MarkupTemplateImporter : ITemplateImporter
             }
 
             inputs.AddRange((condition.All ?? []).Concat(condition.Any ?? []).SelectMany(part => Inputs(part)));
-            return new ListView<string>(inputs);
+            return [.. inputs];
         }
 
         /// <summary>A copy of a field, its identifier prefixed with the list's.</summary>
@@ -1721,7 +1721,7 @@ public sealed partial class MarkupTemplateImporter : ITemplateImporter
             var both = new List<ImportNote>();
             both.AddRange(findings.Notes);
             both.AddRange(this._found.Notes);
-            return new ListView<ImportNote>(both);
+            return [.. both];
         }
 
         /// <summary>A variable the file uses, with what its use says of it.</summary>

@@ -54,7 +54,7 @@ public sealed record MigrationRecord
     /// Checks is keyed by these ids; every entry of HowChecked is also one of them.
     /// </summary>
     public static readonly IReadOnlyList<string>
-        CheckIds = new ArrayView<string>(new[] { "questions", "types", "bindings", "compared", "documentCompared",
-                                                 "read", "setUp", "notes", "signedOff" }),
-        HowChecked = new ArrayView<string>(new[] { "compared", "documentCompared", "read" });
+        CheckIds = [ "questions", "types", "bindings", "compared", "documentCompared",
+                                                 "read", "setUp", "notes", "signedOff" ],
+        HowChecked = ["compared", "documentCompared", "read"];
 }

@@ -102,7 +102,7 @@ public sealed record MigrationFormatView : MigrationFormatGuess
             Label = format.Label,
             Confidence = format.Confidence,
             Evidence = format.Evidence,
-            Also = new ReadOnlyListView<MigrationFormatGuess>(also)
+            Also = [.. also]
         };
 
         return view;

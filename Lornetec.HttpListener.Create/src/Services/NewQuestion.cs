@@ -47,6 +47,6 @@ public sealed record NewQuestion(string Id, string Label, string Type)
                 Group = group,
             }));
 
-        return new ListView<TemplateField>(fields);
+        return [.. fields];
     }
 }

@@ -18,7 +18,7 @@ public static class RefillStructure
         HashSet<string> runsPresent = assembled.Assembly.Regions.Where(region => present.Contains(region.Path)).Select(region => region.Run).ToHashSet(StringComparer.Ordinal);
         // Regions keep the assembly's order, and every region is listed, with null OOXML where it
         // is not refilled.
-        return new ReadOnlyListView<RegionWire>(assembled.Assembly.Regions
+        return [.. assembled.Assembly.Regions
             .Select(
                 region =>
                 {
@@ -46,15 +46,14 @@ public static class RefillStructure
                         Shading = refill && row ? RegionOoxml.Shading(assembled, region) : null,
                     };
                 }
-            )
-            .ToList());
+            )];
     }
 
     /// <summary>
     /// Each kept clause whose library version is newer than the one the document placed.
     /// </summary>
     public static IReadOnlyList<ClauseUpdate> Updates(IReadOnlyDictionary<string, int> placed, ITemplateLibrary library) =>
-        new ReadOnlyListView<ClauseUpdate>((placed ?? new Dictionary<string, int>()).Select(pair => UpdateOf(pair.Key, pair.Value, library)).OfType<ClauseUpdate>().ToList());
+        [.. (placed ?? new Dictionary<string, int>()).Select(pair => UpdateOf(pair.Key, pair.Value, library)).OfType<ClauseUpdate>()];
 
     /// <summary>One kept clause forwards to the current library version, or null when there is none newer than what was placed.</summary>
     public static ClauseUpdate UpdateOf(string clause, int placed, ITemplateLibrary library)

@@ -38,7 +38,7 @@ public sealed partial class TemplateOwnerTools
                         cancellationToken, false, null, null).ConfigureAwait(false);
                 }, cancellationToken).ConfigureAwait(false);
         // Null notes are dropped, so a preview with no problems carries an empty list.
-        return preview is null ? null : preview with { Notes = new ListView<string>(new List<string>((preview.Notes ?? Enumerable.Empty<string>()).Concat(new[] { DocIdStamp.FormatProblem(rules.Format), styleFound ? null : $"{preview.TemplateName} has no paragraph style named “{rules.Style}”, so the number takes the look of the text round it. Name a style the firm's templates have." }).OfType<string>())) };
+        return preview is null ? null : preview with { Notes = [.. (preview.Notes ?? Enumerable.Empty<string>()).Concat(new[] { DocIdStamp.FormatProblem(rules.Format), styleFound ? null : $"{preview.TemplateName} has no paragraph style named “{rules.Style}”, so the number takes the look of the text round it. Name a style the firm's templates have." }).OfType<string>()] };
     }
 
     /// <summary>Saves the draft a migration row's source file makes and records the row as drafted.</summary>
@@ -161,7 +161,7 @@ public sealed partial class TemplateOwnerTools
         {
             return new PagePreview(new DraftLayoutResult(Array.Empty<LaidPage>(), string.Empty, Array.Empty<LaidMark>(), "", null), templates[0].Id, templates[0].Name, available)
             {
-                Notes = new SingleItemList<string>($"Create couldn't draw {string.Join(", ", templates.Take(3).Select(template => template.Name))}: {lastError.Message} Pick another template to see it on."),
+                Notes = [$"Create couldn't draw {string.Join(", ", templates.Take(3).Select(template => template.Name))}: {lastError.Message} Pick another template to see it on."],
             };
         }
 

@@ -83,7 +83,7 @@ public sealed partial class TemplateOwnerTools
         {
             Form = draft,
             Problem = Check(id, draft),
-            Companions = new ListView<CompanionCheck>(draft.Companions.Select(declared => Companions.Check(_templates, draft, declared)).ToList()),
+            Companions = [.. draft.Companions.Select(declared => Companions.Check(_templates, draft, declared))],
             BindingProblems = Bindings.NewProblems(draft, LatestVersion(id)),
         };
         return saved;
@@ -122,12 +122,12 @@ public sealed partial class TemplateOwnerTools
         return new DraftTestResult
         {
             DocxBase64 = Convert.ToBase64String(result.Docx),
-            Slots = new ListView<DraftTestSlot>(result.Slots.Select(slot => new DraftTestSlot
+            Slots = [.. result.Slots.Select(slot => new DraftTestSlot
             {
                 SlotId = slot.SlotId,
                 FieldId = slot.FieldId,
                 Text = slot.Text,
-            }).ToList()),
+            })],
         };
     }
 
@@ -164,7 +164,7 @@ public sealed partial class TemplateOwnerTools
         var rendered = await DocxLayoutThumbnailRenderer.PagesAsync(document, count, 1600, cancellationToken).ConfigureAwait(false);
         var images = new List<string>();
         images.AddRange(rendered.Pages.Select(Convert.ToBase64String));
-        var result = new DraftPages(new ListView<string>(images), rendered.Total);
+        var result = new DraftPages([.. images], rendered.Total);
         Keep(DrawnPagesCache, pages, result);
         return result;
     }

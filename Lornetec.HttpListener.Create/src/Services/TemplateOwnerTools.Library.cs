@@ -50,8 +50,7 @@ public sealed partial class TemplateOwnerTools
                 ? raised
                 : null,
             SubmissionsProblem = submissionsProblem,
-            Templates = new ListView<LibraryListingTemplate>(
-            [
+            Templates = [
                 .. TemplateIds(drafts)
                     .Union(submitted.Keys)
                     .Order(StringComparer.Ordinal)
@@ -59,7 +58,7 @@ public sealed partial class TemplateOwnerTools
                     // id was never submitted.
                     .Select(id => Listed(id, LatestVersion(id), drafts.Contains(id) ? ReadDraftForm(id) : null,
                         submitted.GetValueOrDefault(id), drafts, named))
-            ])
+            ]
         };
     }
 
@@ -102,7 +101,7 @@ public sealed partial class TemplateOwnerTools
                 })).ConfigureAwait(false);
             var listing = new LibraryDraftListing
             {
-                Drafts = new ListView<LibraryDraft>([.. drafts.OfType<LibraryDraft>().OrderByDescending(draft => draft.At)])
+                Drafts = [.. drafts.OfType<LibraryDraft>().OrderByDescending(draft => draft.At)]
             };
             // Titles are recorded only when the whole listing was read.
             _systems.DraftTitles.Add(listing.Drafts.Select(draft => draft.Name));
@@ -124,12 +123,11 @@ public sealed partial class TemplateOwnerTools
         var (records, problem) = await MigrationRecordsAsync(cancellationToken).ConfigureAwait(false);
         return new MigrationProgressListing
         {
-            Records = new ListView<MigrationRecordView>(
-            [
+            Records = [
                 .. records
                     .OrderByDescending(record => record.Value.Recorded.At)
                     .Select(record => MigrationProgress.View(record.Key, record.Value, _templates.Find(record.Key)))
-            ]),
+            ],
             Problem = problem,
             CanRecord = _systems.Publisher is { IsAvailable: true } && problem == null
         };

@@ -8,7 +8,6 @@ using Autofac;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
-using Lornetec.Collections;
 using Lornetec.HttpListener.Common;
 using Lornetec.HttpListener.Create.Configuration;
 using Lornetec.HttpListener.Create.Messages;

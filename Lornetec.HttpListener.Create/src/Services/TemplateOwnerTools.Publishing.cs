@@ -31,7 +31,7 @@ public sealed partial class TemplateOwnerTools
 
         return new MigrationSources
         {
-            Sources = new ReadOnlyListView<MigrationSource>(workspace.Entries.Select(entry => ToMigrationSource(workspace, entry)).ToList()),
+            Sources = [.. workspace.Entries.Select(entry => ToMigrationSource(workspace, entry))],
             Notes = notes,
             ProgressProblem = progressProblem,
         };
@@ -95,10 +95,9 @@ public sealed partial class TemplateOwnerTools
             var proposals = await LibraryProposals.ListAsync(tree, cancellationToken).ConfigureAwait(false);
             return new ProposalListing
             {
-                Proposals = new ReadOnlyListView<LibraryProposal>(proposals
+                Proposals = [.. proposals
                     .Where(proposal => proposal.IsPending)
-                    .Select(proposal => ToLibraryProposal(proposal, library, named))
-                    .ToList()),
+                    .Select(proposal => ToLibraryProposal(proposal, library, named))],
             };
         }
         catch (Exception e) when (e is not OperationCanceledException)
@@ -157,7 +156,7 @@ public sealed partial class TemplateOwnerTools
             Id = id,
             Version = template.Version,
             RetiredSlots = template.Retired.Slots,
-            RetiredFields = new ReadOnlyListView<string>(template.Retired.Fields.Select(field => field.Id).ToList()),
+            RetiredFields = [.. template.Retired.Fields.Select(field => field.Id)],
         };
     }
 }

@@ -5,7 +5,6 @@ using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Office2013.Word;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
-using Lornetec.Collections;
 using Lornetec.HttpListener.Create.Configuration;
 using Lornetec.HttpListener.Create.Extensibility;
 using Lornetec.HttpListener.Create.Models;

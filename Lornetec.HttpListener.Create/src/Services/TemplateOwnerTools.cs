@@ -109,7 +109,7 @@ public sealed partial class TemplateOwnerTools
                 Preview = shaped.Text.Length > PreviewLength
                     ? shaped.Text[..PreviewLength].TrimEnd() + "…"
                     : shaped.Text,
-                Questions = new ListView<string>(shaped.Form.Fields.Select(field => field.Label).ToList()),
+                Questions = [.. shaped.Form.Fields.Select(field => field.Label)],
                 Changes = shaped.Changes,
                 Problems = shaped.Problems,
                 Duplicate = duplicate,
@@ -212,10 +212,8 @@ public sealed partial class TemplateOwnerTools
                 Description = shaped.Form.Description,
                 Category = string.IsNullOrWhiteSpace(row.Category) ? shaped.Form.Category : row.Category.Trim(),
                 Tags = row.Tags ?? shaped.Form.Tags,
-                Fields = new ListView<TemplateField>(
-                    shaped.Form.Fields.Where(field => draft.Fields.All(known => known.Id != field.Id))
-                        .Concat(draft.Fields)
-                        .ToList()),
+                Fields = [.. shaped.Form.Fields.Where(field => draft.Fields.All(known => known.Id != field.Id))
+                        .Concat(draft.Fields)],
             };
 
             var saved = SaveDraft(row.Id, form);
@@ -298,7 +296,7 @@ public sealed partial class TemplateOwnerTools
                     : $"the file has no level {split.Level} heading with words under it; it has headings at level {string.Join(", ", result.HeadingLevels)}");
         }
 
-        return new Bank(reader, new ListView<Extensibility.ClauseBankEntry>(result.Entries.Take(MaxBankClauses).ToList()), result.HeadingLevels, notes);
+        return new Bank(reader, [.. result.Entries.Take(MaxBankClauses)], result.HeadingLevels, notes);
     }
 
     private BankClause Shape(Extensibility.ClauseBankEntry entry, string id, string fileName)
@@ -361,12 +359,10 @@ public sealed partial class TemplateOwnerTools
             Fields = fields,
         };
 
-        var prepared = TemplateAuthoring.Prepare(id, docx, null, new ListView<string>(fields.Select(field => field.Id).ToList()), aids, form);
+        var prepared = TemplateAuthoring.Prepare(id, docx, null, [.. fields.Select(field => field.Id)], aids, form);
         form = form with
         {
-            Fields = new ListView<TemplateField>(
-                fields.Concat(prepared.UndeclaredFields.Select(field => new TemplateField { Id = field, Label = BookmarkImporter.LabelFrom(field) }))
-                    .ToList()),
+            Fields = [.. fields.Concat(prepared.UndeclaredFields.Select(field => new TemplateField { Id = field, Label = BookmarkImporter.LabelFrom(field) }))],
         };
 
         // Only controls that became neither a slot nor a region and carry a note are reported,

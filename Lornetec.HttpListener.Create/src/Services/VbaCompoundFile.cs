@@ -178,7 +178,7 @@ public sealed class VbaCompoundFile
             names.Add(child.Name);
         }
 
-        return new ReadOnlyListView<string>(names);
+        return [.. names];
     }
 
     private Entry Find(string path)

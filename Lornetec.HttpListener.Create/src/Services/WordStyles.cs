@@ -83,7 +83,7 @@ public static class WordStyles
             .OrderBy(style => style.Numbered ? 0 : 1)
             .ThenBy(style => style.Name, StringComparer.CurrentCultureIgnoreCase));
 
-        return new ListView<WordStyle>(result);
+        return [.. result];
     }
 
     /// <summary>Whether the style formats paragraphs or is a list style.</summary>

@@ -103,7 +103,7 @@ public sealed partial class XpressDoxGrammar : MarkupGrammar
         // Only a quoted list is read, split at commas and bars with blanks dropped: "'Yes|No,
         // Maybe'" gives Yes, No and Maybe; an unquoted list gives none.
         return trimmed is { Length: >= 2 } && (trimmed[0] is '"' or '\'') && (trimmed[^1] is '"' or '\'')
-            ? new ArrayView<string>(trimmed[1..^1].Split([',', '|'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToArray())
+            ? [.. trimmed[1..^1].Split([',', '|'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)]
             : Array.Empty<string>();
     }
 

@@ -101,15 +101,12 @@ namespace Lornetec.HttpListener.Create.Sources
             return new MatterSourceCheck(
                 matters,
                 namedByWorkspace,
-                new ReadOnlyListView<SharedNumber>(
-                    shared.Take(SharedListed).Select(group => new SharedNumber(group.Key, group.Count())).ToList()),
+                [.. shared.Take(SharedListed).Select(group => new SharedNumber(group.Key, group.Count()))],
                 shared.Sum(group => group.Count()),
                 mostlyEmpty,
                 example,
-                new ReadOnlyListView<CheckedRow>(
-                    mapped
-                        .Select(pair => new CheckedRow(pair.Row, pair.Matter!, sizes[pair.Matter!.Number] - 1))
-                        .ToList()));
+                [.. mapped
+                        .Select(pair => new CheckedRow(pair.Row, pair.Matter!, sizes[pair.Matter!.Number] - 1))]);
         }
     }
 

@@ -116,7 +116,7 @@ public sealed class MatterSourceHosts(
             {
                 var sources = new List<IMatterSource> { handKept };
                 sources.AddRange(Copies());
-                return new ReadOnlyListView<IMatterSource>(sources);
+                return [.. sources];
             },
             () =>
             {

@@ -70,7 +70,7 @@ public static class RecordSearch
             // A contact appears once for each matter that lists it, in matter order.
             contacts.AddRange(records.SelectMany(matter => matter.Contacts));
 
-            return new SearchIndex<ContactRecord>(new ReadOnlyListView<ContactRecord>(contacts), Fields);
+            return new SearchIndex<ContactRecord>([.. contacts], Fields);
         });
     }
 
@@ -92,7 +92,7 @@ public static class RecordSearch
         // An empty query returns the list passed in.
         return words.IsEmpty
             ? all
-            : new ReadOnlyListView<MatterRecord>(Index(all).Matches(words).Select(found => found.Record).ToList());
+            : [.. Index(all).Matches(words).Select(found => found.Record)];
     }
 
     /// <summary>

@@ -16,8 +16,8 @@ public sealed class SourceExpression
     public string Text { get; }
 
     /// <summary>The fields and parts this names.</summary>
-    public IReadOnlyList<(string Field, string? Part)> Reads => new ReadOnlyListView<(string Field, string? Part)>(_alternatives.SelectMany(pieces => pieces)
-        .Where(piece => piece.Field is not null).Select(piece => (piece.Field!, piece.Part)).Distinct().ToList());
+    public IReadOnlyList<(string Field, string? Part)> Reads => [.. _alternatives.SelectMany(pieces => pieces)
+        .Where(piece => piece.Field is not null).Select(piece => (piece.Field!, piece.Part)).Distinct()];
 
     /// <summary>The template this configuration text parses to, or null when it is no template at all.</summary>
     public static SourceExpression? Parse(string? text) =>

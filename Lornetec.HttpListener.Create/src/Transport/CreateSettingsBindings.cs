@@ -559,14 +559,14 @@ namespace Lornetec.HttpListener.Create.Transport
             IReadOnlyList<IDmsTarget> targets = _dms switch
             {
                 DmsTargetRegistry registry => registry.Targets,
-                { } dms => new SingleItemList<IDmsTarget>(dms),
+                { } dms => [dms],
                 _ => Array.Empty<IDmsTarget>(),
             };
             // The "demo" target is shown under its own label. DistinctBy keeps the first target
             // for each id.
-            return new ReadOnlyListView<(string Id, string Label)>(new List<(string Id, string Label)>(targets
+            return [.. new List<(string Id, string Label)>(targets
                 .Select(target => (Id: target.Id, Label: target.Id == "demo" ? "Demo folder" : target.Label))
-                .DistinctBy(target => target.Id)));
+                .DistinctBy(target => target.Id))];
         }
 
         /// <summary>Writes a setting into the user's settings file — unless it is pinned, in which
@@ -761,8 +761,7 @@ namespace Lornetec.HttpListener.Create.Transport
             };
 
         /// <summary>The settings the window lists as in force, each with where its value comes from.</summary>
-        public static readonly IReadOnlyList<string> Shown = new ReadOnlyArray<string>(new[]
-        {
+        public static readonly IReadOnlyList<string> Shown = [
             "templateLibrary",
             "filing",
             "filing.oneDrive",
@@ -786,7 +785,7 @@ namespace Lornetec.HttpListener.Create.Transport
             "firmLog.folder",
             "firmLog.matters",
             "fourEyes",
-        });
+        ];
 
         /// <summary>How long a lookup for the firm's library not asked for waits after the last one.</summary>
         private static readonly TimeSpan LookAgainAfter = TimeSpan.FromMinutes(10);

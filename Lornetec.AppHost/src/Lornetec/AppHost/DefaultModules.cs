@@ -43,7 +43,7 @@ namespace Lornetec.AppHost
     public sealed class DesktopLicensingModule : BaseIocModule
     {
         public DesktopLicensingModule() =>
-            dependencies = new SingleItemCollection<BaseIocModule>(new LicenseActivationModule());
+            dependencies = [new LicenseActivationModule()];
 
         public override IReadOnlyCollection<BaseIocModule> Dependencies => dependencies;
 
