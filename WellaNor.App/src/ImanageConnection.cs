@@ -494,26 +494,23 @@ internal sealed partial class ImanageConnection : ISystemConnection, IImanageWor
         }
         else
         {
-            string text;
             switch (status)
             {
                 case 401:
-                    text = label + " didn't accept your sign-in: sign in again from WellaNor's Settings, under Connections.";
+                    words = label + " didn't accept your sign-in: sign in again from WellaNor's Settings, under Connections.";
                     break;
                 case 403:
-                    text = "Your " + label + " account isn't allowed to " + doing + ". Ask your iManage administrator for access.";
+                    words = "Your " + label + " account isn't allowed to " + doing + ". Ask your iManage administrator for access.";
                     break;
                 case 404:
                     // A given library means the 404 is reported as that library being invisible to
                     // the user.
-                    text = ((library == null) ? (label + " couldn't find what Create asked for when trying to " + doing + ".") : ("Your iManage account can't see the " + library + " library. Ask your iManage admin for access, or pick one you can see."));
+                    words = ((library == null) ? (label + " couldn't find what Create asked for when trying to " + doing + ".") : ("Your iManage account can't see the " + library + " library. Ask your iManage admin for access, or pick one you can see."));
                     break;
                 default:
-                    text = label + " refused to " + doing + ".";
+                    words = label + " refused to " + doing + ".";
                     break;
             }
-
-            words = text;
         }
 
         // For example, 403 with code "X" ends in "(HTTP 403, iManage code X)".
