@@ -111,7 +111,7 @@ public static partial class OldDocIdStamps
     {
         // Nested simple fields are skipped because removing the outermost one already removes
         // them.
-        foreach (var field in root.Descendants<SimpleField>().Where(@field => !@field.Ancestors<SimpleField>().Any()).ToList())
+        foreach (var field in root.Descendants<SimpleField>().Where(simpleField => !simpleField.Ancestors<SimpleField>().Any()).ToList())
         {
             var instruction = (string?)field.Instruction ?? string.Empty;
             if (IsStamp(instruction, firmFields))

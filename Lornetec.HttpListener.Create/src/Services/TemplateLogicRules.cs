@@ -1042,7 +1042,7 @@ public static partial class TemplateLogicRules
                 // Each question that a term's words name must be asked by the form or by one of
                 // its items.
                 var unasked = BlockTerms.Fields(term.Value)
-                    .FirstOrDefault(@field => ListAnswers.AnyField(template, @field) is null);
+                    .FirstOrDefault(fieldId => ListAnswers.AnyField(template, fieldId) is null);
 
                 if (unasked is not null)
                 {

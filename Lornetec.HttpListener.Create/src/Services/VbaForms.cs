@@ -115,14 +115,14 @@ public static class VbaForms
             // different question, and most often a wider instruction of which the box is
             // one word.
             string? caption = site.Kind is CheckBox or ToggleButton or OptionButton ? own[site].Caption : LabelFor(site, labels, own);
-            string? @value = own[site].Value;
-            @value = @value is { Length: > 0 } ? @value : null;
+            string? groupName = own[site].Value;
+            groupName = groupName is { Length: > 0 } ? groupName : null;
             // An option button's group is the one it names itself, else the frame it sits
             // in. Where it names none, the frame's own caption is its heading.
-            string? group = site.Kind == OptionButton ? @value ?? frame : null;
+            string? group = site.Kind == OptionButton ? groupName ?? frame : null;
             // Given only when the button names no group of its own, since then the frame is its
             // group.
-            string? heading = site.Kind == OptionButton && @value == null ? ownCaption : null;
+            string? heading = site.Kind == OptionButton && groupName == null ? ownCaption : null;
             controls.Add(new VbaFormControl(
                 form, site.Name, type,
                 caption is { Length: > 0 } ? caption : null,
