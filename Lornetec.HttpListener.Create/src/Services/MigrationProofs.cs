@@ -715,17 +715,17 @@ public static partial class MigrationProofs
             var start = open + 1;
             for (var i = open + 1; i < to; i++)
             {
-                var token2 = Marker(i);
-                if (token2 is null)
+                var marker = Marker(i);
+                if (marker is null)
                 {
                     continue;
                 }
 
-                if (token2.Opens)
+                if (marker.Opens)
                 {
                     depth++;
                 }
-                else if (token2.Kind is MarkupKind.End)
+                else if (marker.Kind is MarkupKind.End)
                 {
                     // The test sees the depth before it is lowered, so only a close at depth zero
                     // ends this block. A nested close just lowers the depth.
@@ -740,7 +740,7 @@ public static partial class MigrationProofs
                     // An ElseIf or Else at depth zero ends the current branch and starts the next
                     // one under its own token.
                     branches.Add(new Branch(token, start, i));
-                    token = token2;
+                    token = marker;
                     start = i + 1;
                 }
             }
