@@ -270,31 +270,16 @@ internal sealed class SharePointListConnector : IMatterConnector
 		return (complete, complete ? last?.OdataDeltaLink : null);
 	}
 
-	/// <summary>All the rows of a list.</summary>
+	/// <summary>All the rows of a list, read through the delta function so that the next run has its delta link.</summary>
 	private async Task<MatterRead> WholeAsync(
 		ItemsRequestBuilder items, string[] columns,
 		Func<string, IReadOnlyDictionary<string, object?>, SourceRow> rowOf, CancellationToken cancellationToken)
 	{
 		List<SourceRow> rows = [];
-		bool complete = await GraphPages.EachAsync(
-			token => items.GetAsync(request =>
-			{
-				request.QueryParameters.Top = 5000;
-				request.QueryParameters.Select = ["id"];
-				request.QueryParameters.Expand = [columns is null ? "fields" : "fields($select=" + string.Join(',', columns) + ")"];
-			}, token),
-			(next, token) => items.WithUrl(next).GetAsync(cancellationToken: token),
-			page => page.OdataNextLink,
-			page =>
-			{
-				List<ListItem> items = page.Value ?? [];
-				rows.AddRange(items.Select(item => item.Id is not null
-					? rowOf(item.Id, Fields(item))
-					: new SourceRow(null, Fields(item))));
-				return items.Count;
-			},
-			500_000, "matters in the SharePoint list", throttle, cancellationToken).ConfigureAwait(false);
-		return MatterRead.Whole(rows, complete, null);
+		(bool complete, string? delta) = await GetChangesAsync(items, null, columns,
+			changes => rows.AddRange(changes.Where(change => !change.Deleted).Select(change => rowOf(change.Id, change.Fields))),
+			cancellationToken).ConfigureAwait(false);
+		return MatterRead.Whole(rows, complete, delta);
 	}
 
 	/// <summary>

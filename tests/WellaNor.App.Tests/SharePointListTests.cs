@@ -19,7 +19,7 @@ public sealed class SharePointListTests : IDisposable
 
     public void Dispose() => Directory.Delete(_folder, recursive: true);
 
-    /// <summary>Answers Graph's requests by unescaped path (and $skiptoken) from a table; anything else is a 404.</summary>
+    /// <summary>Answers Graph's requests by unescaped path (and $skiptoken or a delta token) from a table; anything else is a 404.</summary>
     private sealed class Graph(Dictionary<string, string> answers) : HttpMessageHandler, ISharePointService
     {
         public List<string> Asked { get; } = [];
@@ -27,7 +27,7 @@ public sealed class SharePointListTests : IDisposable
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
             var uri = request.RequestUri!;
-            var key = Uri.UnescapeDataString(uri.AbsolutePath) + (uri.Query.Contains("skiptoken") ? "?page2" : "");
+            var key = Uri.UnescapeDataString(uri.AbsolutePath) + (uri.Query.Contains("skiptoken") ? "?page2" : uri.Query.Contains("token=") ? "?changes" : "");
             Asked.Add(key);
             var found = answers.TryGetValue(key, out var body);
             return Task.FromResult(new HttpResponseMessage(found ? HttpStatusCode.OK : HttpStatusCode.NotFound)
@@ -59,8 +59,9 @@ public sealed class SharePointListTests : IDisposable
         var graph = new Graph(new()
         {
             ["/v1.0/sites/firm.sharepoint.com:/sites/Legal"] = """{"id":"s1"}""",
-            ["/v1.0/sites/s1/lists/Matters/items"] = """{"value":[{"id":"1","fields":{"Title":"M-1","Description":"Lease","ClientName":"Acme"}}],"@odata.nextLink":"https://graph.microsoft.com/v1.0/sites/s1/lists/Matters/items?$skiptoken=2"}""",
-            ["/v1.0/sites/s1/lists/Matters/items?page2"] = """{"value":[{"id":"2","fields":{"Title":"M-2","ClientName":"Bloom"}},{"id":"3","fields":{"Description":"no number"}}]}""",
+            ["/v1.0/sites/s1/lists/Matters/items/delta()"] = """{"value":[{"id":"1","fields":{"Title":"M-1","Description":"Lease","ClientName":"Acme"}}],"@odata.nextLink":"https://graph.microsoft.com/v1.0/sites/s1/lists/Matters/items/delta()?$skiptoken=2"}""",
+            ["/v1.0/sites/s1/lists/Matters/items/delta()?page2"] = """{"value":[{"id":"2","fields":{"Title":"M-2","ClientName":"Bloom"}},{"id":"3","fields":{"Description":"no number"}}],"@odata.deltaLink":"https://graph.microsoft.com/v1.0/sites/s1/lists/Matters/items/delta()?token=t1"}""",
+            ["/v1.0/sites/s1/lists/Matters/items/delta()?changes"] = """{"value":[{"id":"2","fields":{"Title":"M-2","ClientName":"Bloom Ltd"}}],"@odata.deltaLink":"https://graph.microsoft.com/v1.0/sites/s1/lists/Matters/items/delta()?token=t2"}""",
         });
 
         var result = await Sync(graph).SyncAsync(new ConnectorContext(true), default);
@@ -71,6 +72,11 @@ public sealed class SharePointListTests : IDisposable
         Assert.Equal(["M-1", "M-2"], matters.Select(matter => (string?)matter!["number"]));
         Assert.Equal((MatterListItems.Key("https://firm.sharepoint.com/sites/Legal", "Matters", "1"), "Lease", "Acme"),
             ((string?)matters[0]!["id"], (string?)matters[0]!["description"], (string?)matters[0]!["clientName"]));
+
+        // The whole read kept the list's delta link, so the next run reads only what changed since.
+        await Sync(graph).SyncAsync(new ConnectorContext(true), default);
+        Assert.Equal("/v1.0/sites/s1/lists/Matters/items/delta()?changes", graph.Asked[^1]);
+        Assert.Equal("Bloom Ltd", (string?)JsonNode.Parse(File.ReadAllText(Path.Combine(_folder, "matters.json")))![1]!["clientName"]);
     }
 
     [Fact]
