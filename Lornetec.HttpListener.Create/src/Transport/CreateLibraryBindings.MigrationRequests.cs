@@ -37,7 +37,7 @@ public sealed partial class CreateLibraryBindings : IDisposable
     /// Document and the answer-file fields default to null, so a request body may leave them out
     /// and System.Text.Json fills in those defaults.
     /// </summary>
-    private sealed record MigrationProofRequest(
+    private sealed partial record MigrationProofRequest(
         string Source,
         IReadOnlyList<MigrationProofAnswer> Answers,
         string? Document = null,
